@@ -1,0 +1,74 @@
+using System;
+namespace Pridavex.SB.VSAInterop.AgentProcedure.Action
+{
+    public class ExecuteDLL : ScriptAction
+    {
+        private Boolean _ExecuteAsUser;
+        private Boolean _WaitForCompletion = true;
+
+        public ExecuteDLL() {
+        }
+
+        public ExecuteDLL(String fileName, String arguments, Boolean executeAsUser, Boolean waitForCompletion) {
+            DLLFile = fileName;
+            Arguments = arguments;
+            ExecuteAsUser = executeAsUser;
+            WaitForCompletion = waitForCompletion;
+        }
+
+        public ExecuteDLL(String filename, String arguments)
+            : this(filename, arguments, false, true) {
+        }
+
+        public override ActionTypeEnum ActionType
+        {
+            get
+            {
+                return ActionTypeEnum.ExecuteAgentDLLFunction;
+            }
+        }
+
+        public virtual String DLLFile
+        {
+            get { return Param1; }
+            set { Param1 = value; }
+        }
+
+        public virtual String Arguments
+        {
+            get { return Param2; }
+            set { Param2 = value; }
+        }
+
+        public virtual Boolean ExecuteAsUser
+        {
+            get { return _ExecuteAsUser; }
+            set { _ExecuteAsUser = value; }
+        }
+
+        public virtual Boolean WaitForCompletion
+        {
+            get { return _WaitForCompletion; }
+            set { _WaitForCompletion = value; }
+        }
+
+        protected override string Param3
+        {
+            get { return Convert.ToString(Convert.ToByte(!ExecuteAsUser) * 2 + Convert.ToByte(WaitForCompletion)); }
+            set
+            {
+                Byte val = Convert.ToByte(value);
+                ExecuteAsUser = (val & 2) == 0;
+                WaitForCompletion = (val & 1) == 1;
+            }
+        }
+
+        public override string ToString()
+        {
+            return string.Format("Execute function in agent DLL '{0}' with arguments '{1}' as {2} and {3}{4}",
+                                 DLLFile, Arguments, ExecuteAsUser ? "User" : "System",
+                                 WaitForCompletion ? "wait for completion" : "continue immediately",
+                                 ContinueOnFailureString);
+        }
+    }
+}

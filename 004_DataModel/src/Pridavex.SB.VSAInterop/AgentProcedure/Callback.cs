@@ -1,0 +1,10 @@
+namespace Pridavex.SB.VSAInterop.AgentProcedure
+{
+	public enum Callback
+	{
+		None = 0,
+		OnSuccess = 1,
+		OnFailure = 2,
+		OnDone = 3
+	}
+}

@@ -1,0 +1,7 @@
+namespace Pridavex.SB.VSAInterop.EventReceiver
+{
+	public interface IEventHandler
+	{
+		void HandleEvent(Event receivedEvent);
+	}
+}

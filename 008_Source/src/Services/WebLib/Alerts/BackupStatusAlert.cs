@@ -1,0 +1,55 @@
+using System;
+using Pridavex.SB.VSAInterop.Alert;
+using Pridavex.SB.VSAInterop.Alert.AlertResponse;
+
+namespace SOLMEZA.WebLib.Alerts
+{
+	public static class BackupStatusAlert
+	{
+		public static SolmezaAlert ForStatus(string status, string agentGuid, Int32  solmezaHistoryId, string errors, long exceptionCount)
+		{
+			switch (status)
+			{
+				case "Success":
+					return exceptionCount == 0 ? new BackupCompletedAlert(agentGuid, solmezaHistoryId) : (SolmezaAlert)new BackupCompletedWithExceptionsAlert(agentGuid, solmezaHistoryId, errors);
+				case "Skipped":
+				case "Failed":
+					return new BackupSkippedAlert(agentGuid, solmezaHistoryId, errors);
+				default:
+					throw new ArgumentException("status is invalid");
+			}
+		}
+	}
+
+	public class BackupCompletedAlert : SolmezaAlert
+	{
+		public BackupCompletedAlert(string agentAlert, Int32 solmezaHistoryId)
+			: base(1101, agentAlert, "solmezaHistoryId", solmezaHistoryId)
+		{
+		}
+	}
+
+	public class BackupCompletedWithExceptionsAlert : SolmezaAlert
+	{
+		public BackupCompletedWithExceptionsAlert(string agentAlert, Int32 solmezaHistoryId, string errors) 
+			: base(1102, agentAlert, "solmezaHistoryId", solmezaHistoryId, "errors", errors)
+		{
+		}
+	}
+
+	public class BackupSkippedAlert : SolmezaAlert
+	{
+		public BackupSkippedAlert(string agentAlert, Int32 solmezaHistoryId, string errors) 
+			: base(1103, agentAlert, "solmezaHistoryId", solmezaHistoryId, "errors", errors)
+		{
+		}
+	}
+
+	public class BackupStorageQuotaAlert : SolmezaAlert
+	{
+		public BackupStorageQuotaAlert(string agentAlert, int percentFull, int quotaInGB)
+			: base(1120, agentAlert, "percentFull", percentFull, "quotaInGB", quotaInGB)
+		{
+		}
+	}
+}

@@ -1,0 +1,10 @@
+using SOLMEZA.Subclassing;
+using Newtonsoft.Json;
+
+namespace SOLMEZA.WebLib.VSAInteropWrapper
+{
+    public interface IAtomicSerializer
+    {
+        void SerializeToJson(string filePath, object objectToSerialize);
+    }
+}

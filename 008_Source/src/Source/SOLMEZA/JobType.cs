@@ -1,0 +1,11 @@
+namespace SOLMEZA.WebLib
+{
+    public enum JobType
+    {
+        Backup,
+        Restore,
+        OfflineRes,
+        Delete,
+        Unknown
+    }
+}

@@ -1,0 +1,12 @@
+using System;
+using SOLMEZA.WebLib.Object;
+
+namespace SOLMEZA.WebLib.Object
+{
+    public enum ProfileRuleType
+    {
+        File,
+        Folder,
+        FileType
+    }
+}

@@ -1,0 +1,9 @@
+namespace SOLMEZA.WebLib
+{
+    public struct SolmezaError
+    {
+        public string Name;
+
+        public string Details;
+    }
+}

@@ -1,0 +1,10 @@
+namespace SOLMEZA.WebLib
+{
+    public enum StartType
+    {
+        Manual,
+        Scheduled,
+        Retry,
+        Unknown
+    }
+}

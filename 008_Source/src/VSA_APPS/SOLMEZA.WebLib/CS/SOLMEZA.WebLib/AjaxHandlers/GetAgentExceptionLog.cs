@@ -1,0 +1,83 @@
+using System;
+using System.Collections;
+using System.IO;
+using Newtonsoft.Json;
+using System.Web;
+using Pridavex.SB.VSAInterop.Agent;
+using Pridavex.SB.VSAInterop.AgentProcedure;
+using Pridavex.SB.VSAInterop.Admin;
+using Pridavex.SB.VSAInterop.LiveConnectAPI;
+using Pridavex.SB.VSAInterop.Scheduler;
+using Pridavex.SB.VSAInterop.Security;
+
+namespace SOLMEZA.WebLib.AjaxHandlers
+{
+    public class GetAgentExceptionLog : SessionAwareHandlerBase
+    {
+        private readonly DateTime SCHEDULE_FIRST_DATE = new DateTime(1970, 1, 1);
+
+        public override void ProcessRequest(HttpContext context)
+        {
+            Hashtable response = new Hashtable();
+
+            try
+            {
+                string agentGuid = context.Request["agentGuid"];
+                AgentGuidAccess.EndCurrentResponseIfUserCannotAccess(agentGuid, false);
+
+                // taskId is the numeric value of the id of this script task. It is included in the name of the log file in both backup and delete tasks
+                // and is used to make sure we select the proper file to retrieve.  The File system restore task does not include this, so it is emtpy.
+                uint taskId = Convert.ToUInt32(context.Request["taskId"]);
+                
+                long scriptId = 1166;
+
+                bool online = new AgentOnline(agentGuid).Connected;
+                response["agentOnline"] = online;
+
+                if (online)
+                {
+                    var scriptPrompt = new ScriptPrompt
+                                           {
+                                               ScriptId = scriptId,
+                                               Variables = new System.Collections.Generic.List<ScriptPrompt.Variable>
+                                                               {
+                                                                   new ScriptPrompt.Variable
+                                                                       {
+                                                                           Name = "taskId",
+                                                                           Value = taskId.ToString()
+                                                                       }
+                                                               }
+                                           };
+
+                    string userProfilePath = new AgentPath(agentGuid).UserProfileAuditPath;
+                    string eventualLogPath = Path.Combine(Path.Combine(userProfilePath, "SOLMEZA"), string.Format("solmeza_exception_{0}.log", taskId));
+
+                    ClassicScheduler.ScheduleScript(
+                        scriptId, 
+                        agentGuid,
+                        SCHEDULE_FIRST_DATE,
+                        null,
+                        null,
+                        null,
+                        AdminInfo.GetLoggedInAdminInfo().LoginName,
+                        ClassicScheduler.HIGH_PRIORITY_CHANNEL,
+                        scriptPrompt);
+
+                    response["success"] = true;
+                    response["eventualLogPath"] = eventualLogPath;
+                }
+                else
+                {
+                    response["success"] = false;
+                }
+            }
+            catch
+            {
+                response["success"] = false;
+            }
+
+            context.Response.ContentType = "application/json";
+            context.Response.Write(JsonConvert.SerializeObject(response));
+        }
+    }
+}

@@ -1,0 +1,4 @@
+using System;
+
+[AttributeUsage(AttributeTargets.All)]
+class CoverageExcludeAttribute : Attribute { }
