@@ -1,6 +1,7 @@
 namespace SOLMEZA.DataManagement.S3 {
     using System;
     using System.Collections.Generic;
+    using System.Configuration;
     using Amazon;
     using Amazon.IdentityManagement;
     using Amazon.IdentityManagement.Model;
@@ -28,11 +29,12 @@ namespace SOLMEZA.DataManagement.S3 {
             }
         }
 
-        private AmazonS3 m_amazonS3Client;
-        public AmazonS3 S3 {
+        private IAmazonS3 m_amazonS3Client;
+        public IAmazonS3 S3 {
             get {
                 if (m_amazonS3Client == null) {
-                    m_amazonS3Client = AWSClientFactory.CreateAmazonS3Client(IDKey, SecretKey);
+                    m_amazonS3Client = new AmazonS3Client(IDKey, SecretKey, new AmazonS3Config { ServiceURL = ConfigurationManager.AppSettings["S3ServiceURL"] ?? "https://s3.amazonaws.com",
+                        ForcePathStyle = "true".Equals(ConfigurationManager.AppSettings["S3ForcePathStyle"], StringComparison.OrdinalIgnoreCase) });
                 }
                 return m_amazonS3Client;
             }
@@ -45,7 +47,7 @@ namespace SOLMEZA.DataManagement.S3 {
         public AmazonIdentityManagementService AIM {
             get {
                 if (m_amazonIMSClient == null) {
-                    m_amazonIMSClient = AWSClientFactory.CreateAmazonIdentityManagementClient(IDKey, SecretKey);
+                    m_amazonIMSClient = new AmazonIdentityManagementServiceClient(IDKey, SecretKey);
                 }
                 return m_amazonIMSClient;
             }
@@ -100,6 +102,9 @@ namespace SOLMEZA.DataManagement.S3 {
                 ListObjectsRequest lor = new ListObjectsRequest();
                 lor.BucketName = BucketNameFromPath(path);
                 lor.Prefix = KeyFromPath(path);
+                if (path.EndsWith("/") && lor.Prefix.Length > 0) {
+                    lor.Prefix += "/"; // below a folder only, not below its namesakes ("12/" but not "123/")
+                }
                 if (!String.IsNullOrEmpty(nextMarker)) {
                     lor.Marker = nextMarker;
                 }
@@ -132,9 +137,9 @@ namespace SOLMEZA.DataManagement.S3 {
             if (string.IsNullOrEmpty(s3Path)) {
                 throw new NotSupportedException();
             }
-            DeleteObjectRequest request = new DeleteObjectRequest()
-                .WithBucketName(bucket)
-                .WithKey(s3Path);
+            DeleteObjectRequest request = new DeleteObjectRequest() {
+                BucketName = bucket,
+                Key = s3Path };
             S3.DeleteObject(request);
         }
 
@@ -147,36 +152,36 @@ namespace SOLMEZA.DataManagement.S3 {
         }
 
         public void DeleteFileBackups(string bucketName, string orgId, string agentGuid, Guid fileGuid) {
-            string path = String.Format("{0}/{1}", bucketName, orgId);
+            string path = String.Format("{0}/{1}/", bucketName, orgId);
             if (!String.IsNullOrEmpty(agentGuid)) {
-                path += "/" + agentGuid;
+                path += agentGuid + "/";
             }
             if (fileGuid != Guid.Empty) {
-                path += "/" + fileGuid;
+                path += fileGuid;
             }
             Delete(path, true);
         }
 
         public void CreateBucket(string bucketName, int bucketRegion) {
-            PutBucketRequest putBucketRequest = new PutBucketRequest()
-                    .WithBucketName(bucketName)
-                    .WithBucketRegion((S3Region)bucketRegion);
+            PutBucketRequest putBucketRequest = new PutBucketRequest() {
+                    BucketName = bucketName, // the old SDK's S3Region enum, in its order
+                    BucketRegion = new[] { S3Region.US, S3Region.EU, S3Region.USW1, S3Region.APS1, S3Region.APN1, S3Region.USW2, S3Region.GOVW1, S3Region.SAE1, S3Region.APS2 }[bucketRegion] };
 
             // Submit PutBucket request
             S3.PutBucket(putBucketRequest);
         }
 
         public void DeleteBucket(string bucketName) {
-            DeleteBucketRequest request = new DeleteBucketRequest()
-                .WithBucketName(bucketName);
+            DeleteBucketRequest request = new DeleteBucketRequest() {
+                BucketName = bucketName };
             S3.DeleteBucket(request);
         }
 
         public void CreateObject(string bucketName, string filePath, string objectName) {
-            PutObjectRequest putObjectRequest = new PutObjectRequest()
-             .WithBucketName(bucketName)
-             .WithFilePath(filePath)
-             .WithKey(objectName);
+            PutObjectRequest putObjectRequest = new PutObjectRequest() {
+             BucketName = bucketName,
+             FilePath = filePath,
+             Key = objectName };
 
             // Submit PutObject request
             S3.PutObject(putObjectRequest);
