@@ -442,7 +442,7 @@ namespace KInstallNet.IIS
 
             Logger.Instance.LogEvent("Getting the httpErrorsCollection for website: " + siteName + path);
             ConfigurationElementCollection httpErrorsCollection = httpErrorsSection.GetCollection();
-            if (httpErrorsSection == null)
+            if (httpErrorsCollection == null)
                 throw new ApplicationException("Could not find the httpErrorsCollection.");
 
             Logger.Instance.LogEvent("Adding to httpErrors Collection");
@@ -466,12 +466,12 @@ namespace KInstallNet.IIS
                 foreach (ConfigurationElement item in httpErrorsCollection)
                 {
                     int statusCode = 0;
-                    if(int.TryParse(item.Attributes["StatusCode"].Value.ToString(), out statusCode))
+                    if(int.TryParse(item.Attributes["statusCode"].Value.ToString(), out statusCode))
                     {
                         if (statusCode == errorPage.StatusCode)
                         {
                             int subStatusCode = 0;
-                            if (int.TryParse(item.Attributes["SubStatusCode"].Value.ToString(), out subStatusCode))
+                            if (int.TryParse(item.Attributes["subStatusCode"].Value.ToString(), out subStatusCode))
                             {
                                 if (subStatusCode == errorPage.SubStatusCode)
                                 {

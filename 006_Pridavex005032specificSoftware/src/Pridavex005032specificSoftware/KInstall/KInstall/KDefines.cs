@@ -64,7 +64,7 @@ namespace KInstallNet.Common
             Microsoft.Win32.RegistryKey pridavexKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(keyRoot);
             if (pridavexKey != null) {
                 using (pridavexKey)
-                    sLicensecode = pridavexKey.GetValue("Licensecode", string.Empty).ToString();
+                    sLicensecode = pridavexKey.GetValue("LicenseCode", string.Empty).ToString();
             }
 
             return sLicensecode;

@@ -33,7 +33,7 @@ namespace KInstallNet.Common
 
         public void Clear()
         {
-            connStringBuilder = null;
+            connStringBuilder = new SqlConnectionStringBuilder();
         }
 
         public object GetSqlValue( string sqlGetScalar ) 

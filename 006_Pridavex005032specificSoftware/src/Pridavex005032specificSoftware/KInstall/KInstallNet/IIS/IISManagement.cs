@@ -22,6 +22,7 @@ namespace KInstallNet.IIS
 
             try {
                 SiteName = siteName;
+                site = ManagedServerManager.Sites[SiteName];
             }
             catch( Exception e ) {
                 throw new Exception( "Unable to find IIS Site: " + siteName, e );
@@ -179,6 +180,7 @@ namespace KInstallNet.IIS
                 Logger.Instance.WriteLine("Managed Site is null.");
             }
             else {
+                s.Applications["/"].VirtualDirectories["/"].PhysicalPath = siteRootDirectory;
                 ManagedServerManager.CommitChanges();
             }
             return ret;
