@@ -14,7 +14,7 @@ namespace Valtania
         public class EnumAsString : JsonConverter
         {
             public override bool CanConvert( Type objectType ) { return objectType.BaseType == typeof(Enum); }
-            public override object ReadJson( JsonReader reader, Type objectType, JsonSerializer serializer) { throw new Exception( "Not implemented" ); }
+            public override object ReadJson( JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer) { throw new Exception( "Not implemented" ); }
             public override void WriteJson( JsonWriter writer, object value, JsonSerializer serializer ) { writer.WriteValue( value.ToString() ); }
         }
 

@@ -239,7 +239,7 @@ namespace Pridavex.Utility.Scheduler
                 AppendNameValuePair(doc, recordNode, "TaskData", taskEndPointData);
             }
 
-            if (string.IsNullOrEmpty(schedulerData))
+            if (string.IsNullOrEmpty(schedulerData) || schedulerData == "null")
             {
                 AppendNameValuePair(doc, recordNode, "RunOnceRunNow", "Y");
             }
@@ -309,7 +309,7 @@ namespace Pridavex.Utility.Scheduler
                 dataPayload.Append(wrapField("TaskData", taskEndPointData));
             }
 
-            if (string.IsNullOrEmpty(schedulerData))
+            if (string.IsNullOrEmpty(schedulerData) || schedulerData == "null")
             {
                 dataPayload.Append(wrapField("RunOnceRunNow", "Y"));
             }
