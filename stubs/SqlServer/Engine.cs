@@ -1,6 +1,7 @@
 // Stands in for SQL Server (the VSA database): the SQLite side of the stand-in. Opens connections with the
 // functions, collations and catalog views the translated T-SQL needs, loads the schema files, keeps the
 // procedures and functions they define, and maps values between T-SQL types and SQLite.
+using System.Collections.Concurrent;
 using System.Globalization;
 using System.Numerics;
 using Microsoft.Data.Sqlite;
@@ -41,10 +42,12 @@ public sealed class SqlError : Exception
         if ((r = Rx(m, @"no such column: (\S+)")).Success) return new SqlError(207, $"Invalid column name '{r.Groups[1].Value.Split('.').Last()}'.");
         if ((r = Rx(m, @"(?:UNIQUE|PRIMARY KEY) constraint failed: (\S+)")).Success)
             return new SqlError(2627, $"Violation of PRIMARY KEY constraint. Cannot insert duplicate key in object '{r.Groups[1].Value.Split('.')[0]}'.", 14);
-        if ((r = Rx(m, @"NOT NULL constraint failed: (\w+)\.(\w+)")).Success)
+        if ((r = Rx(m, @"NOT NULL constraint failed: (.+)\.(\w+)$")).Success)
             return new SqlError(515, $"Cannot insert the value NULL into column '{r.Groups[2].Value}', table '{r.Groups[1].Value}'; column does not allow nulls. INSERT fails.");
         if ((r = Rx(m, @"table (\S+) already exists")).Success) return new SqlError(2714, $"There is already an object named '{r.Groups[1].Value.Trim('"')}' in the database.");
         if ((r = Rx(m, @"near ""([^""]*)"": syntax error")).Success) return new SqlError(102, $"Incorrect syntax near '{r.Groups[1].Value}'.", 15);
+        if (m.Contains("incomplete input")) return new SqlError(102, "Incorrect syntax near the end of the statement.", 15);
+        if (m.Contains("no tables specified")) return new SqlError(263, "Must specify table to select from.");
         if (m.Contains("database is locked")) return new SqlError(1222, "Lock request time out period exceeded.");
         return new SqlError(50000, m);
     }
@@ -61,8 +64,8 @@ public sealed class Routine
 public static class Engine
 {
     static string dbFile;
-    public static readonly Dictionary<string, Routine> Procs = new(StringComparer.OrdinalIgnoreCase);
-    public static readonly Dictionary<string, Routine> Funcs = new(StringComparer.OrdinalIgnoreCase);
+    public static readonly ConcurrentDictionary<string, Routine> Procs = new(StringComparer.OrdinalIgnoreCase);
+    public static readonly ConcurrentDictionary<string, Routine> Funcs = new(StringComparer.OrdinalIgnoreCase);
 
     public static void Init(string file)
     {
@@ -270,7 +273,7 @@ public static class Values
             case "datetime": case "smalldatetime": case "datetime2": case "date": case "datetimeoffset": return SqlT.DateTime;
             case "uniqueidentifier": return SqlT.Guid;
             case "varbinary": case "binary": case "image": case "rowversion": case "timestamp": return SqlT.Binary;
-            case "integer": case "real_": case "text_": case "blob": case "numeric_": return null;
+            case "integer": case "blob": return null; // SQLite's own names: typed from the values
             default: return SqlT.String;
         }
     }

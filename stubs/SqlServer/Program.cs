@@ -34,7 +34,7 @@ public static class Program
             listener.Start();
             foreach (var sig in new[] { System.Runtime.InteropServices.PosixSignal.SIGTERM, System.Runtime.InteropServices.PosixSignal.SIGINT })
                 System.Runtime.InteropServices.PosixSignalRegistration.Create(sig, c => { if (temp != null) Engine.DeleteFiles(temp); Environment.Exit(0); });
-            WatchParent(temp);
+            StopOnEof(temp);
             Console.WriteLine("listening on 127.0.0.1:" + port);
             while (true)
             {
@@ -50,19 +50,16 @@ public static class Program
         }
     }
 
-    /// <summary>Ends this program when the process named by SQLSTANDIN_PARENT_PID (e.g. a test run) has gone.</summary>
-    static void WatchParent(string temp)
+    /// <summary>With SQLSTANDIN_STOP_ON_EOF=1 (set by the test fixture), ends this program when its standard input closes,
+    /// e.g. when the test process that started it ends.</summary>
+    static void StopOnEof(string temp)
     {
-        if (!int.TryParse(Environment.GetEnvironmentVariable("SQLSTANDIN_PARENT_PID"), out int pid)) return;
+        if (Environment.GetEnvironmentVariable("SQLSTANDIN_STOP_ON_EOF") != "1") return;
         new Thread(() =>
         {
-            while (true)
-            {
-                Thread.Sleep(2000);
-                try { if (!System.Diagnostics.Process.GetProcessById(pid).HasExited) continue; } catch (ArgumentException) { }
-                if (temp != null) Engine.DeleteFiles(temp);
-                Environment.Exit(0);
-            }
+            while (Console.In.ReadLine() != null) { }
+            if (temp != null) Engine.DeleteFiles(temp);
+            Environment.Exit(0);
         }) { IsBackground = true }.Start();
     }
 
@@ -93,6 +90,7 @@ sealed class TdsConnection : IResultSink
     public TdsConnection(TcpClient c)
     {
         client = c;
+        c.NoDelay = true;
         net = c.GetStream();
         w = new BinaryWriter(outBuf, Encoding.Unicode);
     }
@@ -170,13 +168,13 @@ sealed class TdsConnection : IResultSink
         do
         {
             int n = Math.Min(max, data.Length - off);
-            var head = new byte[8];
-            head[0] = Reply;
-            head[1] = (byte)(off + n >= data.Length ? 1 : 0);
-            BinaryPrimitives.WriteUInt16BigEndian(head.AsSpan(2), (ushort)(n + 8));
-            head[6] = id++;
-            net.Write(head);
-            net.Write(data, off, n);
+            var packet = new byte[n + 8];
+            packet[0] = Reply;
+            packet[1] = (byte)(off + n >= data.Length ? 1 : 0);
+            BinaryPrimitives.WriteUInt16BigEndian(packet.AsSpan(2), (ushort)(n + 8));
+            packet[6] = id++;
+            Array.Copy(data, off, packet, 8, n);
+            net.Write(packet);
             off += n;
         } while (off < data.Length);
         net.Flush();
@@ -246,14 +244,15 @@ sealed class TdsConnection : IResultSink
         var pars = new List<Param>();
         while (r.More) pars.Add(r.Param());
         inRpc = true;
+        int status = 0;
         bool ok = Run(() =>
         {
             if (proc.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase))
                 session.Execute(pars.Count > 0 ? Convert.ToString(pars[0].Value) : "", pars.Skip(2).ToList());
             else
-                session.ExecProc(proc, pars);
+                status = Convert.ToInt32(session.ExecProc(proc, pars) ?? 0);
         });
-        w.Write((byte)0x79); w.Write(0); // RETURNSTATUS
+        w.Write((byte)0x79); w.Write(status); // RETURNSTATUS
         Done(0xFE, ok ? (ushort)0 : (ushort)0x02, 0, 0);
     }
 
@@ -298,8 +297,7 @@ sealed class TdsConnection : IResultSink
         try { a(); ok = true; }
         catch (SqlError e) { if (!attention) Error(e.Number, e.Message, e.Class); }
         catch (Exception e) { var x = SqlError.From(e); if (!attention) Error(x.Number, x.Message, x.Class); }
-        lock (gate) done = true;
-        watcher.Join();
+        lock (gate) done = true; // the watcher reads nothing after this
         pendingAttention = attention;
         return ok;
     }

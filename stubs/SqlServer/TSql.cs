@@ -121,7 +121,7 @@ public sealed class Session : IDisposable
     sealed record Block(List<Node> Body) : Node;
     sealed record If(List<Tok> Cond, Node Then, Node Else) : Node;
     sealed record Declare(List<(string Name, string Type, List<Tok> Init)> Vars) : Node;
-    sealed record Assign(List<(string Var, List<Tok> Expr)> Items, List<Tok> Rest) : Node;
+    sealed record Assign(List<(string Var, List<Tok> Expr)> Items, List<Tok> Rest, List<Tok> Top = null) : Node;
     sealed record Exec(string Ret, string Proc, List<(string Name, List<Tok> Expr, bool Out)> Args, List<Tok> Dynamic) : Node;
     sealed record Return(List<Tok> Expr) : Node;
     sealed record TranNode(string What) : Node;
@@ -151,12 +151,12 @@ public sealed class Session : IDisposable
         catch (ReturnSignal) { }
     }
 
-    public void ExecProc(string name, List<Param> pars)
+    public object ExecProc(string name, List<Param> pars)
     {
         vars = new Dictionary<string, Var>();
         var args = new List<(string, object)>();
         foreach (var p in pars) args.Add((p.Name.Length > 0 ? Param(p.Name) : null, Values.ToDb(p.Value)));
-        Call(string.Join(".", Names.Resolve(name.Split('.').ToList())), args);
+        return Call(string.Join(".", Names.Resolve(name.Split('.').ToList())), args);
     }
 
     public void Tran(string what)
@@ -206,7 +206,6 @@ public sealed class Session : IDisposable
             case "":
                 if (k.P(";")) { i++; return null; }
                 break;
-            case "GO": i++; return null;
             case "BEGIN":
                 if (At(t, i + 1, "TRAN") || At(t, i + 1, "TRANSACTION"))
                 {
@@ -228,7 +227,7 @@ public sealed class Session : IDisposable
                 }
             case "IF":
                 {
-                    i = Scan(t, i + 1, false, true);
+                    i = Scan(t, i + 1, false);
                     var cond = t.GetRange(s + 1, i - s - 1);
                     var then = NonNull(t, ref i);
                     while (i < t.Count && t[i].P(";")) i++;
@@ -267,11 +266,13 @@ public sealed class Session : IDisposable
                 i = Scan(t, i + 1, false);
                 return new Nop(); // SET NOCOUNT ON and other options
             case "SELECT":
-                if (i + 2 < t.Count && t[i + 1].K == 'v' && t[i + 2].P("="))
+                int a0 = i + 1;
+                if (At(t, a0, "TOP")) a0 = a0 + 1 < t.Count && t[a0 + 1].P("(") ? Match(t, a0 + 1) + 1 : a0 + 2;
+                if (a0 + 1 < t.Count && t[a0].K == 'v' && t[a0 + 1].P("="))
                 {
                     i = Stmt0(t, i);
                     var items = new List<(string, List<Tok>)>();
-                    int p = s + 1, rest = i;
+                    int p = a0, rest = i;
                     while (p < i)
                     {
                         string v = t[p].T;
@@ -284,7 +285,7 @@ public sealed class Session : IDisposable
                         items.Add((v, t.GetRange(p + 2, e - p - 2)));
                         if (e < i && t[e].P(",")) p = e + 1; else { rest = e; break; }
                     }
-                    return new Assign(items, t.GetRange(rest, i - rest));
+                    return new Assign(items, t.GetRange(rest, i - rest), t.GetRange(s + 1, a0 - s - 1));
                 }
                 break;
             case "EXEC": case "EXECUTE":
@@ -375,7 +376,7 @@ public sealed class Session : IDisposable
     }
 
     /// <summary>End of an expression: a statement keyword, ';' (or ',' when asked) at the top level, CASE..END kept whole.</summary>
-    static int Scan(List<Tok> t, int i, bool comma, bool cond = false)
+    static int Scan(List<Tok> t, int i, bool comma)
     {
         int d = 0, cases = 0;
         for (; i < t.Count; i++)
@@ -388,7 +389,7 @@ public sealed class Session : IDisposable
             else if (x.Is("CASE")) cases++;
             else if (x.Is("END") && cases > 0) cases--;
             else if (x.Is("ELSE") && cases > 0) continue;
-            else if (x.K == 'w' && Starters.Contains(x.T) && !(cond && x.Is("SELECT") && false)) return i;
+            else if (x.K == 'w' && Starters.Contains(x.T)) return i;
         }
         return i;
     }
@@ -420,10 +421,10 @@ public sealed class Session : IDisposable
                 case "SELECT":
                     if (prev.Is("UNION") || prev.Is("ALL") || prev.Is("EXCEPT") || prev.Is("INTERSECT")) continue;
                     if (k == "INSERT" && !sawValues && !sawSel || view && !sawSel) { sawSel = true; continue; }
-                    if (k == "WITH" && !sawMain) { sawMain = true; continue; }
+                    if (k == "WITH" && !sawMain) { sawMain = sawSel = true; k = u; continue; }
                     return j;
                 case "INSERT": case "UPDATE": case "DELETE":
-                    if (k == "WITH" && !sawMain) { sawMain = true; continue; }
+                    if (k == "WITH" && !sawMain) { sawMain = true; k = u; continue; }
                     return j;
                 case "SET":
                     if (k == "UPDATE" && !sawSet) { sawSet = true; continue; }
@@ -463,7 +464,7 @@ public sealed class Session : IDisposable
                         if (exprs.Count > 0) exprs.Add(new Tok('p', ","));
                         exprs.AddRange(e);
                     }
-                    var q = Query(new List<Tok> { new Tok('w', "SELECT") }.Concat(exprs).Concat(a.Rest).ToList(), false);
+                    var q = Query(new List<Tok> { new Tok('w', "SELECT") }.Concat(a.Top ?? new List<Tok>()).Concat(exprs).Concat(a.Rest).ToList(), false);
                     if (q.rows.Count > 0)
                     {
                         var last = q.rows[^1];
@@ -505,7 +506,7 @@ public sealed class Session : IDisposable
             RunNested(Convert.ToString(Scalar(e.Dynamic)), new Dictionary<string, Var>());
             return;
         }
-        var args = e.Args.Select(a => (a.Name, a.Expr.Count == 1 && a.Expr[0].K == 'w' ? (object)a.Expr[0].T : Scalar(a.Expr))).ToList();
+        var args = e.Args.Select(a => (a.Name, a.Expr.Count == 1 && a.Expr[0].K == 'w' && !a.Expr[0].Is("NULL") ? (object)a.Expr[0].T : Scalar(a.Expr))).ToList();
         if (e.Proc.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase))
         {
             var scope = new Dictionary<string, Var>();
@@ -620,7 +621,7 @@ public sealed class Session : IDisposable
         if (k == "TRUNCATE") { Run("DELETE FROM " + Translator.Emit(t.GetRange(2, t.Count - 2), _ => true, new())); return; }
         if (k == "DROP" && (At(t, 1, "PROCEDURE") || At(t, 1, "PROC") || At(t, 1, "FUNCTION")))
         {
-            (At(t, 1, "FUNCTION") ? Engine.Funcs : Engine.Procs).Remove(t[2].T);
+            (At(t, 1, "FUNCTION") ? Engine.Funcs : Engine.Procs).TryRemove(t[2].T, out _);
             return;
         }
         foreach (string ddl in Translator.Ddl(t, Loading)) Run(ddl);

@@ -197,10 +197,12 @@ public static class Translator
     {
         var sb = new StringBuilder();
         Tok prev = null;
+        bool prevText = false; // the operand before a '+' is text: '+' concatenates
         for (int i = 0; i < t.Count; i++)
         {
             var x = t[i];
             string s = null;
+            bool text = IsText(t, i);
             if (x.Name && i + 1 < t.Count && t[i + 1].P("("))
             {
                 int close = Session.Match(t, i + 1);
@@ -214,7 +216,7 @@ public static class Translator
                 }
                 else if (x.K == 'w' && Rewrites.TryGetValue(x.T, out var rw))
                     s = rw(args.Select(a => Emit(a, isVar, used)).ToArray());
-                if (s != null) { Append(sb, prev, x, s); prev = x; i = close; continue; }
+                if (s != null) { Append(sb, prev, x, s); prev = x; prevText = text; i = close; continue; }
             }
             Tok next = i + 1 < t.Count ? t[i + 1] : null;
             s = x.K switch
@@ -224,13 +226,34 @@ public static class Translator
                 'x' => "X'" + (x.T.Length % 2 == 1 ? "0" : "") + x.T + "'",
                 'v' => Variable(x.T, isVar, used),
                 'w' => x.Is("CURRENT_TIMESTAMP") ? "getdate()" : x.T,
-                'p' => x.T == "+" && (prev?.K == 's' || next?.K == 's') ? "||" : x.T == "!<" ? ">=" : x.T == "!>" ? "<=" : x.T,
+                'p' => x.T == "+" && (prevText || IsText(t, i + 1)) ? "||" : x.T == "!<" ? ">=" : x.T == "!>" ? "<=" : x.T,
                 _ => x.T,
             };
             Append(sb, prev, x, s);
             prev = x;
+            prevText = text;
         }
         return sb.ToString();
+    }
+
+    static readonly HashSet<string> TextFunctions = new(StringComparer.OrdinalIgnoreCase)
+    { "REPLACE", "LEFT", "RIGHT", "SUBSTRING", "LTRIM", "RTRIM", "UPPER", "LOWER", "CONCAT", "NEWID" };
+
+    /// <summary>Whether the operand starting at t[i] is text (a string literal, a text function, CONVERT/CAST to a char type).</summary>
+    static bool IsText(List<Tok> t, int i)
+    {
+        if (i >= t.Count) return false;
+        if (t[i].K == 's') return true;
+        if (t[i].K != 'w' || i + 1 >= t.Count || !t[i + 1].P("(")) return false;
+        if (TextFunctions.Contains(t[i].T)) return true;
+        string type = null;
+        if (t[i].Is("CONVERT") && i + 2 < t.Count) type = t[i + 2].T;
+        if (t[i].Is("CAST"))
+        {
+            int close = Session.Match(t, i + 1), a = t.FindLastIndex(close - 1, close - i - 1, y => y.Is("AS"));
+            if (a > 0) type = t[a + 1].T;
+        }
+        return type != null && Values.TypeOf(type, out _) == SqlT.String;
     }
 
     static void Append(StringBuilder sb, Tok prev, Tok x, string s)

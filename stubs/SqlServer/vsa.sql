@@ -74,6 +74,7 @@ CREATE TABLE groupIdMap (                       -- machine groups an admin may s
 GO
 CREATE TABLE machGroup (
     groupName nvarchar(100) NOT NULL,
+    displayName nvarchar(200) NULL,            -- machName.groupName when not set
     partitionId numeric(26,0) NULL
 )
 GO
@@ -123,6 +124,7 @@ CREATE TABLE machNameTab (
     agentGuid numeric(26,0) NOT NULL PRIMARY KEY,
     machName nvarchar(100) NOT NULL,
     groupName nvarchar(100) NOT NULL,
+    displayName nvarchar(200) NULL,            -- machName.groupName when not set
     partitionId numeric(26,0) NULL
 )
 GO
@@ -194,7 +196,7 @@ GO
 CREATE VIEW vAgentLabel AS
     SELECT m.agentGuid,
            CONVERT(varchar(26), m.agentGuid) AS agentGuidStr,
-           m.machName + '.' + m.groupName AS displayName,
+           ISNULL(m.displayName, m.machName + '.' + m.groupName) AS displayName,
            u.tzOffsetMin AS timezoneOffset,
            u.showToolTip,
            u.toolTipNotes,
