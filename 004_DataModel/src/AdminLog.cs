@@ -62,6 +62,11 @@ namespace Pridavex.SB.VSAInterop.Log
 			AddEntriesFromFilteredTable( entry, dateTime, c_defaultFilteredTableName, true );
 		}
 
+		public static void AddEntriesFromFilteredTable( string entry, DateTime dateTime, string filteredTable )
+		{
+			AddEntriesFromFilteredTable( entry, dateTime, filteredTable, false );
+		}
+
 		/// <summary>
 		/// Used for writing log entries to Agents listed in a Filtered Agents table
 		/// </summary>

@@ -466,7 +466,7 @@ namespace Pridavex.SB.VSAInterop.AgentProcedure
                     Parameters = {
                        new System.Data.SqlClient.SqlParameter("scriptName", scriptName)                        
                 }});
-            if (result is DBNull)
+            if (result == null || result is DBNull)
             {
                 return null;
             }

@@ -295,10 +295,10 @@ namespace Pridavex.SB.VSAInterop.Browser
             {
                 string etag = ETag;
                 string ifNoneMatch = page.Request.Headers["If-None-Match"];
-                if (String.IsNullOrEmpty(ifNoneMatch))
+                if (ifNoneMatch != etag)
                 {
                     page.Response.AddHeader("ETag", ETag);
-                    page.Response.AddHeader("Last-Modified", Date.ToString("U"));
+                    page.Response.AddHeader("Last-Modified", Date.ToString("R"));
                 }
                 else
                 {

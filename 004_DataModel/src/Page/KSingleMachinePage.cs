@@ -1,7 +1,6 @@
 using System;
 
 using Pridavex.SB.VSAInterop.Agent;
-using Pridavex.SB.VSAInterop.ActionLog;
 using Pridavex.SB.VSAInterop.Security;
 
 namespace Pridavex.SB.VSAInterop.LiveConnectAPI

@@ -215,11 +215,11 @@ namespace Pridavex.SB.VSAInterop.LiveConnectAPI
 				{
 					m_supportedAgentOS = false;
 
-					if( ( OsInfo.OperatingSystemType == OperatingSystemType.Windows ) && ( OsInfo.WindowsVersion > WindowsOSVersion.NT351 ) )
+					if( ( OsInfo.OperatingSystemType == OperatingSystemType.Windows ) && ( OsInfo.WindowsVersion > WindowsVersion.Unknown ) )
 					{	//NT3.51 is not officially supported
 						m_supportedAgentOS = true;
 					}
-					else if( ( MacSupportEnabled && ( OsInfo.OperatingSystemType == OperatingSystemType.MacOSX ) && ( OsInfo.MacOSXVersion >= MacOSXOSVersion.Mac_10_3 ) ) )
+					else if( ( MacSupportEnabled && ( OsInfo.OperatingSystemType == OperatingSystemType.MacOSX ) && ( OsInfo.MacOSXVersion >= MacOSXVersion.Panther ) ) )
 					{
 						AgentProcessor ap = new AgentProcessor( AgentGuid );
 

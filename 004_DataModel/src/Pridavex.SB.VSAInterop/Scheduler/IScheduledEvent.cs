@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using Pridavex.SB.VSAInterop.Admin;
-using Pridavex.SB.VSAInterop.AgentProcedure.ScriptPrompt;
+using static Pridavex.SB.VSAInterop.AgentProcedure.ScriptPrompt;
 
 namespace Pridavex.SB.VSAInterop.Scheduler
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Web;
-using ChartDirector;
 using Pridavex.SB.VSAInterop.Utilities;
 using Pridavex.Utility.Globalization;
 using System.IO;

@@ -5,8 +5,6 @@ using System.Web.SessionState;
 using Valtania.DB.SQL;
 using Pridavex.SB.VSAInterop.Admin;
 using Pridavex.SB.VSAInterop.Utilities;
-using Pridavex.SB.VSAInterop.Audit;
-using Pridavex.Utility.Diagnostics.Logging;
 
 using Valtania;
 using Newtonsoft.Json;

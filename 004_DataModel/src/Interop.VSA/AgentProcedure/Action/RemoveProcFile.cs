@@ -3,7 +3,6 @@ using Pridavex.SB.VSAInterop.Web;
 using Pridavex.SB.VSAInterop.Admin;
 using System;
 using Pridavex.Utility;
-using Pridavex.SB.VSAInterop.ScriptingEngine;
 
 	/// <summary>
 	/// The action API class.

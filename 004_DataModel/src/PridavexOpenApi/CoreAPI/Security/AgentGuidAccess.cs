@@ -85,7 +85,7 @@ namespace Pridavex.SB.VSAInterop.Security
             return result;
         }
 
-        public static void EndCurrentResponseIfUserCannotAccess(string agentGuid, bool allowEmptyGuids)
+        public static void EndCurrentResponseIfUserCannotAccess(string agentGuid, bool allowEmptyGuids = false)
         {
             if (HttpContext.Current == null)
                 return;

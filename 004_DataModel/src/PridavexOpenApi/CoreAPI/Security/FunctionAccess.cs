@@ -127,6 +127,13 @@ namespace Pridavex.SB.VSAInterop.Security
             SOLMEZA_BackupPlans                     = 3400302,
             SOLMEZA_BackupSets                      = 3400303,
             SOLMEZA_BackupPolicies                  = 3400304,
+            KoApiSchedule                           = SOLMEZA_Schedule,
+            KoApiMyProfiles                         = SOLMEZA_BackupProfiles,
+            Backup_Install_Remove                   = SOLMEZA_Install,
+            Backup_Active_Management                = SOLMEZA_Manage,
+            Monitor_Dashboard                       = SOLMEZA_Status,
+            SettingsManageSOLMEZA_Configure         = SOLMEZA_BackupProfiles,
+            SettingsManageSOLMEZA_VIEW_STORAGE      = SOLMEZA_AccountDetail,
 
         }
 
@@ -138,6 +145,10 @@ namespace Pridavex.SB.VSAInterop.Security
             ServiceDesk         = 18,
             OnlineBackup        = 34,
             MultiTenant         = 28,
+            v_pridavex_online_backup = OnlineBackup,
+            Backup              = OnlineBackup,
+            Monitor             = OnlineBackup,
+            SystemTools         = SystemTab,
         }
 
         public enum FuncListAccess

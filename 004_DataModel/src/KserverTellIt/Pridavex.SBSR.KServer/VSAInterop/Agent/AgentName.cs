@@ -1,7 +1,6 @@
 using System;
 using Valtania.DB.SQL;
 using Valtania.Diagnostics;
-using Valtania.Text;
 using Pridavex.Utility.Globalization;
 
 namespace Pridavex.SB.VSAInterop.Agent

@@ -70,6 +70,11 @@ namespace Pridavex.SB.VSAInterop.Agent
         public bool IsWindows9x { get { return OperatingSystemType == OperatingSystemType.Windows && WindowsVersion < WindowsVersion.Windows2000; } }
         public bool IsWindows { get { return OperatingSystemType == OperatingSystemType.Windows; } }
 
+        public string GetAgentPathSeparator()
+        {
+            return GetAgentPathSeparator(false);
+        }
+
         /// <summary>
         /// Get the path separator for the specified agent O/S.
         /// </summary>

@@ -50,7 +50,11 @@ namespace Pridavex.SB.VSAInterop.Agent
 													FROM siteParams
 												 )";
 
-            path = Convert.ToString(DB.GenericClient.ExecuteScalar(new SqlCommand(sql)));
+            string serverPath = Convert.ToString(DB.GenericClient.ExecuteScalar(new SqlCommand(sql)));
+            if (!string.IsNullOrEmpty(serverPath))
+            {
+                path = serverPath;
+            }
 
             return Path.Combine(path, m_agentGuid);
         }
