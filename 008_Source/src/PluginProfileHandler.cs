@@ -1,14 +1,12 @@
 namespace SOLMEZA.WebLib.AjaxHandlers.ProfileHandler
 {
     using Valtania.Diagnostics;
-    using SOLMEZA.Constants;
     using SOLMEZA.WebLib.Object;
     using SOLMEZA.WebLib.Schedule;
     using Newtonsoft.Json;
     using Pridavex.Utility.Globalization;
     using Pridavex.SB.VSAInterop.Admin;
     using Pridavex.SB.VSAInterop.Agent;
-    using Pridavex.SB.VSAInterop.Database;
     using Pridavex.SB.VSAInterop.Log;
     using Pridavex.SB.VSAInterop.Scheduler;
     using Pridavex.SB.VSAInterop.Security;

@@ -1,7 +1,6 @@
 namespace SOLMEZA.WebLib.AjaxHandlers.Schedule
 {
     using Valtania.Diagnostics;
-    using SOLMEZA.Constants;
     using SOLMEZA.WebLib.Object;
     using SOLMEZA.WebLib.Schedule;
     using Newtonsoft.Json;

@@ -10,7 +10,6 @@ namespace SOLMEZA.WebLib.ASPx
     using Valtania.MessageExchange;
 
     using Pridavex.SB.VSAInterop.Security;
-    using Pridavex.SB.VSAInterop.SDConnect;
     using Pridavex.SB.VSAInterop.Admin;
     using Pridavex.SB.VSAInterop.LiveConnectAPI;
     using Pridavex.SB.VSAInterop.Log;

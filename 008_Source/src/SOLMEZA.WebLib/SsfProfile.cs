@@ -3,12 +3,10 @@ using System;
 using Newtonsoft.Json;
 
 using Pridavex.SB.VSAInterop.Admin;
-using Pridavex.SB.VSAInterop.Credential;
 using Pridavex.SB.VSAInterop.Log;
 using Pridavex.SB.VSAInterop.KServer;
 using Pridavex.SB.VSAInterop.Web;
 
-using Pridavex.Utility.Database;
 using Pridavex.Utility.Globalization;
 
 using Valtania.DB.SQL;

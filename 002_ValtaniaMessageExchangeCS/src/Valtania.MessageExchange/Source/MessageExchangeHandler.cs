@@ -230,7 +230,7 @@ namespace Valtania.MessageExchange
 				// See if this is a Pridavex VSA instance that offers us the ability to bypass authentication because
 				// the current admin is the master admin, or an admin with Agent.AdminAgentTemporaryAccess
 				// rights that started the current agent temporary access session.
-				uint milliSecondUntilSessionExpires = Pridavex.SB.VSAInterop.Admin.VSASession.GetMilliSecondUntilSessionExpires();
+				int milliSecondUntilSessionExpires = Pridavex.SB.VSAInterop.Admin.VSASession.GetMilliSecondUntilSessionExpires();
 				if (milliSecondUntilSessionExpires > 0) {
 					// If we're here we are authenticated. No need to test any more.
 					return true;
@@ -317,7 +317,7 @@ namespace Valtania.MessageExchange
 		private void FailUnlessAuthenticatedAsMasterAdmin(HttpContextBase context) {
 			AdminInfo info = AdminInfo.GetLoggedInAdminInfo();
 			
-			if (info.AdminType != AdminInfo.AccountType.Master) {
+			if (info.AdminType != AdminInfo.AccountType.MasterAdmin) {
 				throw new AuthenticateSessionException(Guid.Empty, null);
 			}
 		}

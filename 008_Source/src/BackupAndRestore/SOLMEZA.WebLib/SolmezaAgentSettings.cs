@@ -5,7 +5,6 @@ using Valtania.DB.SQL;
 using Valtania.Diagnostics;
 using Valtania;
 using Valtania.DB;
-using VSAData = Pridavex.SB.VSAInterop.VSAData;
 using Pridavex.SB.VSAInterop.Admin;
 
 
@@ -38,7 +37,10 @@ namespace SOLMEZA.WebLib
 			InstallFailed,
 			Uninstalling,
 			UninstallFailed,
-			Uninstalled
+			Uninstalled,
+			PendingActivation,
+			PendingDeactivation,
+			DeactivationFailed
 		}
 
 		/// <summary>

@@ -1,15 +1,11 @@
 using System;
 
-using Pridavex.SB.VSAInterop.VSAData;
 using Pridavex.SB.VSAInterop.MachineList;
-using Pridavex.Utility.Json;
-using Pridavex.Utility.SQL;
 using Pridavex.Utility.Globalization;
 using Valtania.DB;
 using Valtania.DB.SQL;
 using Valtania.Diagnostics;
 using Valtania;
-using Valtania.Json;
 
 namespace SOLMEZA.WebLib
 {

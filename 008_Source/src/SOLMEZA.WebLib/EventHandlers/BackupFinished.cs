@@ -10,8 +10,6 @@ using Pridavex.SB.VSAInterop.KServer;
 using Pridavex.SB.VSAInterop.Admin;
 using Pridavex.SB.VSAInterop.Log;
 
-using Pridavex.Utility.Database;
-using Pridavex.Utility.Misc;
 using Pridavex.Utility.Globalization;
 using Valtania.DB.SQL;
 using Valtania.Diagnostics;

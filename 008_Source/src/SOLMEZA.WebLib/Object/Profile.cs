@@ -7,7 +7,6 @@ using Valtania.DB.SQL;
 using Valtania.Diagnostics;
 using Pridavex.SB.VSAInterop.Admin;
 using Pridavex.SB.VSAInterop.Synchronization;
-using SOLMEZA.WebLib.Util;
 using SOLMEZA.WebLib.VSAInteropWrapper;
 using Newtonsoft.Json;
 

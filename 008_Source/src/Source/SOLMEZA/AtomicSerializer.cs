@@ -1,4 +1,3 @@
-using SOLMEZA.Subclassing;
 using Newtonsoft.Json;
 
 namespace SOLMEZA.WebLib.VSAInteropWrapper

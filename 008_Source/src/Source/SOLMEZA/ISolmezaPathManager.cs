@@ -1,6 +1,5 @@
 using Pridavex.SB.VSAInterop.Agent;
 using SOLMEZA.WebLib.Object;
-using SOLMEZA.Reporting.Reports.Object;
 using Newtonsoft.Json;
 using Valtania;
 using Valtania.DB;
@@ -8,7 +7,7 @@ using Pridavex.Utility.Globalization;
 using Pridavex.Utility.Scheduler;
 using SOLMEZA.WebLib.Scripts;
 using Pridavex.SB.VSAInterop.Scheduler;
-using Pridavex.SB.VSAInterop.AgentProcedure.ScriptPrompt;
+using static Pridavex.SB.VSAInterop.AgentProcedure.ScriptPrompt;
 
 namespace SOLMEZA.WebLib
 {

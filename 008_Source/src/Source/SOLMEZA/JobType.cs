@@ -2,10 +2,13 @@ namespace SOLMEZA.WebLib
 {
     public enum JobType
     {
-        Backup,
+        VaultBackup,            // the backup job's other name (010); one value, and its name is "Backup" (the name queued and stored)
+        Backup = VaultBackup,
         Restore,
         OfflineRes,
         Delete,
-        Unknown
+        Unknown,
+        NONE,
+        LocalBackup
     }
 }

@@ -1,12 +1,9 @@
 using Valtania.DB.SQL;
 using Pridavex.SB.VSAInterop.Scheduler;
-using SOLMEZA.Reporting.Reports.Object;
 using Pridavex.SB.VSAInterop.Agent;
 using System;
-using SOLMEZA.WebLib.ReportingData;
 using Pridavex.SB.VSAInterop.Admin;
 using Valtania.DB;
-using SOLMEZA.Reporting.Reports;
 using Valtania.MessageExchange;
 namespace SOLMEZA.WebLib
 {

@@ -5,6 +5,7 @@ namespace SOLMEZA.WebLib
         Manual,
         Scheduled,
         Retry,
-        Unknown
+        Unknown,
+        Other
     }
 }

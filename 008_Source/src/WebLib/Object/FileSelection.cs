@@ -3,7 +3,7 @@ using Valtania.Diagnostics;
 using Pridavex.SB.VSAInterop.Admin;
 using Pridavex.SB.VSAInterop.Agent;
 using Pridavex.SB.VSAInterop.Synchronization;
-using Pridavex.SB.VSAInterop.AgentProcedure.ScriptPrompt;
+using static Pridavex.SB.VSAInterop.AgentProcedure.ScriptPrompt;
 using SOLMEZA.WebLib.VSAInteropWrapper;
 using Newtonsoft.Json;
 using System;

@@ -7,7 +7,6 @@ using Valtania.Diagnostics;
 using SOLMEZA.WebLib.VSAInteropWrapper;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using static SOLMEZA.WebLib.Constants;
 
 namespace SOLMEZA.WebLib.Object
 {

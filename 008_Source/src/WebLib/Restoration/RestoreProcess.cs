@@ -3,13 +3,12 @@ using System.Collections.Generic;
 using Valtania.Diagnostics;
 using Pridavex.SB.VSAInterop.Admin;
 using Pridavex.SB.VSAInterop.Agent;
-using Pridavex.SB.VSAInterop.AgentProcedure.ScriptPrompt;
+using static Pridavex.SB.VSAInterop.AgentProcedure.ScriptPrompt;
 using Pridavex.SB.VSAInterop.Log;
 using Pridavex.SB.VSAInterop.Scheduler;
 using Pridavex.Utility.Globalization;
 using SOLMEZA.WebLib.Object;
 using Newtonsoft.Json;
-using static SOLMEZA.WebLib.Constants;
 
 namespace SOLMEZA.WebLib.Restore
 {

@@ -3,15 +3,13 @@ using System.Collections.Generic;
 using System.Web;
 
 using Pridavex.SB.VSAInterop.Admin;
-using Pridavex.SB.VSAInterop.AgentProcedure.ScriptPrompt;
-using Pridavex.SB.VSAInterop.Blade;
-using Pridavex.SB.VSAInterop.Communication;
+using static Pridavex.SB.VSAInterop.AgentProcedure.ScriptPrompt;
 using Pridavex.SB.VSAInterop.MachineList;
 using Pridavex.SB.VSAInterop.Scheduler;
 using Valtania.DB.SQL;
 using Pridavex.Utility.Globalization;
 using Pridavex.SB.VSAInterop.Log;
-using Pridavex.SB.VSAInterop.Security.FunctionAccess;
+using static Pridavex.SB.VSAInterop.Security.FunctionAccess;
 
 namespace SOLMEZA.WebLib.Install
 {

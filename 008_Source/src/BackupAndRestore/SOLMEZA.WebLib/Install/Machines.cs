@@ -1,9 +1,8 @@
 using System;
 
-using Pridavex.SB.VSAInterop.AgentProcedure.ScriptPrompt;
-using Pridavex.SB.VSAInterop.Blade;
+using static Pridavex.SB.VSAInterop.AgentProcedure.ScriptPrompt;
 using Pridavex.SB.VSAInterop.MachineList;
-using Pridavex.SB.VSAInterop.Security.FunctionAccess;
+using static Pridavex.SB.VSAInterop.Security.FunctionAccess;
 
 namespace SOLMEZA.WebLib.Install
 {

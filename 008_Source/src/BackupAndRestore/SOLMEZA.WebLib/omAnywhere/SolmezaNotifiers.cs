@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 
-using Pridavex.SB.VSAInterop.AgentProcedure.ScriptPrompt;
+using static Pridavex.SB.VSAInterop.AgentProcedure.ScriptPrompt;
 using Valtania.MessageExchange;
 using SOLMEZA.WebLib.Billing;
 using Pridavex.SB.VSAInterop.MachineList;

@@ -3,7 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using Pridavex.SB.VSAInterop.Admin;
 using Pridavex.SB.VSAInterop.Alert;
-using Pridavex.SB.VSAInterop.Alert.AlertResponse;
+using static Pridavex.SB.VSAInterop.Alert.AlertResponse;
 using Pridavex.Utility.Globalization;
 using Pridavex.SB.VSAInterop.Log;
 using Newtonsoft.Json;

@@ -1,6 +1,6 @@
 using System;
 using Pridavex.SB.VSAInterop.Alert;
-using Pridavex.SB.VSAInterop.Alert.AlertResponse;
+using static Pridavex.SB.VSAInterop.Alert.AlertResponse;
 
 namespace SOLMEZA.WebLib.Alerts
 {

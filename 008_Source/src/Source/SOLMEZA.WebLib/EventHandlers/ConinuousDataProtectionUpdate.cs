@@ -6,7 +6,7 @@ using Valtania.Diagnostics;
 using Pridavex.SB.VSAInterop.KServer;
 using Pridavex.SB.VSAInterop.EventReceiver;
 using Pridavex.SB.VSAInterop.Scheduler;
-using Pridavex.SB.VSAInterop.AgentProcedure.ScriptPrompt;
+using static Pridavex.SB.VSAInterop.AgentProcedure.ScriptPrompt;
 using SOLMEZA.WebLib.Billing;
 
 namespace SOLMEZA.WebLib.EventHandlers

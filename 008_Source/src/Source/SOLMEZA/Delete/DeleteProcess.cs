@@ -1,6 +1,6 @@
 using Newtonsoft.Json;
 using Pridavex.SB.VSAInterop.Admin;
-using Pridavex.SB.VSAInterop.AgentProcedure.ScriptPrompt;
+using static Pridavex.SB.VSAInterop.AgentProcedure.ScriptPrompt;
 using Pridavex.SB.VSAInterop.Scheduler;
 using SOLMEZA.WebLib.Object;
 using SOLMEZA.WebLib.Scripts;

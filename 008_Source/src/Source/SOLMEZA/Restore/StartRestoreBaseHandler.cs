@@ -25,12 +25,12 @@ namespace SOLMEZA.WebLib.Restore
             try
             {
                 string agentGuid = context.Request.Params["agentGuid"];
-                AgentGuidAccess.EndCurrentResponseIfUserCannotAccess(agentGuid, throwException: false);
+                AgentGuidAccess.EndCurrentResponseIfUserCannotAccess(agentGuid, false);
 
                 string guestAgentGuid = context.Request.Params["guestAgentGuid"];
                 if (!string.IsNullOrEmpty(guestAgentGuid))
                 {
-                    AgentGuidAccess.EndCurrentResponseIfUserCannotAccess(guestAgentGuid, throwException: false);
+                    AgentGuidAccess.EndCurrentResponseIfUserCannotAccess(guestAgentGuid, false);
                 }
 
                 var forceRestore = Boolean.Parse(context.Request.Params["forceRestore"]);

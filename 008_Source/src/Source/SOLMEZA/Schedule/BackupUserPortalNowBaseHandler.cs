@@ -33,7 +33,7 @@ namespace SOLMEZA.WebLib.Schedule
 
             try
             {
-                AgentGuidAccess.EndCurrentResponseIfUserCannotAccess(agentGuid, throwException: false);
+                AgentGuidAccess.EndCurrentResponseIfUserCannotAccess(agentGuid, false);
 
                 int sessionId = VSASession.GetSessionId();
 

@@ -1,5 +1,4 @@
 using Pridavex.SB.VSAInterop.Admin;
-using SOLMEZA.WebLib.ViewStorage.SqlFragments;
 using System.Collections.Generic;
 using Pridavex.SB.VSAInterop.MachineList;
 using Valtania.DB.SQL;

@@ -182,7 +182,7 @@ namespace SOLMEZA.WebLib.Billing
         { 
             get
             {
-                return "https://licensing.example/endpoints/";
+                return System.Configuration.ConfigurationManager.AppSettings["BillingServiceBaseAddress"] ?? "https://licensing.example/endpoints/";
             }
         }
 

@@ -8,7 +8,7 @@ using Newtonsoft.Json.Linq;
 
 namespace SOLMEZA.WebLib.Restore
 {
-    [Valtania.CoverageExcludeAttribute]
+    [CoverageExcludeAttribute]
     public class RestoreMachineList : MachineListing
     {
 		public RestoreMachineList()

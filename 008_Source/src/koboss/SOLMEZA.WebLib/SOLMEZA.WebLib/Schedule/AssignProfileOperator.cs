@@ -7,7 +7,6 @@ using Pridavex.Utility.Globalization;
 using Pridavex.SB.VSAInterop.Admin;
 using Pridavex.SB.VSAInterop.Agent;
 using Newtonsoft.Json.Linq;
-using Pridavex.SB.VSAInterop.MachineGroups;
 using Newtonsoft.Json;
 
 namespace SOLMEZA.WebLib.Schedule

@@ -3,7 +3,7 @@ using System.Collections;
 using Valtania.Diagnostics;
 using Pridavex.SB.VSAInterop.LiveConnectAPI;
 using Pridavex.SB.VSAInterop.Admin;
-using Pridavex.SB.VSAInterop.Security.FunctionAccess;
+using static Pridavex.SB.VSAInterop.Security.FunctionAccess;
 using Pridavex.SB.VSAInterop.Security;
 
 namespace SOLMEZA.WebLib.BackupStatus

@@ -4,7 +4,7 @@ using Newtonsoft.Json;
 using Pridavex.SB.VSAInterop.Agent;
 using Pridavex.SB.VSAInterop.Admin;
 using Pridavex.SB.VSAInterop.LiveConnectAPI;
-using Pridavex.SB.VSAInterop.Security.FunctionAccess;
+using static Pridavex.SB.VSAInterop.Security.FunctionAccess;
 using Pridavex.SB.VSAInterop.Security;
 using System.Collections.Specialized;
 using SOLMEZA.WebLib.Object;
