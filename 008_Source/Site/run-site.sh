@@ -6,12 +6,12 @@
 #   run-site.sh signin <adminName> [--master] [--role <adminGroupId>]
 #                                                       signs an admin in (stubs/VsaSignIn), prints the sessionId cookie value
 #   run-site.sh stop                                    stops what start started (the pids it wrote)
-# Ports (environment): SITE_PORT=8080 (nginx), FCGI_PORT=9000, SQL_PORT=1433, LICENCE_PORT=8090.
+# SITE_DIR (environment): serve a copy of this folder. Ports (environment): SITE_PORT=8080 (nginx), FCGI_PORT=9000, SQL_PORT=1433, LICENCE_PORT=8090.
 # bin/run-site.config points the site's settings at them. Run files (nginx.conf, logs, pids, the database file
 # vsa.db, SQLite): RUN_DIR, else ${TMPDIR:-/tmp}/solmeza-site.
 set -euo pipefail
-SITE="$(cd "$(dirname "$0")" && pwd)"
-ROOT="$(cd "$SITE/../.." && pwd)"
+ROOT="$(cd "$(dirname "$0")/../.." && pwd)"
+SITE="${SITE_DIR:-$ROOT/008_Source/Site}"   # SITE_DIR: serve a copy of this folder instead
 RUN="${RUN_DIR:-${TMPDIR:-/tmp}/solmeza-site}"
 SITE_PORT=${SITE_PORT:-8080} FCGI_PORT=${FCGI_PORT:-9000} SQL_PORT=${SQL_PORT:-1433} LICENCE_PORT=${LICENCE_PORT:-8090}
 
