@@ -6,7 +6,7 @@
 #   run-site.sh signin <adminName> [--master] [--role <adminGroupId>]
 #                                                       signs an admin in (stubs/VsaSignIn), prints the sessionId cookie value
 #   run-site.sh stop                                    stops what start started (the pids it wrote)
-# SITE_DIR (environment): serve a copy of this folder. Ports (environment): SITE_PORT=8080 (nginx), FCGI_PORT=9000, SQL_PORT=1433, LICENCE_PORT=8090.
+# SITE_DIR (environment): serve a copy of this folder; WEBLIB_BIN: where the built SOLMEZA.WebLib.dll is. Ports (environment): SITE_PORT=8080 (nginx), FCGI_PORT=9000, SQL_PORT=1433, LICENCE_PORT=8090.
 # bin/run-site.config points the site's settings at them. Run files (nginx.conf, logs, pids, the database file
 # vsa.db, SQLite): RUN_DIR, else ${TMPDIR:-/tmp}/solmeza-site.
 set -euo pipefail
@@ -23,7 +23,7 @@ wait_port() {
 start() {
   if [ -e "$RUN/pids" ]; then echo "already started: $0 stop" >&2; exit 1; fi
   mkdir -p "$RUN" "$SITE/bin"
-  cp "$ROOT"/008_Source/bin/Debug/*.dll "$ROOT/stubs/netchartdir/bin/Debug/netchartdir.dll" \
+  cp "${WEBLIB_BIN:-$ROOT/008_Source/bin/Debug}"/*.dll "$ROOT/stubs/netchartdir/bin/Debug/netchartdir.dll" \
      "$ROOT"/stubs/AlertMgmt/HermesWebService/bin/Debug/{Pridavex.AlertMgmt,Pridavex.Commons.Utility.HermesWebService}.dll "$SITE/bin/"
   echo "Data Source=127.0.0.1,$SQL_PORT;Initial Catalog=ksubscribers;User ID=sa;Password=sa" > "$RUN/connection"
   cat > "$SITE/bin/run-site.config" <<EOF
