@@ -11,11 +11,19 @@ namespace Pridavex.Utility.HermesWebService
     /// <summary>
     /// Client of the Hermes web service (the VSA's transaction host). A call is an HTTP POST of form fields
     /// (payload, transaction, operation, handler, priority, appSessionId, adminId, partitionId[, agentGuid])
-    /// to the address in appSettings "HermesWebServiceUrl"; the reply is an XML document whose root's
+    /// to Url (as set, else appSettings "HermesWebServiceUrl"); the reply is an XML document whose root's
     /// child elements hold the result strings (the first: the id of the scheduled task, or a SysError).
     /// </summary>
     public class HermesWebServiceHelpers
     {
+        private static string s_url;
+
+        public static string Url
+        {
+            get { return s_url ?? ConfigurationManager.AppSettings["HermesWebServiceUrl"]; }
+            set { s_url = value; }
+        }
+
         public string[] makeHermesDuplexCall(XmlDocument payload, string transaction, string operation, string handler,
             int priority, int appSessionId, int adminId, decimal partitionId)
         {
@@ -42,7 +50,7 @@ namespace Pridavex.Utility.HermesWebService
             using (WebClient client = new WebClient())
             {
                 client.Proxy = null;
-                byte[] reply = client.UploadValues(ConfigurationManager.AppSettings["HermesWebServiceUrl"], fields);
+                byte[] reply = client.UploadValues(Url, fields);
 
                 XmlDocument doc = new XmlDocument();
                 doc.LoadXml(Encoding.UTF8.GetString(reply));
