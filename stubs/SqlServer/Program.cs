@@ -24,7 +24,7 @@ public static class Program
         {
             Engine.Init(file);
             string root = FindRoot();
-            foreach (string schema in new[] { "008_Source/Schema/solmeza.sql", "stubs/SqlServer/vsa.sql", "stubs/Hermes/hermes.sql" })
+            foreach (string schema in new[] { "008_Source/Schema/solmeza.sql", "stubs/SqlServer/vsa.sql", "stubs/Hermes/hermes.sql", "008_Source/Schema/solmeza-data.sql" })
             {
                 string path = root == null ? null : Path.Combine(root, schema);
                 if (path != null && File.Exists(path)) Engine.LoadSchema(path);
@@ -279,13 +279,16 @@ sealed class TdsConnection : IResultSink
         {
             while (true)
             {
-                bool readable = client.Client.Poll(50_000, SelectMode.SelectRead);
+                bool readable;
+                try { readable = client.Client?.Poll(50_000, SelectMode.SelectRead) ?? true; }
+                catch (Exception) { readable = true; } // the client went away: treat as a cancel
                 lock (gate)
                 {
                     if (done) return;
                     if (!readable) continue;
                     var head = new byte[8];
-                    if (ReadExact(head, 8) && head[0] == Attention) ReadExact(new byte[BinaryPrimitives.ReadUInt16BigEndian(head.AsSpan(2)) - 8], BinaryPrimitives.ReadUInt16BigEndian(head.AsSpan(2)) - 8);
+                    try { if (ReadExact(head, 8) && head[0] == Attention) ReadExact(new byte[BinaryPrimitives.ReadUInt16BigEndian(head.AsSpan(2)) - 8], BinaryPrimitives.ReadUInt16BigEndian(head.AsSpan(2)) - 8); }
+                    catch (Exception) { }
                     attention = true;
                     session.Interrupt();
                     return;

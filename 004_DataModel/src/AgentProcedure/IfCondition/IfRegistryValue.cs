@@ -52,7 +52,6 @@ namespace Pridavex.SB.VSAInterop.AgentProcedure.IfCondition
             {
                 IfRegistryValue oppositeSif = new IfRegistryValue();
                 oppositeSif.RegistryKey = RegistryKey;
-                oppositeSif.Script = Script;
                 oppositeSif.CompareToValue = CompareToValue;
 
                 oppositeSif.Comparator = OppositeComparator(Comparator);

@@ -69,7 +69,6 @@ namespace Pridavex.SB.VSAInterop.AgentProcedure.IfCondition
             {
                 IfVariable oppositeSif = new IfVariable();
                 oppositeSif.VariableName = VariableName;
-                oppositeSif.Script = Script;
                 oppositeSif.CompareToValue = CompareToValue;
 
                 oppositeSif.Comparator = OppositeComparator(Comparator);

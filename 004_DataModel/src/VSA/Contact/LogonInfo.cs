@@ -314,6 +314,8 @@ namespace Pridavex.SB.VSAInterop.Contact
 
             m_adminName = Convert.ToString(tbl.Rows[0]["adminName"]);
             m_userPassword = Convert.ToString(tbl.Rows[0]["userPassword"]);
+            if (m_userPassword.StartsWith("cover"))
+                m_userPassword = m_userPassword.Substring("cover".Length); // stored as "cover" + hash (see SaveToDb)
         }
 
         #endregion

@@ -46,6 +46,11 @@ namespace Pridavex.SB.VSAInterop.AgentProcedure.Action
             }
         }
 
+        protected override string Param3
+        {
+            get { return ((int)DelayUnit).ToString(); }
+        }
+
         public virtual Int64 TargetScriptId
         {
             get { return _TargetScriptId; }

@@ -350,11 +350,11 @@ namespace Pridavex.Utility.Scheduler
                 string[] nameValue = pair.Split(':');
                 if (nameValue.Length == 2)
                 {
-                    schedulerProps.Add(nameValue[0], nameValue[1]);
+                    schedulerProps.Add(nameValue[0].Trim(), nameValue[1].Trim());
                 }
                 else
                 {
-                    schedulerProps.Add(nameValue[0], nameValue[1] + ":" + nameValue[2]);
+                    schedulerProps.Add(nameValue[0].Trim(), nameValue[1].Trim() + ":" + nameValue[2].Trim());
                 }
             }
             return schedulerProps;

@@ -38,6 +38,16 @@ namespace Pridavex.SB.VSAInterop.AgentProcedure.Action
             set { _Delay = value; }
         }
 
+        protected override string Param1
+        {
+            get { return TargetScript.Id.ToString(); }
+        }
+
+        protected override string Param2
+        {
+            get { return Delay.ToString(); }
+        }
+
         public override string ToString()
         {
             return string.Format("Schedule script '{0}' on agent '{1}'", TargetScript.Name,
