@@ -184,7 +184,7 @@ namespace SOLMEZA.WebLib.EventHandlers
 					{ "numberOfFiles",  numberOfFiles < 0 ? 0 : numberOfFiles },
 					{ "numberOfFilesTransferred",  numberOfFilesTransferred < 0 ? 0 : numberOfFilesTransferred },
 					{ "startTime", startTime },
-					{ "processInstance", processInstance },
+					{ "processInstance", processInstance == "0" ? Guid.Empty.ToString() : processInstance },
 					{ "getRequests",  getRequests < 0 ? 0 : getRequests },
 					{ "putRequests",  putRequests < 0 ? 0 : putRequests }
 				};

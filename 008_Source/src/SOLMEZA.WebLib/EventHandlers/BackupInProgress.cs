@@ -104,7 +104,7 @@ namespace SOLMEZA.WebLib.EventHandlers
 					Int64.TryParse(receivedEvent.EventProperties["totalBytesProcessed"], out totalBytesProcessed);
 				}
 				
-				string processInstance = "0";
+				string processInstance = Guid.Empty.ToString();
 				if (receivedEvent.EventProperties.ContainsKey("processInstance"))
 				{
 					processInstance = receivedEvent.EventProperties["processInstance"];
@@ -117,7 +117,10 @@ namespace SOLMEZA.WebLib.EventHandlers
 				float expectedRemainingTime = -1;
 				if(receivedEvent.EventProperties.ContainsKey("processStartTime"))
 				{
-					DateTime.TryParse(receivedEvent.EventProperties["processStartTime"], out startTime);	
+					if (!DateTime.TryParse(receivedEvent.EventProperties["processStartTime"], out startTime))
+					{
+						startTime = currentTime;
+					}
 				}
 				if (startTime != currentTime)
 				{
