@@ -22,7 +22,8 @@ CREATE TABLE solmezaJobQueue (
     startType nvarchar(20) NULL,
     adminId bigint NULL,
     sessionId bigint NULL,
-    scriptVariables ntext NULL
+    scriptVariables ntext NULL,
+    timeQueued datetime NULL DEFAULT (getutcdate())
 )
 GO
 CREATE TABLE solmezaProgress (

@@ -517,6 +517,12 @@ public static class Translator
                 if (IsColumn(first)) { shape.Hidden.Add(k); hidden.Add(first); }
             }
         }
+        // WITH x AS (SELECT ...) SELECT * FROM x: the columns are typed as the CTE's items (SQLite declares no type for an expression)
+        if (shape.Star && items.Count == 1 && t[0].Is("WITH") && t.Count > 4 && t[2].Is("AS") && t[3].P("(") && Session.Match(t, 3) == sel - 1)
+        {
+            var cte = Shape(t.GetRange(4, sel - 5), varType);
+            if (!cte.Star) { shape.Star = false; shape.Hints = cte.Hints; shape.Names = cte.Names; }
+        }
         if (!shape.Star) shape.Prefix = items.Count;
         var r = t.GetRange(0, p);
         for (int k = 0; k < outItems.Count; k++) { if (k > 0) r.Add(new Tok('p', ",")); r.AddRange(outItems[k]); }

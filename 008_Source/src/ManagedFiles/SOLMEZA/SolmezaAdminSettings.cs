@@ -134,7 +134,7 @@ namespace SOLMEZA.WebLib
 						{
 							{ "adminId", AdminId },
 							{ "statusTimeValue", StatusTimeValue },
-							{ "statusTimeScale", StatusTimeScale }
+							{ "statusTimeScale", StatusTimeScale.ToString() }
 						});
 			}
 			catch (SQLClientExecuteException e)
@@ -183,7 +183,7 @@ namespace SOLMEZA.WebLib
 						{
 							{ "adminId",			adminId},
 							{ "defaultStatusTimeValue", DefaultStatusTimeValue },
-							{ "defaultStatusTimeScale", DefaultStatusTimeScale }
+							{ "defaultStatusTimeScale", DefaultStatusTimeScale.ToString() }
 						});
 
 				if (dt.Rows.Count == 0)

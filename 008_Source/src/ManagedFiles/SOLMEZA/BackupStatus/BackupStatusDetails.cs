@@ -141,7 +141,7 @@ namespace SOLMEZA.WebLib.BackupStatus
 					}
 					else
 					{
-						data[Convert.ToString(tableRow["status"])] = Convert.ToInt32(tableRow["count"]);
+						data[Convert.ToString(tableRow["status"])] = data.Value<int>(Convert.ToString(tableRow["status"])) + Convert.ToInt32(tableRow["count"]);
 					}
 				}
 

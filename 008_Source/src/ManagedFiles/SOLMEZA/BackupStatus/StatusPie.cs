@@ -112,7 +112,7 @@ namespace SOLMEZA.WebLib.BackupStatus
 							}
 							else
 							{
-								results[statusType.DisplayName()] = Convert.ToInt32(row["count"]);
+								results[statusType.DisplayName()] = Convert.ToInt32(results[statusType.DisplayName()]) + Convert.ToInt32(row["count"]);
 							}
 						}
 					}

@@ -20,7 +20,7 @@ namespace SOLMEZA.WebLib.AjaxHandlers
                 AgentGuidAccess.EndCurrentResponseIfUserCannotAccess(agentGuid, false);
 
                 bool pushFiles = true;
-                bool.TryParse(context.Request["pushFiles"], out pushFiles);
+                if (!bool.TryParse(context.Request["pushFiles"], out pushFiles)) pushFiles = true;
 
                 if (pushFiles)
                 {

@@ -55,7 +55,7 @@ namespace SOLMEZA.WebLib.BackupStatus
                     response["profileGuid"] = row["profileGuid"];
                     response["jobType"] = row["jobType"].To<string>();
                     response["startTime"] = row["startTime"].To<DateTime>();
-                    response["currentDataTransferredBytes"] = row["currentDataTransferredBytes"].To<int>();
+                    response["currentDataTransferredBytes"] = row["currentDataTransferredBytes"].To<long>();
                     response["percentComplete"] = row["percentComplete"].To<int>();
                     response["lastUpdated"] = row["lastUpdated"].To<DateTime>();
                     response["startType"] = row["startType"].To<string>();
@@ -100,7 +100,7 @@ namespace SOLMEZA.WebLib.BackupStatus
                             where agentGuid = @agentGuid 
                                 AND rowDesc IN ('Recurring Online Backup', 'Manual Online Backup')
                                 AND nextRunTime IS NOT NULL
-                                ORDER BY nextRunTime DESC";
+                                ORDER BY nextRunTime";
 
             var parms = new SQLParams();
             parms.Add("agentGuid", Xlate.Translate(agentGuid, true));

@@ -1,0 +1,106 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace SOLMEZA.WebLib.Tests.Web11
+{
+    /// <summary>The backup status dashboard (pie, slice details, per-agent status list, time filter) and view storage.</summary>
+    [Collection("Web11 site")]
+    public class DashboardTests
+    {
+        private readonly Web11Site m_site;
+
+        public DashboardTests(Web11Site site)
+        {
+            m_site = site;
+            site.Reset();
+        }
+
+        [Theory]
+        [InlineData(Web11Site.Mary, "Complete (1)|Completed with Exceptions (1)|Skipped (3)|In Progress (1)|Unscheduled (2)")]
+        [InlineData(Web11Site.Sam, "Complete (1)|Completed with Exceptions (1)|Skipped (1)|In Progress (0)|Unscheduled (1)")]
+        [InlineData(null, "Complete (0)|Completed with Exceptions (0)|Skipped (0)|In Progress (0)|Unscheduled (0)")]
+        public void StatusPieMapHasAnAreaPerSliceCountingTheCallersAgents(string session, string slices)
+        {
+            string map = m_site.Call("/SOLMEZA/ASPx/BackupStatus/StatusPie.ashx", session, "output=map");
+
+            Assert.Equal(slices, string.Join("|", Regex.Matches(map, "<area shape=\"poly\" coords=\"[0-9,]+\" title='([^']*)'>").Cast<Match>().Select(m => m.Groups[1].Value)));
+        }
+
+        [Fact]
+        public void StatusPieImageIsAPngOfTheRequestedHeight()
+        {
+            byte[] header = m_site.CallForBytes("/SOLMEZA/ASPx/BackupStatus/StatusPie.ashx", Web11Site.Mary, "h=200").Take(24).ToArray();
+
+            Assert.Equal("image/png", m_site.LastResponse.ContentType);
+            Assert.Equal("\x89PNG", new string(header.Take(4).Select(b => (char)b).ToArray()));
+            Assert.Equal(new[] { 550, 200 }, new[] { 16, 20 }.Select(at => header[at] << 24 | header[at + 1] << 16 | header[at + 2] << 8 | header[at + 3]));
+        }
+
+        [Theory]
+        [InlineData(Web11Site.Mary, "unscheduled", "mac2.h|srv3.g")]
+        [InlineData(Web11Site.Mary, "inProgress", "mac2.h")]
+        [InlineData(Web11Site.Mary, "complete", "pc1.g")]
+        [InlineData(Web11Site.Mary, "completedWithExceptions", "pc1.g")]
+        [InlineData(Web11Site.Mary, "skipped", "mac2.h(2)|pc1.g")]
+        [InlineData(Web11Site.Mary, "nonsense", "{\"msg\":\"GetStatusPieDetails() called with unknown filterBy: nonsense\",\"success\":false}")]
+        [InlineData(Web11Site.Sam, "skipped", Web11Site.NoRights)]
+        [InlineData(null, "skipped", Web11Site.NoRights)]
+        public void StatusPieDetailsListsTheMachinesOfASlice(string session, string filterBy, string expected)
+        {
+            Assert.Equal(expected, Machines(m_site.Call("/SOLMEZA/ASPx/BackupStatus/StatusPieDetails.ashx", session, "filterBy=" + filterBy)));
+        }
+
+        [Theory]
+        [InlineData("", null, "pc1.g")]
+        [InlineData("timeValue=4&timeScale=d", null, "mac2.h|pc1.g")]
+        [InlineData("", "4, 'd'", "mac2.h|pc1.g")]
+        [InlineData("timeValue=90&timeScale=n", "4, 'd'", "")]
+        [InlineData("timeValue=3", "1, 'h'", "pc1.g")]
+        [InlineData("timeValue=3&timeScale=x", null, "{\"msg\":\"GetStatusPieDetails() Failed\",\"success\":false}")]
+        public void TimeFilterIsTheRequestsElseTheAdminsSettingElse24Hours(string query, string setting, string complete)
+        {
+            if (setting != null)
+            {
+                m_site.Db.Execute("INSERT INTO solmezaAdminSettings (adminId, statusTimeValue, statusTimeScale) VALUES (10, " + setting + ")");
+            }
+            Assert.Equal(complete, Machines(m_site.Call("/SOLMEZA/ASPx/BackupStatus/StatusPieDetails.ashx", Web11Site.Mary, query + "&filterBy=complete")));
+        }
+
+        [Fact]
+        public void BackupStatusDetailsListsEachAgentsJobNextRunAndCountsInTheTimeFilter()
+        {
+            JArray machines = (JArray)JObject.Parse(m_site.Call("/SOLMEZA/ASPx/BackupStatus/GetBackupStatusDetails.ashx", Web11Site.Mary, "timeValue=1&timeScale=d"))["machines"];
+
+            Assert.Equal(new[] { "222|40|Backup|||0||2", "111|||Recurring Online Backup|1|1|1|", "333|||||0||" }, machines.Select(m => string.Join("|",
+                new[] { "agentGuid", "percentComplete", "jobType", "rowDesc", "Success", "CompletedWithExceptions", "Skipped", "Failed" }.Select(k => (string)m[k]))));
+            Assert.Equal(JTokenType.Date, machines[2]["currentQueuedTime"].Type);
+            Assert.Equal(JTokenType.Date, machines[0]["currentStartTime"].Type);
+            Assert.InRange((DateTime)machines[1]["backupNextRunTime"], DateTime.UtcNow.AddHours(4), DateTime.UtcNow.AddHours(6));
+            Assert.Equal(new[] { 3, 0 }, machines.Take(2).Select(m => (DateTime.UtcNow - (DateTime)m["lastSuccessfulBackup"]).Days));
+            Assert.Equal(Web11Site.NoRights, m_site.Call("/SOLMEZA/ASPx/BackupStatus/GetBackupStatusDetails.ashx", Web11Site.Sam));
+        }
+
+        [Fact]
+        public void ViewStorageListsStorageUsedLastBackupLastSkippedAndFailedAndTheGroupTotal()
+        {
+            JArray machines = (JArray)JObject.Parse(m_site.Call("/SOLMEZA/ASPx/AjaxHandlers/ViewStorage/GetAgents.ashx", Web11Site.Mary))["machines"];
+
+            Assert.Equal(new[] { "222|700|Success|Date|Null|Date", "111|5000000000|Success|Date|Date|Null", "333|||Null|Null|Null" }, machines.Select(m => string.Join("|",
+                m["agentGuid"], m["storedBytes"], m["status"], m["lastBackupTime"].Type, m["lastSkippedDate"].Type, m["lastFailedDate"].Type)));
+            Assert.Equal(5000000700L, (long)machines[0]["storageSummaryTotal"]);
+            Assert.Equal(Web11Site.NoRights, m_site.Call("/SOLMEZA/ASPx/AjaxHandlers/ViewStorage/GetAgents.ashx", Web11Site.Sam));
+        }
+
+        /// <summary>The machines of a StatusPieDetails answer as name(count)|..., else the answer.</summary>
+        private static string Machines(string answer)
+        {
+            JObject json;
+            try { json = JObject.Parse(answer); } catch (Exception) { return answer; }
+            return json["machines"] == null ? answer : string.Join("|", json["machines"].Select(m => (string)m["Name"] + (string)m["Count"]));
+        }
+    }
+}
