@@ -6,11 +6,13 @@ using System.Diagnostics;
 using System.Threading;
 using Valtania.DB.SQL;
 using SOLMEZA.WebLib;
+using BackupStatus = SOLMEZA.WebLib.BackupStatus;
 using SOLMEZA.WebLib.Alerts;
 using SOLMEZA.WebLib.Billing;
 using Pridavex.Commons.Utility.ConnectionString;
 using Pridavex.SB.VSAInterop.Admin;
 using Pridavex.SB.VSAInterop.AgentProcedure;
+using AgentProcedure = Pridavex.SB.VSAInterop.AgentProcedure;
 using Pridavex.SB.VSAInterop.Alert;
 using Pridavex.SB.VSAInterop.DBData;
 using Pridavex.SB.VSAInterop.Log;
@@ -111,7 +113,7 @@ namespace OnlineBackupJobQueue.MonitorPlugin
 						AdminInfo admin = AdminInfo.GetAdminInfoById((int)adminId);
 
 						// If there's already something in progress for this agent, then skip this job & log it.
-						bool skipJob = false;
+						bool skipJob = !string.IsNullOrEmpty(somethingInProgress);
 						if (!string.IsNullOrEmpty(somethingInProgress))
 						{
 							JobType currentJob = (JobType)Enum.Parse(typeof(JobType), somethingInProgress);
@@ -122,7 +124,7 @@ namespace OnlineBackupJobQueue.MonitorPlugin
 									skipJob = false;
 								}
 							}
-							if (jobType == JobType.Delete && currentJob == JobType.VaultBackup)
+							else if (jobType == JobType.Delete && currentJob == JobType.VaultBackup)
 							{
 								skipJob = false;
 							}
@@ -282,8 +284,8 @@ namespace OnlineBackupJobQueue.MonitorPlugin
 			};
             hist.Save();
             string msg = BackupStatus.Status.GetSomethingAlreadyRunningErrorMessage();
-            msg = msg.Replace("new_action", jobType.ToString());
-            msg = msg.Replace("existing_action", somethingInProgress);
+            msg = msg.Replace("{new_action}", jobType.ToString());
+            msg = msg.Replace("{existing_action}", somethingInProgress);
             try 
             {
                 ConnectionFactory.ConnectionString = Pridavex.Utility.ConnectionString.ConnectionFactory.ConnectionString;
