@@ -119,6 +119,9 @@ namespace SOLMEZA.WebLib.AjaxHandlers.Schedule
             // remove a recurring or manual schedule if one exists
             HermesScheduler.CancelHermesEndpointForAgentsInMachChecksTable("Recurring Online Backup");
             HermesScheduler.CancelHermesEndpointForAgentsInMachChecksTable("Manual Online Backup");
+            ConfigLog.AddEntriesFromFilteredTable(
+                Xlate.Format("Admin {0} cancelled the online backup schedule.", AdminInfo.GetLoggedInAdminInfo(sessionId).Name),
+                DateTime.Now);
 
             // remove the schedules from machines with and without cdp
             MachChecksFilter.FilterMachinesWithoutCDP();
@@ -129,10 +132,6 @@ namespace SOLMEZA.WebLib.AjaxHandlers.Schedule
 
             // disable cdp on all the machines
             SolmezaAgentSettings.SetCDPEnabledForMachinesInMachChecks(false, adminInfo);
-
-            ConfigLog.AddEntriesFromFilteredTable(
-                Xlate.Format("Admin {0} cancelled the online backup schedule.", AdminInfo.GetLoggedInAdminInfo(sessionId).Name),
-                DateTime.Now);
 
             // Serialize the object into JSON as result 
             context.Response.ContentType = "application/json";

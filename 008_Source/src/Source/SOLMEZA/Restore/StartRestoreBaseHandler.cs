@@ -94,7 +94,9 @@ namespace SOLMEZA.WebLib.Restore
 												@numberOfFilesTransferred,
 												@status,
 												@processInstance
-											 )";
+											 );
+
+											INSERT INTO solmezaError (solmezaHistoryId, name, details) VALUES (SCOPE_IDENTITY(), @errorName, @errorDetails)";
 
                         var jobType = Convert.ToString(row["jobType"]);
                         var detailsMessage = "";
@@ -114,7 +116,7 @@ namespace SOLMEZA.WebLib.Restore
                             { "jobType", jobType},
                             { "startTime", Convert.ToString(row["startTime"])},
                             { "startType", Convert.ToString(row["startType"])},
-                            { "totalDataTransferredBytes", Convert.ToInt32(row["currentDataTransferredBytes"])},
+                            { "totalDataTransferredBytes", Convert.ToInt64(row["currentDataTransferredBytes"])},
                             { "numberOfFiles", Convert.ToInt32(row["numberOfFiles"])},
                             { "numberOfFilesTransferred", Convert.ToInt32(row["numberOfFilesTransferred"])},
                             { "processInstance", Convert.ToString(row["processInstance"])}

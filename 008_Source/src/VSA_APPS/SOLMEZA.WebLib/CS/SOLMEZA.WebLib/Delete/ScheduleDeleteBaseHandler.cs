@@ -95,7 +95,9 @@ namespace SOLMEZA.WebLib.Delete
 											@numberOfFilesTransferred,
 											@status,
 											@processInstance
-										 )";
+										 );
+
+										INSERT INTO solmezaError (solmezaHistoryId, name, details) VALUES (SCOPE_IDENTITY(), @errorName, @errorDetails)";
 
                 string taskType = System.Convert.ToString(backupTask["jobType"]);
                 string taskMessage = "";
@@ -122,7 +124,7 @@ namespace SOLMEZA.WebLib.Delete
                 taskCancelled.Add("jobType", taskType);
                 taskCancelled.Add("startTime", System.Convert.ToString(backupTask["startTime"]));
                 taskCancelled.Add("startType", System.Convert.ToString(backupTask["startType"]));
-                taskCancelled.Add("totalDataTransferredBytes", System.Convert.ToInt32(backupTask["currentDataTransferredBytes"]));
+                taskCancelled.Add("totalDataTransferredBytes", System.Convert.ToInt64(backupTask["currentDataTransferredBytes"]));
                 taskCancelled.Add("numberOfFiles", System.Convert.ToInt32(backupTask["numberOfFiles"]));
                 taskCancelled.Add("numberOfFilesTransferred", System.Convert.ToInt32(backupTask["numberOfFilesTransferred"]));
                 taskCancelled.Add("processInstance", System.Convert.ToString(backupTask["processInstance"]));

@@ -1,0 +1,186 @@
+using System;
+using System.Data;
+using System.Data.SqlClient;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Text;
+using System.Web;
+using System.Web.Hosting;
+using System.Xml.Linq;
+using Pridavex.Utility.ConnectionString;
+using SOLMEZA.WebLib.Tests.Scheduler;
+using Xunit;
+
+namespace SOLMEZA.WebLib.Tests.Web10
+{
+    /// <summary>
+    /// The SQL Server and Hermes stand-ins with a VSA of admins, agents and module settings (reset for each test), and the
+    /// site's handlers called as the site calls them: the type web.config registers for the URL, a request carrying the
+    /// sessionId cookie (and a posted form), Response.End ending the handler.
+    /// Admins: mary (master, session 20000001), sam (role 101, which may not use the online backup functions, session 20000002);
+    /// portal user of agent 111 (session 20000004). Agents of group g: 111, 222 (continuous backup on), 333 (no profile),
+    /// 444 (installing), 555 (no module settings); all but 333 and 555 have profile P.
+    /// </summary>
+    public class Web10Site : IDisposable
+    {
+        public const string Mary = "20000001", Sam = "20000002", PortalUser111 = "20000004";
+        public readonly HermesStandIn Hermes = new HermesStandIn();
+        public readonly string UserProfiles = Path.Combine(Path.GetTempPath(), "web10-" + Guid.NewGuid().ToString("N"));
+        private readonly XDocument m_webConfig;
+
+        public Web10Site()
+        {
+            m_webConfig = XDocument.Load(Path.Combine(Hermes.Db.RepoRoot, "008_Source", "Site", "web.config"));
+            AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory);
+            AppDomain.CurrentDomain.SetData(".appVPath", "/");
+            // the VSA web root's files the handlers read
+            Directory.CreateDirectory(Path.Combine(HttpRuntime.AppDomainAppPath, "inc"));
+            File.Copy(Path.Combine(Hermes.Db.RepoRoot, "008_Source", "Site", "inc", "timeFmt.txt"), Path.Combine(HttpRuntime.AppDomainAppPath, "inc", "timeFmt.txt"), true);
+        }
+
+        public void Dispose()
+        {
+            Hermes.Dispose();
+            if (Directory.Exists(UserProfiles)) Directory.Delete(UserProfiles, true);
+        }
+
+        public void Reset()
+        {
+            ConnectionFactory.ConnectionString = Hermes.Db.ConnectionString;
+            // the runner first ends the runs a test left due, so that their jobs do not land in the next test
+            for (var watch = Stopwatch.StartNew(); watch.Elapsed < TimeSpan.FromSeconds(20)
+                && Rows("SELECT id FROM Hermes.Event WHERE endpoint IS NOT NULL AND nextRunTime <= DATEADD(SECOND, 1, GETDATE())").Length > 0; Thread.Sleep(100))
+            {
+            }
+            Hermes.Db.Execute(@"
+                DELETE FROM administrators; DELETE FROM adminIdTab; DELETE FROM appSession; DELETE FROM funcAccess; DELETE FROM groupIdMap;
+                DELETE FROM userLogon; DELETE FROM machNameTab; DELETE FROM users; DELETE FROM userIpInfo; DELETE FROM machChecks; DELETE FROM serverInfo; DELETE FROM siteParams;
+                DELETE FROM scriptIdTab; DELETE FROM scriptAssignment; DELETE FROM scriptPromptVars; DELETE FROM orgCalendarSchedule;
+                DELETE FROM Hermes.Event; DELETE FROM Hermes.EventLog; DELETE FROM configLog; DELETE FROM solmezaJobQueue;
+                DELETE FROM solmezaAgentSettings; DELETE FROM solmezaProfileAssignment; DELETE FROM solmezaProfile; DELETE FROM solmezaProgress;
+                DELETE FROM solmezaHistory; DELETE FROM solmezaFileSelection;
+                INSERT INTO administrators (adminName, firstName, lastName, adminType, lastAdminScopeStr, partitionStr) VALUES ('mary', 'Mary', 'Master', 2, 'Master', '1');
+                INSERT INTO administrators (adminName, firstName, lastName, adminType, lastAdminScopeStr, partitionStr) VALUES ('sam', 'Sam', 'Standard', 1, 'Sams', '1');
+                INSERT INTO adminIdTab (adminId, adminName) VALUES (10, 'mary');
+                INSERT INTO adminIdTab (adminId, adminName) VALUES (11, 'sam');
+                INSERT INTO appSession (appSessionId, adminId, adminGroupId, partitionStr, sessionexpiration) VALUES (20000001, 10, 100, '1', DATEADD(HOUR, 1, GETDATE()));
+                INSERT INTO appSession (appSessionId, adminId, adminGroupId, partitionStr, sessionexpiration) VALUES (20000002, 11, 101, '1', DATEADD(HOUR, 1, GETDATE()));
+                INSERT INTO funcAccess (id, adminGroupId) VALUES (3400102, 101);
+                INSERT INTO funcAccess (id, adminGroupId) VALUES (3400202, 101);
+                INSERT INTO funcAccess (id, adminGroupId) VALUES (3400204, 101);
+                INSERT INTO groupIdMap (adminName, groupId) VALUES ('sam', 'g');
+                INSERT INTO userLogon (agentGuid, loginName, sessionId, logonId) VALUES (111, 'portalUser', 20000004, 0);
+                INSERT INTO machNameTab (agentGuid, machName, groupName) VALUES (111, 'pc1', 'g');
+                INSERT INTO machNameTab (agentGuid, machName, groupName) VALUES (222, 'pc2', 'g');
+                INSERT INTO machNameTab (agentGuid, machName, groupName) VALUES (333, 'pc3', 'g');
+                INSERT INTO machNameTab (agentGuid, machName, groupName) VALUES (444, 'pc4', 'g');
+                INSERT INTO machNameTab (agentGuid, machName, groupName) VALUES (555, 'pc5', 'g');
+                INSERT INTO users (agentGuid) SELECT agentGuid FROM machNameTab;
+                INSERT INTO userIpInfo (agentGuid, osType, osInfo) VALUES (333, 'Linux', 'Debian 12');
+                INSERT INTO userIpInfo (agentGuid, osType, osInfo) VALUES (111, '7', 'Windows 7 Professional');
+                INSERT INTO userIpInfo (agentGuid, osType, osInfo) VALUES (222, 'Mac OS X', 'Mac OS X 10.6.8');
+                INSERT INTO scriptIdTab (scriptId, scriptName) VALUES (1158, 'SOLMEZAInstallCDP');
+                INSERT INTO scriptIdTab (scriptId, scriptName) VALUES (1159, 'SOLMEZAUninstallCDP');
+                INSERT INTO solmezaAgentSettings (agentGuid, installState, awsSessionKey, cdpEnabled) VALUES (111, 'Installed', 'k111', 0);
+                INSERT INTO solmezaAgentSettings (agentGuid, installState, awsSessionKey, cdpEnabled) VALUES (222, 'Installed', 'k222', 1);
+                INSERT INTO solmezaAgentSettings (agentGuid, installState, awsSessionKey, cdpEnabled) VALUES (333, 'Installed', 'k333', 0);
+                INSERT INTO solmezaAgentSettings (agentGuid, installState, cdpEnabled) VALUES (444, 'Installing', 0);
+                INSERT INTO solmezaProfile (guid, name) VALUES ('00000000-0000-0000-0000-000000000001', 'P');
+                INSERT INTO solmezaProfileAssignment (agentGuid, profileGuid) VALUES (111, '00000000-0000-0000-0000-000000000001');
+                INSERT INTO solmezaProfileAssignment (agentGuid, profileGuid) VALUES (222, '00000000-0000-0000-0000-000000000001');
+                INSERT INTO solmezaProfileAssignment (agentGuid, profileGuid) VALUES (444, '00000000-0000-0000-0000-000000000001');
+                INSERT INTO siteParams (serverName, sessionPeriod) VALUES ('kserver1', 1800);
+                INSERT INTO serverInfo (serverName, userProfiles) VALUES ('kserver1', '" + UserProfiles + "');");
+        }
+
+        /// <summary>Calls the handler registered at url (/SOLMEZA/ASPx/folder/Name.ashx); returns what it answered.</summary>
+        public string Call(string url, string session, string query = "", string form = null)
+        {
+            string folder = url.Substring(1, url.LastIndexOf('/') - 1), file = url.Substring(url.LastIndexOf('/') + 1);
+            string type = m_webConfig.Descendants("location").Single(l => (string)l.Attribute("path") == folder)
+                .Descendants("add").Single(a => (string)a.Attribute("path") == file).Attribute("type").Value;
+            var handler = (IHttpHandler)Activator.CreateInstance(Type.GetType(type, true));
+
+            var output = new StringWriter();
+            var context = new HttpContext(new Request(url, query, session, form, output));
+            HttpContext.Current = context;
+            try
+            {
+                // as in the site: the handler runs where Response.End aborts it
+                typeof(HttpContext).GetMethod("BeginTimeoutPossible", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(context, null);
+                try
+                {
+                    handler.ProcessRequest(context);
+                }
+                catch (ThreadAbortException)
+                {
+                    Thread.ResetAbort();
+                }
+                context.Response.Flush();
+            }
+            finally
+            {
+                HttpContext.Current = null;
+            }
+            return output.ToString();
+        }
+
+        /// <summary>The rows of a query, each as its values joined by '|'.</summary>
+        public string[] Rows(string sql)
+        {
+            var table = new DataTable();
+            new SqlDataAdapter(sql, Hermes.Db.ConnectionString).Fill(table);
+            return table.Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray.Select(v => Convert.ToString(v, CultureInfo.InvariantCulture)))).ToArray();
+        }
+
+        /// <summary>The job-queue rows once the Hermes runner has run the due endpoint events (or after 20 s).</summary>
+        public string[] JobQueue(int expected)
+        {
+            for (var watch = Stopwatch.StartNew(); ; Thread.Sleep(100))
+            {
+                string[] jobs = Rows("SELECT CONVERT(varchar(26), agentGuid), action, startType, adminId, sessionId, scriptVariables FROM solmezaJobQueue ORDER BY agentGuid");
+                if (jobs.Length >= expected || watch.Elapsed > TimeSpan.FromSeconds(20)) return jobs;
+            }
+        }
+
+        /// <summary>A browser's request as the web server hands it to ASP.NET: GET, or POST of a urlencoded form, with the sessionId cookie.</summary>
+        private class Request : SimpleWorkerRequest
+        {
+            private readonly byte[] m_body;
+            private readonly string m_cookie;
+
+            public Request(string url, string query, string session, string form, TextWriter output)
+                : base(url.Substring(1), query, output)
+            {
+                m_body = form == null ? null : Encoding.UTF8.GetBytes(form);
+                m_cookie = session == null ? null : "sessionId=" + session;
+            }
+
+            public override string GetFilePath() { return GetUriPath(); }
+            public override string GetPathInfo() { return ""; }
+            public override string GetHttpVerbName() { return m_body == null ? "GET" : "POST"; }
+            public override byte[] GetPreloadedEntityBody() { return m_body; }
+            public override bool IsEntireEntityBodyIsPreloaded() { return true; }
+
+            public override string GetKnownRequestHeader(int index)
+            {
+                switch (index)
+                {
+                    case HeaderCookie: return m_cookie;
+                    case HeaderContentType: return m_body == null ? null : "application/x-www-form-urlencoded";
+                    case HeaderContentLength: return m_body == null ? null : m_body.Length.ToString(CultureInfo.InvariantCulture);
+                    default: return base.GetKnownRequestHeader(index);
+                }
+            }
+        }
+    }
+
+    [CollectionDefinition("Web10 site")]
+    public class Web10SiteCollection : ICollectionFixture<Web10Site>
+    {
+    }
+}
