@@ -24,6 +24,8 @@ namespace SOLMEZA.WebLib.ASPx
     {
         public SOLMEZAApplication()
         {
+            PreRequestHandlerExecute += new EventHandler(SOLMEZAApplication_PreRequestHandlerExecute);
+            PostRequestHandlerExecute += new EventHandler(SOLMEZAApplication_PostRequestHandlerExecute);
         }
 
         // determine whether a particular page requires a session

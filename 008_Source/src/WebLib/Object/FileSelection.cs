@@ -238,7 +238,7 @@ namespace SOLMEZA.WebLib.Object
         {
             string q = @"
 				DELETE FROM 
-					kobfileSelectionRule 
+					solmezaFileSelectionRule 
 				WHERE 
 					fileSelectionGuid IN ( SELECT Guid FROM solmezaFileSelection WHERE isDeleted = 1 );
 				DELETE FROM 

@@ -142,12 +142,17 @@ namespace SOLMEZA.WebLib.Object
                    q = @"	UPDATE
 														solmezaFileSelectionRule
 													SET
-														guid = @guid,
+														fileSelectionGuid = @fileSelectionGuid,
 														shouldInclude = @shouldInclude,
 														ruleType = @ruleType,
 														argument = @argument
 													WHERE
-														fileSelectionGuid = @fileSelectionGuid";
+														guid = @guid
+												IF @@ROWCOUNT = 0
+													INSERT INTO solmezaFileSelectionRule
+															( guid,  fileSelectionGuid,  shouldInclude,  ruleType,  argument)
+														VALUES
+															(@guid, @fileSelectionGuid, @shouldInclude, @ruleType, @argument)";
                 }
 
                 SQLClientExecute.NonQueryOperation( q,

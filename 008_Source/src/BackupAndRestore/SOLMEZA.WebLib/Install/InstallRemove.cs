@@ -60,7 +60,8 @@ namespace SOLMEZA.WebLib.Install
 						ColumnsToSet = new Dictionary<string, object>()
 						{
 							{ "action", "Uninstall" }
-						}
+						},
+						AdditionalWhereClauseOnSelect = "{0}agentGuid IN (SELECT agentGuid FROM solmezaAgentSettings WHERE installState = 'Uninstalling')"
 					}
 				};
 			}
@@ -104,7 +105,8 @@ namespace SOLMEZA.WebLib.Install
 						ColumnsToSet = new Dictionary<string, object>()
 						{
 							{ "action", "Install" }
-						}
+						},
+						AdditionalWhereClauseOnSelect = "{0}agentGuid IN (SELECT agentGuid FROM solmezaAgentSettings WHERE installState = 'Installing')"
 					}
 				};
 			}
