@@ -229,6 +229,8 @@ namespace OnlineBackupMonitorService {
         protected internal void StartPluginThreads() {
             Trace.Assert(!m_pluginThreadsRunning, "Starting Plugin Threads even though they are already started.");   
             Trace.TraceInformation("Starting Up OnlineBackupMonitorService");
+            // Mono: the plugin threads would marshal the shared EventLog to their domains for the first time at once, which races
+            System.Runtime.Remoting.RemotingServices.Marshal(EventLog);
 
             foreach (RecurringTaskPlugin plugin in RecurringPlugins) {
                 Thread newThread = new Thread(new ParameterizedThreadStart(RunPluginThread));
