@@ -1,19 +1,19 @@
 #!/usr/bin/env bash
 # Starts the web module's site on 127.0.0.1, with the outside hosts it calls stood in:
 # the SQL Server stand-in (the VSA database, fresh each start), the licence server stand-in (it refuses every
-# request), fastcgi-mono-server4 serving this folder, and nginx in front of it. Build first: dotnet build OnlineBackup.slnx
+# request), the Hermes stand-in (its web service and the runner that fires due endpoint events), fastcgi-mono-server4 serving this folder, and nginx in front of it. Build first: dotnet build OnlineBackup.slnx
 #   run-site.sh start                                   fills bin/, starts the four, prints the site's address
 #   run-site.sh signin <adminName> [--master] [--role <adminGroupId>]
 #                                                       signs an admin in (stubs/VsaSignIn), prints the sessionId cookie value
 #   run-site.sh stop                                    stops what start started (the pids it wrote)
-# SITE_DIR (environment): serve a copy of this folder; WEBLIB_BIN: where the built SOLMEZA.WebLib.dll is. Ports (environment): SITE_PORT=8080 (nginx), FCGI_PORT=9000, SQL_PORT=1433, LICENCE_PORT=8090.
+# SITE_DIR (environment): serve a copy of this folder; WEBLIB_BIN: where the built SOLMEZA.WebLib.dll is. Ports (environment): SITE_PORT=8080 (nginx), FCGI_PORT=9000, SQL_PORT=1433, LICENCE_PORT=8090, HERMES_PORT=8091.
 # bin/run-site.config points the site's settings at them. Run files (nginx.conf, logs, pids, the database file
 # vsa.db, SQLite): RUN_DIR, else ${TMPDIR:-/tmp}/solmeza-site.
 set -euo pipefail
 ROOT="$(cd "$(dirname "$0")/../.." && pwd)"
 SITE="${SITE_DIR:-$ROOT/008_Source/Site}"   # SITE_DIR: serve a copy of this folder instead
 RUN="${RUN_DIR:-${TMPDIR:-/tmp}/solmeza-site}"
-SITE_PORT=${SITE_PORT:-8080} FCGI_PORT=${FCGI_PORT:-9000} SQL_PORT=${SQL_PORT:-1433} LICENCE_PORT=${LICENCE_PORT:-8090}
+SITE_PORT=${SITE_PORT:-8080} FCGI_PORT=${FCGI_PORT:-9000} SQL_PORT=${SQL_PORT:-1433} LICENCE_PORT=${LICENCE_PORT:-8090} HERMES_PORT=${HERMES_PORT:-8091}
 
 wait_port() {
   for _ in $(seq 150); do (echo > "/dev/tcp/127.0.0.1/$1") 2>/dev/null && return 0; sleep 0.2; done
@@ -30,6 +30,7 @@ start() {
 <appSettings>
   <add key="vsaConnectionString" value="$(cat "$RUN/connection")" />
   <add key="BillingServiceBaseAddress" value="http://127.0.0.1:$LICENCE_PORT/endpoints/" />
+  <add key="HermesWebServiceUrl" value="http://127.0.0.1:$HERMES_PORT/" />
 </appSettings>
 EOF
   cat > "$RUN/nginx.conf" <<EOF
@@ -61,12 +62,14 @@ EOF
   echo $! >> "$RUN/pids"
   dotnet "$ROOT/stubs/LicenceServer/bin/Debug/LicenceServer.dll" "$LICENCE_PORT" < /dev/null > "$RUN/licenceserver.log" 2>&1 &
   echo $! >> "$RUN/pids"
+  mono "$ROOT/out/hermes/HermesRunner.exe" "$HERMES_PORT" "$(cat "$RUN/connection")" < /dev/null > "$RUN/hermes.log" 2>&1 &
+  echo $! >> "$RUN/pids"
   fastcgi-mono-server4 --applications="/:$SITE" --socket="tcp:127.0.0.1:$FCGI_PORT" \
     --logfile="$RUN/fastcgi.log" --loglevels=Standard < /dev/null > "$RUN/fastcgi.out" 2>&1 &
   echo $! >> "$RUN/pids"
   nginx -p "$RUN" -c "$RUN/nginx.conf" -e "$RUN/nginx-error.log" < /dev/null > "$RUN/nginx.out" 2>&1 &
   echo $! >> "$RUN/pids"
-  for port in "$SQL_PORT" "$LICENCE_PORT" "$FCGI_PORT" "$SITE_PORT"; do wait_port "$port" || { stop; exit 1; }; done
+  for port in "$SQL_PORT" "$LICENCE_PORT" "$HERMES_PORT" "$FCGI_PORT" "$SITE_PORT"; do wait_port "$port" || { stop; exit 1; }; done
   echo "site: http://127.0.0.1:$SITE_PORT/SOLMEZA/ASPx/  database: $(cat "$RUN/connection")"
 }
 
