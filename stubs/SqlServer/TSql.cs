@@ -51,7 +51,9 @@ public sealed class Tok
             else if (char.IsDigit(c) || c == '.' && j < n && char.IsDigit(s[j]))
             {
                 while (j < n && (char.IsDigit(s[j]) || s[j] == '.' || (s[j] == 'e' || s[j] == 'E') && j + 1 < n && (char.IsDigit(s[j + 1]) || s[j + 1] == '-' || s[j + 1] == '+') || (s[j] == '-' || s[j] == '+') && (s[j - 1] == 'e' || s[j - 1] == 'E'))) j++;
-                l.Add(new Tok('n', s.Substring(i, j - i)));
+                string num = s.Substring(i, j - i);
+                // a whole number past 64 bits (a 26-digit agent GUID) is kept exact as the parameters are: as text
+                l.Add(num.Length > 18 && num.All(char.IsDigit) ? new Tok('s', num) : new Tok('n', num));
             }
             else if (char.IsLetter(c) || c == '_' || c == '#')
             {

@@ -125,7 +125,8 @@ namespace SOLMEZA.WebLib.Tests.Scheduler
             string[] jobs = new string[0];
             for (var watch = Stopwatch.StartNew(); jobs.Length == 0 && watch.Elapsed < TimeSpan.FromSeconds(20); Thread.Sleep(100))
             {
-                jobs = Rows("SELECT CONVERT(varchar(26), agentGuid), action, startType, adminId, sessionId FROM solmezaJobQueue");
+                // (a run of an earlier test's event may still land in the queue: only this agent's row counts)
+                jobs = Rows("SELECT CONVERT(varchar(26), agentGuid), action, startType, adminId, sessionId FROM solmezaJobQueue WHERE CONVERT(varchar(26), agentGuid) = '41000000000000000000000022'");
             }
             Assert.Equal(new[] { "41000000000000000000000022|Backup|Manual|10|20000001" }, jobs);
         }
