@@ -37,7 +37,7 @@ public class JobQueueTests
     string AlertErrors(long agent)
     {
         string id = Convert.ToString(History(agent, "id"));
-        return Directory.GetFiles(Path.Combine(Path.GetTempPath(), "Pridavex.AlertMgmt"), "*.xml")
+        return Directory.GetFiles(Tests.Shared.AlertRecords.Folder, "*.xml")
             .Where(f => File.GetLastWriteTimeUtc(f) >= m_start)
             .Select(f => XElement.Load(f).Element("GeneralAlert"))
             .Where(a => (string)a.Attribute("agentGuid") == agent.ToString() && (string)a.Attribute("alertRegistrationId") == "1103"

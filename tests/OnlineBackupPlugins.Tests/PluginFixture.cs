@@ -27,6 +27,7 @@ public sealed class PluginFixture : IDisposable
     {
         Db = new SqlServerStandIn();
         Pridavex.Utility.ConnectionString.ConnectionFactory.ConnectionString = Db.ConnectionString;
+        _ = AlertRecords.Folder; // before any alert is posted
 
         string dll = Path.Combine(Db.RepoRoot, "stubs", "LicenceServer", "bin", "Debug", "LicenceServer.dll");
         if (!File.Exists(dll)) Run("build \"" + Path.Combine(Db.RepoRoot, "stubs", "LicenceServer", "LicenceServer.csproj") + "\"");

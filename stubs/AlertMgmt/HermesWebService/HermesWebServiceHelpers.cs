@@ -14,7 +14,7 @@ namespace Pridavex.Commons.Utility.HermesWebService
     {
         private static string AlertFolder
         {
-            get { return Path.Combine(Path.GetTempPath(), "Pridavex.AlertMgmt"); }
+            get { return Environment.GetEnvironmentVariable("ALERTMGMT_DIR") ?? Path.Combine(Path.GetTempPath(), "Pridavex.AlertMgmt"); }
         }
 
         public static string CreateHermesDataPayload(Alert alert)

@@ -25,7 +25,7 @@ namespace SOLMEZA.WebLib.Tests.Web12
         public const string InProgress = "18962D9C-A3C3-49c8-A473-C668FC70A93B", Finished = "A752C27F-CC73-4887-94E1-7E9294626523",
             CdpUpdate = "5E78A618-DF5B-4f56-941F-72068D946ADE";
         public readonly HermesStandIn Hermes = new HermesStandIn();
-        private readonly string m_alerts = Path.Combine(Path.GetTempPath(), "Pridavex.AlertMgmt");
+        private readonly string m_alerts = global::Tests.Shared.AlertRecords.Folder;
         private string[] m_oldAlerts;
 
         public void Dispose()

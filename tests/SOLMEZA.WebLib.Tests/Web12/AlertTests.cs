@@ -48,7 +48,7 @@ namespace SOLMEZA.WebLib.Tests.Web12
             SolmezaAlert alert = alertRegistrationId == 1101 ? new BackupCompletedAlert(agentGuid, 5) : (SolmezaAlert)new BackupCompletedWithExceptionsAlert(agentGuid, 5, "x");
             Assert.True(alert.Post().Success);
 
-            string folder = Path.Combine(Path.GetTempPath(), "Pridavex.AlertMgmt");
+            string folder = global::Tests.Shared.AlertRecords.Folder;
             XElement posted = Directory.GetFiles(folder, "*.xml").OrderByDescending(f => f).Select(f => XElement.Load(f).Element("GeneralAlert")).First();
             Assert.Equal(agentGuid + "|" + alertRegistrationId + "|" + expected, string.Join("|", new[] { "agentGuid", "alertRegistrationId", "createAlarm", "createTicket",
                 "runScriptId", "runScriptOnAgentGuid", "emailToList" }.Select(a => (a.StartsWith("agent") || a.StartsWith("alert") ? "" : a + "=") + (string)posted.Attribute(a))));
