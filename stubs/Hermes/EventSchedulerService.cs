@@ -70,9 +70,13 @@ namespace Hermes
                     results = new[] { new XElement("SysError", new XAttribute("Message", ex.Message)).ToString() };
                 }
                 byte[] reply = Encoding.UTF8.GetBytes(new XElement("Results", results.Select(r => new XElement("Result", r))).ToString());
-                context.Response.ContentType = "text/xml; charset=utf-8";
-                context.Response.OutputStream.Write(reply, 0, reply.Length);
-                context.Response.Close();
+                try
+                {
+                    context.Response.ContentType = "text/xml; charset=utf-8";
+                    context.Response.OutputStream.Write(reply, 0, reply.Length);
+                    context.Response.Close();
+                }
+                catch (Exception ex) { Console.Error.WriteLine(ex.Message); } // the caller went away: serve the next one
             }
         }
 
