@@ -1,17 +1,10 @@
 using System;
 using System.Collections.Specialized;
-using System.Data;
-using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Text;
-using System.Threading;
 using System.Web;
-using System.Web.Hosting;
 using Pridavex.SB.VSAInterop.LiveConnectAPI;
-using Pridavex.Utility.ConnectionString;
-using Tests.Shared;
 using Xunit;
 
 namespace SOLMEZA.WebLib.Tests.Interop
@@ -22,26 +15,11 @@ namespace SOLMEZA.WebLib.Tests.Interop
     /// shell and the schedule function), the portal user of agent 333 (session 20000004), an expired session 20000005 (mary);
     /// agents 111 pc1.groupA (Windows XP, online, remote control allowed), 222 mac2.groupB (Mac OS X 10.6, offline), 333 pc3.groupA.
     /// </summary>
-    public class InteropSite : IDisposable
+    public class InteropSite : SeededDatabase
     {
-        public readonly SqlServerStandIn Db = new SqlServerStandIn();
         public readonly string WebRoot;
 
-        public InteropSite()
-        {
-            if (AppDomain.CurrentDomain.GetData(".appPath") == null)
-            {
-                AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory);
-                AppDomain.CurrentDomain.SetData(".appVPath", "/");
-            }
-            WebRoot = HttpRuntime.AppDomainAppPath;
-            Write("inc/timeFmt.txt", "<% time24 = true; %>");
-            Write("install/kaddon_kes.xml", "<addon />");
-            Write("js/a.js", "var a = 1;");
-            Write("LiveConnect/plugins.json", "{" + string.Join(",", new[] { "DesktopThumbnail", "FileManager", "CommandLine", "LiveConnectRelay" }.Select(p =>
-                string.Format("\"{0}\": {{ \"DisabledTag\": \"off\", \"NPTag\": \"np\", \"NPTagForMacAgent\": \"npmac\", \"CombinedTag\": \"ax\", \"CombinedTagForMacAgent\": \"axmac\", \"MacEnabled\": {1} }}",
-                    p, p == "CommandLine" ? "false" : "true"))) + "}");
-            Db.Execute(@"
+        public InteropSite() : base(@"
                 INSERT INTO administrators (adminName, firstName, lastName, adminType, lastAdminScopeStr, partitionStr, sessionId) VALUES ('mary', 'Mary', 'Master', 2, 'Master', '1', 20000001);
                 INSERT INTO administrators (adminName, firstName, lastName, adminType, lastAdminScopeStr, partitionStr, sessionId) VALUES ('sam', 'Sam', 'Standard', 1, 'Sams', '1', 20000002);
                 INSERT INTO adminIdTab (adminId, adminName) VALUES (10, 'mary');
@@ -68,7 +46,15 @@ namespace SOLMEZA.WebLib.Tests.Interop
                 INSERT INTO userIpInfo (agentGuid, osType, osInfo) VALUES (333, '7', 'Windows 7');
                 INSERT INTO auditRsltCpu (agentGuid, cpuDesc, cpuCount) VALUES (222, 'Intel Core 2 Duo', 2);
                 INSERT INTO siteParams (serverName, sessionPeriod, vsaCountry, passReuseCnt) VALUES ('kserver1', 1800, 'NETHERLANDS', 2);
-                INSERT INTO serverInfo (serverName, listenPort) VALUES ('kserver1', 5721)");
+                INSERT INTO serverInfo (serverName, listenPort) VALUES ('kserver1', 5721)")
+        {
+            WebRoot = HttpRuntime.AppDomainAppPath;
+            Write("inc/timeFmt.txt", "<% time24 = true; %>");
+            Write("install/kaddon_kes.xml", "<addon />");
+            Write("js/a.js", "var a = 1;");
+            Write("LiveConnect/plugins.json", "{" + string.Join(",", new[] { "DesktopThumbnail", "FileManager", "CommandLine", "LiveConnectRelay" }.Select(p =>
+                string.Format("\"{0}\": {{ \"DisabledTag\": \"off\", \"NPTag\": \"np\", \"NPTagForMacAgent\": \"npmac\", \"CombinedTag\": \"ax\", \"CombinedTagForMacAgent\": \"axmac\", \"MacEnabled\": {1} }}",
+                    p, p == "CommandLine" ? "false" : "true"))) + "}");
         }
 
         private void Write(string path, string text)
@@ -77,21 +63,7 @@ namespace SOLMEZA.WebLib.Tests.Interop
             File.WriteAllText(Path.Combine(WebRoot, path), text);
         }
 
-        /// <summary>The rows of a query, each as its values joined by '|'.</summary>
-        public string[] Rows(string sql)
-        {
-            var table = new DataTable();
-            using (var adapter = new SqlDataAdapter(sql, Db.ConnectionString))
-            {
-                adapter.Fill(table);
-            }
-            return table.Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray.Select(v => Convert.ToString(v)))).ToArray();
-        }
-
-        public void Dispose()
-        {
-            Db.Dispose();
-        }
+        public string[] Rows(string sql) => Db.Rows(sql);
     }
 
     [CollectionDefinition("Interop VSA site")]
@@ -99,20 +71,14 @@ namespace SOLMEZA.WebLib.Tests.Interop
     {
     }
 
-    /// <summary>Base of the test classes: points the code at the stand-in; no request is left behind.</summary>
-    public abstract class InteropTests : IDisposable
+    /// <summary>Base of the test classes.</summary>
+    public abstract class InteropTests : RequestTests
     {
         protected readonly InteropSite Site;
 
-        protected InteropTests(InteropSite site)
+        protected InteropTests(InteropSite site) : base(site.Db)
         {
             Site = site;
-            ConnectionFactory.ConnectionString = site.Db.ConnectionString;
-        }
-
-        public void Dispose()
-        {
-            HttpContext.Current = null;
         }
     }
 
@@ -149,33 +115,28 @@ namespace SOLMEZA.WebLib.Tests.Interop
     /// A browser request to the VSA web site (http://localhost:Port/page) as the web server hands it to ASP.NET, with the sessionId
     /// cookie, a user agent and an If-None-Match header; keeps the status, headers and body it is answered with.
     /// </summary>
-    public class Visit : SimpleWorkerRequest
+    public class Visit : SiteRequest
     {
-        private readonly string m_session, m_userAgent, m_ifNoneMatch;
+        private readonly string m_userAgent, m_ifNoneMatch;
         private readonly int m_port;
         public readonly NameValueCollection Sent = new NameValueCollection();
         public readonly StringBuilder Body = new StringBuilder();
         public int Status;
 
         public Visit(string page, string query, string session, string userAgent = null, string ifNoneMatch = null, int port = 80)
-            : base(page, query, TextWriter.Null)
+            : base("/" + page, query, session)
         {
-            m_session = session;
             m_userAgent = userAgent;
             m_ifNoneMatch = ifNoneMatch;
             m_port = port;
             // while a handler runs, Response.End ends it (as in the web server's pipeline)
-            HttpContext.Current = new HttpContext(this);
-            typeof(HttpContext).GetMethod("BeginTimeoutPossible", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(HttpContext.Current, null);
+            WebRequests.Begin(this);
         }
 
         public override int GetLocalPort() { return m_port; }
         public override string GetServerName() { return "localhost"; }
-        public override string GetFilePath() { return GetUriPath(); }
-        public override string GetPathInfo() { return ""; }
         public override string GetKnownRequestHeader(int index)
         {
-            if (index == HeaderCookie) return m_session == null ? null : "sessionId=" + m_session;
             if (index == HeaderUserAgent) return m_userAgent;
             if (index == HeaderIfNoneMatch) return m_ifNoneMatch;
             return base.GetKnownRequestHeader(index);
@@ -189,16 +150,7 @@ namespace SOLMEZA.WebLib.Tests.Interop
         /// <summary>Runs a handler step in the request; a Response.End inside it ends the request.</summary>
         public Visit Run(Action step)
         {
-            try
-            {
-                step();
-            }
-            catch (ThreadAbortException)
-            {
-                Thread.ResetAbort();
-            }
-            HttpContext.Current.Response.Flush();
-            HttpContext.Current = null;
+            WebRequests.Run(step);
             return this;
         }
     }

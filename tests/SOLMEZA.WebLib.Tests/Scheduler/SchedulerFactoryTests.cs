@@ -1,15 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Data;
-using System.Data.SqlClient;
-using System.Diagnostics;
-using System.IO;
-using System.Linq;
-using System.Threading;
-using System.Web;
 using Pridavex.SB.VSAInterop.Admin;
 using Pridavex.SB.VSAInterop.Scheduler;
-using Pridavex.Utility.ConnectionString;
 using Xunit;
 using static Pridavex.SB.VSAInterop.AgentProcedure.ScriptPrompt;
 
@@ -24,55 +16,30 @@ namespace SOLMEZA.WebLib.Tests.Scheduler
     /// Admin mary (id 10, session 20000001) has agents 111 and 222 checked in machChecks, admin sam (11, 20000002) agent 333.
     /// </summary>
     [Collection("Hermes stand-in")]
-    public class SchedulerFactoryTests : IDisposable
+    public class SchedulerFactoryTests : RequestTests
     {
         private const string Mary = "20000001";
         private const string Sam = "20000002";
         private const string BackupData = "AgentGuid=#GETVARGUID#;StartType=Manual;Action=Backup;AdminId=10;SessionId=20000001";
         private readonly HermesStandIn m_hermes;
 
-        public SchedulerFactoryTests(HermesStandIn hermes)
+        public SchedulerFactoryTests(HermesStandIn hermes) : base(hermes.Db)
         {
             m_hermes = hermes;
-            ConnectionFactory.ConnectionString = hermes.Db.ConnectionString;
-            // a hand-made HttpContext makes Mono read settings through the web configuration: give it the app's folders
-            AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory);
-            AppDomain.CurrentDomain.SetData(".appVPath", "/");
+            WebRequests.UseTestFolderAsApp();
             hermes.Db.Execute(@"
                 DELETE FROM administrators; DELETE FROM adminIdTab; DELETE FROM appSession; DELETE FROM machChecks; DELETE FROM scriptIdTab;
                 DELETE FROM scriptAssignment; DELETE FROM scriptPromptVars; DELETE FROM orgCalendarSchedule; DELETE FROM Hermes.Event; DELETE FROM solmezaJobQueue;
-                INSERT INTO administrators (adminName, firstName, lastName, adminType, lastAdminScopeStr, partitionStr) VALUES ('mary', 'Mary', 'Master', 2, 'Master', '1');
-                INSERT INTO administrators (adminName, firstName, lastName, adminType, lastAdminScopeStr, partitionStr) VALUES ('sam', 'Sam', 'Standard', 1, 'Sams', '1');
-                INSERT INTO adminIdTab (adminId, adminName) VALUES (10, 'mary');
-                INSERT INTO adminIdTab (adminId, adminName) VALUES (11, 'sam');
-                INSERT INTO appSession (appSessionId, adminId, adminGroupId, partitionStr, sessionexpiration) VALUES (20000001, 10, 100, '1', DATEADD(HOUR, 1, GETDATE()));
-                INSERT INTO appSession (appSessionId, adminId, adminGroupId, partitionStr, sessionexpiration) VALUES (20000002, 11, 101, '1', DATEADD(HOUR, 1, GETDATE()));
+                " + WebRequests.MaryAndSam(true) + @"
                 INSERT INTO machChecks (sessionAdminId, agentGuid) VALUES (10, 111);
                 INSERT INTO machChecks (sessionAdminId, agentGuid) VALUES (10, 222);
                 INSERT INTO machChecks (sessionAdminId, agentGuid) VALUES (11, 333);
                 INSERT INTO scriptIdTab (scriptId, scriptName) VALUES (1158, 'Enable CDP');");
         }
 
-        public void Dispose()
-        {
-            HttpContext.Current = null;
-        }
+        private static void SignIn(string session) => WebRequests.SignIn(session);
 
-        /// <summary>A request of the signed-in admin whose session cookie is given.</summary>
-        private static void SignIn(string session)
-        {
-            var request = new HttpRequest("", "http://localhost/SOLMEZA/handler.ashx", "");
-            request.Cookies.Add(new HttpCookie("sessionId", session));
-            HttpContext.Current = new HttpContext(request, new HttpResponse(new StringWriter()));
-        }
-
-        /// <summary>The rows of a query, each as its values joined by '|'.</summary>
-        private string[] Rows(string sql)
-        {
-            var table = new DataTable();
-            new SqlDataAdapter(sql, m_hermes.Db.ConnectionString).Fill(table);
-            return table.Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray.Select(v => Convert.ToString(v)))).ToArray();
-        }
+        private string[] Rows(string sql) => m_hermes.Db.Rows(sql);
 
         private static EndpointSchedulerData Backup(string description)
         {
@@ -122,12 +89,8 @@ namespace SOLMEZA.WebLib.Tests.Scheduler
 
             Assert.Equal(new[] { "41000000000000000000000022|Manual Online Backup|OnlineBackupConduit.OnlineBackupPlugin.ManualOnlineBackupTask|" + BackupData + "|" },
                 Rows("SELECT CONVERT(varchar(26), agentGuid), rowDesc, endpoint, data, intervalSeconds FROM Hermes.Event"));
-            string[] jobs = new string[0];
-            for (var watch = Stopwatch.StartNew(); jobs.Length == 0 && watch.Elapsed < TimeSpan.FromSeconds(20); Thread.Sleep(100))
-            {
-                // (a run of an earlier test's event may still land in the queue: only this agent's row counts)
-                jobs = Rows("SELECT CONVERT(varchar(26), agentGuid), action, startType, adminId, sessionId FROM solmezaJobQueue WHERE CONVERT(varchar(26), agentGuid) = '41000000000000000000000022'");
-            }
+            // (a run of an earlier test's event may still land in the queue: only this agent's row counts)
+            string[] jobs = WebRequests.WaitFor(1, () => Rows("SELECT CONVERT(varchar(26), agentGuid), action, startType, adminId, sessionId FROM solmezaJobQueue WHERE CONVERT(varchar(26), agentGuid) = '41000000000000000000000022'"));
             Assert.Equal(new[] { "41000000000000000000000022|Backup|Manual|10|20000001" }, jobs);
         }
 

@@ -3,7 +3,6 @@ using System.IO;
 using System.Threading;
 using System.Web;
 using Newtonsoft.Json.Linq;
-using Pridavex.Utility.ConnectionString;
 using Pridavex.Utility.Globalization;
 using Pridavex.Utility.Scheduler;
 using Tests.Shared;
@@ -14,15 +13,14 @@ using Xunit;
 namespace SOLMEZA.WebLib.Tests.Step1
 {
     // The admin signed in with session 4711 reads German (12); the site's default language is French (11).
-    public class TranslationTests : IClassFixture<SqlServerStandIn>, IDisposable
+    public class TranslationTests : RequestTests, IClassFixture<SqlServerStandIn>
     {
         private const string c_longText = "A text longer than the 128 characters of langPacShort.baseStr, so that its translation is kept in the langPac table instead of the short one.";
         private readonly SqlServerStandIn m_db;
 
-        public TranslationTests(SqlServerStandIn db)
+        public TranslationTests(SqlServerStandIn db) : base(db)
         {
             m_db = db;
-            ConnectionFactory.ConnectionString = db.ConnectionString;
             db.Execute(@"DELETE FROM administrators; DELETE FROM adminDefaults; DELETE FROM siteParams; DELETE FROM langPacShort; DELETE FROM langPac;
                 DELETE FROM orgCalendarSchedule;
                 INSERT INTO administrators (adminName, sessionId) VALUES ('hans', 4711);
@@ -39,22 +37,8 @@ namespace SOLMEZA.WebLib.Tests.Step1
                 INSERT INTO orgCalendarSchedule (agentGuid, rowDesc) VALUES (123456789012, 'once')");
         }
 
-        public void Dispose()
-        {
-            HttpContext.Current = null;
-        }
-
         // a new request (so nothing kept from an earlier one), signed in with the given VSA session
-        private static HttpContext NewRequest(string sessionId, TextWriter output)
-        {
-            HttpRequest request = new HttpRequest("", "http://localhost/", "");
-            if (sessionId != null)
-            {
-                request.Cookies.Add(new HttpCookie("sessionId", sessionId));
-            }
-            HttpContext.Current = new HttpContext(request, new HttpResponse(output));
-            return HttpContext.Current;
-        }
+        private static HttpContext NewRequest(string sessionId, TextWriter output) => WebRequests.SignIn(sessionId, "", output, "http://localhost/");
 
         [Theory]
         [InlineData("4711", "Bad Request", "Ungültige Anfrage")]   // the admin's language

@@ -9,7 +9,6 @@ using Pridavex.SB.VSAInterop.DBData;
 using Pridavex.SB.VSAInterop.Log;
 using Pridavex.SB.VSAInterop.Scheduler;
 using Pridavex.SB.VSAInterop.Security;
-using Pridavex.Utility.ConnectionString;
 using Pridavex.Utility.Session;
 using Tests.Shared;
 using Xunit;
@@ -17,16 +16,9 @@ using Xunit;
 namespace SOLMEZA.WebLib.Tests.Step2
 {
     /// <summary>The SQL Server stand-in with a few VSA admins, sessions and agents.</summary>
-    public class VsaDatabase : IDisposable
+    public class VsaDatabase : SeededDatabase
     {
-        public readonly SqlServerStandIn Db = new SqlServerStandIn();
-
-        public VsaDatabase()
-        {
-            // a hand-made HttpContext makes Mono read settings through the web configuration: give it the app's folders
-            AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory);
-            AppDomain.CurrentDomain.SetData(".appVPath", "/");
-            Db.Execute(@"
+        public VsaDatabase() : base(@"
                 INSERT INTO administrators (adminName, firstName, lastName, adminType, lastAdminScopeStr, partitionStr) VALUES ('mary', 'Mary', 'Master', 2, 'Master', '1');
                 INSERT INTO administrators (adminName, firstName, lastName, adminType, lastAdminScopeStr, partitionStr) VALUES ('sam', 'Sam', 'Standard', 1, 'Sams', '7');
                 INSERT INTO adminIdTab (adminId, adminName) VALUES (10, 'mary');
@@ -40,12 +32,8 @@ namespace SOLMEZA.WebLib.Tests.Step2
                 INSERT INTO machNameTab (agentGuid, machName, groupName) VALUES (222, 'mac2', 'groupB');
                 INSERT INTO userIpInfo (agentGuid, osType, osInfo, loginName) VALUES (111, 'XP', 'Windows XP Professional', 'bob');
                 INSERT INTO userIpInfo (agentGuid, osType, osInfo, loginName) VALUES (222, 'Mac OS X', 'Mac OS X 10.6.8', 'SYSTEM');
-                INSERT INTO siteParams (serverName, sessionPeriod) VALUES ('kserver1', 1800);");
-        }
-
-        public void Dispose()
+                INSERT INTO siteParams (serverName, sessionPeriod) VALUES ('kserver1', 1800);")
         {
-            Db.Dispose();
         }
     }
 
@@ -55,31 +43,20 @@ namespace SOLMEZA.WebLib.Tests.Step2
     }
 
     [Collection("Step2 VSA database")]
-    public class VsaInteropTests : IDisposable
+    public class VsaInteropTests : RequestTests
     {
         private readonly SqlServerStandIn m_db;
 
-        public VsaInteropTests(VsaDatabase database)
+        public VsaInteropTests(VsaDatabase database) : base(database.Db)
         {
             m_db = database.Db;
-            ConnectionFactory.ConnectionString = m_db.ConnectionString;
-        }
-
-        public void Dispose()
-        {
-            HttpContext.Current = null;
         }
 
         /// <summary>A request as the web module receives it; returns what the response has written.</summary>
         private static StringWriter Request(string query, string sessionCookie = null)
         {
-            var request = new HttpRequest("", "http://localhost/SOLMEZA/handler.ashx", query);
-            if (sessionCookie != null)
-            {
-                request.Cookies.Add(new HttpCookie("sessionId", sessionCookie));
-            }
             var output = new StringWriter();
-            HttpContext.Current = new HttpContext(request, new HttpResponse(output));
+            WebRequests.SignIn(sessionCookie, query, output);
             return output;
         }
 

@@ -3,15 +3,9 @@ using Xunit;
 namespace SOLMEZA.WebLib.Tests.Web10
 {
     [Collection("Web10 site")]
-    public class AccessTests
+    public class AccessTests : ResetTests<Web10Site>
     {
-        private readonly Web10Site m_site;
-
-        public AccessTests(Web10Site site)
-        {
-            m_site = site;
-            site.Reset();
-        }
+        public AccessTests(Web10Site site) : base(site) { }
 
         [Theory]
         [InlineData("/SOLMEZA/ASPx/AjaxHandlers/Schedule/BackupNow.ashx", Web10Site.Sam)]

@@ -3,16 +3,10 @@ using Xunit;
 namespace SOLMEZA.WebLib.Tests.Web10
 {
     [Collection("Web10 site")]
-    public class BackupNowTests
+    public class BackupNowTests : ResetTests<Web10Site>
     {
         private const string EventColumns = "SELECT CONVERT(varchar(26), agentGuid), rowDesc, endpoint, data, intervalSeconds FROM Hermes.Event ORDER BY agentGuid";
-        private readonly Web10Site m_site;
-
-        public BackupNowTests(Web10Site site)
-        {
-            m_site = site;
-            site.Reset();
-        }
+        public BackupNowTests(Web10Site site) : base(site) { }
 
         [Fact]
         public void BackupNowRunsOnTheSelectedInstalledAgentsWithAProfileAndCountsTheOthers()

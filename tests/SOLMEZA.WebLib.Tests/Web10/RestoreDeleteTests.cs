@@ -6,18 +6,12 @@ using Xunit;
 namespace SOLMEZA.WebLib.Tests.Web10
 {
     [Collection("Web10 site")]
-    public class RestoreDeleteTests
+    public class RestoreDeleteTests : ResetTests<Web10Site>
     {
         private const string StartRestore = "/SOLMEZA/ASPx/Restore/StartRestore.ashx";
         private const string Files = "{\"includeRuleList\":[{\"type\":\"Folder\",\"argument\":\"C:\\\\Docs\"}],\"excludeRuleList\":[]}";
         private const string Events = "SELECT CONVERT(varchar(26), agentGuid), rowDesc, endpoint, data FROM Hermes.Event";
-        private readonly Web10Site m_site;
-
-        public RestoreDeleteTests(Web10Site site)
-        {
-            m_site = site;
-            site.Reset();
-        }
+        public RestoreDeleteTests(Web10Site site) : base(site) { }
 
         private string Restore(string agentGuid, string guestAgentGuid, bool force)
         {

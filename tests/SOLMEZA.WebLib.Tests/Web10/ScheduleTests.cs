@@ -6,19 +6,13 @@ using Xunit;
 namespace SOLMEZA.WebLib.Tests.Web10
 {
     [Collection("Web10 site")]
-    public class ScheduleTests
+    public class ScheduleTests : ResetTests<Web10Site>
     {
         private const string Handlers = "/SOLMEZA/ASPx/AjaxHandlers/Schedule/";
         private const string Daily = "{\"recurrenceType\":\"DAILY\",\"recurringDaysInterval\":\"2\",\"startDate\":\"2030-01-02\",\"startTime\":\"10:30\"}";
         private const string Continuous = "{\"recurrenceType\":\"CONTINUOUS\",\"startDate\":\"2030-01-02\",\"startTime\":\"10:30\"}";
         private const string Events = "SELECT CONVERT(varchar(26), agentGuid), rowDesc, scriptId, endpoint, intervalSeconds FROM Hermes.Event ORDER BY agentGuid, rowDesc";
-        private readonly Web10Site m_site;
-
-        public ScheduleTests(Web10Site site)
-        {
-            m_site = site;
-            site.Reset();
-        }
+        public ScheduleTests(Web10Site site) : base(site) { }
 
         private string Post(string handler, string scheduleData)
         {

@@ -1,16 +1,8 @@
 using System;
-using System.Data;
-using System.Data.SqlClient;
 using System.Diagnostics;
-using System.Globalization;
 using System.IO;
-using System.Linq;
-using System.Reflection;
 using System.Threading;
-using System.Text;
 using System.Web;
-using System.Web.Hosting;
-using System.Xml.Linq;
 using Pridavex.Utility.ConnectionString;
 using SOLMEZA.WebLib.Tests.Scheduler;
 using Xunit;
@@ -25,21 +17,17 @@ namespace SOLMEZA.WebLib.Tests.Web10
     /// portal user of agent 111 (session 20000004). Agents of group g: 111, 222 (continuous backup on), 333 (no profile),
     /// 444 (installing), 555 (no module settings); all but 333 and 555 have profile P.
     /// </summary>
-    public class Web10Site : IDisposable
+    public class Web10Site : IResetFixture, IDisposable
     {
         public const string Mary = "20000001", Sam = "20000002", PortalUser111 = "20000004";
         public readonly HermesStandIn Hermes = new HermesStandIn();
         public readonly string UserProfiles = Path.Combine(Path.GetTempPath(), "web10-" + Guid.NewGuid().ToString("N"));
-        private readonly XDocument m_webConfig;
 
         public Web10Site()
         {
-            m_webConfig = XDocument.Load(Path.Combine(Hermes.Db.RepoRoot, "008_Source", "Site", "web.config"));
-            AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory);
-            AppDomain.CurrentDomain.SetData(".appVPath", "/");
+            WebRequests.UseTestFolderAsApp();
             // the VSA web root's files the handlers read
-            Directory.CreateDirectory(Path.Combine(HttpRuntime.AppDomainAppPath, "inc"));
-            File.Copy(Path.Combine(Hermes.Db.RepoRoot, "008_Source", "Site", "inc", "timeFmt.txt"), Path.Combine(HttpRuntime.AppDomainAppPath, "inc", "timeFmt.txt"), true);
+            WebRequests.CopyTimeFmt(Hermes.Db.RepoRoot, HttpRuntime.AppDomainAppPath);
         }
 
         public void Dispose()
@@ -63,12 +51,7 @@ namespace SOLMEZA.WebLib.Tests.Web10
                 DELETE FROM Hermes.Event; DELETE FROM Hermes.EventLog; DELETE FROM configLog; DELETE FROM solmezaJobQueue;
                 DELETE FROM solmezaAgentSettings; DELETE FROM solmezaProfileAssignment; DELETE FROM solmezaProfile; DELETE FROM solmezaProgress;
                 DELETE FROM solmezaHistory; DELETE FROM solmezaFileSelection;
-                INSERT INTO administrators (adminName, firstName, lastName, adminType, lastAdminScopeStr, partitionStr) VALUES ('mary', 'Mary', 'Master', 2, 'Master', '1');
-                INSERT INTO administrators (adminName, firstName, lastName, adminType, lastAdminScopeStr, partitionStr) VALUES ('sam', 'Sam', 'Standard', 1, 'Sams', '1');
-                INSERT INTO adminIdTab (adminId, adminName) VALUES (10, 'mary');
-                INSERT INTO adminIdTab (adminId, adminName) VALUES (11, 'sam');
-                INSERT INTO appSession (appSessionId, adminId, adminGroupId, partitionStr, sessionexpiration) VALUES (20000001, 10, 100, '1', DATEADD(HOUR, 1, GETDATE()));
-                INSERT INTO appSession (appSessionId, adminId, adminGroupId, partitionStr, sessionexpiration) VALUES (20000002, 11, 101, '1', DATEADD(HOUR, 1, GETDATE()));
+                " + WebRequests.MaryAndSam(true) + @"
                 INSERT INTO funcAccess (id, adminGroupId) VALUES (3400102, 101);
                 INSERT INTO funcAccess (id, adminGroupId) VALUES (3400202, 101);
                 INSERT INTO funcAccess (id, adminGroupId) VALUES (3400204, 101);
@@ -100,83 +83,19 @@ namespace SOLMEZA.WebLib.Tests.Web10
         /// <summary>Calls the handler registered at url (/SOLMEZA/ASPx/folder/Name.ashx); returns what it answered.</summary>
         public string Call(string url, string session, string query = "", string form = null)
         {
-            string folder = url.Substring(1, url.LastIndexOf('/') - 1), file = url.Substring(url.LastIndexOf('/') + 1);
-            string type = m_webConfig.Descendants("location").Single(l => (string)l.Attribute("path") == folder)
-                .Descendants("add").Single(a => (string)a.Attribute("path") == file).Attribute("type").Value;
-            var handler = (IHttpHandler)Activator.CreateInstance(Type.GetType(type, true));
-
+            IHttpHandler handler = WebRequests.Handler(Hermes.Db.RepoRoot, url);
             var output = new StringWriter();
-            var context = new HttpContext(new Request(url, query, session, form, output));
-            HttpContext.Current = context;
-            try
-            {
-                // as in the site: the handler runs where Response.End aborts it
-                typeof(HttpContext).GetMethod("BeginTimeoutPossible", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(context, null);
-                try
-                {
-                    handler.ProcessRequest(context);
-                }
-                catch (ThreadAbortException)
-                {
-                    Thread.ResetAbort();
-                }
-                context.Response.Flush();
-            }
-            finally
-            {
-                HttpContext.Current = null;
-            }
+            WebRequests.Begin(new SiteRequest(url, query, session, form, output));
+            // as in the site: the handler runs where Response.End aborts it
+            WebRequests.Run(() => handler.ProcessRequest(HttpContext.Current));
             return output.ToString();
         }
 
-        /// <summary>The rows of a query, each as its values joined by '|'.</summary>
-        public string[] Rows(string sql)
-        {
-            var table = new DataTable();
-            new SqlDataAdapter(sql, Hermes.Db.ConnectionString).Fill(table);
-            return table.Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray.Select(v => Convert.ToString(v, CultureInfo.InvariantCulture)))).ToArray();
-        }
+        public string[] Rows(string sql) => Hermes.Db.Rows(sql);
 
         /// <summary>The job-queue rows once the Hermes runner has run the due endpoint events (or after 20 s).</summary>
-        public string[] JobQueue(int expected)
-        {
-            for (var watch = Stopwatch.StartNew(); ; Thread.Sleep(100))
-            {
-                string[] jobs = Rows("SELECT CONVERT(varchar(26), agentGuid), action, startType, adminId, sessionId, scriptVariables FROM solmezaJobQueue ORDER BY agentGuid");
-                if (jobs.Length >= expected || watch.Elapsed > TimeSpan.FromSeconds(20)) return jobs;
-            }
-        }
-
-        /// <summary>A browser's request as the web server hands it to ASP.NET: GET, or POST of a urlencoded form, with the sessionId cookie.</summary>
-        private class Request : SimpleWorkerRequest
-        {
-            private readonly byte[] m_body;
-            private readonly string m_cookie;
-
-            public Request(string url, string query, string session, string form, TextWriter output)
-                : base(url.Substring(1), query, output)
-            {
-                m_body = form == null ? null : Encoding.UTF8.GetBytes(form);
-                m_cookie = session == null ? null : "sessionId=" + session;
-            }
-
-            public override string GetFilePath() { return GetUriPath(); }
-            public override string GetPathInfo() { return ""; }
-            public override string GetHttpVerbName() { return m_body == null ? "GET" : "POST"; }
-            public override byte[] GetPreloadedEntityBody() { return m_body; }
-            public override bool IsEntireEntityBodyIsPreloaded() { return true; }
-
-            public override string GetKnownRequestHeader(int index)
-            {
-                switch (index)
-                {
-                    case HeaderCookie: return m_cookie;
-                    case HeaderContentType: return m_body == null ? null : "application/x-www-form-urlencoded";
-                    case HeaderContentLength: return m_body == null ? null : m_body.Length.ToString(CultureInfo.InvariantCulture);
-                    default: return base.GetKnownRequestHeader(index);
-                }
-            }
-        }
+        public string[] JobQueue(int expected) => WebRequests.WaitFor(expected,
+            () => Rows("SELECT CONVERT(varchar(26), agentGuid), action, startType, adminId, sessionId, scriptVariables FROM solmezaJobQueue ORDER BY agentGuid"));
     }
 
     [CollectionDefinition("Web10 site")]

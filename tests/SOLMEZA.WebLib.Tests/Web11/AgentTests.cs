@@ -8,16 +8,10 @@ namespace SOLMEZA.WebLib.Tests.Web11
 {
     /// <summary>One agent's backup status, logs, INI files and rollup service.</summary>
     [Collection("Web11 site")]
-    public class AgentTests
+    public class AgentTests : ResetTests<Web11Site>
     {
         private const string Scripts = "SELECT CONVERT(varchar(26), agentGuid), scriptId, actionAdmin FROM scriptAssignment ORDER BY id";
-        private readonly Web11Site m_site;
-
-        public AgentTests(Web11Site site)
-        {
-            m_site = site;
-            site.Reset();
-        }
+        public AgentTests(Web11Site site) : base(site) { }
 
         [Theory]
         [InlineData("BackupStatus/AgentBackupUserPortalStatus.ashx", "")]

@@ -9,15 +9,9 @@ namespace SOLMEZA.WebLib.Tests.Web11
 {
     /// <summary>The backup status dashboard (pie, slice details, per-agent status list, time filter) and view storage.</summary>
     [Collection("Web11 site")]
-    public class DashboardTests
+    public class DashboardTests : ResetTests<Web11Site>
     {
-        private readonly Web11Site m_site;
-
-        public DashboardTests(Web11Site site)
-        {
-            m_site = site;
-            site.Reset();
-        }
+        public DashboardTests(Web11Site site) : base(site) { }
 
         [Theory]
         [InlineData(Web11Site.Mary, "Complete (1)|Completed with Exceptions (1)|Skipped (3)|In Progress (1)|Unscheduled (2)")]

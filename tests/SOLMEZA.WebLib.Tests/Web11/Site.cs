@@ -1,16 +1,10 @@
 using System;
-using System.Data;
-using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using System.IO.Compression;
 using System.Text;
-using System.Threading;
 using System.Web;
-using System.Web.Hosting;
-using System.Xml.Linq;
 using Pridavex.Utility.ConnectionString;
 using Tests.Shared;
 using Xunit;
@@ -26,7 +20,7 @@ namespace SOLMEZA.WebLib.Tests.Web11
     /// complete, complete with 2 exceptions, skipped; two recurring backups scheduled), 222 mac2.h (offline, Mac; failed twice
     /// in the last day, complete 3 days ago; a backup running, 3 GB sent), 333 srv3.g (never checked in, Linux; a backup queued).
     /// </summary>
-    public class Web11Site : IDisposable
+    public class Web11Site : IResetFixture, IDisposable
     {
         public const string Mary = "20000001", Sam = "20000002";
         public const string NoRights = "{ \"success\": false, \"msg\": \"You do not have rights to this page\" }";
@@ -35,16 +29,12 @@ namespace SOLMEZA.WebLib.Tests.Web11
         public readonly string Root = Path.Combine(Path.GetTempPath(), "web11-" + Guid.NewGuid().ToString("N"));
         public readonly string UserProfiles;
         public HttpResponse LastResponse;
-        private readonly XDocument m_webConfig;
 
         public Web11Site()
         {
-            m_webConfig = XDocument.Load(Path.Combine(Db.RepoRoot, "008_Source", "Site", "web.config"));
-            AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory);
-            AppDomain.CurrentDomain.SetData(".appVPath", "/");
+            WebRequests.UseTestFolderAsApp();
             UserProfiles = Path.Combine(Root, "UserProfiles");
-            Directory.CreateDirectory(Path.Combine(Root, "inc"));
-            File.Copy(Path.Combine(Db.RepoRoot, "008_Source", "Site", "inc", "timeFmt.txt"), Path.Combine(Root, "inc", "timeFmt.txt"));
+            WebRequests.CopyTimeFmt(Db.RepoRoot, Root);
             string chartDirector = Path.Combine(Db.RepoRoot, "stubs", "netchartdir", "bin", "Debug", "netchartdir.dll");
             if (!File.Exists(chartDirector))
             {
@@ -71,12 +61,7 @@ namespace SOLMEZA.WebLib.Tests.Web11
                 DELETE FROM scriptAssignment; DELETE FROM scriptPromptVars; DELETE FROM configLog; DELETE FROM Hermes.Event;
                 DELETE FROM solmezaAgentSettings; DELETE FROM solmezaHistory; DELETE FROM solmezaError; DELETE FROM solmezaProgress;
                 DELETE FROM solmezaJobQueue; DELETE FROM solmezaAdminSettings;
-                INSERT INTO administrators (adminName, adminType, lastAdminScopeStr, partitionStr) VALUES ('mary', 2, '0', '1');
-                INSERT INTO administrators (adminName, adminType, lastAdminScopeStr, partitionStr) VALUES ('sam', 1, '0', '1');
-                INSERT INTO adminIdTab (adminId, adminName) VALUES (10, 'mary');
-                INSERT INTO adminIdTab (adminId, adminName) VALUES (11, 'sam');
-                INSERT INTO appSession (appSessionId, adminId, adminGroupId, partitionStr, sessionexpiration) VALUES (20000001, 10, 100, '1', DATEADD(HOUR, 1, GETDATE()));
-                INSERT INTO appSession (appSessionId, adminId, adminGroupId, partitionStr, sessionexpiration) VALUES (20000002, 11, 101, '1', DATEADD(HOUR, 1, GETDATE()));
+                " + WebRequests.MaryAndSam(false) + @"
                 INSERT INTO funcAccess (id, adminGroupId) VALUES (3400101, 101);
                 INSERT INTO funcAccess (id, adminGroupId) VALUES (3400401, 101);
                 INSERT INTO groupIdMap (adminName, groupId) VALUES ('sam', 'g');
@@ -128,70 +113,29 @@ namespace SOLMEZA.WebLib.Tests.Web11
 
         public byte[] CallForBytes(string url, string session, string query = "")
         {
-            string folder = url.Substring(1, url.LastIndexOf('/') - 1), file = url.Substring(url.LastIndexOf('/') + 1);
-            string type = m_webConfig.Descendants("location").Single(l => (string)l.Attribute("path") == folder)
-                .Descendants("add").Single(a => (string)a.Attribute("path") == file).Attribute("type").Value;
-            var handler = (IHttpHandler)Activator.CreateInstance(Type.GetType(type, true), true);
-
+            IHttpHandler handler = WebRequests.Handler(Db.RepoRoot, url);
             var request = new Request(url, query, session, Root);
-            var context = new HttpContext(request);
-            LastResponse = context.Response;
-            HttpContext.Current = context;
-            try
-            {
-                // as in the site: the handler runs where Response.End aborts it
-                typeof(HttpContext).GetMethod("BeginTimeoutPossible", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(context, null);
-                try
-                {
-                    handler.ProcessRequest(context);
-                    // Mono may not raise Response.End's abort again at the end of a handler's catch block: it would hit the caller later
-                    if ((Thread.CurrentThread.ThreadState & System.Threading.ThreadState.AbortRequested) != 0)
-                    {
-                        Thread.ResetAbort();
-                    }
-                }
-                catch (ThreadAbortException)
-                {
-                    Thread.ResetAbort();
-                }
-                // the end of the request: the response's filters (gzip) are closed
-                typeof(HttpResponse).GetMethod("Flush", BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { typeof(bool) }, null).Invoke(context.Response, new object[] { true });
-            }
-            finally
-            {
-                HttpContext.Current = null;
-            }
+            LastResponse = WebRequests.Begin(request).Response;
+            // as in the site: the handler runs where Response.End aborts it; at the end the response's filters (gzip) are closed
+            WebRequests.Run(() => handler.ProcessRequest(HttpContext.Current), true);
             return request.Output.ToArray();
         }
 
-        /// <summary>The rows of a query, each as its values joined by '|'.</summary>
-        public string[] Rows(string sql)
-        {
-            var table = new DataTable();
-            new SqlDataAdapter(sql, Db.ConnectionString).Fill(table);
-            return table.Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray.Select(v => Convert.ToString(v)))).ToArray();
-        }
+        public string[] Rows(string sql) => Db.Rows(sql);
     }
 
     /// <summary>A browser's GET with the sessionId cookie as the web server hands it to ASP.NET; keeps the answer's bytes.</summary>
-    internal class Request : SimpleWorkerRequest
+    internal class Request : SiteRequest
     {
-        private readonly string m_url, m_cookie, m_root;
+        private readonly string m_root;
         public readonly MemoryStream Output = new MemoryStream();
 
-        public Request(string url, string query, string session, string root)
-            : base("/", AppDomain.CurrentDomain.BaseDirectory, url.Substring(1), query, TextWriter.Null)
+        public Request(string url, string query, string session, string root) : base(url, query, session)
         {
-            m_url = url;
-            m_cookie = session == null ? null : "sessionId=" + session;
             m_root = root;
         }
 
-        public override string GetUriPath() { return m_url; }
-        public override string GetFilePath() { return m_url; }
-        public override string GetPathInfo() { return ""; }
         public override string MapPath(string path) { return Path.Combine(m_root, path.TrimStart('/')); }
-        public override string GetKnownRequestHeader(int index) { return index == HeaderCookie ? m_cookie : base.GetKnownRequestHeader(index); }
         public override void SendResponseFromMemory(byte[] data, int length) { Output.Write(data, 0, length); }
 
         public override void SendResponseFromFile(string filename, long offset, long length)

@@ -1,11 +1,6 @@
 using System;
-using System.Data;
-using System.Data.SqlClient;
-using System.Diagnostics;
-using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using System.Xml.Linq;
 using Pridavex.SB.VSAInterop.EventReceiver;
 using Pridavex.Utility.ConnectionString;
@@ -20,7 +15,7 @@ namespace SOLMEZA.WebLib.Tests.Web12
     /// Events are made as an agent sends them, handed to the handlers the event receiver loads from applicationEventHandlers,
     /// and posted alerts are read back from the alert-engine stand-in's records.
     /// </summary>
-    public class AgentEvents : IDisposable
+    public class AgentEvents : IResetFixture, IDisposable
     {
         public const string InProgress = "18962D9C-A3C3-49c8-A473-C668FC70A93B", Finished = "A752C27F-CC73-4887-94E1-7E9294626523",
             CdpUpdate = "5E78A618-DF5B-4f56-941F-72068D946ADE";
@@ -72,36 +67,13 @@ namespace SOLMEZA.WebLib.Tests.Web12
             return new EventHandlerTable(new EventHandlerDatabaseReader()).GetEventHandlerList(new Guid(eventType)).Single();
         }
 
-        /// <summary>The rows of a query, each as its values joined by '|'.</summary>
-        public string[] Rows(string sql)
-        {
-            var table = new DataTable();
-            new SqlDataAdapter(sql, Hermes.Db.ConnectionString).Fill(table);
-            return table.Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray.Select(v => Convert.ToString(v, CultureInfo.InvariantCulture)))).ToArray();
-        }
+        public string[] Rows(string sql) => Hermes.Db.Rows(sql);
 
-        /// <summary>The rows of a query once there are as many as expected (or after 20 s).</summary>
-        public string[] WaitForRows(string sql, int expected)
-        {
-            string[] rows = new string[0];
-            for (var watch = Stopwatch.StartNew(); rows.Length < expected && watch.Elapsed < TimeSpan.FromSeconds(20); Thread.Sleep(100))
-            {
-                rows = Rows(sql);
-            }
-            return rows;
-        }
+        public string[] WaitForRows(string sql, int expected) => WebRequests.WaitFor(expected, () => Rows(sql));
 
         /// <summary>The alerts posted for the agent since the reset, as the alert-engine stand-in recorded them:
         /// "registrationId|param=value|...", oldest first; waits up to 20 s for as many as expected.</summary>
-        public string[] Alerts(string agentGuid, int expected = 0)
-        {
-            string[] alerts = PostedAlerts(agentGuid);
-            for (var watch = Stopwatch.StartNew(); alerts.Length < expected && watch.Elapsed < TimeSpan.FromSeconds(20); Thread.Sleep(100))
-            {
-                alerts = PostedAlerts(agentGuid);
-            }
-            return alerts;
-        }
+        public string[] Alerts(string agentGuid, int expected = 0) => WebRequests.WaitFor(expected, () => PostedAlerts(agentGuid));
 
         private string[] PostedAlerts(string agentGuid)
         {

@@ -9,14 +9,10 @@ using Xunit;
 namespace SOLMEZA.WebLib.Tests.Web12
 {
     [Collection("Web12 agent events")]
-    public class AlertTests : IDisposable
+    public class AlertTests : ResetTests<AgentEvents>, IDisposable
     {
-        private readonly AgentEvents m_vsa;
-
-        public AlertTests(AgentEvents vsa)
+        public AlertTests(AgentEvents vsa) : base(vsa)
         {
-            m_vsa = vsa;
-            vsa.Reset();
             vsa.Hermes.Db.Execute(@"
                 UPDATE machNameTab SET displayName = 'pc2.g' WHERE agentGuid = 1202;
                 INSERT INTO scriptIdTab (scriptId, scriptName) VALUES (77, 'Notify');

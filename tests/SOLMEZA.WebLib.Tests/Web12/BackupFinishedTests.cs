@@ -5,21 +5,15 @@ using Xunit;
 namespace SOLMEZA.WebLib.Tests.Web12
 {
     [Collection("Web12 agent events")]
-    public class BackupFinishedTests
+    public class BackupFinishedTests : ResetTests<AgentEvents>
     {
         private const string Job = "processInstance=6f9619ff-8b86-d011-b42d-00c04fc964ff";
-        private readonly AgentEvents m_vsa;
-
-        public BackupFinishedTests(AgentEvents vsa)
-        {
-            m_vsa = vsa;
-            vsa.Reset();
-        }
+        public BackupFinishedTests(AgentEvents vsa) : base(vsa) { }
 
         /// <summary>A job of agent 1201 in progress, as the job queue starts it.</summary>
         private void Running(string jobType, string startType, string processInstance = "6f9619ff-8b86-d011-b42d-00c04fc964ff")
         {
-            m_vsa.Hermes.Db.Execute(@"INSERT INTO solmezaProgress (agentGuid, jobType, startType, startTime, lastUpdated, processInstance)
+            m_site.Hermes.Db.Execute(@"INSERT INTO solmezaProgress (agentGuid, jobType, startType, startTime, lastUpdated, processInstance)
                 VALUES (1201, '" + jobType + "', '" + startType + "', '2026-12-10 10:00:00', '2026-12-10 10:05:00', '" + processInstance + "')");
         }
 
@@ -31,7 +25,7 @@ namespace SOLMEZA.WebLib.Tests.Web12
 
         private string HistoryId()
         {
-            return m_vsa.Rows("SELECT MAX(id) FROM solmezaHistory")[0];
+            return m_site.Rows("SELECT MAX(id) FROM solmezaHistory")[0];
         }
 
         [Theory]
@@ -48,13 +42,13 @@ namespace SOLMEZA.WebLib.Tests.Web12
                 .Concat(errorNames.SelectMany(e => new[] { "errorName=" + e, "errorDetails={\"msg\":\"" + e + "\"}" })).ToArray());
 
             string id = HistoryId();
-            Assert.Empty(m_vsa.Rows("SELECT agentGuid FROM solmezaProgress"));
+            Assert.Empty(m_site.Rows("SELECT agentGuid FROM solmezaProgress"));
             Assert.Equal(new[] { "1201|Backup|Scheduled|2026-12-10 10:00:00|" + status + "|4000|5000|4500|40|40|" + exceptionCount + "|7|6f9619ff-8b86-d011-b42d-00c04fc964ff|3|9" },
-                m_vsa.Rows(@"SELECT CONVERT(varchar(26), agentGuid), jobType, startType, CONVERT(varchar(19), startTime, 120), status, totalDataTransferredBytes,
+                m_site.Rows(@"SELECT CONVERT(varchar(26), agentGuid), jobType, startType, CONVERT(varchar(19), startTime, 120), status, totalDataTransferredBytes,
                     totalDataStorageUsedRawBytes, totalDataStorageUsedActualBytes, numberOfFiles, numberOfFilesTransferred, exceptionCount, taskId, processInstance,
                     getRequests, putRequests FROM solmezaHistory"));
-            Assert.Equal(errorNames.Select(e => id + "|" + e + "|{\"msg\":\"" + e + "\"}"), m_vsa.Rows("SELECT solmezaHistoryId, name, details FROM solmezaError"));
-            Assert.Equal(new[] { string.Format(alert, id) }, m_vsa.Alerts("1201", 1));
+            Assert.Equal(errorNames.Select(e => id + "|" + e + "|{\"msg\":\"" + e + "\"}"), m_site.Rows("SELECT solmezaHistoryId, name, details FROM solmezaError"));
+            Assert.Equal(new[] { string.Format(alert, id) }, m_site.Alerts("1201", 1));
         }
 
         [Theory]
@@ -65,8 +59,8 @@ namespace SOLMEZA.WebLib.Tests.Web12
             Running(jobType, "Manual");
             Finish("status=" + status, "exceptionCount=0", Job);
 
-            Assert.Equal(new[] { jobType + "|" + status }, m_vsa.Rows("SELECT jobType, status FROM solmezaHistory"));
-            Assert.Empty(m_vsa.Alerts("1201"));
+            Assert.Equal(new[] { jobType + "|" + status }, m_site.Rows("SELECT jobType, status FROM solmezaHistory"));
+            Assert.Empty(m_site.Alerts("1201"));
         }
 
         [Fact]
@@ -75,8 +69,8 @@ namespace SOLMEZA.WebLib.Tests.Web12
             Running("Backup", "Scheduled", "11111111-2222-3333-4444-555555555555");
             Finish("status=Success", "exceptionCount=0", Job);
 
-            Assert.Single(m_vsa.Rows("SELECT agentGuid FROM solmezaProgress"));
-            Assert.Empty(m_vsa.Rows("SELECT id FROM solmezaHistory"));
+            Assert.Single(m_site.Rows("SELECT agentGuid FROM solmezaProgress"));
+            Assert.Empty(m_site.Rows("SELECT id FROM solmezaHistory"));
         }
 
         /// <summary>Without a process instance the agent's running job is finished, and its history row holds the empty GUID.</summary>
@@ -86,7 +80,7 @@ namespace SOLMEZA.WebLib.Tests.Web12
             Running("Backup", "Scheduled");
             Finish("status=Success", "exceptionCount=0");
 
-            Assert.Equal(new[] { "Success|00000000-0000-0000-0000-000000000000" }, m_vsa.Rows("SELECT status, processInstance FROM solmezaHistory"));
+            Assert.Equal(new[] { "Success|00000000-0000-0000-0000-000000000000" }, m_site.Rows("SELECT status, processInstance FROM solmezaHistory"));
         }
 
         [Fact]
@@ -96,8 +90,8 @@ namespace SOLMEZA.WebLib.Tests.Web12
             Finish("status=Failed", "exceptionCount=0", "errorName=BillingKeySessionExpired", "errorDetails={}", Job);
 
             Assert.Equal(new[] { "1201|Backup|Retry" },
-                m_vsa.WaitForRows("SELECT CONVERT(varchar(26), agentGuid), action, startType FROM solmezaJobQueue", 1));
-            Assert.Single(m_vsa.Alerts("1201", 1));
+                m_site.WaitForRows("SELECT CONVERT(varchar(26), agentGuid), action, startType FROM solmezaJobQueue", 1));
+            Assert.Single(m_site.Alerts("1201", 1));
         }
 
         /// <summary>A status no alert stands for: the failure to post is kept as a Failed job with the error ProblemPostingAlert.</summary>
@@ -108,9 +102,9 @@ namespace SOLMEZA.WebLib.Tests.Web12
             Finish("status=Stopped", "exceptionCount=0", Job);
 
             Assert.Equal(new[] { "Backup|Retry|Stopped|", "Backup|Retry|Failed|ProblemPostingAlert" },
-                m_vsa.Rows("SELECT h.jobType, h.startType, h.status, e.name FROM solmezaHistory h LEFT JOIN solmezaError e ON e.solmezaHistoryId = h.id ORDER BY h.id"));
-            Assert.Contains("status is invalid", m_vsa.Rows("SELECT details FROM solmezaError")[0]);
-            Assert.Empty(m_vsa.Alerts("1201"));
+                m_site.Rows("SELECT h.jobType, h.startType, h.status, e.name FROM solmezaHistory h LEFT JOIN solmezaError e ON e.solmezaHistoryId = h.id ORDER BY h.id"));
+            Assert.Contains("status is invalid", m_site.Rows("SELECT details FROM solmezaError")[0]);
+            Assert.Empty(m_site.Alerts("1201"));
         }
 
         [Theory]
@@ -125,7 +119,7 @@ namespace SOLMEZA.WebLib.Tests.Web12
             var error = Assert.Throws<BackupFinishedHandleEventError>(() =>
                 AgentEvents.Handler(AgentEvents.Finished).HandleEvent(AgentEvents.Make(eventType, "1201", properties.Split('|'))));
             Assert.Equal(message, error.Message);
-            Assert.Empty(m_vsa.Rows("SELECT id FROM solmezaHistory"));
+            Assert.Empty(m_site.Rows("SELECT id FROM solmezaHistory"));
         }
     }
 }

@@ -7,20 +7,14 @@ using Xunit;
 namespace SOLMEZA.WebLib.Tests.Web12
 {
     [Collection("Web12 agent events")]
-    public class BackupInProgressTests
+    public class BackupInProgressTests : ResetTests<AgentEvents>
     {
         private const string Job = "processInstance=6f9619ff-8b86-d011-b42d-00c04fc964ff";
-        private readonly AgentEvents m_vsa;
-
-        public BackupInProgressTests(AgentEvents vsa)
-        {
-            m_vsa = vsa;
-            vsa.Reset();
-        }
+        public BackupInProgressTests(AgentEvents vsa) : base(vsa) { }
 
         private string[] Progress()
         {
-            return m_vsa.Rows(@"SELECT CONVERT(varchar(26), agentGuid), currentDataTransferredBytes, percentComplete, numberOfFiles, numberOfFilesTransferred,
+            return m_site.Rows(@"SELECT CONVERT(varchar(26), agentGuid), currentDataTransferredBytes, percentComplete, numberOfFiles, numberOfFilesTransferred,
                 currentFilePath, bytesRemaining, filesRemaining, totalDataBytes, processInstance, DATEDIFF(SECOND, startTime, lastUpdated) FROM solmezaProgress");
         }
 
@@ -50,7 +44,7 @@ namespace SOLMEZA.WebLib.Tests.Web12
             AgentEvents.Handler(AgentEvents.InProgress).HandleEvent(AgentEvents.Make(AgentEvents.InProgress, "1201",
                 "totalDataSentBytes=1000", "percentComplete=25", "bytesRemaining=3000", "totalDataBytes=4000", Job, start == null ? Job : "processStartTime=" + start));
 
-            long seconds = Convert.ToInt64(m_vsa.Rows("SELECT secondsRemaining FROM solmezaProgress")[0]);
+            long seconds = Convert.ToInt64(m_site.Rows("SELECT secondsRemaining FROM solmezaProgress")[0]);
             Assert.InRange(seconds, least, most);
         }
 
@@ -62,7 +56,7 @@ namespace SOLMEZA.WebLib.Tests.Web12
             handler.HandleEvent(AgentEvents.Make(AgentEvents.InProgress, "1201", "totalDataSentBytes=20", "percentComplete=2"));
 
             Assert.Equal(new[] { "1201|2|00000000-0000-0000-0000-000000000000" },
-                m_vsa.Rows("SELECT CONVERT(varchar(26), agentGuid), percentComplete, processInstance FROM solmezaProgress"));
+                m_site.Rows("SELECT CONVERT(varchar(26), agentGuid), percentComplete, processInstance FROM solmezaProgress"));
         }
 
         [Theory]
@@ -75,7 +69,7 @@ namespace SOLMEZA.WebLib.Tests.Web12
             var error = Assert.Throws<BackupInProgressHandleEventError>(() =>
                 AgentEvents.Handler(AgentEvents.InProgress).HandleEvent(AgentEvents.Make(eventType, agentGuid, property)));
             Assert.Equal(message, error.Message);
-            Assert.Empty(m_vsa.Rows("SELECT agentGuid FROM solmezaProgress"));
+            Assert.Empty(m_site.Rows("SELECT agentGuid FROM solmezaProgress"));
         }
     }
 }

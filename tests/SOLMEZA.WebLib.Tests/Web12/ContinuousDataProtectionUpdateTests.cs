@@ -8,16 +8,11 @@ using Xunit;
 namespace SOLMEZA.WebLib.Tests.Web12
 {
     [Collection("Web12 agent events")]
-    public class ContinuousDataProtectionUpdateTests : IDisposable
+    public class ContinuousDataProtectionUpdateTests : ResetTests<AgentEvents>, IDisposable
     {
-        private readonly AgentEvents m_vsa;
         private readonly string m_service = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ManagedFiles", "VSAHiddenFiles", "SOLMEZA", "ContinuousDataProtectionService.dll");
 
-        public ContinuousDataProtectionUpdateTests(AgentEvents vsa)
-        {
-            m_vsa = vsa;
-            vsa.Reset();
-        }
+        public ContinuousDataProtectionUpdateTests(AgentEvents vsa) : base(vsa) { }
 
         public void Dispose()
         {
@@ -33,7 +28,7 @@ namespace SOLMEZA.WebLib.Tests.Web12
 
         private string[] Scripts()
         {
-            return m_vsa.Rows("SELECT CONVERT(varchar(26), agentGuid), scriptId FROM scriptAssignment ORDER BY id");
+            return m_site.Rows("SELECT CONVERT(varchar(26), agentGuid), scriptId FROM scriptAssignment ORDER BY id");
         }
 
         [Fact]
@@ -53,12 +48,12 @@ namespace SOLMEZA.WebLib.Tests.Web12
         {
             Directory.CreateDirectory(Path.GetDirectoryName(m_service));
             File.Copy(typeof(Newtonsoft.Json.JsonConvert).Assembly.Location, m_service);
-            m_vsa.Hermes.Db.Execute("INSERT INTO solmezaProgress (agentGuid, jobType, startType, startTime, lastUpdated) VALUES (1202, 'Backup', 'Scheduled', GETUTCDATE(), GETUTCDATE())");
+            m_site.Hermes.Db.Execute("INSERT INTO solmezaProgress (agentGuid, jobType, startType, startTime, lastUpdated) VALUES (1202, 'Backup', 'Scheduled', GETUTCDATE(), GETUTCDATE())");
 
             Update("1202", sameVersion ? FileVersionInfo.GetVersionInfo(m_service).FileVersion : "1.0.0.0");
 
             Assert.Equal(sameVersion ? new string[0] : new[] { "1202|1161" }, Scripts());
-            Assert.Single(m_vsa.Rows("SELECT agentGuid FROM solmezaProgress"));
+            Assert.Single(m_site.Rows("SELECT agentGuid FROM solmezaProgress"));
         }
 
         /// <summary>With no backup running, one is started for the assigned profile; the agent's billing key comes from the licence
@@ -70,7 +65,7 @@ namespace SOLMEZA.WebLib.Tests.Web12
 
             Assert.Contains("licence server", failed.InnerException.Message);
             Assert.Equal(new[] { "1202|Backup|Scheduled|00000000-0000-0000-0000-000000000001" },
-                m_vsa.Rows("SELECT CONVERT(varchar(26), agentGuid), jobType, startType, profileGuid FROM solmezaProgress"));
+                m_site.Rows("SELECT CONVERT(varchar(26), agentGuid), jobType, startType, profileGuid FROM solmezaProgress"));
             Assert.Empty(Scripts());
         }
 

@@ -6,15 +6,9 @@ using Xunit;
 namespace SOLMEZA.WebLib.Tests.Web12
 {
     [Collection("Web12 agent events")]
-    public class EventReceiverTests
+    public class EventReceiverTests : ResetTests<AgentEvents>
     {
-        private readonly AgentEvents m_vsa;
-
-        public EventReceiverTests(AgentEvents vsa)
-        {
-            m_vsa = vsa;
-            vsa.Reset();
-        }
+        public EventReceiverTests(AgentEvents vsa) : base(vsa) { }
 
         /// <summary>The receivedEvent parameter of the SOAP ReceiveEvent call, read as the web service reads it.</summary>
         private static Event Soap(string eventType, string properties)
@@ -40,17 +34,17 @@ namespace SOLMEZA.WebLib.Tests.Web12
 
             Assert.Equal("Success", service.ReceiveEvent(Soap(AgentEvents.InProgress, Pair("totalDataSentBytes", "1000") + Pair("percentComplete", "25") + job)));
             Assert.Equal(new[] { "1201|Backup|Retry|1000|25|6f9619ff-8b86-d011-b42d-00c04fc964ff" },
-                m_vsa.WaitForRows("SELECT CONVERT(varchar(26), agentGuid), jobType, startType, currentDataTransferredBytes, percentComplete, processInstance FROM solmezaProgress", 1));
+                m_site.WaitForRows("SELECT CONVERT(varchar(26), agentGuid), jobType, startType, currentDataTransferredBytes, percentComplete, processInstance FROM solmezaProgress", 1));
 
             Assert.Equal("Success", service.ReceiveEvent(Soap(AgentEvents.Finished,
                 Pair("totalDataSentBytes", "4000") + Pair("status", "Success") + Pair("exceptionCount", "0") + Pair("taskId", "7") + job)));
-            string[] history = m_vsa.WaitForRows("SELECT id, CONVERT(varchar(26), agentGuid), jobType, status, totalDataTransferredBytes, taskId FROM solmezaHistory", 1);
+            string[] history = m_site.WaitForRows("SELECT id, CONVERT(varchar(26), agentGuid), jobType, status, totalDataTransferredBytes, taskId FROM solmezaHistory", 1);
             Assert.Single(history);
             Assert.EndsWith("|1201|Backup|Success|4000|7", history[0]);
-            Assert.Empty(m_vsa.Rows("SELECT agentGuid FROM solmezaProgress"));
-            Assert.Equal(new[] { "1101|solmezaHistoryId=" + history[0].Split('|')[0] }, m_vsa.Alerts("1201", 1));
+            Assert.Empty(m_site.Rows("SELECT agentGuid FROM solmezaProgress"));
+            Assert.Equal(new[] { "1101|solmezaHistoryId=" + history[0].Split('|')[0] }, m_site.Alerts("1201", 1));
             Assert.Equal(new[] { "18962d9c-a3c3-49c8-a473-c668fc70a93b|1201", "a752c27f-cc73-4887-94e1-7e9294626523|1201" },
-                m_vsa.Rows("SELECT eventType, CONVERT(varchar(26), agentGuid) FROM applicationEvents ORDER BY eventDate, eventType"));
+                m_site.Rows("SELECT eventType, CONVERT(varchar(26), agentGuid) FROM applicationEvents ORDER BY eventDate, eventType"));
         }
     }
 }

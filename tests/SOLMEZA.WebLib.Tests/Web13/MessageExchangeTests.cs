@@ -6,7 +6,6 @@ using System.Text;
 using System.Web;
 using System.Web.Hosting;
 using Newtonsoft.Json.Linq;
-using Pridavex.Utility.ConnectionString;
 using Tests.Shared;
 using Valtania.MessageExchange;
 using Xunit;
@@ -14,27 +13,17 @@ using Xunit;
 namespace SOLMEZA.WebLib.Tests.Web13
 {
     /// <summary>The VSA database with a master admin (session 30000001) and a standard admin (30000002) signed in.</summary>
-    public class ExchangeDatabase : IDisposable
+    public class ExchangeDatabase : SeededDatabase
     {
-        public readonly SqlServerStandIn Db = new SqlServerStandIn();
-
-        public ExchangeDatabase()
-        {
-            AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory);
-            AppDomain.CurrentDomain.SetData(".appVPath", "/");
-            Db.Execute(@"
+        public ExchangeDatabase() : base(@"
                 INSERT INTO administrators (adminName, adminType, lastAdminScopeStr, partitionStr) VALUES ('mary', 2, 'Master', '1');
                 INSERT INTO administrators (adminName, adminType, lastAdminScopeStr, partitionStr) VALUES ('sam', 1, 'Sams', '1');
                 INSERT INTO adminIdTab (adminId, adminName) VALUES (10, 'mary');
                 INSERT INTO adminIdTab (adminId, adminName) VALUES (11, 'sam');
                 INSERT INTO appSession (appSessionId, adminId, adminGroupId, partitionStr, sessionexpiration) VALUES (30000001, 10, 2, '1', DATEADD(HOUR, 1, GETDATE()));
                 INSERT INTO appSession (appSessionId, adminId, adminGroupId, partitionStr, sessionexpiration) VALUES (30000002, 11, 1, '1', DATEADD(HOUR, 1, GETDATE()));
-                INSERT INTO appSession (appSessionId, adminId, adminGroupId, partitionStr, sessionexpiration) VALUES (30000003, 11, 1, '1', DATEADD(HOUR, -1, GETDATE()));");
-        }
-
-        public void Dispose()
+                INSERT INTO appSession (appSessionId, adminId, adminGroupId, partitionStr, sessionexpiration) VALUES (30000003, 11, 1, '1', DATEADD(HOUR, -1, GETDATE()));")
         {
-            Db.Dispose();
         }
     }
 
@@ -83,22 +72,16 @@ namespace SOLMEZA.WebLib.Tests.Web13
     }
 
     [Collection("Web13 message exchange")]
-    public class MessageExchangeTests : IDisposable
+    public class MessageExchangeTests : RequestTests
     {
         const string Key = "00112233445566778899AABBCCDDEEFF00112233445566778899AABBCCDDEEFF";
         const string FileSelection = "SOLMEZA.Notifiers.SolmezaFileSelectionAMXSessionNotifier, SOLMEZA.WebLib";
         const string GuestFileSelection = "SOLMEZA.Notifiers.SolmezaFileSelectionWithGuestAMXSessionNotifier, SOLMEZA.WebLib";
         readonly SqlServerStandIn m_db;
 
-        public MessageExchangeTests(ExchangeDatabase database)
+        public MessageExchangeTests(ExchangeDatabase database) : base(database.Db)
         {
             m_db = database.Db;
-            ConnectionFactory.ConnectionString = m_db.ConnectionString;
-        }
-
-        public void Dispose()
-        {
-            HttpContext.Current = null;
         }
 
         class Reply
