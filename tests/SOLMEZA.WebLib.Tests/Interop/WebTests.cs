@@ -1,9 +1,8 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Web;
+using Tests.Shared;
 using Pridavex.SB.VSAInterop.Browser;
 using Pridavex.SB.VSAInterop.Security;
 using Pridavex.SB.VSAInterop.Web;
@@ -121,34 +120,19 @@ namespace SOLMEZA.WebLib.Tests.Interop
     /// <summary>The VSA's classic-ASP pages stand-in (stubs/ClassicAsp, a net10 program) on a free port of localhost.</summary>
     public sealed class ClassicAspStandIn : IDisposable
     {
-        private readonly Process m_process;
+        private readonly StandInProcess m_process;
         public readonly int Port;
 
         public ClassicAspStandIn(string repoRoot)
         {
-            string dll = Path.Combine(repoRoot, "out", "stubs", "ClassicAsp", "ClassicAsp.dll");
-            if (!File.Exists(dll))
-            {
-                using (Process build = Process.Start(new ProcessStartInfo("dotnet", "build stubs/ClassicAsp/ClassicAsp.csproj") { UseShellExecute = false, WorkingDirectory = repoRoot }))
-                {
-                    build.WaitForExit();
-                }
-            }
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            m_process = Process.Start(new ProcessStartInfo("dotnet", "\"" + dll + "\" " + Port) { UseShellExecute = false, RedirectStandardOutput = true });
-            if (!m_process.StandardOutput.ReadLine().StartsWith("listening"))
-            {
-                throw new InvalidOperationException("The classic-ASP stand-in did not start");
-            }
+            StandInProcess.BuildIfMissing(repoRoot, "stubs/ClassicAsp/ClassicAsp.csproj", "out/stubs/ClassicAsp/ClassicAsp.dll");
+            Port = StandInProcess.FreePort();
+            m_process = new StandInProcess("classic-ASP", "dotnet", "\"" + Path.Combine(repoRoot, "out", "stubs", "ClassicAsp", "ClassicAsp.dll") + "\" " + Port,
+                repoRoot, "listening");
         }
 
         public void Dispose()
         {
-            m_process.Kill();
-            m_process.WaitForExit();
             m_process.Dispose();
         }
     }

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.IO.Compression;
@@ -36,13 +35,7 @@ namespace SOLMEZA.WebLib.Tests.Web11
             UserProfiles = Path.Combine(Root, "UserProfiles");
             WebRequests.CopyTimeFmt(Db.RepoRoot, Root);
             string chartDirector = Path.Combine(Db.RepoRoot, "stubs", "netchartdir", "bin", "Debug", "netchartdir.dll");
-            if (!File.Exists(chartDirector))
-            {
-                using (Process build = Process.Start(new ProcessStartInfo("dotnet", "build stubs/netchartdir/netchartdir.csproj") { UseShellExecute = false, WorkingDirectory = Db.RepoRoot }))
-                {
-                    build.WaitForExit();
-                }
-            }
+            StandInProcess.BuildIfMissing(Db.RepoRoot, "stubs/netchartdir/netchartdir.csproj", "stubs/netchartdir/bin/Debug/netchartdir.dll");
             AppDomain.CurrentDomain.AssemblyResolve += (sender, e) => new AssemblyName(e.Name).Name == "netchartdir" ? Assembly.LoadFrom(chartDirector) : null;
         }
 
