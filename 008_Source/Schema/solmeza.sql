@@ -110,7 +110,7 @@ CREATE TABLE solmezaProfileAssignment (
 )
 GO
 CREATE TABLE solmezaFileSelection (
-    guid uniqueidentifier NOT NULL PRIMARY KEY,
+    guid uniqueidentifier NOT NULL,
     agentGuid numeric(26,0) NOT NULL,
     isDeleted bit NOT NULL DEFAULT 0
 )

@@ -2,7 +2,8 @@
 // (Pridavex.Utility.HermesWebService.HermesWebServiceHelpers): an HTTP listener on 127.0.0.1 that takes the client's form POST
 // (payload = DataObject/DataRecord/DataField name=.. FieldValue value=.., operation, ...), stores a ScheduleAgentTask (endpoint
 // task) or ScheduleAgentProc (agent procedure) as one orgCalendarSchedule row and one Hermes.Event row per agent (the agentGuid
-// field, else the agents in machChecks of SessionAdminId; task data kept as sent, #GETVARGUID# included), and answers
+// field, else the agents in machChecks of SessionAdminId; task data kept as sent, #GETVARGUID# included), replacing the agent's
+// pending event of the same description (endpoint task) or the same script (agent procedure), and answers
 // <Results><Result>orgCalendarScheduleId</Result>...</Results>, or one Result holding <SysError Message=".." />.
 // Run once now (RunOnceRunNow=Y): due at once. Else the first run at the startDate/startTime fields (default now), then every
 // interval of recurrenceType (SECONDS, MINUTES, HOURLY, DAILY, WEEKLY; MONTHLY/YEARLY as 30/365 days; day flags are not used).
@@ -114,10 +115,14 @@ namespace Hermes
                 List<string> columns = schema.Columns.Cast<DataColumn>().Select(c => c.ColumnName)
                     .Where(c => fields.ContainsKey(c) && c != "id" && c != "agentGuid" && c != "scriptId").ToList();
 
+                // an agent holds one schedule per endpoint task (description) and per agent procedure: a new one replaces it
+                string same = "agentGuid = @agentGuid AND " + (operation == "ScheduleAgentTask" ? "endpoint IS NOT NULL AND rowDesc = @rowDesc" : "endpoint IS NULL AND scriptId = @scriptId");
                 foreach (decimal agent in agents)
                 {
-                    var cmd = new SqlCommand(string.Format(@"INSERT INTO orgCalendarSchedule (agentGuid, scriptId, rowDesc{0}) VALUES (@agentGuid, @scriptId, @rowDesc{1});
-                        SELECT SCOPE_IDENTITY()", string.Concat(columns.Select(c => ", " + c)), string.Concat(columns.Select(c => ", @" + c))), con);
+                    var cmd = new SqlCommand(string.Format(@"DELETE FROM orgCalendarSchedule WHERE id IN (SELECT orgCalendarScheduleId FROM Hermes.Event WHERE {2});
+                        DELETE FROM Hermes.Event WHERE {2};
+                        INSERT INTO orgCalendarSchedule (agentGuid, scriptId, rowDesc{0}) VALUES (@agentGuid, @scriptId, @rowDesc{1});
+                        SELECT SCOPE_IDENTITY()", string.Concat(columns.Select(c => ", " + c)), string.Concat(columns.Select(c => ", @" + c)), same), con);
                     cmd.Parameters.AddWithValue("@agentGuid", agent);
                     cmd.Parameters.AddWithValue("@scriptId", fields.TryGetValue("ScriptId", out value) ? (object)Convert.ToInt32(value) : DBNull.Value);
                     cmd.Parameters.AddWithValue("@rowDesc", fields.TryGetValue("TaskRowDesc", out value) ? value : fields.TryGetValue("ScriptName", out value) ? value : (object)DBNull.Value);

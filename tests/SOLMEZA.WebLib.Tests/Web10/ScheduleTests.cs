@@ -33,6 +33,21 @@ namespace SOLMEZA.WebLib.Tests.Web10
         }
 
         [Fact]
+        public void AChangedScheduleReplacesTheAgentsRecurringBackupAndKeepsItsManualOne()
+        {
+            Post("ChangeSchedule.ashx", Daily);
+            m_site.Hermes.Db.Execute("INSERT INTO Hermes.Event (agentGuid, rowDesc, endpoint, nextRunTime) VALUES (111, 'Manual Online Backup', 'OnlineBackupConduit.OnlineBackupPlugin.ManualOnlineBackupTask', '2029-06-01 08:00:00')");
+
+            Post("ChangeSchedule.ashx", "{\"recurrenceType\":\"MONTHLY\",\"recurringMonthsInterval\":\"1\",\"monthDay\":\"15\",\"startDate\":\"2030-01-02\",\"startTime\":\"10:30\"}");
+
+            Assert.Equal(new[] { "111|Manual Online Backup||OnlineBackupConduit.OnlineBackupPlugin.ManualOnlineBackupTask|",
+                "111|Recurring Online Backup||OnlineBackupConduit.OnlineBackupPlugin.RecurringOnlineBackupTask|2592000",
+                "222|Recurring Online Backup||OnlineBackupConduit.OnlineBackupPlugin.RecurringOnlineBackupTask|2592000" }, m_site.Rows(Events));
+            JArray machines = (JArray)JObject.Parse(m_site.Call(Handlers + "GetSOLMEZASchedules.ashx", Web10Site.Mary))["machines"];
+            Assert.Equal("1 Month on day 15 of the month", (string)machines[1]["backupRecurrence"]);
+        }
+
+        [Fact]
         public void ContinuousScheduleReplacesTheBackupEventsByTheEnableCdpScriptAndTurnsCdpOn()
         {
             Post("ChangeSchedule.ashx", Daily);

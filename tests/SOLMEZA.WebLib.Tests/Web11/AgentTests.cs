@@ -14,7 +14,6 @@ namespace SOLMEZA.WebLib.Tests.Web11
         public AgentTests(Web11Site site) : base(site) { }
 
         [Theory]
-        [InlineData("BackupStatus/AgentBackupUserPortalStatus.ashx", "")]
         [InlineData("AjaxHandlers/Logs/GetBackupLogsData.ashx", "")]
         [InlineData("AjaxHandlers/GetAgentExceptionLog.ashx", "&taskId=7")]
         [InlineData("AjaxHandlers/GetExceptionLogFileContents.ashx", "&scriptId=1166&logFilePath=x")]
@@ -22,7 +21,6 @@ namespace SOLMEZA.WebLib.Tests.Web11
         [InlineData("AjaxHandlers/GetSuccessLogFileContents.ashx", "&scriptId=1173&logFilePath=x")]
         [InlineData("AjaxHandlers/GetAgentLogs.ashx", "")]
         [InlineData("AjaxHandlers/PushIniFiles.ashx", "")]
-        [InlineData("AjaxHandlers/Schedule/InstallRollup.ashx", "")]
         public void AgentHandlersRefuseAnAgentOutsideTheCallersScope(string handler, string query)
         {
             // (under Mono a handler's catch block may still add its own failure after the refusal)

@@ -49,6 +49,8 @@ namespace OnlineBackupMonitorService {
         }
 
         protected const int DANGEROUSLY_LONG_PATH_LENGTH = 100;
+        // Mono: plugin threads creating AppDomains at the same moment can fail (ObjRef.get_ServerType)
+        private static readonly object s_createDomainLock = new object();
 
         public string FilePath { get; protected set; }
         public OnlineBackupRecurringTaskPluginWrapper Interface { get; protected set; }
@@ -148,7 +150,9 @@ namespace OnlineBackupMonitorService {
                 loaderAppDomainSetup.PrivateBinPath = AppDomain.CurrentDomain.BaseDirectory;
                 loaderAppDomainSetup.ShadowCopyFiles = "true";
                 loaderAppDomainSetup.ShadowCopyDirectories = DomainPath;
-                Domain = AppDomain.CreateDomain(this.PluginName, null, loaderAppDomainSetup);
+                lock (s_createDomainLock) {
+                    Domain = AppDomain.CreateDomain(this.PluginName, null, loaderAppDomainSetup);
+                }
 
                 Domain.SetData("PluginFilePath", FilePath);            
                 OnlineBackupRecurringTaskPluginWrapper loadedPlugin = 

@@ -16,9 +16,9 @@ namespace Pridavex.SB.VSAInterop.KServer
         {
             get
             {
-                return HostingEnvironment.IsHosted
-                    ? HostingEnvironment.MapPath("/ManagedFiles/VSAHiddenFiles")
-                    : Path.Combine(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ManagedFiles"), "VSAHiddenFiles");
+                // (MapPath gives null off a request: the event receiver runs its handlers on a pool thread)
+                string root = HostingEnvironment.IsHosted ? HostingEnvironment.ApplicationPhysicalPath : AppDomain.CurrentDomain.BaseDirectory;
+                return Path.Combine(Path.Combine(root, "ManagedFiles"), "VSAHiddenFiles");
             }
         }
     }

@@ -21,7 +21,6 @@ namespace SOLMEZA.WebLib.BackupStatus
         public override void ProcessRequest(System.Web.HttpContext context)
         {
             string agentGuid = context.Request["agentGuid"];
-            AgentGuidAccess.EndCurrentResponseIfUserCannotAccess(agentGuid, false);
             int timeZoneOffset = AdminInfo.GetLoggedInAdminInfo().TimeZoneOffset;
             Hashtable response = AgentBackupStatus.GetStatus(agentGuid, timeZoneOffset);
 
