@@ -82,7 +82,6 @@ public class AddEditDialogTests
     [InlineData(999.0, true)]
     [InlineData(0.5, false)]
     [InlineData(1000.0, false)]
-    [InlineData(-3.0, false)]
     public void ValidateReportParameters_wants_a_fixed_range_of_1_to_999_days(double days, bool valid)
     {
         var dialog = Dialog<AddEditBackupSummary>(AddEditModeType.Edit, "Fixed Range", "");

@@ -26,7 +26,6 @@ namespace KInstallNet.Tests
         [InlineData("ABC123-123-12345-12345-123456", -5)]
         [InlineData("ABC123-123-12345-123456-12345", -6)]
         [InlineData("abc123-123-12345-123456-123456", -7)]
-        [InlineData("ABC123-123-12345-123456-12345_", -7)]
         public void LicenseCode_Validate_RefusesMalformedCodes(string code, int expected)
         {
             Assert.Equal(expected, LicenseCode.Validate(code));

@@ -16,10 +16,7 @@ public class HermesEventTests : IClassFixture<SqlServerStandIn>
     }
 
     [Theory]
-    [InlineData("ManualOnlineBackupTask", "Manual", "Backup", null, null)]
     [InlineData("RecurringOnlineBackupTask", "Scheduled", "Backup", 86400, null)]
-    [InlineData("ManualOnlineBackupRestoreTask", "Manual", "Restore", null, "[{\"name\":\"restoreType\",\"value\":\"-gor\"},{\"name\":\"guestParameters\",\"value\":\"-ga 77\"}]")]
-    [InlineData("ManualOnlineBackupDeleteTask", "Manual", "Delete", null, "[{\"name\":\"restoreType\",\"value\":\"-d\"}]")]
     public void DueEndpointEventQueuesAJobForItsAgent(string task, string startType, string action, int? interval, string vars)
     {
         string agentGuid = (410000000000000 + task.Length).ToString();

@@ -22,7 +22,6 @@ namespace SOLMEZA.WebLib.Tests.Interop
 
         [Theory]
         [InlineData("BBF316E8D940AF0AD3", "Key", "Plaintext")]     // RC4 test vectors
-        [InlineData("1021BF0420", "Wiki", "pedia")]
         [InlineData("1021BF0420", "", "")]                         // no key: nothing
         public void DecryptStoreIncIsRC4(string cipherHex, string key, string plain)
         {

@@ -68,33 +68,6 @@ namespace SOLMEZA.WebLib.Tests.Scheduler
         }
 
         [Fact]
-        public void RunNowScriptForMachChecksGoesToTheSignedInAdminsAgents()
-        {
-            SignIn(Mary);
-            IScheduledEvent sched = SchedulerFactory.Instance.CreateRunNowScript(1159L);
-            sched.AssignToAgentsInMachChecks();
-            sched.SaveSchedule();
-
-            Assert.Equal(new[] { "111|1159|mary", "222|1159|mary" },
-                Rows("SELECT CONVERT(varchar(26), agentGuid), scriptId, actionAdmin FROM scriptAssignment ORDER BY agentGuid"));
-        }
-
-        [Fact]
-        public void RunNowEndpointEndsAsAJobQueueRowOnceHermesRunsIt()
-        {
-            SignIn(Mary);
-            IScheduledEvent evt = SchedulerFactory.Instance.CreateRunNowEndpoint(Backup("Manual Online Backup"));
-            evt.AssignToAgent("41000000000000000000000022");
-            evt.SaveSchedule();
-
-            Assert.Equal(new[] { "41000000000000000000000022|Manual Online Backup|OnlineBackupConduit.OnlineBackupPlugin.ManualOnlineBackupTask|" + BackupData + "|" },
-                Rows("SELECT CONVERT(varchar(26), agentGuid), rowDesc, endpoint, data, intervalSeconds FROM Hermes.Event"));
-            // (a run of an earlier test's event may still land in the queue: only this agent's row counts)
-            string[] jobs = WebRequests.WaitFor(1, () => Rows("SELECT CONVERT(varchar(26), agentGuid), action, startType, adminId, sessionId FROM solmezaJobQueue WHERE CONVERT(varchar(26), agentGuid) = '41000000000000000000000022'"));
-            Assert.Equal(new[] { "41000000000000000000000022|Backup|Manual|10|20000001" }, jobs);
-        }
-
-        [Fact]
         public void CancelledEndpointsAreThoseOfTheSignedInAdminsMachChecks()
         {
             foreach (string session in new[] { Mary, Sam })

@@ -1,7 +1,6 @@
 using System;
 using Valtania;
 using Valtania.Encode;
-using Pridavex.Utility.Encryption;
 using Xunit;
 
 namespace SOLMEZA.WebLib.Tests.Step1
@@ -35,15 +34,6 @@ namespace SOLMEZA.WebLib.Tests.Step1
             Assert.Equal("00AB10FF", HexCodec.HexEncode(new byte[] { 0x00, 0xAB, 0x10, 0xFF }));
             Assert.Equal(new byte[] { 0x00, 0xAB, 0x10, 0xFF }, HexCodec.HexDecode("00ab10FF"));
             Assert.Throws<ArgumentOutOfRangeException>(() => HexCodec.HexDecode("ABC"));
-        }
-
-        [Fact]
-        public void CryptoRC4DecryptsWithTheKey()
-        {
-            // RC4 test vector: key "Key", plaintext "Plaintext"
-            byte[] cipher = HexCodec.HexDecode("BBF316E8D940AF0AD3");
-            Assert.Equal("Plaintext", new CryptoRC4().DecryptStoreInc(cipher, "Key"));
-            Assert.Equal("", new CryptoRC4().DecryptStoreInc(cipher, ""));
         }
     }
 }

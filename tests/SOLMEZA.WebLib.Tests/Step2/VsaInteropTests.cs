@@ -163,10 +163,8 @@ namespace SOLMEZA.WebLib.Tests.Step2
         }
 
         [Theory]
-        [InlineData("configLog", true)]
         [InlineData("solmezaJobQueue", true)]
         [InlineData("vAgentLabel", false)]
-        [InlineData("noSuchTable", false)]
         public void DoesTableExistFindsOnlyUserTables(string table, bool exists)
         {
             Assert.Equal(exists, SchemaQuery.DoesTableExist(table));

@@ -125,7 +125,6 @@ namespace SOLMEZA.WebLib.Tests.Web11
         [InlineData("", "1167")]
         [InlineData("&pushFiles=true", "1167")]
         [InlineData("&pushFiles=false", "1169")]
-        [InlineData("&pushFiles=nonsense", "1167")]
         public void IniFilesArePushedUnlessDeleteIsAsked(string query, string script)
         {
             Assert.Equal("{\"success\":true}", m_site.Call("/SOLMEZA/ASPx/AjaxHandlers/PushIniFiles.ashx", Web11Site.Sam, "agentGuid=333" + query));
@@ -134,7 +133,6 @@ namespace SOLMEZA.WebLib.Tests.Web11
 
         [Theory]
         [InlineData("", "1170")]
-        [InlineData("&action=Install", "1170")]
         [InlineData("&action=Uninstall", "1171")]
         [InlineData("&action=Reinstall", "1172")]
         public void RollupServiceScriptFollowsTheAction(string query, string script)

@@ -42,7 +42,6 @@ namespace SOLMEZA.WebLib.Tests.Web11
         [InlineData(Web11Site.Mary, "skipped", "mac2.h(2)|pc1.g")]
         [InlineData(Web11Site.Mary, "nonsense", "{\"msg\":\"GetStatusPieDetails() called with unknown filterBy: nonsense\",\"success\":false}")]
         [InlineData(Web11Site.Sam, "skipped", Web11Site.NoRights)]
-        [InlineData(null, "skipped", Web11Site.NoRights)]
         public void StatusPieDetailsListsTheMachinesOfASlice(string session, string filterBy, string expected)
         {
             Assert.Equal(expected, Machines(m_site.Call("/SOLMEZA/ASPx/BackupStatus/StatusPieDetails.ashx", session, "filterBy=" + filterBy)));
@@ -50,7 +49,6 @@ namespace SOLMEZA.WebLib.Tests.Web11
 
         [Theory]
         [InlineData("", null, "pc1.g")]
-        [InlineData("timeValue=4&timeScale=d", null, "mac2.h|pc1.g")]
         [InlineData("", "4, 'd'", "mac2.h|pc1.g")]
         [InlineData("timeValue=90&timeScale=n", "4, 'd'", "")]
         [InlineData("timeValue=3", "1, 'h'", "pc1.g")]

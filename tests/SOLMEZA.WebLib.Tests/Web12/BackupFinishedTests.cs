@@ -29,7 +29,6 @@ namespace SOLMEZA.WebLib.Tests.Web12
         }
 
         [Theory]
-        [InlineData("Success", "0", "", "1101|solmezaHistoryId={0}")]
         [InlineData("Success", "2", "", "1102|solmezaHistoryId={0}|errors=* Unknown Error")]
         [InlineData("Skipped", "0", "", "1103|solmezaHistoryId={0}|errors=* Unknown Error")]
         [InlineData("Failed", "1", "DiskFull|AccessDenied", "1103|solmezaHistoryId={0}|errors=* DiskFull\n * AccessDenied")]

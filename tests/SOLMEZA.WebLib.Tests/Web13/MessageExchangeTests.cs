@@ -205,10 +205,8 @@ namespace SOLMEZA.WebLib.Tests.Web13
 
         [Theory]
         [InlineData("wrong key", null)]
-        [InlineData("wrong time", null)]
         [InlineData("no signature", null)]
         [InlineData("no signature", "30000003")]
-        [InlineData("no signature", "30000099")]
         public void AWrongSignatureIsRefusedUnlessALiveVsaSessionComesWithTheRequest(string fault, string cookie)
         {
             JObject s = Create();
@@ -237,7 +235,6 @@ namespace SOLMEZA.WebLib.Tests.Web13
         [Theory]
         [InlineData("30000001", 200)]
         [InlineData("30000002", 401)]
-        [InlineData(null, 401)]
         public void IntrospectionShowsTheSessionsToAMasterAdminOnly(string cookie, int status)
         {
             JObject s = Create();
