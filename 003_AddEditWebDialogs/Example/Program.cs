@@ -19,7 +19,7 @@ static class Program
             dialog.Controls.AddRange(new ViewField[] { new ViewIntegerField { name = "NumberOfDays" },
                 new ViewDateTimeField { name = "StartDateTime" }, new ViewDateTimeField { name = "EndDateTime" } });
             MetaObjectType detail = new MetaObjectType { name = "EditReportDetail" };
-            detail.Fields.Add(new ConstrainedStringField { name = "TimeRangeType", values = new[] { "Last N Days", "Fixed Range" } });
+            detail.Fields.Add(new ConstrainedStringField { name = "TimeRangeType" });
             dialog.MetaObjects.Add(detail);
             dialog.RootDataRecord.Add("TimeRangeType", "Last N Days");
             dialog.RootDataRecord.Add("NumberOfDays", "30");

@@ -1,6 +1,6 @@
 // Stands in for the AWS IAM service and its .NET client (AmazonIdentityManagementService): only the calls
 // S3DataManager makes. Users, groups, access keys and inline user policies are kept in memory (IdentityStore),
-// one account per process; errors are thrown as IAM would (EntityAlreadyExists, NoSuchEntity, DeleteConflict).
+// one account per process; errors are thrown where IAM would (no such entity, delete conflict), EntityAlreadyExists as its own type.
 namespace Amazon.IdentityManagement {
     using System;
     using System.Collections.Generic;
@@ -24,7 +24,6 @@ namespace Amazon.IdentityManagement {
     /// <summary>The account's IAM entities, as the stand-in keeps them.</summary>
     public static class IdentityStore {
         public class User {
-            public string Path;
             public readonly HashSet<string> Groups = new HashSet<string>();
             public readonly Dictionary<string, string> AccessKeys = new Dictionary<string, string>(); // id -> secret
             public readonly Dictionary<string, string> Policies = new Dictionary<string, string>();   // name -> document
@@ -48,7 +47,7 @@ namespace Amazon.IdentityManagement {
         public void CreateUser(CreateUserRequest request) {
             lock (Lock) {
                 if (IdentityStore.Users.ContainsKey(request.UserName)) throw new EntityAlreadyExistsException("User " + request.UserName + " already exists.");
-                IdentityStore.Users[request.UserName] = new IdentityStore.User { Path = request.Path ?? "/" };
+                IdentityStore.Users[request.UserName] = new IdentityStore.User();
             }
         }
 
@@ -65,8 +64,8 @@ namespace Amazon.IdentityManagement {
         public CreateAccessKeyResponse CreateAccessKey(CreateAccessKeyRequest request) {
             lock (Lock) {
                 var user = User(request.UserName);
-                var key = new AccessKey { UserName = request.UserName, AccessKeyId = "AKIA" + Random(16, "ABCDEFGHIJKLMNOPQRSTUVWXYZ234567"),
-                    SecretAccessKey = Random(40, "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789+/"), Status = "Active" };
+                var key = new AccessKey { AccessKeyId = "AKIA" + Random(16, "ABCDEFGHIJKLMNOPQRSTUVWXYZ234567"),
+                    SecretAccessKey = Random(40, "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789+/") };
                 user.AccessKeys[key.AccessKeyId] = key.SecretAccessKey;
                 return new CreateAccessKeyResponse { CreateAccessKeyResult = new CreateAccessKeyResult { AccessKey = key } };
             }
@@ -84,7 +83,7 @@ namespace Amazon.IdentityManagement {
                 try {
                     new JavaScriptSerializer().DeserializeObject(request.PolicyDocument);
                 } catch (ArgumentException e) {
-                    throw new AmazonIdentityManagementServiceException("MalformedPolicyDocument", e.Message);
+                    throw new AmazonIdentityManagementServiceException("Malformed policy document: " + e.Message);
                 }
                 user.Policies[request.PolicyName] = request.PolicyDocument;
             }
@@ -100,7 +99,7 @@ namespace Amazon.IdentityManagement {
             lock (Lock) {
                 var user = User(request.UserName);
                 if (user.Groups.Count + user.AccessKeys.Count + user.Policies.Count > 0) {
-                    throw new AmazonIdentityManagementServiceException("DeleteConflict", "Cannot delete entity, must remove groups, access keys and policies first.");
+                    throw new AmazonIdentityManagementServiceException("Cannot delete entity, must remove groups, access keys and policies first.");
                 }
                 IdentityStore.Users.Remove(request.UserName);
             }
@@ -118,7 +117,7 @@ namespace Amazon.IdentityManagement {
         }
 
         static Exception NoSuchEntity(string message) {
-            return new AmazonIdentityManagementServiceException("NoSuchEntity", message);
+            return new AmazonIdentityManagementServiceException(message);
         }
 
         static string Random(int length, string alphabet) {
@@ -129,7 +128,6 @@ namespace Amazon.IdentityManagement {
     }
 
     public class AmazonIdentityManagementServiceException : Exception {
-        public string ErrorCode { get; private set; }
-        public AmazonIdentityManagementServiceException(string errorCode, string message) : base(message) { ErrorCode = errorCode; }
+        public AmazonIdentityManagementServiceException(string message) : base(message) { }
     }
 }

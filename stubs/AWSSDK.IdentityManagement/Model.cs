@@ -2,7 +2,7 @@
 // (Amazon.IdentityManagement.Model) that S3DataManager uses, with the fluent With* setters it calls.
 namespace Amazon.IdentityManagement.Model {
     public class EntityAlreadyExistsException : AmazonIdentityManagementServiceException {
-        public EntityAlreadyExistsException(string message) : base("EntityAlreadyExists", message) { }
+        public EntityAlreadyExistsException(string message) : base(message) { }
     }
 
     public class CreateGroupRequest {
@@ -13,9 +13,8 @@ namespace Amazon.IdentityManagement.Model {
     }
 
     public class CreateUserRequest {
-        public string Path { get; set; }
         public string UserName { get; set; }
-        public CreateUserRequest WithPath(string path) { Path = path; return this; }
+        public CreateUserRequest WithPath(string path) { return this; }
         public CreateUserRequest WithUserName(string userName) { UserName = userName; return this; }
     }
 
@@ -47,10 +46,8 @@ namespace Amazon.IdentityManagement.Model {
     }
 
     public class AccessKey {
-        public string UserName { get; set; }
         public string AccessKeyId { get; set; }
         public string SecretAccessKey { get; set; }
-        public string Status { get; set; }
     }
 
     public class DeleteAccessKeyRequest {

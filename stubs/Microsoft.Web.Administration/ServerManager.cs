@@ -9,9 +9,9 @@ using System.Xml.Linq;
 
 namespace Microsoft.Web.Administration
 {
-    public enum ManagedPipelineMode { Integrated, Classic }
-    public enum ProcessModelIdentityType { LocalSystem, LocalService, NetworkService, SpecificUser, ApplicationPoolIdentity }
-    public enum ObjectState { Starting, Started, Stopping, Stopped, Unknown }
+    public enum ManagedPipelineMode { Classic }
+    public enum ProcessModelIdentityType { NetworkService }
+    public enum ObjectState { Started, Stopped }
 
     public class ServerManager : IDisposable
     {

@@ -26,10 +26,7 @@ namespace Pridavex.Model.Interaction
     public class MetaField : NamedItem { }
 
     // A string field whose value is one of a fixed list.
-    public class ConstrainedStringField : MetaField
-    {
-        public string[] values;
-    }
+    public class ConstrainedStringField : MetaField { }
 
     // The definition of a report object: its fields.
     public class MetaObjectType : NamedItem

@@ -16,14 +16,10 @@ namespace Pridavex.Reporting.Common
         public NamedList<MetaObjectType> MetaObjects { get; } = new NamedList<MetaObjectType>();
 
         public KS_RESPONSE_CODES ResponseCode { get; private set; }
-        public bool RefreshData { get; private set; }
-        public bool RefreshControls { get; private set; }
 
         protected void SetInteractionResponse(KS_RESPONSE_CODES code, bool refreshData, bool refreshControls)
         {
             ResponseCode = code;
-            RefreshData = refreshData;
-            RefreshControls = refreshControls;
         }
 
         protected virtual void Dialog_Start()

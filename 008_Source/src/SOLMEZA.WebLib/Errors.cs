@@ -12,7 +12,7 @@ namespace SOLMEZA.WebLib
 	}
 
 	public class GetStatusPieDetailsError : BaseError { public GetStatusPieDetailsError( string message ) : base( message ) { } public GetStatusPieDetailsError( string message, Exception innerException ) : base( message, innerException ) { } }
-	public class LoadFileSelectionError : BaseError { public LoadFileSelectionError( string message ) : base( message ) { } public LoadFileSelectionError( string message, Exception innerException ) : base( message, innerException ) { } }
+	public class LoadFileSelectionError : BaseError { public LoadFileSelectionError( string message ) : base( message ) { } }
 	public class NotifierParamsError : BaseError { public NotifierParamsError( string message ) : base( message ) { } }
 	public class ConvertTimeFilterError : BaseError { public ConvertTimeFilterError( string message, Exception innerException ) : base( message, innerException ) { } }
 	public class DeleteFileSelectionRuleError : BaseError { public DeleteFileSelectionRuleError( string message, Exception innerException ) : base( message, innerException ) { } }

@@ -6,7 +6,6 @@ namespace Pridavex.AlertMgmt
 {
     public enum AlertStatus
     {
-        Disabled,
         Enabled
     }
 
