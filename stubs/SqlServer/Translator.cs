@@ -448,7 +448,7 @@ public static class Translator
     // ================= result shape =================
 
     /// <summary>The main SELECT's items: their names ("" for an unnamed expression), T-SQL type hints, and hidden
-    /// columns added to learn the declared type of a column inside ISNULL/COALESCE/MAX/MIN.</summary>
+    /// columns added to learn the declared type of a column inside ISNULL/COALESCE/MAX/MIN/SUM (SUM of a bigint is a bigint).</summary>
     public sealed class ResultShape
     {
         public List<Tok> Tokens;
@@ -511,9 +511,10 @@ public static class Translator
             shape.Hints.Add(hint);
             shape.Names.Add(name);
             if (hint == null && !distinct && !compound && expr.Count > 3 && expr[0].K == 'w' && expr[1].P("(")
-                && (expr[0].Is("ISNULL") || expr[0].Is("COALESCE") || expr[0].Is("MAX") || expr[0].Is("MIN")))
+                && (expr[0].Is("ISNULL") || expr[0].Is("COALESCE") || expr[0].Is("MAX") || expr[0].Is("MIN") || expr[0].Is("SUM")))
             {
                 var first = Args(expr, 2, Session.Match(expr, 1))[0];
+                if (first.Count > 3 && first[0].Is("SUM") && first[1].P("(")) first = Args(first, 2, Session.Match(first, 1))[0]; // ISNULL(SUM(col), 0)
                 if (IsColumn(first)) { shape.Hidden.Add(k); hidden.Add(first); }
             }
         }

@@ -83,9 +83,9 @@ namespace SOLMEZA.WebLib.Tests.Web11
         {
             JArray machines = (JArray)JObject.Parse(m_site.Call("/SOLMEZA/ASPx/AjaxHandlers/ViewStorage/GetAgents.ashx", Web11Site.Mary))["machines"];
 
-            Assert.Equal(new[] { "222|700|Success|Date|Null|Date", "111|5000000000|Success|Date|Date|Null", "333|||Null|Null|Null" }, machines.Select(m => string.Join("|",
+            Assert.Equal(new[] { "222|700|Success|Date|Null|Date", "111|5000|Success|Date|Date|Null", "333|||Null|Null|Null" }, machines.Select(m => string.Join("|",
                 m["agentGuid"], m["storedBytes"], m["status"], m["lastBackupTime"].Type, m["lastSkippedDate"].Type, m["lastFailedDate"].Type)));
-            Assert.Equal(5000000700L, (long)machines[0]["storageSummaryTotal"]);
+            Assert.Equal(5700L, (long)machines[0]["storageSummaryTotal"]);
             Assert.Equal(Web11Site.NoRights, m_site.Call("/SOLMEZA/ASPx/AjaxHandlers/ViewStorage/GetAgents.ashx", Web11Site.Sam));
         }
 

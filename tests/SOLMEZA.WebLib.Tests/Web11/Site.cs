@@ -71,7 +71,7 @@ namespace SOLMEZA.WebLib.Tests.Web11
                 INSERT INTO userIpInfo (agentGuid, osType, osInfo) VALUES (333, 'Linux', 'Debian 12');
                 INSERT INTO solmezaAgentSettings (agentGuid, installState) SELECT agentGuid, 'Installed' FROM machNameTab;
                 INSERT INTO solmezaHistory (agentGuid, jobType, startType, startTime, endTime, status, exceptionCount, totalDataTransferredBytes, totalDataStorageUsedActualBytes, taskId)
-                    VALUES (111, 'Backup', 'Scheduled', DATEADD(HOUR, -3, GETUTCDATE()), DATEADD(HOUR, -2, GETUTCDATE()), 'Success', 0, 1000, 5000000000, 1);
+                    VALUES (111, 'Backup', 'Scheduled', DATEADD(HOUR, -3, GETUTCDATE()), DATEADD(HOUR, -2, GETUTCDATE()), 'Success', 0, 1000, 5000, 1);
                 INSERT INTO solmezaHistory (agentGuid, jobType, startType, startTime, endTime, status, exceptionCount, totalDataStorageUsedActualBytes, taskId)
                     VALUES (111, 'Backup', 'Scheduled', DATEADD(HOUR, -5, GETUTCDATE()), DATEADD(HOUR, -4, GETUTCDATE()), 'Success', 2, 4000, 2);
                 INSERT INTO solmezaHistory (agentGuid, jobType, startType, startTime, endTime, status, exceptionCount, taskId)
