@@ -57,7 +57,7 @@ public sealed class SqlError : Exception
 /// <summary>A procedure or function defined by CREATE PROCEDURE / CREATE FUNCTION.</summary>
 public sealed class Routine
 {
-    public List<(string Name, string Type, List<Tok> Default, bool Output)> Params = new();
+    public List<(string Name, string Type)> Params = new();
     public List<Tok> Body;      // procedure: statements; function: the RETURN expression (scalar) or query (table)
 }
 
@@ -86,12 +86,10 @@ public static class Engine
         c.Open();
         Exec(c, "PRAGMA busy_timeout=60000; PRAGMA synchronous=OFF");
         Register(c);
-        Exec(c, @"CREATE TEMP VIEW sysobjects AS SELECT lower(name) AS id, name COLLATE NOCASE AS name,
-                    CASE type WHEN 'table' THEN 'U' WHEN 'view' THEN 'V' ELSE 'X' END AS xtype,
-                    CASE type WHEN 'table' THEN 'U' WHEN 'view' THEN 'V' ELSE 'X' END AS type
+        Exec(c, @"CREATE TEMP VIEW sysobjects AS SELECT lower(name) AS id, name COLLATE NOCASE AS name
                   FROM (SELECT name, type FROM main.sqlite_master UNION ALL SELECT name, type FROM temp.sqlite_master WHERE name NOT IN ('sysobjects','syscolumns'))
                   WHERE type IN ('table','view') AND name NOT LIKE 'sqlite%';
-                  CREATE TEMP VIEW syscolumns AS SELECT lower(m.name) AS id, p.name COLLATE NOCASE AS name, p.cid + 1 AS colid
+                  CREATE TEMP VIEW syscolumns AS SELECT lower(m.name) AS id, p.name COLLATE NOCASE AS name
                   FROM main.sqlite_master m JOIN pragma_table_info(m.name) p WHERE m.type IN ('table','view')");
         return c;
     }
@@ -113,58 +111,23 @@ public static class Engine
         {
             var t = Values.ParseDate(d);
             if (t == null || n == null) return null;
-            double x = Convert.ToDouble(n, CultureInfo.InvariantCulture);
-            long k = (long)x;
-            DateTime r = Part(part) switch
-            {
-                "year" => t.Value.AddYears((int)k), "quarter" => t.Value.AddMonths(3 * (int)k), "month" => t.Value.AddMonths((int)k),
-                "week" => t.Value.AddDays(7 * k), "hour" => t.Value.AddHours(k), "minute" => t.Value.AddMinutes(k),
-                "second" => t.Value.AddSeconds(k), "millisecond" => t.Value.AddMilliseconds(k), _ => t.Value.AddDays(k),
-            };
-            return Values.FormatDate(r);
+            return Values.FormatDate(t.Value.AddTicks((long)Convert.ToDouble(n, CultureInfo.InvariantCulture) * Unit(part)));
         });
+        // the number of unit boundaries crossed from a to b
         c.CreateFunction("datediff", (string part, object a, object b) =>
         {
             var x = Values.ParseDate(a);
             var y = Values.ParseDate(b);
             if (x == null || y == null) return (long?)null;
-            DateTime p = x.Value, q = y.Value;
-            return Part(part) switch
-            {
-                "year" => q.Year - p.Year,
-                "quarter" => (q.Year - p.Year) * 4 + (q.Month - 1) / 3 - (p.Month - 1) / 3,
-                "month" => (q.Year - p.Year) * 12 + q.Month - p.Month,
-                "week" => (long)Math.Floor((q.Date.AddDays(-(int)q.DayOfWeek) - p.Date.AddDays(-(int)p.DayOfWeek)).TotalDays / 7),
-                "hour" => (long)(Trunc(q, TimeSpan.TicksPerHour) - Trunc(p, TimeSpan.TicksPerHour)) / TimeSpan.TicksPerHour,
-                "minute" => (long)(Trunc(q, TimeSpan.TicksPerMinute) - Trunc(p, TimeSpan.TicksPerMinute)) / TimeSpan.TicksPerMinute,
-                "second" => (long)(Trunc(q, TimeSpan.TicksPerSecond) - Trunc(p, TimeSpan.TicksPerSecond)) / TimeSpan.TicksPerSecond,
-                "millisecond" => (long)(q - p).TotalMilliseconds,
-                _ => (long)(q.Date - p.Date).TotalDays,
-            };
-        });
-        c.CreateFunction("datepart", (string part, object d) =>
-        {
-            var t = Values.ParseDate(d);
-            if (t == null) return (long?)null;
-            var v = t.Value;
-            return Part(part) switch
-            {
-                "year" => v.Year, "quarter" => (v.Month - 1) / 3 + 1, "month" => v.Month, "hour" => v.Hour, "minute" => v.Minute,
-                "second" => v.Second, "millisecond" => v.Millisecond, "weekday" => (long)v.DayOfWeek + 1, "dayofyear" => v.DayOfYear, _ => v.Day,
-            };
+            long u = Unit(part);
+            return y.Value.Ticks / u - x.Value.Ticks / u;
         });
         c.CreateFunction("convert", (string type, object v) => Values.Coerce(type, v));
         c.CreateFunction("convert", (string type, object v, object style) => Values.Coerce(type, v, style));
         c.CreateFunction("object_id", (string n) => n == null ? null : ObjectType(c, Names.Normalize(n)) == null ? null : Names.Normalize(n).ToLowerInvariant());
         c.CreateFunction("objectproperty", (string id, string p) =>
-            id == null ? (long?)null : (ObjectType(c, id), p.ToLowerInvariant()) switch { ("table", "isusertable") or ("view", "isview") => 1L, _ => 0L });
+            id == null ? (long?)null : ObjectType(c, id) == "table" && p.Equals("IsUserTable", StringComparison.OrdinalIgnoreCase) ? 1L : 0L);
         c.CreateFunction("len", (string s) => s == null ? (long?)null : s.TrimEnd(' ').Length);
-        c.CreateFunction("left_", (string s, long n) => s == null ? null : s.Substring(0, (int)Math.Min(n, s.Length)));
-        c.CreateFunction("right_", (string s, long n) => s == null ? null : s.Substring(s.Length - (int)Math.Min(n, s.Length)));
-        c.CreateFunction("charindex", (string a, string b) => a == null || b == null ? (long?)null : b.IndexOf(a, StringComparison.OrdinalIgnoreCase) + 1);
-        c.CreateFunction("charindex", (string a, string b, long s) => a == null || b == null ? (long?)null : b.IndexOf(a, (int)Math.Max(0, Math.Min(b.Length, s - 1)), StringComparison.OrdinalIgnoreCase) + 1);
-        c.CreateFunction("concat", (object[] a) => string.Concat(a.Select(x => x == null || x is DBNull ? "" : Values.Coerce("nvarchar", x))));
-        c.CreateFunction("isnumeric", (object v) => v is long || v is double || double.TryParse(Convert.ToString(v, CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out _) ? 1L : 0L);
         c.CreateCollation("GUIDCMP", (a, b) => Values.CompareGuids(a, b));
     }
 
@@ -176,25 +139,13 @@ public static class Engine
         return cmd.ExecuteScalar() as string;
     }
 
-    static string Part(string p)
+    /// <summary>A DATEADD/DATEDIFF datepart (the ones the project's statements use) in ticks.</summary>
+    static long Unit(string p) => p.ToLowerInvariant() switch
     {
-        switch (p.ToLowerInvariant())
-        {
-            case "yy": case "yyyy": case "year": return "year";
-            case "qq": case "q": case "quarter": return "quarter";
-            case "mm": case "m": case "month": return "month";
-            case "wk": case "ww": case "week": return "week";
-            case "hh": case "hour": return "hour";
-            case "mi": case "n": case "minute": return "minute";
-            case "ss": case "s": case "second": return "second";
-            case "ms": case "millisecond": return "millisecond";
-            case "dw": case "w": case "weekday": return "weekday";
-            case "dy": case "y": case "dayofyear": return "dayofyear";
-            default: return "day";
-        }
-    }
-
-    static long Trunc(DateTime d, long unit) => d.Ticks / unit * unit;
+        "day" => TimeSpan.TicksPerDay, "hour" => TimeSpan.TicksPerHour, "minute" => TimeSpan.TicksPerMinute,
+        "second" => TimeSpan.TicksPerSecond, "ms" => TimeSpan.TicksPerMillisecond,
+        _ => throw new SqlError(155, $"'{p}' is not a recognized datepart option.", 15),
+    };
 
     /// <summary>Runs a T-SQL file, batch by batch (split at GO lines); tables that already exist are kept.</summary>
     public static void LoadSchema(string path)
@@ -264,16 +215,16 @@ public static class Values
             case "smallint": return SqlT.SmallInt;
             case "tinyint": return SqlT.TinyInt;
             case "bit": return SqlT.Bit;
-            case "float": case "real": case "double": return SqlT.Float;
-            case "money": case "smallmoney": scale = 4; return SqlT.Decimal;
+            case "float": return SqlT.Float;
+            case "money": scale = 4; return SqlT.Decimal;
             case "decimal": case "numeric":
                 var a = args.Split(',');
                 scale = a.Length > 1 && int.TryParse(a[1], out int s) ? s : args.Length > 0 ? 0 : -1;
                 return SqlT.Decimal;
-            case "datetime": case "smalldatetime": case "datetime2": case "date": case "datetimeoffset": return SqlT.DateTime;
+            case "datetime": case "datetime2": case "date": return SqlT.DateTime;
             case "uniqueidentifier": return SqlT.Guid;
-            case "varbinary": case "binary": case "image": case "rowversion": case "timestamp": return SqlT.Binary;
-            case "integer": case "blob": return null; // SQLite's own names: typed from the values
+            case "varbinary": case "image": return SqlT.Binary;
+            case "integer": return null; // SQLite's own name (an IDENTITY column): typed from the values
             default: return SqlT.String;
         }
     }
@@ -355,12 +306,7 @@ public static class Values
 
     static DateTime? ParseDateOrNull(object v) { try { return v is string s && s.Length >= 8 && char.IsDigit(s[0]) && s.Contains('-') ? ParseDate(v) : null; } catch { return null; } }
 
-    static string FormatStyle(DateTime d, int style) => style switch
-    {
-        101 => d.ToString("MM/dd/yyyy", Inv), 103 => d.ToString("dd/MM/yyyy", Inv), 108 => d.ToString("HH:mm:ss", Inv),
-        112 => d.ToString("yyyyMMdd", Inv), 120 => d.ToString("yyyy-MM-dd HH:mm:ss", Inv), 126 => d.ToString("yyyy-MM-ddTHH:mm:ss.fff", Inv),
-        _ => FormatDate(d),
-    };
+    static string FormatStyle(DateTime d, int style) => style == 120 ? d.ToString("yyyy-MM-dd HH:mm:ss", Inv) : FormatDate(d);
 
     /// <summary>uniqueidentifier order as SQL Server sorts it (last group first), case-insensitive.</summary>
     public static int CompareGuids(string a, string b)

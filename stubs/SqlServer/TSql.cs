@@ -1,13 +1,13 @@
 // Stands in for SQL Server (the VSA database): the T-SQL side of the stand-in. Splits a batch into statements,
-// runs the control flow itself (DECLARE, SET, SELECT @v =, IF/ELSE, BEGIN/END, EXEC, RETURN, transactions) and
-// translates each statement to SQLite. Only the T-SQL forms the project's statements use are translated; a new
-// form goes into Translate (token passes) or into Rewrites (a function call → SQLite text).
+// runs the control flow itself (DECLARE, SET @v =, SELECT @v =, IF/ELSE, BEGIN/END, EXEC, RETURN), keeps the
+// client's transactions and translates each statement to SQLite. Only the T-SQL forms the project's statements
+// use are translated; a new form goes into Translate (token passes) or into Rewrites (a function call → SQLite text).
 using System.Text;
 using Microsoft.Data.Sqlite;
 
 namespace SqlServerStandIn;
 
-/// <summary>A token: w word, q quoted name, s string, n number, v @variable, x hex, p punctuation, r raw SQLite text.</summary>
+/// <summary>A token: w word, q quoted name, s string, n number, v @variable, p punctuation, r raw SQLite text.</summary>
 public sealed class Tok
 {
     public readonly char K;
@@ -42,12 +42,6 @@ public sealed class Tok
                 while (j < n && (char.IsLetterOrDigit(s[j]) || "_@#$".IndexOf(s[j]) >= 0)) j++;
                 l.Add(new Tok('v', s.Substring(i, j - i).ToLowerInvariant()));
             }
-            else if (c == '0' && j < n && (s[j] == 'x' || s[j] == 'X'))
-            {
-                j++;
-                while (j < n && Uri.IsHexDigit(s[j])) j++;
-                l.Add(new Tok('x', s.Substring(i + 2, j - i - 2)));
-            }
             else if (char.IsDigit(c) || c == '.' && j < n && char.IsDigit(s[j]))
             {
                 while (j < n && (char.IsDigit(s[j]) || s[j] == '.' || (s[j] == 'e' || s[j] == 'E') && j + 1 < n && (char.IsDigit(s[j + 1]) || s[j + 1] == '-' || s[j + 1] == '+') || (s[j] == '-' || s[j] == '+') && (s[j - 1] == 'e' || s[j - 1] == 'E'))) j++;
@@ -55,15 +49,15 @@ public sealed class Tok
                 // a whole number past 64 bits (a 26-digit agent GUID) is kept exact as the parameters are: as text
                 l.Add(num.Length > 18 && num.All(char.IsDigit) ? new Tok('s', num) : new Tok('n', num));
             }
-            else if (char.IsLetter(c) || c == '_' || c == '#')
+            else if (char.IsLetter(c) || c == '_')
             {
                 while (j < n && (char.IsLetterOrDigit(s[j]) || "_@#$".IndexOf(s[j]) >= 0)) j++;
-                l.Add(new Tok(c == '#' ? 'q' : 'w', s.Substring(i, j - i)));
+                l.Add(new Tok('w', s.Substring(i, j - i)));
             }
             else
             {
                 string two = j < n ? s.Substring(i, 2) : "";
-                if (two is "<>" or "!=" or "<=" or ">=" or "!<" or "!>" or "||" or "+=" or "-=" or "*=" or "/=") j++;
+                if (two is "<>" or "!=" or "<=" or ">=") j++;
                 l.Add(new Tok('p', s.Substring(i, j - i)));
             }
             i = j;
@@ -92,9 +86,6 @@ public sealed class Tok
 /// <summary>Object names: database and dbo parts dropped, the Hermes schema kept in the name ("Hermes.Event").</summary>
 public static class Names
 {
-    static readonly HashSet<string> Databases = new(StringComparer.OrdinalIgnoreCase) { "tempdb", "ksubscribers", "master" };
-    static readonly HashSet<string> Schemas = new(StringComparer.OrdinalIgnoreCase) { "Hermes" };
-
     public static string Normalize(string name)
     {
         var parts = Tok.Lex(name).Where(t => !t.P(".")).Select(t => t.T).ToList();
@@ -102,13 +93,13 @@ public static class Names
         return string.Join(".", r);
     }
 
-    /// <summary>Parts of a dotted name (empty for ".."), resolved.</summary>
+    /// <summary>Parts of a dotted name, resolved.</summary>
     public static List<string> Resolve(List<string> parts)
     {
         var p = new List<string>(parts);
-        if (p.Count >= 3 && Databases.Contains(p[0])) p.RemoveAt(0);
-        if (p.Count >= 2 && (p[0].Equals("dbo", StringComparison.OrdinalIgnoreCase) || p[0] == "")) p.RemoveAt(0);
-        if (p.Count >= 2 && Schemas.Contains(p[0])) { p[1] = "Hermes." + p[1]; p.RemoveAt(0); }
+        if (p.Count >= 3 && p[0].Equals("tempdb", StringComparison.OrdinalIgnoreCase)) p.RemoveAt(0);
+        if (p.Count >= 2 && p[0].Equals("dbo", StringComparison.OrdinalIgnoreCase)) p.RemoveAt(0);
+        if (p.Count >= 2 && p[0].Equals("Hermes", StringComparison.OrdinalIgnoreCase)) { p[1] = "Hermes." + p[1]; p.RemoveAt(0); }
         return p;
     }
 }
@@ -122,13 +113,11 @@ public sealed class Session : IDisposable
     sealed record Sql(List<Tok> T) : Node;
     sealed record Block(List<Node> Body) : Node;
     sealed record If(List<Tok> Cond, Node Then, Node Else) : Node;
-    sealed record Declare(List<(string Name, string Type, List<Tok> Init)> Vars) : Node;
-    sealed record Assign(List<(string Var, List<Tok> Expr)> Items, List<Tok> Rest, List<Tok> Top = null) : Node;
-    sealed record Exec(string Ret, string Proc, List<(string Name, List<Tok> Expr, bool Out)> Args, List<Tok> Dynamic) : Node;
+    sealed record Declare(List<(string Name, string Type)> Vars) : Node;
+    sealed record Assign(List<(string Var, List<Tok> Expr)> Items, List<Tok> Rest) : Node;
+    sealed record Exec(string Ret, string Proc, List<(string Name, List<Tok> Expr)> Args, List<Tok> Dynamic) : Node;
     sealed record Return(List<Tok> Expr) : Node;
-    sealed record TranNode(string What) : Node;
     sealed record Define(List<Tok> T) : Node;
-    sealed record Nop : Node;
 
     public bool Loading;
     readonly SqliteConnection db;
@@ -183,8 +172,7 @@ public sealed class Session : IDisposable
 
     static readonly HashSet<string> Starters = new(StringComparer.OrdinalIgnoreCase)
     {
-        "SELECT", "INSERT", "UPDATE", "DELETE", "DECLARE", "SET", "IF", "ELSE", "BEGIN", "END", "EXEC", "EXECUTE", "CREATE", "DROP",
-        "ALTER", "RETURN", "PRINT", "TRUNCATE", "COMMIT", "ROLLBACK", "WHILE", "WITH", "GO", "USE", "RAISERROR",
+        "SELECT", "INSERT", "UPDATE", "DELETE", "DECLARE", "SET", "IF", "ELSE", "BEGIN", "END", "EXEC", "CREATE", "DROP", "ALTER", "RETURN", "WITH",
     };
 
     static List<Node> Parse(List<Tok> t)
@@ -209,12 +197,6 @@ public sealed class Session : IDisposable
                 if (k.P(";")) { i++; return null; }
                 break;
             case "BEGIN":
-                if (At(t, i + 1, "TRAN") || At(t, i + 1, "TRANSACTION"))
-                {
-                    i += 2;
-                    if (i < t.Count && t[i].Name && !Starters.Contains(t[i].T)) i++;
-                    return new TranNode("BEGIN");
-                }
                 {
                     i++;
                     var body = new List<Node>();
@@ -239,37 +221,30 @@ public sealed class Session : IDisposable
                 }
             case "DECLARE":
                 {
-                    var list = new List<(string, string, List<Tok>)>();
+                    var list = new List<(string, string)>();
                     i++;
                     while (i < t.Count && t[i].K == 'v')
                     {
                         string name = t[i++].T;
-                        if (At(t, i, "AS")) i++;
                         int ts = i++;
                         if (i < t.Count && t[i].P("(")) i = Match(t, i) + 1;
                         string type = Join(t, ts, i).Replace(" ", "");
                         if (type.Equals("TABLE", StringComparison.OrdinalIgnoreCase)) throw new SqlError(50000, "table variables are not supported by the stand-in");
-                        List<Tok> init = null;
-                        if (i < t.Count && t[i].P("=")) { int e = Scan(t, i + 1, true); init = t.GetRange(i + 1, e - i - 1); i = e; }
-                        list.Add((name, type, init));
+                        list.Add((name, type));
                         if (i < t.Count && t[i].P(",")) i++; else break;
                     }
                     return new Declare(list);
                 }
             case "SET":
-                if (i + 2 < t.Count && t[i + 1].K == 'v' && t[i + 2].K == 'p' && t[i + 2].T.EndsWith("="))
+                if (i + 2 < t.Count && t[i + 1].K == 'v' && t[i + 2].P("="))
                 {
-                    string v = t[i + 1].T, op = t[i + 2].T;
+                    string v = t[i + 1].T;
                     i = Scan(t, i + 3, false);
-                    var e = t.GetRange(s + 3, i - s - 3);
-                    if (op != "=") e = new List<Tok> { new Tok('v', v), new Tok('p', op.Substring(0, 1)), new Tok('p', "(") }.Concat(e).Append(new Tok('p', ")")).ToList();
-                    return new Assign(new List<(string, List<Tok>)> { (v, e) }, new List<Tok>());
+                    return new Assign(new List<(string, List<Tok>)> { (v, t.GetRange(s + 3, i - s - 3)) }, new List<Tok>());
                 }
-                i = Scan(t, i + 1, false);
-                return new Nop(); // SET NOCOUNT ON and other options
+                break;
             case "SELECT":
                 int a0 = i + 1;
-                if (At(t, a0, "TOP")) a0 = a0 + 1 < t.Count && t[a0 + 1].P("(") ? Match(t, a0 + 1) + 1 : a0 + 2;
                 if (a0 + 1 < t.Count && t[a0].K == 'v' && t[a0 + 1].P("="))
                 {
                     i = Stmt0(t, i);
@@ -287,10 +262,10 @@ public sealed class Session : IDisposable
                         items.Add((v, t.GetRange(p + 2, e - p - 2)));
                         if (e < i && t[e].P(",")) p = e + 1; else { rest = e; break; }
                     }
-                    return new Assign(items, t.GetRange(rest, i - rest), t.GetRange(s + 1, a0 - s - 1));
+                    return new Assign(items, t.GetRange(rest, i - rest));
                 }
                 break;
-            case "EXEC": case "EXECUTE":
+            case "EXEC":
                 {
                     i++;
                     if (i < t.Count && t[i].P("("))
@@ -305,17 +280,14 @@ public sealed class Session : IDisposable
                     int ns = i;
                     while (i < t.Count && (t[i].Name || t[i].P(".")) && !(i > ns && !t[i - 1].P(".") && !t[i].P("."))) i++;
                     string proc = string.Join(".", Names.Resolve(t.GetRange(ns, i - ns).Where(x => !x.P(".")).Select(x => x.T).ToList()));
-                    var args = new List<(string, List<Tok>, bool)>();
+                    var args = new List<(string, List<Tok>)>();
                     int end = Scan(t, i, false);
                     while (i < end)
                     {
                         string name = null;
                         if (i + 1 < end && t[i].K == 'v' && t[i + 1].P("=")) { name = t[i].T; i += 2; }
                         int e = Scan(t, i, true);
-                        var expr = t.GetRange(i, e - i);
-                        bool output = expr.Count > 1 && (expr[^1].Is("OUTPUT") || expr[^1].Is("OUT"));
-                        if (output) expr.RemoveAt(expr.Count - 1);
-                        args.Add((name, expr, output));
+                        args.Add((name, t.GetRange(i, e - i)));
                         i = e < end && t[e].P(",") ? e + 1 : e;
                     }
                     return new Exec(ret, proc, args, null);
@@ -323,30 +295,13 @@ public sealed class Session : IDisposable
             case "RETURN":
                 i = Scan(t, i + 1, false);
                 return new Return(t.GetRange(s + 1, i - s - 1));
-            case "COMMIT": case "ROLLBACK":
-                i++;
-                if (At(t, i, "TRAN") || At(t, i, "TRANSACTION") || At(t, i, "WORK")) i++;
-                if (i < t.Count && t[i].Name && !Starters.Contains(t[i].T)) i++;
-                return new TranNode(k.Up);
             case "CREATE":
-                if (At(t, i + 1, "PROCEDURE") || At(t, i + 1, "PROC") || At(t, i + 1, "FUNCTION"))
+                if (At(t, i + 1, "PROCEDURE") || At(t, i + 1, "FUNCTION"))
                 {
                     i = t.Count;
                     return new Define(t.GetRange(s, t.Count - s));
                 }
                 break;
-            case "PRINT": case "USE": case "RAISERROR":
-                if (k.Up == "RAISERROR")
-                {
-                    int e = Match(t, i + 1);
-                    var msg = t[i + 2];
-                    i = Scan(t, e + 1, false);
-                    throw new SqlError(50000, msg.T);
-                }
-                i = Scan(t, i + 1, false);
-                return new Nop();
-            case "WHILE":
-                throw new SqlError(50000, "WHILE is not supported by the stand-in");
         }
         i = Stmt0(t, i);
         var stmt = t.GetRange(s, i - s);
@@ -421,18 +376,13 @@ public sealed class Session : IDisposable
             switch (u)
             {
                 case "SELECT":
-                    if (prev.Is("UNION") || prev.Is("ALL") || prev.Is("EXCEPT") || prev.Is("INTERSECT")) continue;
+                    if (prev.Is("UNION") || prev.Is("ALL")) continue;
                     if (k == "INSERT" && !sawValues && !sawSel || view && !sawSel) { sawSel = true; continue; }
                     if (k == "WITH" && !sawMain) { sawMain = sawSel = true; k = u; continue; }
-                    return j;
-                case "INSERT": case "UPDATE": case "DELETE":
-                    if (k == "WITH" && !sawMain) { sawMain = true; k = u; continue; }
                     return j;
                 case "SET":
                     if (k == "UPDATE" && !sawSet) { sawSet = true; continue; }
                     return j;
-                case "WITH": continue;
-                case "DROP": if (k == "ALTER") continue; return j;
                 default: return j;
             }
         }
@@ -454,8 +404,7 @@ public sealed class Session : IDisposable
                 else if (f.Else != null) RunNode(f.Else);
                 break;
             case Declare d:
-                foreach (var (name, type, init) in d.Vars)
-                    vars[name] = new Var { Type = type, Value = init == null ? null : Values.Coerce(type, Scalar(init)) };
+                foreach (var (name, type) in d.Vars) vars[name] = new Var { Type = type };
                 break;
             case Assign a:
                 {
@@ -466,7 +415,7 @@ public sealed class Session : IDisposable
                         if (exprs.Count > 0) exprs.Add(new Tok('p', ","));
                         exprs.AddRange(e);
                     }
-                    var q = Query(new List<Tok> { new Tok('w', "SELECT") }.Concat(a.Top ?? new List<Tok>()).Concat(exprs).Concat(a.Rest).ToList(), false);
+                    var q = Query(new List<Tok> { new Tok('w', "SELECT") }.Concat(exprs).Concat(a.Rest).ToList(), false);
                     if (q.rows.Count > 0)
                     {
                         var last = q.rows[^1];
@@ -480,7 +429,6 @@ public sealed class Session : IDisposable
                 }
             case Exec e: RunExec(e); break;
             case Return r: throw new ReturnSignal { Value = r.Expr.Count > 0 ? Scalar(r.Expr) : 0L };
-            case TranNode t: Tran(t.What); break;
             case Define d: DefineRoutine(d.T); break;
         }
     }
@@ -541,10 +489,9 @@ public sealed class Session : IDisposable
         {
             var p = proc.Params[i];
             int at = args.FindIndex(a => a.Name == p.Name);
-            object v = at >= 0 ? args[at].Value : i < args.Count && args[i].Name == null ? args[i].Value : p.Default != null ? Scalar(p.Default) : null;
-            if (at < 0 && !(i < args.Count && args[i].Name == null) && p.Default == null)
+            if (at < 0 && !(i < args.Count && args[i].Name == null))
                 throw new SqlError(201, $"Procedure or function '{name}' expects parameter '{p.Name}', which was not supplied.");
-            scope[p.Name] = new Var { Type = p.Type, Value = Values.Coerce(p.Type, v) };
+            scope[p.Name] = new Var { Type = p.Type, Value = Values.Coerce(p.Type, args[at >= 0 ? at : i].Value) };
         }
         var saved = vars;
         vars = scope;
@@ -553,7 +500,7 @@ public sealed class Session : IDisposable
         finally { vars = saved; }
     }
 
-    /// <summary>CREATE PROCEDURE name @p type [= default] [OUTPUT], ... AS body; CREATE FUNCTION name (@p type, ...) RETURNS ... AS ...</summary>
+    /// <summary>CREATE PROCEDURE name @p type, ... AS body; CREATE FUNCTION name (@p type, ...) RETURNS ... AS ...</summary>
     void DefineRoutine(List<Tok> t)
     {
         bool func = t[1].Is("FUNCTION");
@@ -565,15 +512,9 @@ public sealed class Session : IDisposable
         while (i < t.Count && t[i].K == 'v')
         {
             string p = t[i++].T;
-            if (At(t, i, "AS")) i++;
             int ts = i++;
             if (i < t.Count && t[i].P("(")) i = Match(t, i) + 1;
-            string type = Join(t, ts, i).Replace(" ", "");
-            List<Tok> def = null;
-            if (i < t.Count && t[i].P("=")) { int e = i + 2; def = t.GetRange(i + 1, 1); i = e; }
-            bool output = At(t, i, "OUTPUT") || At(t, i, "OUT");
-            if (output) i++;
-            r.Params.Add((p, type, def, output));
+            r.Params.Add((p, Join(t, ts, i).Replace(" ", "")));
             if (i < t.Count && t[i].P(",")) i++;
         }
         if (i < t.Count && t[i].P(")")) i++;
@@ -603,42 +544,21 @@ public sealed class Session : IDisposable
     {
         var t = Translator.Prepare(raw);
         string k = t[0].Up;
-        string main = k == "WITH" ? MainVerb(t) : k;
-        if (main == "SELECT")
+        if (k is "SELECT" or "WITH")
         {
-            int into = k == "SELECT" ? TopLevel(t, 1, "INTO") : -1;
-            if (into > 0) { SelectInto(t, into); return; }
             var q = Query(t, true);
             sink?.Rows(q.cols, q.rows);
             rowCount = q.rows.Count;
             return;
         }
-        if (main is "INSERT" or "UPDATE" or "DELETE")
+        if (k is "INSERT" or "UPDATE" or "DELETE")
         {
             long n = Run(Translator.Statement(t, vars.ContainsKey, out var used), used);
             rowCount = n;
-            sink?.Count(main == "INSERT" ? 0xC3 : main == "DELETE" ? 0xC4 : 0xC5, n);
-            return;
-        }
-        if (k == "TRUNCATE") { Run("DELETE FROM " + Translator.Emit(t.GetRange(2, t.Count - 2), _ => true, new())); return; }
-        if (k == "DROP" && (At(t, 1, "PROCEDURE") || At(t, 1, "PROC") || At(t, 1, "FUNCTION")))
-        {
-            (At(t, 1, "FUNCTION") ? Engine.Funcs : Engine.Procs).TryRemove(t[2].T, out _);
+            sink?.Count(k == "INSERT" ? 0xC3 : k == "DELETE" ? 0xC4 : 0xC5, n);
             return;
         }
         foreach (string ddl in Translator.Ddl(t, Loading)) Run(ddl);
-    }
-
-    static string MainVerb(List<Tok> t)
-    {
-        int d = 0;
-        for (int i = 1; i < t.Count; i++)
-        {
-            if (t[i].P("(")) d++;
-            else if (t[i].P(")")) d--;
-            else if (d == 0 && (t[i].Is("SELECT") || t[i].Is("INSERT") || t[i].Is("UPDATE") || t[i].Is("DELETE"))) return t[i].Up;
-        }
-        return "SELECT";
     }
 
     public static int TopLevel(List<Tok> t, int from, string word)
@@ -670,26 +590,6 @@ public sealed class Session : IDisposable
                 cmd.Parameters.AddWithValue(v, x.Value ?? DBNull.Value);
             }
         return cmd;
-    }
-
-    void SelectInto(List<Tok> t, int into)
-    {
-        int e = into + 2;
-        while (e < t.Count && (t[e].P(".") || t[e - 1].P("."))) e++;
-        string table = Translator.Emit(t.GetRange(into + 1, e - into - 1), _ => true, new());
-        var sel = t.GetRange(0, into).Concat(t.GetRange(e, t.Count - e)).ToList();
-        var q = Query(sel, true);
-        var cols = q.cols.Select((c, i) => $"\"{(string.IsNullOrEmpty(c.Name) ? "col" + i : c.Name)}\" {Translator.ColumnType(c)}");
-        Run($"CREATE {(table.StartsWith("\"#") ? "TEMP " : "")}TABLE {table} ({string.Join(", ", cols)})");
-        foreach (var row in q.rows)
-        {
-            using var cmd = db.CreateCommand();
-            cmd.CommandText = $"INSERT INTO {table} VALUES ({string.Join(", ", row.Select((_, i) => "@c" + i))})";
-            for (int i = 0; i < row.Length; i++) cmd.Parameters.AddWithValue("@c" + i, row[i] ?? DBNull.Value);
-            cmd.ExecuteNonQuery();
-        }
-        rowCount = q.rows.Count;
-        sink?.Count(0xC3, q.rows.Count);
     }
 
     /// <summary>Runs a query; columns are typed from the T-SQL (CAST, COUNT, variables...), the SQLite declared types, or the values.</summary>

@@ -1,6 +1,6 @@
 // Stands in for SQL Server (the VSA database): T-SQL statement → SQLite text. Token passes for the statement
-// forms (names, table hints, TOP, INSERT without INTO / with a parenthesised SELECT, UPDATE .. FROM, CREATE TABLE
-// types, IDENTITY, ALTER TABLE ADD) and a table of function rewrites (ISNULL, DATEADD, CONVERT, OBJECT_ID ...).
+// forms (names, TOP, INSERT without INTO / with a parenthesised SELECT, UPDATE .. FROM, CREATE TABLE types,
+// IDENTITY, ALTER TABLE ADD) and a table of function rewrites (ISNULL, DATEADD, CONVERT, SCOPE_IDENTITY).
 // To add a form: a new pass in Prepare, or an entry in Rewrites.
 using System.Text;
 
@@ -16,53 +16,30 @@ public static class Translator
         ["ISNULL"] = a => $"ifnull({a[0]}, {a[1]})",
         ["DATEADD"] = a => $"dateadd({Q(a[0])}, {a[1]}, {a[2]})",
         ["DATEDIFF"] = a => $"datediff({Q(a[0])}, {a[1]}, {a[2]})",
-        ["DATEPART"] = a => $"datepart({Q(a[0])}, {a[1]})",
-        ["YEAR"] = a => $"datepart('year', {a[0]})",
-        ["MONTH"] = a => $"datepart('month', {a[0]})",
-        ["DAY"] = a => $"datepart('day', {a[0]})",
         ["CONVERT"] = a => a.Length > 2 ? $"convert({Q(a[0])}, {a[1]}, {a[2]})" : $"convert({Q(a[0])}, {a[1]})",
-        ["LEFT"] = a => $"left_({a[0]}, {a[1]})",
-        ["RIGHT"] = a => $"right_({a[0]}, {a[1]})",
-        ["SUBSTRING"] = a => $"substr({a[0]}, {a[1]}, {a[2]})",
         ["SCOPE_IDENTITY"] = _ => "last_insert_rowid()",
-        ["COUNT_BIG"] = a => $"count({a[0]})",
-        ["SYSDATETIME"] = _ => "getdate()",
-        ["SYSUTCDATETIME"] = _ => "getutcdate()",
-        ["DB_NAME"] = _ => "'ksubscribers'",
-        ["SUSER_SNAME"] = _ => "'sa'",
-        ["USER_NAME"] = _ => "'dbo'",
     };
 
-    static readonly HashSet<string> Hints = new(StringComparer.OrdinalIgnoreCase)
-    { "NOLOCK", "READUNCOMMITTED", "ROWLOCK", "UPDLOCK", "HOLDLOCK", "READPAST", "TABLOCK", "TABLOCKX", "NOWAIT", "XLOCK", "PAGLOCK", "INDEX" };
-
     static readonly HashSet<string> Clause = new(StringComparer.OrdinalIgnoreCase)
-    { "FROM", "INTO", "WHERE", "GROUP", "HAVING", "ORDER", "UNION", "EXCEPT", "INTERSECT", "LIMIT", "JOIN", "INNER", "LEFT", "RIGHT",
-      "CROSS", "FULL", "OUTER", "ON", "AS", "END", "NULL", "SET", "VALUES", "SELECT", "AND", "OR", "NOT" };
+    { "FROM", "INTO", "WHERE", "GROUP", "HAVING", "ORDER", "UNION", "LIMIT", "JOIN", "INNER", "LEFT", "CROSS", "OUTER", "ON", "AS",
+      "END", "NULL", "SET", "VALUES", "SELECT", "AND", "OR", "NOT" };
 
     // ================= statement passes =================
 
-    public static List<Tok> Prepare(List<Tok> t) => UpdateFrom(InsertFix(Top(NamesAndHints(t))));
+    public static List<Tok> Prepare(List<Tok> t) => UpdateFrom(InsertFix(Top(DottedNames(t))));
 
-    static List<Tok> NamesAndHints(List<Tok> t)
+    static List<Tok> DottedNames(List<Tok> t)
     {
         var r = new List<Tok>();
         for (int i = 0; i < t.Count; i++)
         {
             var x = t[i];
-            if (x.Is("WITH") && i + 2 < t.Count && t[i + 1].P("(") && t[i + 2].K == 'w' && Hints.Contains(t[i + 2].T)) { i = Session.Match(t, i + 1); continue; }
-            if (x.P("(") && i + 2 < t.Count && t[i + 1].K == 'w' && Hints.Contains(t[i + 1].T) && t[i + 2].P(")") && r.Count > 0 && r[^1].Name) { i += 2; continue; }
             if (!x.Name || i + 1 >= t.Count || !t[i + 1].P(".")) { r.Add(x); continue; }
             var parts = new List<Tok> { x };
             int j = i + 1;
-            while (j + 1 < t.Count && t[j].P("."))
-            {
-                if (t[j + 1].Name || t[j + 1].P("*")) { parts.Add(t[j + 1]); j += 2; }
-                else if (t[j + 1].P(".")) { parts.Add(new Tok('w', "")); j += 1; }
-                else break;
-            }
-            if (parts.Count >= 3 && parts[0].Name && new[] { "tempdb", "ksubscribers", "master" }.Any(d => parts[0].T.Equals(d, StringComparison.OrdinalIgnoreCase))) parts.RemoveAt(0);
-            if (parts.Count >= 2 && (parts[0].T.Equals("dbo", StringComparison.OrdinalIgnoreCase) || parts[0].T == "")) parts.RemoveAt(0);
+            while (j + 1 < t.Count && t[j].P(".") && (t[j + 1].Name || t[j + 1].P("*"))) { parts.Add(t[j + 1]); j += 2; }
+            if (parts.Count >= 3 && parts[0].T.Equals("tempdb", StringComparison.OrdinalIgnoreCase)) parts.RemoveAt(0);
+            if (parts.Count >= 2 && parts[0].T.Equals("dbo", StringComparison.OrdinalIgnoreCase)) parts.RemoveAt(0);
             if (parts.Count >= 2 && parts[0].T.Equals("Hermes", StringComparison.OrdinalIgnoreCase)) { parts[1] = new Tok('q', "Hermes." + parts[1].T); parts.RemoveAt(0); }
             for (int k = 0; k < parts.Count; k++)
             {
@@ -74,7 +51,7 @@ public static class Translator
         return r;
     }
 
-    /// <summary>SELECT [DISTINCT] TOP n / TOP (n) → LIMIT n at the end of that SELECT (statement or sub-query).</summary>
+    /// <summary>SELECT TOP n / TOP (n) → LIMIT n at the end of that SELECT (statement or sub-query).</summary>
     static List<Tok> Top(List<Tok> t)
     {
         var r = new List<Tok>();
@@ -97,13 +74,11 @@ public static class Translator
             var x = t[i];
             if (x.P("(")) d++;
             else if (x.P(")")) { Flush(d); d--; }
-            else if (x.Is("TOP") && r.Count > 0 && (r[^1].Is("SELECT") || r[^1].Is("DISTINCT") || r[^1].Is("ALL")) && i + 1 < t.Count)
+            else if (x.Is("TOP") && r.Count > 0 && r[^1].Is("SELECT") && i + 1 < t.Count)
             {
                 List<Tok> lim;
                 if (t[i + 1].P("(")) { int c = Session.Match(t, i + 1); lim = t.GetRange(i + 2, c - i - 2); i = c; }
                 else { lim = new List<Tok> { t[i + 1] }; i++; }
-                if (i + 1 < t.Count && t[i + 1].Is("PERCENT")) i++;
-                if (i + 2 < t.Count && t[i + 1].Is("WITH") && t[i + 2].Is("TIES")) i += 2;
                 pend.Add((d, lim));
                 continue;
             }
@@ -120,7 +95,7 @@ public static class Translator
         t = new List<Tok>(t);
         if (t.Count > 1 && !t[1].Is("INTO")) t.Insert(1, new Tok('w', "INTO"));
         int p = 3;
-        if (p < t.Count && t[p].P("(") && !(p + 1 < t.Count && (t[p + 1].Is("SELECT") || t[p + 1].Is("WITH")))) p = Session.Match(t, p) + 1;
+        if (p < t.Count && t[p].P("(") && !(p + 1 < t.Count && t[p + 1].Is("SELECT"))) p = Session.Match(t, p) + 1;
         if (p < t.Count && t[p].P("(") && p + 1 < t.Count && t[p + 1].Is("SELECT"))
         {
             int c = Session.Match(t, p);
@@ -129,51 +104,19 @@ public static class Translator
         return t;
     }
 
-    /// <summary>UPDATE x SET .. FROM t a JOIN b ON cond [WHERE w] (x = t or a) → UPDATE t AS a SET .. FROM b WHERE cond AND w.</summary>
+    /// <summary>UPDATE t SET .. FROM t a JOIN b ON cond [WHERE w] → UPDATE t AS a SET .. FROM b WHERE (cond) AND (w).</summary>
     static List<Tok> UpdateFrom(List<Tok> t)
     {
         if (!t[0].Is("UPDATE") || t.Count < 4) return t;
         int set = Session.TopLevel(t, 1, "SET"), from = set < 0 ? -1 : Session.TopLevel(t, set, "FROM");
-        if (from < 0) return t;
-        int where = Session.TopLevel(t, from, "WHERE"), end = where < 0 ? t.Count : where;
-        var target = t[1];
-        int p = from + 1;
-        var table = t[p++];
-        Tok alias = null;
-        if (p < end && t[p].Is("AS")) p++;
-        if (p < end && t[p].Name && !Clause.Contains(t[p].T)) alias = t[p++];
-        bool same(Tok a, Tok b) => a != null && a.T.Equals(b.T, StringComparison.OrdinalIgnoreCase);
-        if (!same(target, table) && !same(alias, target)) return t;
-        alias ??= table;
-        var rest = t.GetRange(p, end - p);
-        var cond = new List<Tok>();
-        if (rest.Count > 0 && rest[0].P(",")) rest.RemoveAt(0);
-        else if (rest.Count > 0)
-        {
-            int k = 0;
-            while (k < rest.Count && (rest[k].Is("INNER") || rest[k].Is("JOIN"))) k++;
-            int on = Session.TopLevel(rest, k, "ON");
-            if (on < 0) return t;
-            int ce = on + 1, d = 0;
-            for (; ce < rest.Count; ce++)
-            {
-                if (rest[ce].P("(")) d++;
-                else if (rest[ce].P(")")) d--;
-                else if (d == 0 && (rest[ce].Is("JOIN") || rest[ce].Is("INNER") || rest[ce].Is("LEFT") || rest[ce].Is("CROSS") || rest[ce].Is("RIGHT"))) break;
-            }
-            cond = rest.GetRange(on + 1, ce - on - 1);
-            rest = rest.GetRange(k, on - k).Concat(rest.GetRange(ce, rest.Count - ce)).ToList();
-        }
-        var r = new List<Tok> { t[0], table, new Tok('w', "AS"), alias, new Tok('w', "SET") };
-        for (int i = set + 1; i < from; i++)
-        {
-            // a.col = .. → col = ..
-            if ((t[i - 1].Is("SET") || t[i - 1].P(",")) && i + 2 < from && t[i].Name && t[i + 1].P(".") && t[i + 3].P("=")) i += 2;
-            r.Add(t[i]);
-        }
-        if (rest.Count > 0) { r.Add(new Tok('w', "FROM")); r.AddRange(rest); }
-        var conds = new List<List<Tok>>();
-        if (cond.Count > 0) conds.Add(cond);
+        if (from < 0 || from + 3 >= t.Count || !t[from + 3].Is("JOIN") || !t[1].T.Equals(t[from + 1].T, StringComparison.OrdinalIgnoreCase)) return t;
+        int on = Session.TopLevel(t, from, "ON"), where = Session.TopLevel(t, from, "WHERE"), end = where < 0 ? t.Count : where;
+        if (on < 0) return t;
+        var r = new List<Tok> { t[0], t[1], new Tok('w', "AS"), t[from + 2] };
+        r.AddRange(t.GetRange(set, from - set));
+        r.Add(new Tok('w', "FROM"));
+        r.AddRange(t.GetRange(from + 4, on - from - 4));
+        var conds = new List<List<Tok>> { t.GetRange(on + 1, end - on - 1) };
         if (where >= 0) conds.Add(t.GetRange(where + 1, t.Count - where - 1));
         for (int i = 0; i < conds.Count; i++)
         {
@@ -223,10 +166,9 @@ public static class Translator
             {
                 'q' => "\"" + x.T.Replace("\"", "\"\"") + "\"",
                 's' => "'" + x.T.Replace("'", "''") + "'",
-                'x' => "X'" + (x.T.Length % 2 == 1 ? "0" : "") + x.T + "'",
                 'v' => Variable(x.T, isVar, used),
                 'w' => x.Is("CURRENT_TIMESTAMP") ? "getdate()" : x.T,
-                'p' => x.T == "+" && (prevText || IsText(t, i + 1)) ? "||" : x.T == "!<" ? ">=" : x.T == "!>" ? "<=" : x.T,
+                'p' => x.T == "+" && (prevText || IsText(t, i + 1)) ? "||" : x.T,
                 _ => x.T,
             };
             Append(sb, prev, x, s);
@@ -237,7 +179,7 @@ public static class Translator
     }
 
     static readonly HashSet<string> TextFunctions = new(StringComparer.OrdinalIgnoreCase)
-    { "REPLACE", "LEFT", "RIGHT", "SUBSTRING", "LTRIM", "RTRIM", "UPPER", "LOWER", "CONCAT", "NEWID" };
+    { "REPLACE", "NEWID" };
 
     /// <summary>Whether the operand starting at t[i] is text (a string literal, a text function, CONVERT/CAST to a char type).</summary>
     static bool IsText(List<Tok> t, int i)
@@ -264,13 +206,7 @@ public static class Translator
 
     static string Variable(string v, Func<string, bool> isVar, HashSet<string> used)
     {
-        switch (v)
-        {
-            case "@@identity": return "last_insert_rowid()";
-            case "@@rowcount": return "changes()";
-            case "@@trancount": case "@@error": return "0";
-            case "@@version": return "'Microsoft SQL Server (stand-in)'";
-        }
+        if (v == "@@rowcount") return "changes()";
         if (!isVar(v)) throw new SqlError(137, $"Must declare the scalar variable \"{v}\".", 15);
         used.Add(v);
         return v;
@@ -306,49 +242,28 @@ public static class Translator
 
     public static IEnumerable<string> Ddl(List<Tok> t, bool loading)
     {
-        string none(string _) => null;
         Func<string, bool> any = _ => true;
         string ifNot = loading ? "IF NOT EXISTS " : "";
-        if (t[0].Is("CREATE"))
+        if (t[0].Is("CREATE") && t.Count > 1)
         {
-            int i = 1;
-            bool unique = false;
-            while (i < t.Count && (t[i].Is("UNIQUE") || t[i].Is("CLUSTERED") || t[i].Is("NONCLUSTERED"))) unique |= t[i++].Is("UNIQUE");
-            if (t[i].Is("TABLE")) { yield return CreateTable(t, ifNot); yield break; }
-            if (t[i].Is("SCHEMA")) yield break;
-            if (t[i].Is("VIEW"))
+            if (t[1].Is("TABLE")) { yield return CreateTable(t, ifNot); yield break; }
+            if (t[1].Is("SCHEMA")) yield break;
+            if (t[1].Is("VIEW"))
             {
-                int asAt = Session.TopLevel(t, i, "AS");
-                yield return $"CREATE VIEW {ifNot}{Emit(t.GetRange(i + 1, asAt - i - 1), any, new())} AS {Emit(t.GetRange(asAt + 1, t.Count - asAt - 1), any, new())}";
-                yield break;
-            }
-            if (t[i].Is("INDEX"))
-            {
-                int on = Session.TopLevel(t, i, "ON"), open = on + 2, close = Session.Match(t, open);
-                yield return $"CREATE {(unique ? "UNIQUE " : "")}INDEX {ifNot}{Emit(t.GetRange(i + 1, on - i - 1), any, new())} ON {Emit(t.GetRange(on + 1, close - on), any, new())}";
+                int asAt = Session.TopLevel(t, 1, "AS");
+                yield return $"CREATE VIEW {ifNot}{Emit(t.GetRange(2, asAt - 2), any, new())} AS {Emit(t.GetRange(asAt + 1, t.Count - asAt - 1), any, new())}";
                 yield break;
             }
         }
-        if (t[0].Is("ALTER") && t.Count > 3 && t[1].Is("TABLE"))
+        if (t[0].Is("ALTER") && t.Count > 3 && t[1].Is("TABLE") && t[3].Is("ADD"))
         {
             string table = Emit(t.GetRange(2, 1), any, new());
-            if (t[3].Is("ADD"))
-            {
-                foreach (var def in Args(t, 4, t.Count))
-                    if (!def[0].Is("CONSTRAINT") && !def[0].Is("PRIMARY") && !def[0].Is("FOREIGN"))
-                        yield return $"ALTER TABLE {table} ADD COLUMN {ColumnDef(def, false)}";
-                yield break;
-            }
-            if (t[3].Is("ALTER")) yield break; // column types are not enforced by SQLite
-        }
-        if (t[0].Is("DROP") && t.Count > 2 && (t[1].Is("TABLE") || t[1].Is("VIEW")))
-        {
-            foreach (var name in Args(t, 2, t.Count)) yield return $"DROP {t[1].T} {Emit(name, any, new())}";
+            foreach (var def in Args(t, 4, t.Count)) yield return $"ALTER TABLE {table} ADD COLUMN {ColumnDef(def)}";
             yield break;
         }
-        if (t[0].Is("DROP") && t.Count > 2 && t[1].Is("INDEX"))
+        if (t[0].Is("DROP") && t.Count > 2 && t[1].Is("TABLE"))
         {
-            yield return "DROP INDEX " + Emit(t.GetRange(t.Count > 3 && t[3].P(".") ? 4 : 2, 1), any, new());
+            foreach (var name in Args(t, 2, t.Count)) yield return $"DROP TABLE {Emit(name, any, new())}";
             yield break;
         }
         yield return Emit(t, any, new());
@@ -359,28 +274,10 @@ public static class Translator
         Func<string, bool> any = _ => true;
         int open = t.FindIndex(x => x.P("(")), close = Session.Match(t, open);
         string name = Emit(t.GetRange(2, open - 2), any, new());
-        var defs = Args(t, open + 1, close);
-        bool identity = defs.Any(d => d.Any(x => x.Is("IDENTITY")));
-        var outDefs = new List<string>();
-        foreach (var d0 in defs)
-        {
-            var d = d0[0].Is("CONSTRAINT") ? d0.Skip(2).ToList() : d0;
-            if (d[0].Is("PRIMARY") || d[0].Is("UNIQUE"))
-            {
-                int g = d.FindIndex(x => x.P("("));
-                string cols = Emit(d.GetRange(g, Session.Match(d, g) - g + 1), any, new());
-                outDefs.Add((d[0].Is("PRIMARY") && !identity ? "PRIMARY KEY " : "UNIQUE ") + cols);
-            }
-            else if (!d[0].Is("FOREIGN") && !d[0].Is("INDEX") && !d[0].Is("CHECK")) outDefs.Add(ColumnDef(d, identity));
-        }
-        bool temp = name.StartsWith("\"#");
-        return $"CREATE {(temp ? "TEMP " : "")}TABLE {ifNot}{name} ({string.Join(", ", outDefs)})";
+        return $"CREATE TABLE {ifNot}{name} ({string.Join(", ", Args(t, open + 1, close).Select(ColumnDef))})";
     }
 
-    static readonly HashSet<string> ColumnWords = new(StringComparer.OrdinalIgnoreCase)
-    { "NOT", "NULL", "PRIMARY", "UNIQUE", "CONSTRAINT", "IDENTITY", "CHECK", "REFERENCES", "COLLATE", "ROWGUIDCOL", "FOREIGN", "DEFAULT", "CLUSTERED", "NONCLUSTERED" };
-
-    static string ColumnDef(List<Tok> d, bool tableHasIdentity)
+    static string ColumnDef(List<Tok> d)
     {
         Func<string, bool> any = _ => true;
         string name = Emit(d.GetRange(0, 1), any, new());
@@ -397,25 +294,8 @@ public static class Translator
                 case "IDENTITY": identity = true; if (i < d.Count && d[i].P("(")) i = Session.Match(d, i) + 1; break;
                 case "NOT": cons.Add("NOT NULL"); i++; break;
                 case "NULL": cons.Add("NULL"); break;
-                case "PRIMARY": i++; if (!tableHasIdentity) cons.Add("PRIMARY KEY"); break;
-                case "UNIQUE": cons.Add("UNIQUE"); break;
-                case "CONSTRAINT": case "COLLATE": i++; break;
-                case "REFERENCES": case "CHECK":
-                    while (i < d.Count && !d[i].P("(") && !(d[i].K == 'w' && ColumnWords.Contains(d[i].T))) i++;
-                    if (i < d.Count && d[i].P("(")) i = Session.Match(d, i) + 1;
-                    break;
-                case "DEFAULT":
-                    {
-                        int s = i, dep = 0;
-                        for (; i < d.Count; i++)
-                        {
-                            if (d[i].P("(")) dep++;
-                            else if (d[i].P(")")) dep--;
-                            else if (dep == 0 && d[i].K == 'w' && ColumnWords.Contains(d[i].T)) break;
-                        }
-                        cons.Add("DEFAULT (" + Emit(Prepare(d.GetRange(s, i - s)), any, new()) + ")");
-                        break;
-                    }
+                case "PRIMARY": i++; cons.Add("PRIMARY KEY"); break;
+                case "DEFAULT": cons.Add("DEFAULT (" + Emit(Prepare(d.GetRange(i, d.Count - i)), any, new()) + ")"); i = d.Count; break; // the last of a column's words
             }
         }
         if (identity) return name + " INTEGER PRIMARY KEY AUTOINCREMENT";
@@ -429,26 +309,17 @@ public static class Translator
         string withArgs = a == "" ? t : $"{t}({a})";
         switch (t)
         {
-            case "decimal": case "numeric": return a == "" ? t + " text" : $"{t} text({a})";
-            case "char": case "varchar": case "nchar": case "nvarchar": case "text": case "ntext": return withArgs + " COLLATE NOCASE";
-            case "sysname": return "nvarchar(128) COLLATE NOCASE";
-            case "xml": return "ntext";
+            case "numeric": return $"{t} text({a})";
+            case "varchar": case "nchar": case "nvarchar": case "ntext": return withArgs + " COLLATE NOCASE";
             case "uniqueidentifier": return "uniqueidentifier COLLATE GUIDCMP";
             default: return withArgs;
         }
     }
 
-    public static string ColumnType(Column c) => c.Type switch
-    {
-        SqlT.Int => "int", SqlT.BigInt => "bigint", SqlT.SmallInt => "smallint", SqlT.TinyInt => "tinyint", SqlT.Bit => "bit",
-        SqlT.Float => "float", SqlT.Decimal => $"numeric text(38,{Math.Max(0, c.Scale)})", SqlT.DateTime => "datetime",
-        SqlT.Guid => "uniqueidentifier COLLATE GUIDCMP", SqlT.Binary => "varbinary", _ => "nvarchar COLLATE NOCASE",
-    };
-
     // ================= result shape =================
 
     /// <summary>The main SELECT's items: their names ("" for an unnamed expression), T-SQL type hints, and hidden
-    /// columns added to learn the declared type of a column inside ISNULL/COALESCE/MAX/MIN/SUM (SUM of a bigint is a bigint).</summary>
+    /// columns added to learn the declared type of a column inside ISNULL/COALESCE/MAX/SUM (SUM of a bigint is a bigint).</summary>
     public sealed class ResultShape
     {
         public List<Tok> Tokens;
@@ -474,17 +345,17 @@ public static class Translator
         if (t[0].Is("WITH")) sel = Session.TopLevel(t, 1, "SELECT");
         if (sel < 0) return shape;
         int p = sel + 1;
-        bool distinct = false;
-        while (p < t.Count && (t[p].Is("DISTINCT") || t[p].Is("ALL"))) distinct |= t[p++].Is("DISTINCT");
+        bool distinct = p < t.Count && t[p].Is("DISTINCT");
+        if (distinct) p++;
         int end = p, d = 0;
         for (; end < t.Count; end++)
         {
             if (t[end].P("(")) d++;
             else if (t[end].P(")")) d--;
-            else if (d == 0 && t[end].K == 'w' && (t[end].Is("FROM") || t[end].Is("INTO") || t[end].Is("WHERE") || t[end].Is("GROUP") || t[end].Is("HAVING")
-                     || t[end].Is("ORDER") || t[end].Is("UNION") || t[end].Is("EXCEPT") || t[end].Is("INTERSECT") || t[end].Is("LIMIT"))) break;
+            else if (d == 0 && t[end].K == 'w' && (t[end].Is("FROM") || t[end].Is("WHERE") || t[end].Is("GROUP") || t[end].Is("HAVING")
+                     || t[end].Is("ORDER") || t[end].Is("UNION") || t[end].Is("LIMIT"))) break;
         }
-        bool compound = Session.TopLevel(t, end, "UNION") >= 0 || Session.TopLevel(t, end, "EXCEPT") >= 0 || Session.TopLevel(t, end, "INTERSECT") >= 0;
+        bool compound = Session.TopLevel(t, end, "UNION") >= 0;
         var items = Args(t, p, end);
         var outItems = new List<List<Tok>>();
         var hidden = new List<List<Tok>>();
@@ -493,14 +364,7 @@ public static class Translator
             var it = items[k];
             List<Tok> expr = it;
             string name = "";
-            if (it.Count >= 3 && it[0].Name && it[1].P("=") && it[0].K != 'v')
-            {
-                // alias = expr
-                name = it[0].T;
-                expr = it.GetRange(2, it.Count - 2);
-                it = expr.Append(new Tok('w', "AS")).Append(new Tok('q', name)).ToList();
-            }
-            else if (it.Count >= 3 && it[^2].Is("AS")) { name = it[^1].T; expr = it.GetRange(0, it.Count - 2); }
+            if (it.Count >= 3 && it[^2].Is("AS")) { name = it[^1].T; expr = it.GetRange(0, it.Count - 2); }
             else if (it.Count >= 2 && it[^1].Name && !it[^2].P(".") && !Clause.Contains(it[^1].T) && (it[^2].P(")") || it[^2].Name || it[^2].K is 'n' or 's' or 'v'))
             { name = it[^1].T; expr = it.GetRange(0, it.Count - 1); }
             else if (IsColumn(expr)) name = null;
@@ -511,7 +375,7 @@ public static class Translator
             shape.Hints.Add(hint);
             shape.Names.Add(name);
             if (hint == null && !distinct && !compound && expr.Count > 3 && expr[0].K == 'w' && expr[1].P("(")
-                && (expr[0].Is("ISNULL") || expr[0].Is("COALESCE") || expr[0].Is("MAX") || expr[0].Is("MIN") || expr[0].Is("SUM")))
+                && (expr[0].Is("ISNULL") || expr[0].Is("COALESCE") || expr[0].Is("MAX") || expr[0].Is("SUM")))
             {
                 var first = Args(expr, 2, Session.Match(expr, 1))[0];
                 if (first.Count > 3 && first[0].Is("SUM") && first[1].P("(")) first = Args(first, 2, Session.Match(first, 1))[0]; // ISNULL(SUM(col), 0)
@@ -542,13 +406,13 @@ public static class Translator
         if (e.Count == 1)
             return e[0].K switch
             {
-                'v' => e[0].T is "@@identity" ? "numeric(38,0)" : e[0].T is "@@rowcount" ? "int" : varType(e[0].T),
+                'v' => varType(e[0].T),
                 's' => "varchar",
                 'n' => e[0].T.All(char.IsDigit) ? (long.Parse(e[0].T) <= int.MaxValue ? "int" : "bigint") : null,
                 'w' => e[0].Is("CURRENT_TIMESTAMP") ? "datetime" : null,
                 _ => null,
             };
-        if (e.Any(x => x.Is("OVER"))) return e[0].Is("COUNT") ? "int" : e[0].Is("ROW_NUMBER") || e[0].Is("RANK") || e[0].Is("DENSE_RANK") ? "bigint" : null;
+        if (e.Any(x => x.Is("OVER"))) return e[0].Is("ROW_NUMBER") ? "bigint" : null;
         if (e.Count >= 3 && e[0].P("(") && Session.Match(e, 0) == e.Count - 1) return HintOf(e.GetRange(1, e.Count - 2), varType);
         if (!(e[0].K == 'w' && e[1].P("(") && Session.Match(e, 1) == e.Count - 1)) return null;
         var args = Args(e, 2, e.Count - 1);
@@ -562,14 +426,11 @@ public static class Translator
                 }
             case "CONVERT": return string.Concat(args[0].Select(x => x.T));
             case "COUNT": return "int";
-            case "COUNT_BIG": return "bigint";
             case "SCOPE_IDENTITY": return "numeric(38,0)";
-            case "GETDATE": case "GETUTCDATE": case "DATEADD": case "SYSDATETIME": case "SYSUTCDATETIME": return "datetime";
-            case "DATEDIFF": case "LEN": case "CHARINDEX": case "DATEPART": case "YEAR": case "MONTH": case "DAY": return "int";
+            case "GETDATE": case "GETUTCDATE": case "DATEADD": return "datetime";
+            case "DATEDIFF": case "LEN": return "int";
             case "NEWID": return "uniqueidentifier";
-            case "ISNULL": case "COALESCE":
-                return HintOf(args[0], varType);
-            case "MAX": case "MIN": return HintOf(args[0], varType);
+            case "ISNULL": case "COALESCE": case "MAX": return HintOf(args[0], varType);
         }
         return null;
     }
