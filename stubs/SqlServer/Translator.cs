@@ -38,9 +38,10 @@ public static class Translator
             var parts = new List<Tok> { x };
             int j = i + 1;
             while (j + 1 < t.Count && t[j].P(".") && (t[j + 1].Name || t[j + 1].P("*"))) { parts.Add(t[j + 1]); j += 2; }
-            if (parts.Count >= 3 && parts[0].T.Equals("tempdb", StringComparison.OrdinalIgnoreCase)) parts.RemoveAt(0);
-            if (parts.Count >= 2 && parts[0].T.Equals("dbo", StringComparison.OrdinalIgnoreCase)) parts.RemoveAt(0);
-            if (parts.Count >= 2 && parts[0].T.Equals("Hermes", StringComparison.OrdinalIgnoreCase)) { parts[1] = new Tok('q', "Hermes." + parts[1].T); parts.RemoveAt(0); }
+            // the name resolved as Names does: dropped parts go, a joined "Hermes.x" becomes one quoted name
+            var names = Names.Resolve(parts.Select(p => p.T).ToList());
+            parts = parts.GetRange(parts.Count - names.Count, names.Count);
+            if (parts[0].T != names[0]) parts[0] = new Tok('q', names[0]);
             for (int k = 0; k < parts.Count; k++)
             {
                 if (k > 0) r.Add(new Tok('p', "."));

@@ -15,16 +15,14 @@ public class HermesEventTests : IClassFixture<SqlServerStandIn>
         ADODataManager.ConnectionString = db.ConnectionString;
     }
 
-    [Theory]
-    [InlineData("RecurringOnlineBackupTask", "Scheduled", "Backup", 86400, null)]
-    public void DueEndpointEventQueuesAJobForItsAgent(string task, string startType, string action, int? interval, string vars)
+    [Fact]
+    public void DueRecurringEndpointEventQueuesAScheduledBackupForItsAgent()
     {
-        string agentGuid = (410000000000000 + task.Length).ToString();
-        string data = "AgentGuid=#GETVARGUID#;StartType=" + startType + ";Action=" + action + ";AdminId=7;SessionId=4242"
-            + (vars == null ? "" : ";ScriptVariables=" + vars);
+        string agentGuid = "410000000000025";
         m_db.Execute(string.Format(@"INSERT INTO Hermes.Event (agentGuid, rowDesc, endpoint, data, nextRunTime, intervalSeconds)
-            VALUES ({0}, 'Online Backup', 'OnlineBackupConduit.OnlineBackupPlugin.{1}', '{2}', '{3:yyyy-MM-dd HH:mm:ss}', {4})",
-            agentGuid, task, data, DateTime.Now.AddMinutes(-1), interval == null ? "NULL" : interval.ToString()));
+            VALUES ({0}, 'Online Backup', 'OnlineBackupConduit.OnlineBackupPlugin.RecurringOnlineBackupTask',
+            'AgentGuid=#GETVARGUID#;StartType=Scheduled;Action=Backup;AdminId=7;SessionId=4242', '{1:yyyy-MM-dd HH:mm:ss}', 86400)",
+            agentGuid, DateTime.Now.AddMinutes(-1)));
 
         new EventRunner(new[] { typeof(ManualOnlineBackupTask).Assembly.Location }).RunDueEvents();
 
@@ -35,7 +33,7 @@ public class HermesEventTests : IClassFixture<SqlServerStandIn>
             using (var r = cmd.ExecuteReader())
             {
                 Assert.True(r.Read());
-                Assert.Equal(new object[] { action, startType, 7L, 4242L, (object)vars ?? DBNull.Value },
+                Assert.Equal(new object[] { "Backup", "Scheduled", 7L, 4242L, DBNull.Value },
                     new[] { r[0], r[1], r[2], r[3], r[4] });
                 Assert.False(r.Read());
             }

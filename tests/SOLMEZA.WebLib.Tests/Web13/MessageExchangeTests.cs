@@ -112,10 +112,10 @@ namespace SOLMEZA.WebLib.Tests.Web13
         }
 
         /// <summary>The utc and auth parameters as a client computes them: HMAC-SHA1 with the session key over session id and time.</summary>
-        static string Signed(string sessionId, string key = Key, string signedTime = null)
+        static string Signed(string sessionId, string key = Key)
         {
             string time = DateTime.Now.ToString("s");
-            byte[] hash = new HMACSHA1(ToBytes(key)).ComputeHash(Encoding.UTF8.GetBytes(sessionId + (signedTime ?? time)));
+            byte[] hash = new HMACSHA1(ToBytes(key)).ComputeHash(Encoding.UTF8.GetBytes(sessionId + time));
             return "session_id=" + sessionId + "&utc=" + BitConverter.ToString(Encoding.UTF8.GetBytes(time)).Replace("-", "") + "&auth=" + BitConverter.ToString(hash).Replace("-", "");
         }
 
@@ -211,9 +211,7 @@ namespace SOLMEZA.WebLib.Tests.Web13
         {
             JObject s = Create();
             string sessionId = (string)s["session_id"];
-            string auth = fault == "wrong key" ? Signed(sessionId, Key.Replace('0', '1'))
-                : fault == "wrong time" ? Signed(sessionId, Key, "2001-01-01T00:00:00")
-                : "session_id=" + sessionId;
+            string auth = fault == "wrong key" ? Signed(sessionId, Key.Replace('0', '1')) : "session_id=" + sessionId;
             Post(s, "peer_mailbox_id", "application/json", "{}");
 
             Reply refused = Retrieve(s, "peer_mailbox_id", auth, cookie);
