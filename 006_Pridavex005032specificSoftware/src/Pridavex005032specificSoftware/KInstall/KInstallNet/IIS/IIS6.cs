@@ -32,7 +32,9 @@ namespace KInstallNet.IIS
                 ManagementObjectSearcher searcher = new ManagementObjectSearcher(ms, wmiQuery);
                 Logger.Instance.WriteLine("Searcher object created.");
 
-                foreach (ManagementObject mObj in searcher.Get()) {
+                using (searcher)
+                using (ManagementObjectCollection results = searcher.Get())
+                foreach (ManagementObject mObj in results) {
                     PropertyDataCollection coll = mObj.Properties;
                     if(coll.Count == 0) {
                         Logger.Instance.WriteLine("AspMaxRequestEntityAllowed is greater than " + maxRequestEntityAllowed.ToString());
@@ -45,6 +47,8 @@ namespace KInstallNet.IIS
                                     && prop.Type == CimType.SInt32) {
                                 Logger.Instance.WriteLine("Found ASPMaxRequestEntityAllowed");
                                 retVal = long.Parse(prop.Value.ToString());
+                                prop.Value = Convert.ToInt32(maxRequestEntityAllowed);
+                                mObj.Put();
                                 break;
                             }
                         }
