@@ -100,6 +100,19 @@ namespace Sample.MonitorPlugin {
             Assert.True(m_trace.Count("sample 1 run") >= 2);
         }
 
+        [Fact]
+        public void TheLogGoesOnWhenItsFileIsGoneAtRollover() {
+            string log = Path.Combine(m_dir, "rollover.log");
+            var listener = new Valtania.Diagnostics.TraceFileLogListener(log, 20, 60, m_trace);
+            listener.WriteLine("first line of the log");
+            File.Delete(log); // a temp-folder cleaner takes the open log: the rollover's move fails
+            listener.WriteLine("second");
+            listener.WriteLine("third");
+            listener.Close();
+            Assert.Equal(1, m_trace.Count("Failed to close log and roll off backup file"));
+            Assert.Equal("second\nthird\n", File.ReadAllText(log));
+        }
+
         public class ConfigProbe : MarshalByRefObject {
             public string Construct() {
                 try { new OnlineBackupMonitor(); return "constructed"; } catch (Exception e) { return e.GetType().Name + ": " + e.Message; }
