@@ -290,7 +290,10 @@ namespace OnlineBackupMonitorService {
             }
 
             if (plugin.CancelEvent.WaitOne(waitTimeBetweenRunsMsecs)) {
-                m_createdEvents.Remove(plugin.CancelEvent);
+                lock (m_createdEvents) {
+                    m_createdEvents.Remove(plugin.CancelEvent);
+                }
+                plugin.CancelEvent.Close();
                 Trace.TraceInformation(String.Format("Plugin at {0} shutting down...", plugin.FilePath));
                 return false;
             }
@@ -351,7 +354,9 @@ namespace OnlineBackupMonitorService {
                 }
             }
 
-            m_createdEvents.Clear();
+            lock (m_createdEvents) {
+                m_createdEvents.Clear();
+            }
             m_pluginThreadsRunning = false;
         }
     }

@@ -9,7 +9,8 @@ namespace OnlineBackupMonitorService {
                 ServicesToRun = new ServiceBase[] { new OnlineBackupMonitor() };
 
                 ServiceBase.Run(ServicesToRun);
-            } catch {
+            } catch (System.Exception e) {
+                System.Diagnostics.EventLog.WriteEntry(OnlineBackupMonitor.c_appName, e.ToString(), System.Diagnostics.EventLogEntryType.Error);
                 return 1;
             }
 

@@ -127,6 +127,7 @@ namespace OnlineBackupMonitorService {
                 if (Domain != null) {
                     try {
                         AppDomain.Unload(this.Domain);
+                        Interface = null;
                     } catch (Exception e) {
                         Trace.TraceInformation(
                             String.Format(
