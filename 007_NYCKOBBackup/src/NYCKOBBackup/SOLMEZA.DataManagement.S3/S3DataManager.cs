@@ -17,6 +17,7 @@ namespace SOLMEZA.DataManagement.S3 {
             get { return m_s3Id; }
             set {
                 S3 = null; // force new client creation
+                AIM = null;
                 m_s3Id = value;
             }
         }
@@ -25,6 +26,7 @@ namespace SOLMEZA.DataManagement.S3 {
             get { return m_s3Secret; }
             set {
                 S3 = null; // force new client creation
+                AIM = null;
                 m_s3Secret = value;
             }
         }
@@ -139,7 +141,7 @@ namespace SOLMEZA.DataManagement.S3 {
             }
             DeleteObjectRequest request = new DeleteObjectRequest() {
                 BucketName = bucket,
-                Key = s3Path };
+                Key = path.EndsWith("/") ? s3Path + "/" : s3Path }; // a folder marker's key keeps its slash
             S3.DeleteObject(request);
         }
 
