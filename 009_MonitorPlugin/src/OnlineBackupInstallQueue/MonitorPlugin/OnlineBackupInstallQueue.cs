@@ -51,7 +51,7 @@ namespace OnlineBackupInstallQueue.MonitorPlugin
 					FROM
 						solmezaInstallQueue";
 
-				List<string> agentGuidsToRemoveFromQueue = new List<string>();
+				List<KeyValuePair<string, string>> agentGuidsToRemoveFromQueue = new List<KeyValuePair<string, string>>();
 
 				SQLClientExecute.ReaderOperation(query, (DataRow row) =>
 				{
@@ -89,13 +89,13 @@ namespace OnlineBackupInstallQueue.MonitorPlugin
 						}
 					}
 
-					agentGuidsToRemoveFromQueue.Add(agentGuid);
+					agentGuidsToRemoveFromQueue.Add(new KeyValuePair<string, string>(agentGuid, action));
 				});  // SQLClientExecute.ReaderOperation(query, (DataRow row) => ...
 
 				if (agentGuidsToRemoveFromQueue.Count > 0)
 				{
-					List<string> quotedAgentGuids = agentGuidsToRemoveFromQueue.ConvertAll(guid => "'" + (guid ?? string.Empty).Replace("'", "''") + "'");
-					SQLClientExecute.NonQueryOperation(string.Format("DELETE FROM solmezaInstallQueue WHERE agentGuid IN ({0})", string.Join(",", quotedAgentGuids.ToArray())));
+					List<string> quotedAgentGuids = agentGuidsToRemoveFromQueue.ConvertAll(entry => "(agentGuid = '" + (entry.Key ?? string.Empty).Replace("'", "''") + "' AND action = '" + (entry.Value ?? string.Empty).Replace("'", "''") + "')");
+					SQLClientExecute.NonQueryOperation(string.Format("DELETE FROM solmezaInstallQueue WHERE {0}", string.Join(" OR ", quotedAgentGuids.ToArray())));
 				}
 			}
 			catch (Exception error)
