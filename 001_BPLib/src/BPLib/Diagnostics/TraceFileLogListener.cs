@@ -167,6 +167,10 @@ namespace Valtania.Diagnostics
                 catch ( Exception e )
                 {
                     LogCatastrophicError( String.Format( "Failed to close log and roll off backup file. Error Details: {0}", e.ToString() ) );
+                    if ( m_logWriter == null )
+                    {
+                        OpenLog();
+                    }
                 }
             }
         }
