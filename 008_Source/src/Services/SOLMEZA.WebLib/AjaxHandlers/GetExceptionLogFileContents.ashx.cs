@@ -5,6 +5,7 @@ using System.Web;
 using System.Web.SessionState;
 using System.Xml;
 using Valtania.DB.SQL;
+using Pridavex.SB.VSAInterop.Agent;
 using Pridavex.SB.VSAInterop.Security;
 using Pridavex.Utility.Globalization;
 using Newtonsoft.Json;
@@ -21,7 +22,7 @@ namespace SOLMEZA.WebLib.AjaxHandlers
 			// kill the session if the user doesn't have appropriate rights.
 			AgentGuidAccess.EndCurrentResponseIfUserCannotAccess(agentGuid);
 
-			string logFilePath = context.Request["logFilePath"];
+			string logFilePath = Path.Combine(Path.Combine(new AgentPath(agentGuid).UserProfileAuditPath, "SOLMEZA"), Path.GetFileName(context.Request["logFilePath"] ?? ""));
 			long scriptId, scriptAssignmentId;
 			bool	ready = false;
 

@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Pridavex.Utility.Globalization;
 using Valtania.DB.SQL;
+using Pridavex.SB.VSAInterop.Agent;
 using Pridavex.SB.VSAInterop.Security;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -33,7 +34,7 @@ namespace SOLMEZA.WebLib.AjaxHandlers
 
             AgentGuidAccess.EndCurrentResponseIfUserCannotAccess(agentGuid);
 
-            string logFilePath = context.Request["logFilePath"];
+            string logFilePath = Path.Combine(Path.Combine(new AgentPath(agentGuid).UserProfileAuditPath, "SOLMEZA"), Path.GetFileName(context.Request["logFilePath"] ?? ""));
             #endregion
 
             #region pending QC - determine ready status
@@ -118,7 +119,7 @@ namespace SOLMEZA.WebLib.AjaxHandlers
                                 reader.Close();
                             }                         
                         }
-                        catch (Exception) { }
+                        catch (Exception) { throw; }
 
                         response["ready"] = true;
                         response["logFilePath"] = context.Request["logFilePath"];
