@@ -16,6 +16,7 @@ namespace SOLMEZA.WebLib.Tests.Web10
         [InlineData("/SOLMEZA/ASPx/Restore/StartRestore.ashx", Web10Site.Sam)]
         [InlineData("/SOLMEZA/ASPx/Restore/GetRestoreMachines.ashx", Web10Site.Sam)]
         [InlineData("/SOLMEZA/ASPx/Delete/ScheduleDelete.ashx", Web10Site.Sam)]
+        [InlineData("/SOLMEZA/ASPx/Schedule/BackupUserPortalNow.ashx", Web10Site.Sam)]
         public void AdminWithoutTheFunctionIsRefusedAndNothingIsScheduled(string url, string session)
         {
             string answer = m_site.Call(url, session, "", "selAllFlag=true&exceptList=%2C&agentGuid=111&forceRestore=true&fileSelection=%7B%7D"

@@ -14,7 +14,7 @@ namespace SOLMEZA.WebLib.Tests.Web10
     /// site's handlers called as the site calls them: the type web.config registers for the URL, a request carrying the
     /// sessionId cookie (and a posted form), Response.End ending the handler.
     /// Admins: mary (master, session 20000001), sam (role 101, which may not use the online backup functions, session 20000002);
-    /// portal user of agent 111 (session 20000004). Agents of group g: 111, 222 (continuous backup on), 333 (no profile),
+    /// portal user of agent 111 (session 20000004, machine role 102). Agents of group g: 111, 222 (continuous backup on), 333 (no profile),
     /// 444 (installing), 555 (no module settings); all but 333 and 555 have profile P.
     /// </summary>
     public class Web10Site : IResetFixture, IDisposable
@@ -57,6 +57,7 @@ namespace SOLMEZA.WebLib.Tests.Web10
                 INSERT INTO funcAccess (id, adminGroupId) VALUES (3400204, 101);
                 INSERT INTO groupIdMap (adminName, groupId) VALUES ('sam', 'g');
                 INSERT INTO userLogon (agentGuid, loginName, sessionId, logonId) VALUES (111, 'portalUser', 20000004, 0);
+                INSERT INTO appSession (appSessionId, adminId, adminGroupId, partitionStr, sessionexpiration) VALUES (20000004, 0, 102, '1', DATEADD(HOUR, 1, GETDATE()));
                 INSERT INTO machNameTab (agentGuid, machName, groupName) VALUES (111, 'pc1', 'g');
                 INSERT INTO machNameTab (agentGuid, machName, groupName) VALUES (222, 'pc2', 'g');
                 INSERT INTO machNameTab (agentGuid, machName, groupName) VALUES (333, 'pc3', 'g');

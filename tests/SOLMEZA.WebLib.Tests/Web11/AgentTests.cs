@@ -21,6 +21,7 @@ namespace SOLMEZA.WebLib.Tests.Web11
         [InlineData("AjaxHandlers/GetSuccessLogFileContents.ashx", "&scriptId=1173&logFilePath=x")]
         [InlineData("AjaxHandlers/GetAgentLogs.ashx", "")]
         [InlineData("AjaxHandlers/PushIniFiles.ashx", "")]
+        [InlineData("AjaxHandlers/Schedule/InstallRollup.ashx", "")]
         public void AgentHandlersRefuseAnAgentOutsideTheCallersScope(string handler, string query)
         {
             // (under Mono a handler's catch block may still add its own failure after the refusal)
@@ -42,11 +43,19 @@ namespace SOLMEZA.WebLib.Tests.Web11
         [Fact]
         public void AgentStatusOfAnIdleAgentShowsItsNextScheduledBackup()
         {
-            JObject status = JObject.Parse(m_site.Call("/SOLMEZA/ASPx/BackupStatus/AgentBackupUserPortalStatus.ashx", Web11Site.Sam, "agentGuid=111"));
+            JObject status = JObject.Parse(m_site.Call("/SOLMEZA/ASPx/BackupStatus/AgentBackupUserPortalStatus.ashx", Web11Site.Mary, "agentGuid=111"));
 
             Assert.Equal("True|False|Recurring Online Backup|1|1|1", string.Join("|",
                 new[] { "success", "inProcess", "jobType", "skipped", "completed", "completedWithExceptions" }.Select(k => (string)status[k])));
             Assert.InRange((DateTime)status["nextBackupScheduled"], DateTime.UtcNow.AddHours(4), DateTime.UtcNow.AddHours(6));
+        }
+
+        [Fact]
+        public void AgentStatusNeedsTheStatusFunctionAndTheAgentInScope()
+        {
+            Assert.Equal(Web11Site.NoRights, m_site.Call("/SOLMEZA/ASPx/BackupStatus/AgentBackupUserPortalStatus.ashx", Web11Site.Sam, "agentGuid=111"));
+            m_site.Db.Execute("DELETE FROM funcAccess WHERE id = 3400101");
+            Assert.Equal(Web11Site.NoAgentRights, m_site.Call("/SOLMEZA/ASPx/BackupStatus/AgentBackupUserPortalStatus.ashx", Web11Site.Sam, "agentGuid=222"));
         }
 
         [Fact]
@@ -97,6 +106,19 @@ namespace SOLMEZA.WebLib.Tests.Web11
             JObject log = JObject.Parse(m_site.Call("/SOLMEZA/ASPx/AjaxHandlers/GetSuccessLogFileContents.ashx", Web11Site.Sam, query));
             Assert.Equal("True|True|3|b", string.Join("|", log["ready"], log["success"], log["recordCount"], string.Join(",", log["log"]["Events"].Select(e => (string)e["File"]))));
             Assert.True(File.Exists(path));
+        }
+
+        [Theory]
+        [InlineData("GetExceptionLogFileContents.ashx", "<Notes>private</Notes>")]
+        [InlineData("GetSuccessLogFileContents.ashx", "{\"Events\":[{\"File\":\"private\"}]}")]
+        public void LogContentsAreReadOnlyFromTheAgentsLogFolder(string handler, string contents)
+        {
+            string outside = Path.Combine(m_site.Root, "notes.log");
+            File.WriteAllText(outside, contents);
+
+            JObject answer = JObject.Parse(m_site.Call("/SOLMEZA/ASPx/AjaxHandlers/" + handler, Web11Site.Mary, "agentGuid=111&scriptId=1166&logFilePath=" + Uri.EscapeDataString(outside)));
+            Assert.Equal("True|False|Exception log does not exist.", string.Join("|", answer["ready"], answer["success"], answer["errorMsg"]));
+            Assert.True(File.Exists(outside));
         }
 
         [Theory]

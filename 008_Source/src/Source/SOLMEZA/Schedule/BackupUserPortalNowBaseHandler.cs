@@ -19,6 +19,8 @@ namespace SOLMEZA.WebLib.Schedule
 
         public override void ProcessRequest(HttpContext context)
         {
+            FunctionAccess.EndCurrentResponseIfUserCannotAccess(VSASession.GetSessionId(), TabId, FunctionId);
+
             string agentGuid = context.Request["agentGuid"];
 
             Hashtable resultsTable = HandleBackupRequest(agentGuid);

@@ -20,7 +20,10 @@ namespace SOLMEZA.WebLib.BackupStatus
 
         public override void ProcessRequest(System.Web.HttpContext context)
         {
+            FunctionAccess.EndCurrentResponseIfUserCannotAccess(VSASession.GetSessionId(), TabId, FunctionId);
+
             string agentGuid = context.Request["agentGuid"];
+            AgentGuidAccess.EndCurrentResponseIfUserCannotAccess(agentGuid, false);
             int timeZoneOffset = AdminInfo.GetLoggedInAdminInfo().TimeZoneOffset;
             Hashtable response = AgentBackupStatus.GetStatus(agentGuid, timeZoneOffset);
 

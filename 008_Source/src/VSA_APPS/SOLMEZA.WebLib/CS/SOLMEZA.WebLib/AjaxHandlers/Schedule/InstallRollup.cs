@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using Pridavex.SB.VSAInterop.Agent;
 using Pridavex.SB.VSAInterop.Scheduler;
+using Pridavex.SB.VSAInterop.Security;
 using Newtonsoft.Json;
 using System.Web;
 
@@ -25,6 +26,7 @@ namespace SOLMEZA.WebLib.AjaxHandlers.Schedule
             try
             {
                 string agentGuid = context.Request["agentGuid"];
+                AgentGuidAccess.EndCurrentResponseIfUserCannotAccess(agentGuid, false);
                 long scriptId;
 
                 if (context.Request["action"] == "Uninstall")
