@@ -95,6 +95,7 @@ namespace SOLMEZA.WebLib.AjaxHandlers.Schedule
 
     public class CancelSchedule : IHttpHandler
     {
+        private const long EnableContinuousBackupScriptId = 1158L;
         private const long DisableContinuousBackupScriptId = 1159L;
 
         public void ProcessRequest(HttpContext context)
@@ -125,6 +126,7 @@ namespace SOLMEZA.WebLib.AjaxHandlers.Schedule
 
             // remove the schedules from machines with and without cdp
             MachChecksFilter.FilterMachinesWithoutCDP();
+            HermesScheduler.CancelScriptForAgentsInMachChecksTable(EnableContinuousBackupScriptId);
             IScheduledEvent scheduledScript = SchedulerFactory.Instance.CreateRunNowScript(DisableContinuousBackupScriptId);
             scheduledScript.AssignToAgentsInMachChecks();
             scheduledScript.SessionId = sessionId;

@@ -79,6 +79,17 @@ namespace SOLMEZA.WebLib.Tests.Web10
         }
 
         [Fact]
+        public void CancelScheduleAlsoRemovesTheContinuousBackupSchedule()
+        {
+            Post("ChangeSchedule.ashx", Continuous);
+
+            Assert.Equal("true", Post("CancelSchedule.ashx", null));
+
+            Assert.Empty(m_site.Rows(Events));
+            Assert.Equal(new[] { "111|False", "222|False" }, m_site.Rows("SELECT CONVERT(varchar(26), agentGuid), cdpEnabled FROM solmezaAgentSettings WHERE agentGuid IN (111, 222)"));
+        }
+
+        [Fact]
         public void ScheduleListShowsTheNextRunAndTheRecurrenceOfEachInstalledAgent()
         {
             Post("ChangeSchedule.ashx", Daily);
