@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.Linq;
 using SOLMEZA.WebLib.EventHandlers;
 using Xunit;
@@ -80,6 +82,29 @@ namespace SOLMEZA.WebLib.Tests.Web12
             Finish("status=Success", "exceptionCount=0");
 
             Assert.Equal(new[] { "Success|00000000-0000-0000-0000-000000000000" }, m_site.Rows("SELECT status, processInstance FROM solmezaHistory"));
+        }
+
+        [Fact]
+        public void AFinishedJobLeavesTheAgentsOtherJobsInProgress()
+        {
+            Running("Backup", "Scheduled");
+            Running("Restore", "Manual", "11111111-2222-3333-4444-555555555555");
+            Finish("status=Success", "exceptionCount=0", Job);
+
+            Assert.Equal(new[] { "Restore|11111111-2222-3333-4444-555555555555" }, m_site.Rows("SELECT jobType, processInstance FROM solmezaProgress"));
+            Assert.Equal(new[] { "Backup|Success" }, m_site.Rows("SELECT jobType, status FROM solmezaHistory"));
+        }
+
+        /// <summary>A history record keeps the end time it was given, also when it is saved again.</summary>
+        [Fact]
+        public void AHistoryRecordKeepsItsEndTime()
+        {
+            var history = new SolmezaHistory { AgentGuid = "1201", JobType = JobType.Backup, StartType = StartType.Manual, StartTime = new DateTime(2026, 12, 10, 10, 0, 0),
+                EndTime = new DateTime(2026, 12, 10, 11, 0, 0), Status = "Success", Errors = new List<SolmezaError>() };
+            history.Save();
+            history.Save();
+
+            Assert.Equal(new[] { "2026-12-10 11:00:00|" }, m_site.Rows("SELECT CONVERT(varchar(19), endTime, 120), timeoutTime FROM solmezaHistory"));
         }
 
         [Fact]

@@ -147,9 +147,7 @@ namespace SOLMEZA.WebLib.EventHandlers
 				long putRequests = GetEventProperty(receivedEvent, "putRequests");
 				
 				string updateQuery = @"	DELETE FROM
-											solmezaProgress 
-										WHERE
-											agentGuid = @agentGuid;
+											solmezaProgress" + whereClause + @";
 
 										INSERT INTO solmezaHistory
 											(agentGuid, profileGuid, startTime, endTime,

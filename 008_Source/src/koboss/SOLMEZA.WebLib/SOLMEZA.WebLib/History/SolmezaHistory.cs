@@ -80,12 +80,12 @@ namespace SOLMEZA.WebLib
 										    EndTime == null ||
 											EndTime == DateTime.MinValue    		?
 										    (object)DBNull.Value :
-										    currentDate                     		},
+										    EndTime                         		},
 										  { "timeoutTime",
 										    TimeoutTime == null ||
 											TimeoutTime == DateTime.MinValue    ?
 										    (object)DBNull.Value :
-										    currentDate                     		},
+										    TimeoutTime                     		},
 										  { "numberOfFiles",
 										    NumberOfFiles                   		},
 										  { "numberOfFilesTransferred",
