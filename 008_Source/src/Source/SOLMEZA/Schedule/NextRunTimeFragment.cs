@@ -40,12 +40,12 @@ namespace SOLMEZA.WebLib.Schedule
             var eventTypes = new List<string>();
 
             //generate the event types from the flags
-            if ((EventType.Backup | m_includeTypes) == EventType.Backup)
+            if ((EventType.Backup & m_includeTypes) == EventType.Backup)
             {
                 eventTypes.Add(string.Format("'{0}'", EndpointIds.RecurringBackupRowDesc));
                 eventTypes.Add(string.Format("'{0}'", EndpointIds.ManualBackupRowDesc));
             }
-            if ((EventType.Restore | m_includeTypes) == EventType.Restore)
+            if ((EventType.Restore & m_includeTypes) == EventType.Restore)
             {
                 eventTypes.Add(string.Format("'{0}'", EndpointIds.ManualRestoreRowDesc));
             }
