@@ -48,6 +48,27 @@ namespace SOLMEZA.WebLib.Tests.Web12
             Assert.InRange(seconds, least, most);
         }
 
+        /// <summary>A start time in UTC is read as such also where the server's own zone is not UTC.</summary>
+        [Fact]
+        public void TheSecondsRemainingAreEstimatedFromAUtcStartTimeOnAServerInAnotherZone()
+        {
+            string zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                AgentEvents.Handler(AgentEvents.InProgress).HandleEvent(AgentEvents.Make(AgentEvents.InProgress, "1201", "totalDataSentBytes=1000", "percentComplete=25",
+                    "bytesRemaining=3000", "totalDataBytes=4000", Job, "processStartTime=" + DateTime.UtcNow.AddSeconds(-1000).ToString("o", CultureInfo.InvariantCulture)));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
+            }
+
+            Assert.InRange(Convert.ToInt64(m_site.Rows("SELECT secondsRemaining FROM solmezaProgress")[0]), 2990, 3010);
+        }
+
         [Fact]
         public void UpdatesWithoutAProcessInstanceKeepOneRowWithTheEmptyGuid()
         {

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 using Newtonsoft.Json;
 
@@ -114,17 +115,17 @@ namespace SOLMEZA.WebLib.EventHandlers
 				// First calculate the time passed since the backup started
 				DateTime currentTime = DateTime.UtcNow;
 				DateTime startTime = currentTime;
-				float expectedRemainingTime = -1;
+				float expectedRemainingTime = secondsRemaining;
 				if(receivedEvent.EventProperties.ContainsKey("processStartTime"))
 				{
-					if (!DateTime.TryParse(receivedEvent.EventProperties["processStartTime"], out startTime))
+					if (!DateTime.TryParse(receivedEvent.EventProperties["processStartTime"], null, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out startTime))
 					{
 						startTime = currentTime;
 					}
 				}
 				if (startTime != currentTime)
 				{
-					float timePassed = (currentTime.Ticks - startTime.Ticks)/10000000;
+					float timePassed = (currentTime.Ticks - startTime.Ticks)/10000000f;
 					float averageDataTransferRate = (totalDataBytes - bytesRemaining)/timePassed;
 					if (averageDataTransferRate != 0)
 					{
