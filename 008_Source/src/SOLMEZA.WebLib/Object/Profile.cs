@@ -424,14 +424,14 @@ namespace SOLMEZA.WebLib.Object
                     SQLClientExecute.NonQueryOperation(deleteIncludeAndExcludeRuleSql, sqlParams);
                 }
 
-                foreach (ProfileRule rule in IncludeRuleList)
+                foreach (ProfileRule rule in IncludeRuleList ?? new List<ProfileRule>())
                 {
                     rule.ProfileGuid = Guid;
                     rule.ShouldInclude = true;
                     rule.Save();
                 }
 
-                foreach (ProfileRule rule in ExcludeRuleList)
+                foreach (ProfileRule rule in ExcludeRuleList ?? new List<ProfileRule>())
                 {
                     rule.ProfileGuid = Guid;
                     rule.ShouldInclude = false;

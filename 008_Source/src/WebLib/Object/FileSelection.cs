@@ -129,6 +129,7 @@ namespace SOLMEZA.WebLib.Object
                                                     .Add( "guid", Guid )
                                                     .Add( "agentGuid", AgentGuid )
                                                     .Add( "isDeleted", IsDeleted || isEmpty ) );
+                NewFileSelection = false;
             }
             else
             {
