@@ -177,20 +177,24 @@ namespace SOLMEZA.WebLib
 		}
 
 		protected static internal bool s_checkedCDPEnabled = false;
+		private static readonly object s_checkCDPEnabledLock = new object();
 		public static void CreateCDPEnabledColumnIfNecessary()
 		{
-			if (s_checkedCDPEnabled)
-				return;
+			lock (s_checkCDPEnabledLock)
+			{
+				if (s_checkedCDPEnabled)
+					return;
 
-			SQLClientExecute.NonQueryOperation(
-				@"
-					IF N'cdpEnabled' NOT IN
-						(SELECT name FROM syscolumns where id = object_id(N'solmezaAgentSettings'))
-					BEGIN
-						ALTER TABLE solmezaAgentSettings ADD cdpEnabled BIT NOT NULL DEFAULT 0
-					END" );
+				SQLClientExecute.NonQueryOperation(
+					@"
+						IF N'cdpEnabled' NOT IN
+							(SELECT name FROM syscolumns where id = object_id(N'solmezaAgentSettings'))
+						BEGIN
+							ALTER TABLE solmezaAgentSettings ADD cdpEnabled BIT NOT NULL DEFAULT 0
+						END" );
 
-			s_checkedCDPEnabled = true;
+				s_checkedCDPEnabled = true;
+			}
 		}
 	}
 }

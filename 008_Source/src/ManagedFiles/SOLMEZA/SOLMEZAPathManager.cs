@@ -32,12 +32,13 @@ namespace SOLMEZA.WebLib
 			{
 				if (m_profileJSONPath == null)
 				{
-					m_profileJSONPath = HttpContextProvider.Context.Server.MapPath(
+					String profileJSONPath = HttpContextProvider.Context.Server.MapPath(
 						"/ManagedFiles/VSAHiddenFiles/SOLMEZA/Profiles/");
-					if (!Directory.Exists(m_profileJSONPath))
+					if (!Directory.Exists(profileJSONPath))
 					{
-						Directory.CreateDirectory(m_profileJSONPath);
+						Directory.CreateDirectory(profileJSONPath);
 					}
+					m_profileJSONPath = profileJSONPath;
 				}
 
 				return m_profileJSONPath;

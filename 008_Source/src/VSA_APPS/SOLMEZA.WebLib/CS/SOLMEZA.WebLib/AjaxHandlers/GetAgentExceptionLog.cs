@@ -71,9 +71,10 @@ namespace SOLMEZA.WebLib.AjaxHandlers
                     response["success"] = false;
                 }
             }
-            catch
+            catch (Exception e)
             {
                 response["success"] = false;
+                response["msg"] = e.Message;
             }
 
             context.Response.ContentType = "application/json";

@@ -122,7 +122,7 @@ namespace SOLMEZA.WebLib.Delete
                 taskCancelled.Add("agentGuid", agentGuid);
                 taskCancelled.Add("profileGuid", backupTask["profileGuid"]);
                 taskCancelled.Add("jobType", taskType);
-                taskCancelled.Add("startTime", System.Convert.ToString(backupTask["startTime"]));
+                taskCancelled.Add("startTime", backupTask["startTime"]);
                 taskCancelled.Add("startType", System.Convert.ToString(backupTask["startType"]));
                 taskCancelled.Add("totalDataTransferredBytes", System.Convert.ToInt64(backupTask["currentDataTransferredBytes"]));
                 taskCancelled.Add("numberOfFiles", System.Convert.ToInt32(backupTask["numberOfFiles"]));
