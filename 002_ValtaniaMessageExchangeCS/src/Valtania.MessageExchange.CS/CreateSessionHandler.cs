@@ -31,6 +31,10 @@ namespace Valtania.MessageExchange
 				try
 				{
 					var notifierType = Type.GetType(createSessionRequest.AgentNotifier);
+					if(!typeof(IAgentNotifier).IsAssignableFrom(notifierType))
+					{
+						throw new InvalidCastException(string.Format("{0} is not an agent notifier", createSessionRequest.AgentNotifier));
+					}
 					return (IAgentNotifier) Activator.CreateInstance(notifierType);
 				}
 				catch (Exception e)

@@ -20,6 +20,7 @@ namespace Valtania.MessageExchange
 			var mailboxId = GetMailboxId(context);
 
 			FailUnlessAuthenticated(context, sessionId);
+			FailUnlessMailboxOfSession(sessionId, mailboxId);
 
 			if(IsKeepAlive(context.Request.ContentType))
 			{

@@ -12,6 +12,7 @@ namespace Valtania.MessageExchange
 			var sessionId = GetSessionId(context);
 			var mailboxId = GetMailboxId(context);
 			FailUnlessAuthenticated(context, sessionId);
+			FailUnlessMailboxOfSession(sessionId, mailboxId);
 
 			var message = MessageExchange.Instance.RetrieveMessage(mailboxId);
 

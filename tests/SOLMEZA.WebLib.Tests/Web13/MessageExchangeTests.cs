@@ -66,6 +66,13 @@ namespace SOLMEZA.WebLib.Tests.Web13
         }
     }
 
+    /// <summary>A type that is not an agent notifier; counts the instances made.</summary>
+    public class NotANotifier
+    {
+        public static int Made;
+        public NotANotifier() { Made++; }
+    }
+
     [CollectionDefinition("Web13 message exchange")]
     public class ExchangeCollection : ICollectionFixture<ExchangeDatabase>
     {
@@ -112,9 +119,9 @@ namespace SOLMEZA.WebLib.Tests.Web13
         }
 
         /// <summary>The utc and auth parameters as a client computes them: HMAC-SHA1 with the session key over session id and time.</summary>
-        static string Signed(string sessionId, string key = Key)
+        static string Signed(string sessionId, string key = Key, int minutesAgo = 0)
         {
-            string time = DateTime.Now.ToString("s");
+            string time = DateTime.Now.AddMinutes(-minutesAgo).ToString("s");
             byte[] hash = new HMACSHA1(ToBytes(key)).ComputeHash(Encoding.UTF8.GetBytes(sessionId + time));
             return "session_id=" + sessionId + "&utc=" + BitConverter.ToString(Encoding.UTF8.GetBytes(time)).Replace("-", "") + "&auth=" + BitConverter.ToString(hash).Replace("-", "");
         }
@@ -169,6 +176,13 @@ namespace SOLMEZA.WebLib.Tests.Web13
         }
 
         [Fact]
+        public void ANotifierThatIsNoAgentNotifierIsRefusedWithoutBeingMade()
+        {
+            Reply reply = Call(new CreateSessionHandler(), "", "application/json", "{\"session_key\":\"" + Key + "\",\"agent_guid\":\"111\",\"agent_notifier\":\"" + typeof(NotANotifier).AssemblyQualifiedName + "\"}");
+            Assert.Equal(new[] { 500, 0 }, new[] { reply.Status, NotANotifier.Made });
+        }
+
+        [Fact]
         public void EachSideRetrievesWhatTheOtherPostedInOrderThenNothing()
         {
             JObject s = Create();
@@ -205,18 +219,31 @@ namespace SOLMEZA.WebLib.Tests.Web13
 
         [Theory]
         [InlineData("wrong key", null)]
+        [InlineData("an hour old", null)]
         [InlineData("no signature", null)]
         [InlineData("no signature", "30000003")]
         public void AWrongSignatureIsRefusedUnlessALiveVsaSessionComesWithTheRequest(string fault, string cookie)
         {
             JObject s = Create();
             string sessionId = (string)s["session_id"];
-            string auth = fault == "wrong key" ? Signed(sessionId, Key.Replace('0', '1')) : "session_id=" + sessionId;
+            string auth = fault == "wrong key" ? Signed(sessionId, Key.Replace('0', '1')) : fault == "an hour old" ? Signed(sessionId, minutesAgo: 60) : "session_id=" + sessionId;
             Post(s, "peer_mailbox_id", "application/json", "{}");
 
             Reply refused = Retrieve(s, "peer_mailbox_id", auth, cookie);
             Assert.Equal(new object[] { 403, "{\"success\":false,\"msg\":\"Operation failed due to invalid authentication\"}" }, new object[] { refused.Status, refused.Body });
             Assert.Equal(200, Retrieve(s, "peer_mailbox_id", auth, "30000002").Status);
+        }
+
+        [Fact]
+        public void AMailboxOfAnotherSessionIsRefused()
+        {
+            JObject s = Create(), other = Create();
+            Post(other, "peer_mailbox_id", "application/json", "{\"n\":1}");
+            string auth = Signed((string)s["session_id"]);
+
+            Assert.Equal(new[] { 403, 403 }, new[] { Retrieve(other, "peer_mailbox_id", auth).Status, Post(other, "peer_mailbox_id", "application/json", "{}", auth).Status });
+            Reply kept = Retrieve(other, "peer_mailbox_id");
+            Assert.Equal(new object[] { 200, "{\"n\":1}", 204 }, new object[] { kept.Status, kept.Body, Retrieve(other, "peer_mailbox_id").Status });
         }
 
         [Fact]
@@ -241,6 +268,15 @@ namespace SOLMEZA.WebLib.Tests.Web13
             Reply page = Call(new IntrospectionHandler(), "", cookie: cookie);
             Assert.Equal(status, page.Status);
             Assert.Equal(status == 200, page.Body.Contains("<p>Organizer: " + s["organizer_mailbox_id"] + "</p><p>1 messages waiting</p><ul><li>application/json [7 bytes]</li>"));
+        }
+
+        [Fact]
+        public void IntrospectionShowsTheContentTypeAsText()
+        {
+            JObject s = Create();
+            Post(s, "peer_mailbox_id", "application/json; messageid=\"Reply\"", "{\"n\":1}");
+
+            Assert.Contains("<li>application/json; messageid=&quot;Reply&quot; [7 bytes]</li>", Call(new IntrospectionHandler(), "", cookie: "30000001").Body);
         }
     }
 }

@@ -48,6 +48,7 @@ namespace Valtania.MessageExchange
 
 		// Backing field
 		private static MessageExchange s_instance;
+		private static readonly Object s_instanceLock = new Object();
 		/// <summary>
 		/// Singleton accessor.
 		/// </summary>
@@ -56,11 +57,14 @@ namespace Valtania.MessageExchange
 		{
 			get
 			{
-				if (s_instance == null)
+				lock (s_instanceLock)
 				{
-					s_instance = new MessageExchange(true);
+					if (s_instance == null)
+					{
+						s_instance = new MessageExchange(true);
+					}
+					return s_instance;
 				}
-				return s_instance;
 			}
 
 			internal set
@@ -292,6 +296,17 @@ namespace Valtania.MessageExchange
 				key = session.SessionKey;
 			}
 			return key;
+		}
+
+		/// <summary>
+		/// Whether a participant is one of the given session's.
+		/// </summary>
+		public bool IsParticipantOf(Guid sessionId, Guid participantId)
+		{
+			lock (m_lock)
+			{
+				return SessionsBySessionId.ContainsKey(sessionId) && SessionsBySessionId[sessionId].Participants.ContainsKey(participantId);
+			}
 		}
 
 		/// <summary>

@@ -133,6 +133,17 @@ namespace Valtania.MessageExchange
 		}
 
 		/// <summary>
+		/// If the mailbox is not one of the session's, throw an exception.
+		/// </summary>
+		protected void FailUnlessMailboxOfSession(Guid sessionId, Guid mailboxId)
+		{
+			if (!MessageExchange.Instance.IsParticipantOf(sessionId, mailboxId))
+			{
+				throw new ParticipantDoesNotExistException(mailboxId);
+			}
+		}
+
+		/// <summary>
 		/// Read the HttpContext.Request.InputStream and provide it as a byte array. Catch any exceptions
 		/// and throw them wrapped in a ReadRequestBodyFailedException.
 		/// </summary>
@@ -177,7 +188,7 @@ namespace Valtania.MessageExchange
 		protected static T GetRequestBodyJson<T>(HttpContextBase context)
 		{
 			byte[] bodyBytes = ReadRequestBody(context);
-			string contentString = Encoding.Default.GetString(bodyBytes);
+			string contentString = Encoding.UTF8.GetString(bodyBytes);
 			T content = Newtonsoft.Json.JsonConvert.DeserializeObject<T>(contentString);
 			return content;
 		}
@@ -247,9 +258,10 @@ namespace Valtania.MessageExchange
 				// Compute the correct authentication string.
 				string expectedAuth = auth.ComputeSignature(sessionId, utc);
 
-				// Check whether the provided auth string matches the computed one. Return
-				// true when it does, false otherwise.
-				return providedAuth == expectedAuth;
+				// Check whether the provided auth string matches the computed one and its time is
+				// no further from now than a session may go untouched. Return true when it does,
+				// false otherwise.
+				return providedAuth == expectedAuth && Math.Abs((DateTime.Now - utc).TotalSeconds) <= MessageExchange.Instance.MaxAgeSinceLastTouchTimeSecs;
 			}
 			catch (Exception e)
 			{
@@ -330,7 +342,7 @@ namespace Valtania.MessageExchange
 				output.AppendFormat("<p>{0} messages waiting</p>", p.MessageQueue.Count);
 				output.AppendFormat("<ul>");
 				foreach (Message m in p.MessageQueue) {
-					output.AppendFormat("<li>{0} [{1} bytes]</li>", m.ContentType, m.Content.Data.Length);
+					output.AppendFormat("<li>{0} [{1} bytes]</li>", HttpUtility.HtmlEncode(m.ContentType), m.Content.Data.Length);
 				}
 				output.AppendFormat("</ul>");
 			} else {
