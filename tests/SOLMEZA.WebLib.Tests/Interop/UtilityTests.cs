@@ -7,6 +7,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Web;
+using System.Xml;
 using System.Xml.Linq;
 using Pridavex.Utility.Encryption;
 using Pridavex.Utility.HermesWebService;
@@ -92,8 +93,23 @@ namespace SOLMEZA.WebLib.Tests.Interop
                 "Portal backup", "OnlineBackupConduit.OnlineBackupPlugin.ManualOnlineBackupTask", "AgentGuid=#GETVARGUID#"));
 
             Assert.Equal(new[] { "ScheduleAgentTask", "10", "333" }, new[] { form["operation"], form["adminId"], form["agentGuid"] });
-            Assert.Equal("SessionAdminId=10;agentGuid=333;TaskRowDesc=Portal backup;TaskEndPoint=OnlineBackupConduit.OnlineBackupPlugin.ManualOnlineBackupTask;TaskData=AgentGuid=#GETVARGUID#;recurrenceType=DAILY;startTime=10:30",
+            Assert.Equal("SessionAdminId=10;agentGuid=333;TaskRowDesc=Portal backup;TaskEndPoint=OnlineBackupConduit.OnlineBackupPlugin.ManualOnlineBackupTask;TaskData=AgentGuid=#GETVARGUID#;recurrenceType=DAILY;startTime=10:30:00",
                 Fields(form));
+        }
+
+        [Fact]
+        public void PayloadDocumentIsWrittenWithItsFieldsInThePresentationServicesNamespace()
+        {
+            XmlDocument doc = new SchedulerHelpers().buildDataPayloadForScriptDoc("", 777, "Collect logs", "111", 11);
+            var written = new System.IO.StringWriter();
+            using (XmlWriter writer = XmlWriter.Create(written))
+            {
+                doc.Save(writer);
+            }
+
+            XNamespace ns = "http://www.pridavex.com/vsa/2008/09/PresentationServices";
+            Assert.Equal("SessionAdminId=11;ScriptId=777;ScriptName=Collect logs;agentGuid=111;RunOnceRunNow=Y", string.Join(";",
+                XDocument.Parse(written.ToString()).Root.Element(ns + "DataRecord").Elements(ns + "DataField").Select(e => e.Attribute("name").Value + "=" + e.Element(ns + "FieldValue").Attribute("value").Value)));
         }
 
         [Fact]

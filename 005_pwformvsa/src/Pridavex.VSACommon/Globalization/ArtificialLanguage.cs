@@ -34,7 +34,7 @@ namespace Pridavex.Utility.Globalization
             charMap.Add("L", "Ł");
             charMap.Add("l", "ł");
             charMap.Add("N", "Ŋ");
-            charMap.Add("n", "n");
+            charMap.Add("n", "ŋ");
             charMap.Add("O", "Ő");
             charMap.Add("o", "ő");
             charMap.Add("R", "Ř");

@@ -17,6 +17,7 @@ namespace Pridavex.Utility.Globalization
         /// lookup identifier and Display names - Chinese cultures (zho) changed to GetCultureInfo to zh-CN 
         /// </summary>
         private static Dictionary<int, StringDictionary> s_languageMap;
+        private static readonly object s_languageMapLock = new object();
 
 
         #region MemberTranslate Methods
@@ -183,41 +184,44 @@ namespace Pridavex.Utility.Globalization
         {
             get
             {
-                if (s_languageMap == null)
+                lock (s_languageMapLock)
                 {
-                    s_languageMap = new Dictionary<int, StringDictionary>();
-                    AddLanguageMap(1, "en-US", "EN", "English");
-                    AddLanguageMap(2, "es-ES", "ES", "Spanish");
-                    AddLanguageMap(3, "ar", "AR", "Arabic");
-                    AddLanguageMap(4, "zh-CHS", "ZHS", "Chinese (Simplified)");
-                    AddLanguageMap(5, "zh-CHT", "ZHT", "Chinese (Traditional)");
-                    AddLanguageMap(6, "zh-HK", "ZHH", "Chinese (Hong Kong)");
-                    AddLanguageMap(7, "cs", "CS", "Czech");
-                    AddLanguageMap(8, "da", "DA", "Danish");
-                    AddLanguageMap(9, "nl", "nl", "Dutch");
-                    AddLanguageMap(10, "fi", "fi", "Finnish");
-                    AddLanguageMap(11, "fr-FR", "FR", "French");
-                    AddLanguageMap(12, "de-DE", "DE", "German");
-                    AddLanguageMap(13, "el", "EL", "Greek");
-                    AddLanguageMap(14, "he", "HE", "Hebrew");
-                    AddLanguageMap(15, "hu", "HU", "Hungarian");
-                    AddLanguageMap(16, "it-IT", "IT", "Italian");
-                    AddLanguageMap(17, "ja", "JA", "Japanese");
-                    AddLanguageMap(18, "KO", "KO", "Korean");
-                    AddLanguageMap(19, "nb-NO", "NB", "Norwegian (Bokmål)");
-                    AddLanguageMap(20, "pl", "PL", "Polish");
-                    AddLanguageMap(21, "pt-BR", "PTB", "Portuguese (Brazil)");
-                    AddLanguageMap(22, "pt-PT", "PTP", "Portuguese (Portugal)");
-                    AddLanguageMap(23, "ru", "RU", "Russian");
-                    AddLanguageMap(24, "sk", "SK", "Slovak");
-                    AddLanguageMap(25, "sl", "SL", "Slovenian");
-                    AddLanguageMap(26, "sv", "SV", "Swedish");
-                    AddLanguageMap(27, "th", "TH", "Thai");
-                    AddLanguageMap(28, "tr", "TR", "Turkish");
-                    // Artificial language.
-                    AddLanguageMap(666, "en-US", "EN", "Modified English (Debugging Purposes Only)");
+                    if (s_languageMap == null)
+                    {
+                        s_languageMap = new Dictionary<int, StringDictionary>();
+                        AddLanguageMap(1, "en-US", "EN", "English");
+                        AddLanguageMap(2, "es-ES", "ES", "Spanish");
+                        AddLanguageMap(3, "ar", "AR", "Arabic");
+                        AddLanguageMap(4, "zh-CHS", "ZHS", "Chinese (Simplified)");
+                        AddLanguageMap(5, "zh-CHT", "ZHT", "Chinese (Traditional)");
+                        AddLanguageMap(6, "zh-HK", "ZHH", "Chinese (Hong Kong)");
+                        AddLanguageMap(7, "cs", "CS", "Czech");
+                        AddLanguageMap(8, "da", "DA", "Danish");
+                        AddLanguageMap(9, "nl", "nl", "Dutch");
+                        AddLanguageMap(10, "fi", "fi", "Finnish");
+                        AddLanguageMap(11, "fr-FR", "FR", "French");
+                        AddLanguageMap(12, "de-DE", "DE", "German");
+                        AddLanguageMap(13, "el", "EL", "Greek");
+                        AddLanguageMap(14, "he", "HE", "Hebrew");
+                        AddLanguageMap(15, "hu", "HU", "Hungarian");
+                        AddLanguageMap(16, "it-IT", "IT", "Italian");
+                        AddLanguageMap(17, "ja", "JA", "Japanese");
+                        AddLanguageMap(18, "KO", "KO", "Korean");
+                        AddLanguageMap(19, "nb-NO", "NB", "Norwegian (Bokmål)");
+                        AddLanguageMap(20, "pl", "PL", "Polish");
+                        AddLanguageMap(21, "pt-BR", "PTB", "Portuguese (Brazil)");
+                        AddLanguageMap(22, "pt-PT", "PTP", "Portuguese (Portugal)");
+                        AddLanguageMap(23, "ru", "RU", "Russian");
+                        AddLanguageMap(24, "sk", "SK", "Slovak");
+                        AddLanguageMap(25, "sl", "SL", "Slovenian");
+                        AddLanguageMap(26, "sv", "SV", "Swedish");
+                        AddLanguageMap(27, "th", "TH", "Thai");
+                        AddLanguageMap(28, "tr", "TR", "Turkish");
+                        // Artificial language.
+                        AddLanguageMap(666, "en-US", "EN", "Modified English (Debugging Purposes Only)");
+                    }
+                    return s_languageMap;
                 }
-                return s_languageMap;
             }
         }
 

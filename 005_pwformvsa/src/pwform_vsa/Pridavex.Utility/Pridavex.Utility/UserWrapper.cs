@@ -42,6 +42,7 @@ internal class UserWrapper
         }
         set
         {
+            m_langId = value;
             if (m_concreteUser != null)
             {
                 try

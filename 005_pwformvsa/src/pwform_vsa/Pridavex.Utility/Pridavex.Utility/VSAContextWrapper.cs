@@ -16,6 +16,7 @@ internal class VSAContextWrapper
     private Type m_vsaContextType;
     private static Assembly s_pridavexModelSession;
     private static bool s_attemptedToLoadPridavexModel = false;
+    private static readonly object s_loadLock = new object();
 
     private VSASessionWrapper m_session;
     private UserWrapper m_user;
@@ -64,13 +65,16 @@ internal class VSAContextWrapper
 
         try
         {
-            if (!s_attemptedToLoadPridavexModel)
+            lock (s_loadLock)
             {
-                s_attemptedToLoadPridavexModel = true;
-                string executingAssemblyLocation = Assembly.GetExecutingAssembly().Location;
-                if (File.Exists(Path.Combine(Path.GetDirectoryName(executingAssemblyLocation), "Pridavex.Model.dll")))
+                if (!s_attemptedToLoadPridavexModel)
                 {
-                    s_pridavexModelSession = Assembly.Load("Pridavex.Model");
+                    s_attemptedToLoadPridavexModel = true;
+                    string executingAssemblyLocation = Assembly.GetExecutingAssembly().Location;
+                    if (File.Exists(Path.Combine(Path.GetDirectoryName(executingAssemblyLocation), "Pridavex.Model.dll")))
+                    {
+                        s_pridavexModelSession = Assembly.Load("Pridavex.Model");
+                    }
                 }
             }
             if (s_pridavexModelSession != null)

@@ -9,6 +9,7 @@ internal class VSASessionWrapper
     private object m_concreteSession;
     private decimal? m_partitionId;
     private static bool s_attemptedToLoadPridavexModel = false;
+    private static readonly object s_loadLock = new object();
     private static Assembly s_pridavexModelSession;
 
     public VSASessionWrapper(object concreteSession)
@@ -41,13 +42,16 @@ internal class VSASessionWrapper
     {
         try
         {
-            if (!s_attemptedToLoadPridavexModel)
+            lock (s_loadLock)
             {
-                s_attemptedToLoadPridavexModel = true;
-                string executingAssemblyLocation = Assembly.GetExecutingAssembly().Location;
-                if (File.Exists(Path.Combine(Path.GetDirectoryName(executingAssemblyLocation), "Pridavex.Model.dll")))
+                if (!s_attemptedToLoadPridavexModel)
                 {
-                    s_pridavexModelSession = Assembly.Load("Pridavex.Model");
+                    s_attemptedToLoadPridavexModel = true;
+                    string executingAssemblyLocation = Assembly.GetExecutingAssembly().Location;
+                    if (File.Exists(Path.Combine(Path.GetDirectoryName(executingAssemblyLocation), "Pridavex.Model.dll")))
+                    {
+                        s_pridavexModelSession = Assembly.Load("Pridavex.Model");
+                    }
                 }
             }
             if (s_pridavexModelSession != null)

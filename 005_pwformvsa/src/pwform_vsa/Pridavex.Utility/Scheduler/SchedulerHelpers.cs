@@ -204,11 +204,10 @@ namespace Pridavex.Utility.Scheduler
         {
             XmlDocument doc = new XmlDocument();
 
-            XmlElement objNode = doc.CreateElement("DataObject");
-            objNode.SetAttribute("xmlns", "http://www.pridavex.com/vsa/2008/09/PresentationServices");
+            XmlElement objNode = doc.CreateElement("DataObject", "http://www.pridavex.com/vsa/2008/09/PresentationServices");
             doc.AppendChild(objNode);
 
-            XmlElement recordNode = doc.CreateElement("DataRecord");
+            XmlElement recordNode = doc.CreateElement("DataRecord", objNode.NamespaceURI);
             objNode.AppendChild(recordNode);
 
             AppendNameValuePair(doc, recordNode, "SessionAdminId", sessionAdminId.ToString());
@@ -253,9 +252,9 @@ namespace Pridavex.Utility.Scheduler
                     {
                         AppendNameValuePair(doc, recordNode, nameValue[0].Trim(), nameValue[1].Trim());
                     }
-                    else
+                    else if (nameValue.Length > 2)
                     {
-                        AppendNameValuePair(doc, recordNode, nameValue[0].Trim(), nameValue[1].Trim() + ":" + nameValue[2].Trim());
+                        AppendNameValuePair(doc, recordNode, nameValue[0].Trim(), String.Join(":", nameValue, 1, nameValue.Length - 1).Trim());
                     }
                 }
             }
@@ -264,12 +263,12 @@ namespace Pridavex.Utility.Scheduler
 
         private void AppendNameValuePair(XmlDocument doc, XmlElement node, string name, string value)
         {
-            XmlElement nameNode = doc.CreateElement("DataField");
+            XmlElement nameNode = doc.CreateElement("DataField", node.NamespaceURI);
             nameNode.SetAttribute("name", name);
 
             node.AppendChild(nameNode);
 
-            XmlElement valueNode = doc.CreateElement("FieldValue");
+            XmlElement valueNode = doc.CreateElement("FieldValue", node.NamespaceURI);
             valueNode.SetAttribute("value", value);
 
             nameNode.AppendChild(valueNode);
@@ -323,9 +322,9 @@ namespace Pridavex.Utility.Scheduler
                     {
                         dataPayload.Append(wrapField(nameValue[0], nameValue[1]));
                     }
-                    else
+                    else if (nameValue.Length > 2)
                     {
-                        dataPayload.Append(wrapField(nameValue[0], nameValue[1] + ":" + nameValue[2]));
+                        dataPayload.Append(wrapField(nameValue[0], String.Join(":", nameValue, 1, nameValue.Length - 1)));
                     }
                 }
             }
@@ -352,9 +351,9 @@ namespace Pridavex.Utility.Scheduler
                 {
                     schedulerProps.Add(nameValue[0].Trim(), nameValue[1].Trim());
                 }
-                else
+                else if (nameValue.Length > 2)
                 {
-                    schedulerProps.Add(nameValue[0].Trim(), nameValue[1].Trim() + ":" + nameValue[2].Trim());
+                    schedulerProps.Add(nameValue[0].Trim(), String.Join(":", nameValue, 1, nameValue.Length - 1).Trim());
                 }
             }
             return schedulerProps;
