@@ -129,5 +129,20 @@ namespace SOLMEZA.WebLib.Tests.Scheduler
             Assert.Contains("DateTime", failure.Message);
             Assert.Empty(Rows("SELECT id FROM Hermes.Event"));
         }
+
+        [Fact]
+        public void RunNowScriptForTheMachChecksAgentsGivesEachAssignmentItsVariables()
+        {
+            IScheduledEvent sched = SchedulerFactory.Instance.CreateRunNowScript(1158L);
+            sched.AssignToAgentsInMachChecks();
+            sched.Admin = AdminInfo.GetLoggedInAdminInfo(20000001L);
+            sched.SessionId = 20000001;
+            sched.Variables = new List<Variable> { new Variable { Name = "mode", Value = "on" } };
+            sched.SaveSchedule();
+
+            Assert.Equal(new[] { "111|1158|mary|mode|on", "222|1158|mary|mode|on" },
+                Rows("SELECT CONVERT(varchar(26), a.agentGuid), a.scriptId, a.actionAdmin, v.varName, v.varValue FROM scriptAssignment a JOIN scriptPromptVars v ON v.scriptAssignmentId = a.id ORDER BY a.agentGuid"));
+            Assert.Equal(2L, Convert.ToInt64(m_hermes.Db.Scalar("SELECT COUNT(*) FROM scriptAssignment")));
+        }
     }
 }

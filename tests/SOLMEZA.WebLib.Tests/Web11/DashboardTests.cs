@@ -94,5 +94,14 @@ namespace SOLMEZA.WebLib.Tests.Web11
             try { json = JObject.Parse(answer); } catch (Exception) { return answer; }
             return json["machines"] == null ? answer : string.Join("|", json["machines"].Select(m => (string)m["Name"] + (string)m["Count"]));
         }
+
+        [Fact]
+        public void StatusPieMapCallsTheMouseInHandlerOnMouseOver()
+        {
+            string map = m_site.Call("/SOLMEZA/ASPx/BackupStatus/StatusPie.ashx", Web11Site.Mary, "output=map&onmousein=showSlice");
+
+            Assert.Contains(" onmouseover='showSlice(event, \"Complete\", 0, 1, ", map);
+            Assert.DoesNotContain("onmousein=", map);
+        }
     }
 }

@@ -5,7 +5,7 @@ namespace Pridavex.SB.VSAInterop.Agent
 	/// </summary>
 	public enum WindowsVersion
 	{
-		NotWindows = 2,
+		NotWindows = -2,
 		Unknown = -1,
 		Windows95 = 0,
 		Windows98 = 1,

@@ -1,6 +1,9 @@
 using System;
+using System.Data;
+using System.Data.SqlClient;
 using Pridavex.SB.VSAInterop.Admin;
 using Pridavex.SB.VSAInterop.AgentProcedure;
+using Pridavex.SB.VSAInterop.DB;
 using Pridavex.Utility.Scheduler;
 
 namespace Pridavex.SB.VSAInterop.Scheduler
@@ -26,9 +29,20 @@ namespace Pridavex.SB.VSAInterop.Scheduler
 		{
 			if (m_scheduleData == null)
 			{
-				if (m_agentsInMachChecks)
+				if (m_agentsInMachChecks && Prompt == null)
 				{
 					ClassicScheduler.ScheduleScriptForAgentsInMachChecks(m_scriptId, DateTime.Now, AdminOrLoggedIn);
+				}
+				else if (m_agentsInMachChecks)
+				{
+					// one assignment per agent, each with its scriptPromptVars
+					AdminInfo admin = AdminOrLoggedIn;
+					SqlCommand command = new SqlCommand("SELECT agentGuid FROM machChecks WHERE sessionAdminId = @adminId");
+					command.Parameters.AddWithValue("adminId", admin.ID);
+					foreach (DataRow row in GenericClient.ExecuteDataTable(command).Rows)
+					{
+						ClassicScheduler.ScheduleScript(m_scriptId, Convert.ToString(row["agentGuid"]), DateTime.Now, null, null, null, admin.Name, null, Prompt);
+					}
 				}
 				else
 				{

@@ -80,7 +80,11 @@ namespace Pridavex.SB.VSAInterop.Utilities
 
 		public static T GetProperty<T>(Object o, string propertyName, BindingFlags flags, params Object[] indices)
 		{
-			Object property = GetProperty(o, propertyName, indices);
+			Object property = GetProperty(o, propertyName, flags, indices);
+			if (property == null)
+			{
+				return default(T);
+			}
 			Type type = property.GetType();
 
 			bool typeMatches = typeof(T).IsAssignableFrom(type);

@@ -66,7 +66,7 @@ namespace Pridavex.SB.VSAInterop.ChartDirector
 				string onmouseinVal = this.OnMouseIn;
 				if (!String.IsNullOrEmpty(onmouseinVal))
 				{
-					imageMapExtraAttrFormat += " onmousein='" + onmouseinVal + "(event, \"{label}\", {sector}, {value}, {percent})'";
+					imageMapExtraAttrFormat += " onmouseover='" + onmouseinVal + "(event, \"{label}\", {sector}, {value}, {percent})'";
 				}
 
 				string onmouseoutVal = this.OnMouseOut;
@@ -353,13 +353,13 @@ namespace Pridavex.SB.VSAInterop.ChartDirector
 			{
 				colorsList = colorsList.ConvertAll<int>(
 				( (int color) => {
-							int a = color >> 24;
+							int a = (color >> 24) & 0xff;
 							if(a == 0)
 							{
 								a = 255;
 							}
 							int subtractTransparency = (int)(a * FadeOnZeroBy);
-							int faded = (subtractTransparency << 24) + color;
+							int faded = (subtractTransparency << 24) + (color & 0xffffff);
 							return faded;
 							}
 				));

@@ -26,9 +26,14 @@ namespace Pridavex.SB.VSAInterop.AgentProcedure
             Variables = new List<Variable>();
         }
 
-        public static ScriptPrompt GetPromptForScript(long scriptId)
+        public static ScriptPrompt GetPromptForScript(long scriptId, HashSet<long> visited = null)
         {
             List<Variable> variables = new List<Variable>();
+            if (visited == null)
+            {
+                visited = new HashSet<long>();
+            }
+            visited.Add(scriptId);
             String sql = @"
 				SELECT
 					teFuncParam2 AS promptText,
@@ -86,9 +91,9 @@ namespace Pridavex.SB.VSAInterop.AgentProcedure
             foreach (DataRow row in tblScriptExcute.Rows)
             {
                 long childScriptId;
-                if (long.TryParse(Convert.ToString(row["childScriptId"]), out childScriptId))
+                if (long.TryParse(Convert.ToString(row["childScriptId"]), out childScriptId) && !visited.Contains(childScriptId))
                 {
-                    ScriptPrompt prompt = ScriptPrompt.GetPromptForScript(childScriptId);
+                    ScriptPrompt prompt = ScriptPrompt.GetPromptForScript(childScriptId, visited);
                     if (prompt != null && prompt.Variables != null)
                     {
                         variables.AddRange(prompt.Variables);

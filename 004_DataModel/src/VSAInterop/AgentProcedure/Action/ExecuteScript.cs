@@ -77,7 +77,7 @@ namespace Pridavex.SB.VSAInterop.AgentProcedure.Action
                 	return;
 				}
                 
-                Delay = Convert.ToInt32(value);
+                Delay = Convert.ToSingle(value);
             }
         }
 

@@ -227,7 +227,7 @@ namespace Pridavex.SB.VSAInterop.Agent
                         break;
 
                     case "NT4":
-                        m_windowsVersion = WindowsVersion.NotWindows;
+                        m_windowsVersion = WindowsVersion.WindowsNT4;
                         break;
 
                     case "2000":
