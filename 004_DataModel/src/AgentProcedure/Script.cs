@@ -62,7 +62,7 @@ namespace Pridavex.SB.VSAInterop.AgentProcedure
                     // We must find an un-used ID
                     do
                     {
-                        m_id = Convert.ToInt64(randomizer.NextDouble().ToString().Substring(2, 8));
+                        m_id = Convert.ToInt64(randomizer.NextDouble().ToString("F8").Substring(2, 8));
                     } while (IsScriptIdInUse(m_id));
                 }
                 return m_id;

@@ -14,6 +14,7 @@ namespace Pridavex.SB.VSAInterop.LiveConnectAPI
         public static DateTime PluginsLoaded { get; private set; }
         public static PluginList Plugins { get; private set; }
         public static ServiceResourceList Services { get; private set; }
+        private static readonly object s_pluginsLock = new object();
 
         protected abstract string PluginsJSONFile { get; }
 
@@ -97,10 +98,11 @@ namespace Pridavex.SB.VSAInterop.LiveConnectAPI
                 string jsonString = jr.ReadToEnd();
                 json = JsonConvert.DeserializeObject<JObject>(jsonString);
             }
-            lock (Plugins)
+            lock (s_pluginsLock)
             {
-                Plugins = new PluginList();
-                Plugins.Load(json);
+                PluginList plugins = new PluginList();
+                plugins.Load(json);
+                Plugins = plugins;
                 PluginsLoaded = pluginFile.LastWriteTimeUtc;
             }
         }

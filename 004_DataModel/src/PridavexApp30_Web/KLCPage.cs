@@ -276,7 +276,7 @@ namespace Pridavex.SB.VSAInterop.LiveConnectAPI
 			get
 			{
 				if( ( AgentGuid == "123456789" ) || 
-					( ( AgentVersion > LowestSupportedAgentVersion ) && 
+					( ( AgentVersion >= LowestSupportedAgentVersion ) && 
 					RemoteControlAllowed && !AgentSuspended && 
 					SupportedAgentOS && AgentOnline ) )
 				{

@@ -23,6 +23,10 @@ namespace Pridavex.SB.VSAInterop.Utilities
 		public static Object CallMethod(Object o, string methodName, BindingFlags flags, params Object[] args)
 		{
 			MethodInfo methodInfo = FindMethod(GetType(o), methodName, flags, args);
+			if (methodInfo == null)
+			{
+				throw new MissingMethodException(GetType(o).FullName, methodName);
+			}
 			Object result = methodInfo.Invoke(o, args);
 			return result;
 		}
@@ -38,7 +42,7 @@ namespace Pridavex.SB.VSAInterop.Utilities
 			{
 				return null;
 			}
-			return CallMethod(t, methodName, args);
+			return CallMethod(t, methodName, flags, args);
 		}
 		public static Object CallStaticMethodIfTypeExists(Type t, string methodName, params Object[] args)
 		{

@@ -61,6 +61,7 @@ namespace Pridavex.SB.VSAInterop.Contact
                 cmd.Parameters.AddWithValue("description", desc);
 
                 DB.GenericClient.ExecuteNonQuery(cmd);
+                m_dataDirty = false;
             }
         }
 

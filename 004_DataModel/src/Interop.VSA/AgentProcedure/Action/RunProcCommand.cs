@@ -57,7 +57,7 @@ using System.Globalization;
 
 		#region Methods
 		public override string ToString() {
-			return string.Format("Run Proc File (Mac) '{0}' {1}{2}{3}", this.ProcName, this.CommandLine, this.ActionType, this.ContinueOnFailureString);
+			return string.Format("Run Proc File (Mac) '{0}' {1} {2}{3}", this.ProcName, this.CommandLine, this.RunFlag, this.ContinueOnFailureString);
 		}
 		#endregion
 	}

@@ -28,7 +28,7 @@ namespace Pridavex.SB.VSAInterop.AgentProcedure.Action
                 var sb = new StringBuilder();
                 if (!value.StartsWith(SQLCMD))
                     sb.Append(SQLCMD);
-                sb.Append(new Regex(@"\r?\n[ |\t]*").Replace(value.Trim(), " "));  // Transform pretty printing into linear SQL
+                sb.Append(new Regex(@"\r?\n[ \t]*").Replace(value.Trim(), " "));  // Transform pretty printing into linear SQL
                 Value = sb.ToString();
             }
         }
