@@ -20,6 +20,7 @@ namespace SOLMEZA.WebLib
 	public class DeleteProfileRuleError : BaseError { public DeleteProfileRuleError( string message, Exception innerException ) : base( message, innerException ) { } }
 	public class FileSelectionRuleCtorError : BaseError { public FileSelectionRuleCtorError( string message, Exception innerException ) : base( message, innerException ) { } }
 	public class FurtherFilterTableError : BaseError { public FurtherFilterTableError( string message, Exception innerException ) : base( message, innerException ) { } }
+	public class GetDeleteSetJSONPathFailed : BaseError { public GetDeleteSetJSONPathFailed( string message, Exception innerException ) : base( message, innerException ) { } }
 	public class GetProfileJSONPathFailed : BaseError { public GetProfileJSONPathFailed( string message, Exception innerException ) : base( message, innerException ) { } }
 	public class GetRestoreSetJSONPathFailed : BaseError { public GetRestoreSetJSONPathFailed( string message, Exception innerException ) : base( message, innerException ) { } }
 	public class GetTimeFilterFromRequestError : BaseError { public GetTimeFilterFromRequestError( string message, Exception innerException ) : base( message, innerException ) { } }

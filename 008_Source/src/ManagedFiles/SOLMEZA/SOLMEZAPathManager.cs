@@ -98,7 +98,7 @@ namespace SOLMEZA.WebLib
 			}
 			catch (Exception e)
 			{
-				throw new GetRestoreSetJSONPathFailed("GetDeleteSetJSONPath() Failed", e);
+				throw new GetDeleteSetJSONPathFailed("GetDeleteSetJSONPath() Failed", e);
 			}
 		}
 	}
