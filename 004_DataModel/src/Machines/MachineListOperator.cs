@@ -106,6 +106,7 @@ namespace Pridavex.SB.VSAInterop.MachineList
 			if (m_filteredMachineTable != null)
 			{
 				FilteredTableGenerator.DropTable(m_filteredMachineTable);
+				m_filteredMachineTable = null;
 			}
 		}
 	}

@@ -122,7 +122,12 @@ namespace Pridavex.SB.VSAInterop.MachineList
 
 		protected internal bool ApplyRowMixins(JObject data, DataRow row, Dictionary<string, Object> requestCache)
 		{
-			return this.mMixin(data, row, requestCache);
+			bool keepRow = true;
+			foreach (Mixin mixin in this.mMixin.GetInvocationList())
+			{
+				keepRow &= mixin(data, row, requestCache);
+			}
+			return keepRow;
 		}
 
 		// A Delegate for the aggregate mixin
@@ -538,7 +543,7 @@ namespace Pridavex.SB.VSAInterop.MachineList
 				{
 					Valtania.Diagnostics.Contract
 						.Assert(String.IsNullOrEmpty(limitRowsPerAgentWhereClause), "Two SqlFragments specified a limit of rows per agent");
-					limitRowsPerAgentWhereClause = String.Format(" rn = {0} ", frag.LimitRowsPerAgent.Value);
+					limitRowsPerAgentWhereClause = String.Format(" rn <= {0} ", frag.LimitRowsPerAgent.Value);
 					string orderBy2 = "";
 					if (!String.IsNullOrEmpty(frag.LimitRowsPerAgentPartitionOrder))
 					{
@@ -552,7 +557,7 @@ namespace Pridavex.SB.VSAInterop.MachineList
 			}
 
 			// this is where we filter!
-			if (agentGuidsInPage != null && agentGuidsInPage.Count > 0)
+			if (agentGuidsInPage != null)
 			{
 				List<string> agentGuidParamNames = new List<string>();
 				for (int i = 0; i < agentGuidsInPage.Count; i++)
@@ -561,7 +566,7 @@ namespace Pridavex.SB.VSAInterop.MachineList
 					ourParameters.Add(paramName, agentGuidsInPage[i]);
 					agentGuidParamNames.Add("@" + paramName);
 				}
-				whereClauses.Add(string.Format(" {0}.agentGuid IN ({1}) ", baseTableAlias, string.Join(",", agentGuidParamNames.ToArray())));
+				whereClauses.Add(agentGuidParamNames.Count == 0 ? " 1 = 0 " : string.Format(" {0}.agentGuid IN ({1}) ", baseTableAlias, string.Join(",", agentGuidParamNames.ToArray())));
 			}
 			whereClauses.Add(String.Format(" {0}.agentGuid IN (SELECT agentGuid FROM {1})", baseTableAlias, this.GetFilteredMachineTable(pagerOptions)));
 
@@ -606,6 +611,7 @@ namespace Pridavex.SB.VSAInterop.MachineList
 			if (m_filteredMachineTable != null)
 			{
 				FilteredTableGenerator.DropTable(m_filteredMachineTable);
+				m_filteredMachineTable = null;
 			}
 		}
 
