@@ -32,7 +32,7 @@ namespace Pridavex.SB.VSAInterop.DB
 		public delegate void AdapterUser(SqlDataAdapter dataAdapter);
 		
 		public static DataTable ExecuteDataTable(SqlCommand sqlCmd) {
-			return ExecuteDataTable(sqlCmd, 30000);
+			return ExecuteDataTable(sqlCmd, 30);
 		}
 		
 		public static DataTable ExecuteDataTable(SqlCommand sqlCmd, int commandTimeout) {
@@ -144,7 +144,7 @@ namespace Pridavex.SB.VSAInterop.DB
 		
 		public static int ExecuteNonQuery(SqlCommand sqlCmd)
 		{
-			return ExecuteNonQuery(sqlCmd, 30000);
+			return ExecuteNonQuery(sqlCmd, 30);
 		}
 		
 		public static int ExecuteNonQuery(SqlCommand sqlCmd, int commandTimeout)
@@ -181,7 +181,7 @@ namespace Pridavex.SB.VSAInterop.DB
 		
 		public static object ExecuteScalar(SqlCommand sqlCmd)
 		{
-			return ExecuteScalar(sqlCmd, 30000);
+			return ExecuteScalar(sqlCmd, 30);
 		}
 		
 		public static object ExecuteScalar(SqlCommand sqlCmd, int commandTimeout)
@@ -250,8 +250,8 @@ namespace Pridavex.SB.VSAInterop.DB
 		protected static object SerializeObjectFromRow(DataRow row, Type typeToSerialize)
 		{
 			object serializedObject = Activator.CreateInstance(typeToSerialize);
-			FieldInfo[] fields = typeToSerialize.GetFields(BindingFlags.SetField);
-			MethodInfo[] properties = typeToSerialize.GetMethods(BindingFlags.SetProperty);
+			FieldInfo[] fields = typeToSerialize.GetFields(BindingFlags.SetField | BindingFlags.Instance | BindingFlags.Public);
+			MethodInfo[] properties = typeToSerialize.GetMethods(BindingFlags.SetProperty | BindingFlags.Instance | BindingFlags.Public);
 
 			foreach(DataColumn col in row.Table.Columns)
 			{
@@ -261,7 +261,7 @@ namespace Pridavex.SB.VSAInterop.DB
 				{
 					if(field.Name == col.ColumnName)
 					{
-						field.SetValue(serializedObject, row[col]);
+						field.SetValue(serializedObject, row.IsNull(col) ? null : row[col]);
 						matched = true;
 						break;
 					}
@@ -271,9 +271,9 @@ namespace Pridavex.SB.VSAInterop.DB
 				{
 					foreach(MethodInfo property in properties)
 					{
-						if(property.Name == col.ColumnName)
+						if(property.Name == "set_" + col.ColumnName)
 						{
-							property.Invoke(serializedObject, new object[] {row[col]});
+							property.Invoke(serializedObject, new object[] {row.IsNull(col) ? null : row[col]});
 							break;
 						}
 					}

@@ -402,7 +402,7 @@ using System.Data.SqlClient;
 				DataRow row = table.Rows[0];
 				string sessionScope = isLegacyVersion ? "0" : Convert.ToString(row["lastAdminScopeStr"]);
 				partitionId = isLegacyVersion ? "1" : Convert.ToString(row["partitionStr"]);
-				int adminId = Convert.ToInt32(row["adminId"]);
+				int adminId = row["adminId"] == DBNull.Value ? 0 : Convert.ToInt32(row["adminId"]);
 				if (adminId == 0) {
 					return Empty;
 				}
