@@ -69,7 +69,7 @@ namespace Pridavex.SB.VSAInterop.Browser
         [Obsolete("Use VSAInterop.MachineList.FilterTableGenerator.SetupMachChecksTable instead")]
         public static void SetupMachChecksTable(bool selectAll, string exceptionList, string rootRelativePathToUserListWhereASP)
         {
-            System.Text.RegularExpressions.Regex r = new System.Text.RegularExpressions.Regex("[\\s\\d,]+");
+            System.Text.RegularExpressions.Regex r = new System.Text.RegularExpressions.Regex("^[\\s\\d,]+$");
             if (!r.IsMatch(exceptionList))
             {
                 throw new ArgumentException("Invalid list of guids");
@@ -177,11 +177,13 @@ namespace Pridavex.SB.VSAInterop.Browser
         [Obsolete("ASP is Obsolete")]
         public byte[] FetchData(string rootRelativePath, ref Exception caughtException)
         {
-            // The request goes to localhost, so only a certificate name mismatch is accepted;
+            // The request goes to localhost, so a certificate name mismatch is accepted on connections to localhost only;
             // any other certificate error fails validation
             System.Net.Security.RemoteCertificateValidationCallback rcvc = (sender, certificate, chain, sslPolicyErrors) =>
                         {
-                            return sslPolicyErrors == System.Net.Security.SslPolicyErrors.RemoteCertificateNameMismatch;
+                            return sslPolicyErrors == System.Net.Security.SslPolicyErrors.None
+                                || (sslPolicyErrors == System.Net.Security.SslPolicyErrors.RemoteCertificateNameMismatch
+                                    && sender is HttpWebRequest && ((HttpWebRequest)sender).RequestUri.IsLoopback);
                         };
 
             try
@@ -189,11 +191,13 @@ namespace Pridavex.SB.VSAInterop.Browser
                 ServicePointManager.ServerCertificateValidationCallback += rcvc;
                 string requestURL = ServerRoot + rootRelativePath;
 
-                WebClient client = new WebClient();
-                client.Headers.Add("Content-Type", "application/x-www-form-urlencoded");
-                string parameters = "cookieSession=" + SessionId;
+                using (WebClient client = new WebClient())
+                {
+                    client.Headers.Add("Content-Type", "application/x-www-form-urlencoded");
+                    string parameters = "cookieSession=" + SessionId;
 
-                return client.UploadData(requestURL.ToString(), "POST", Encoding.ASCII.GetBytes(parameters));
+                    return client.UploadData(requestURL.ToString(), "POST", Encoding.ASCII.GetBytes(parameters));
+                }
             }
             catch (Exception e)
             {
