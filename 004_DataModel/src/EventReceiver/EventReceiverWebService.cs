@@ -44,7 +44,8 @@ namespace Pridavex.SB.VSAInterop.EventReceiver
 			}
 			catch (Exception ex)
 			{
-				return m_failureResponseMessage + ":\n" + ex.ToString();
+				System.Diagnostics.Trace.Write(ex);
+				return m_failureResponseMessage;
 			}
 		}
 	}
