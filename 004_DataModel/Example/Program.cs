@@ -250,7 +250,7 @@ namespace VsaInterop.Example
                 foreach (string agent in new[] { "111", "222" })
                 {
                     var rc = new RemoteControlAccess(agent);
-                    Console.WriteLine("remote control of {0} by sam: machine policy {1}, {2}, note required {3}, notify at end {4} '{5}', alert '{6}', prompt '{7}'", agent,
+                    Console.WriteLine("remote control of {0} by sam: group policy {1}, {2}, note required {3}, notify at end {4} '{5}', alert '{6}', prompt '{7}'", agent,
                         rc.GroupPolicyApplied, rc.NotificationType, rc.RequiresNote, rc.ShouldNotifyWhenSessionEnds, rc.TerminationText, rc.NotificationAlert, rc.NotificationPrompt);
                 }
             });

@@ -37,11 +37,11 @@ namespace SOLMEZA.WebLib.Tests.Interop
         }
 
         [Theory]
-        [InlineData("111", 11, true, RemoteControlNotificationType.RequirePermissionDeniedIfNoLogin, "Allow <admin>?")]   // the machine's policy
-        [InlineData("333", 11, false, RemoteControlNotificationType.IfUserLoggedInDisplayAlert, "Group prompt")]         // sam's role's policy
+        [InlineData("111", 11, false, RemoteControlNotificationType.RequirePermissionDeniedIfNoLogin, "Allow <admin>?")]   // the machine's policy
+        [InlineData("333", 11, true, RemoteControlNotificationType.IfUserLoggedInDisplayAlert, "Group prompt")]         // sam's role's policy
         [InlineData("333", 10, false, RemoteControlNotificationType.SilentlyTakeControl,
             "The system administrator <admin> is asking to remotely control your computer. OK to allow remote control?")]      // none: the default
-        public void RemoteControlPolicyOfTheMachineElseOfTheAdminsRoles(string agentGuid, int adminId, bool machinePolicy, RemoteControlNotificationType type, string prompt)
+        public void RemoteControlPolicyOfTheMachineElseOfTheAdminsRoles(string agentGuid, int adminId, bool groupPolicy, RemoteControlNotificationType type, string prompt)
         {
             Site.Db.Execute(@"DELETE FROM rcNotifyPolicy; INSERT INTO rcNotifyPolicy (agentGuid, adminGroupId, remoteControlNotify, notifyText, askText, terminateNotify, terminateText, requireRcNote)
                 VALUES (NULL, 101, 2, 'Group notice', 'Group prompt', 0, '', 0)");
@@ -49,7 +49,7 @@ namespace SOLMEZA.WebLib.Tests.Interop
 
             var access = new RemoteControlAccess(agentGuid, AdminInfo.GetAdminInfoById(adminId));
 
-            Assert.Equal(new object[] { machinePolicy, type, prompt }, new object[] { access.GroupPolicyApplied, access.NotificationType, access.NotificationPrompt });
+            Assert.Equal(new object[] { groupPolicy, type, prompt }, new object[] { access.GroupPolicyApplied, access.NotificationType, access.NotificationPrompt });
         }
     }
 }

@@ -39,10 +39,12 @@ namespace Pridavex.SB.VSAInterop.Security
         private void LoadRemoteControlAccess()
         {
             var dt = QueryBasedOnMachine();
-            m_groupPolicyApplied = (dt.Rows.Count > 0);
 
             if (dt.Rows.Count == 0 && m_adminInfo != null)
+            {
                 dt = QueryBasedOnGroup();
+                m_groupPolicyApplied = (dt.Rows.Count > 0);
+            }
 
             if (dt.Rows.Count > 0)
             {
