@@ -61,5 +61,15 @@ namespace SOLMEZA.WebLib.Tests.Interop
         {
             new Visit("x.aspx", "", "20000002").Run(() => Assert.Equal("", AgentStatusIcon.BuildIcon("222")));
         }
+
+        [Fact]
+        public void NT4AgentIsWindowsNT4AndNotANonWindowsAgent()
+        {
+            AgentOsInfo nt4 = AgentOsInfo.BuildFromInfoAndType("Windows NT 4.0", "NT4");
+            AgentOsInfo linux = AgentOsInfo.BuildFromInfoAndType("Linux", "LINUX");
+
+            Assert.Equal(WindowsVersion.WindowsNT4, nt4.WindowsVersion);
+            Assert.NotEqual(linux.WindowsVersion, nt4.WindowsVersion);
+        }
     }
 }

@@ -12,6 +12,7 @@ using System.Xml.Linq;
 using Pridavex.Utility.Encryption;
 using Pridavex.Utility.HermesWebService;
 using Pridavex.Utility.Scheduler;
+using Pridavex.SB.VSAInterop.Utilities;
 using Xunit;
 
 namespace SOLMEZA.WebLib.Tests.Interop
@@ -20,6 +21,11 @@ namespace SOLMEZA.WebLib.Tests.Interop
     public class UtilityTests : InteropTests
     {
         public UtilityTests(InteropSite site) : base(site) { }
+
+        private class Contact
+        {
+            public string Name { get; set; }
+        }
 
         [Theory]
         [InlineData("BBF316E8D940AF0AD3", "Key", "Plaintext")]     // RC4 test vectors
@@ -123,6 +129,12 @@ namespace SOLMEZA.WebLib.Tests.Interop
 #pragma warning restore 618
             Assert.Equal(new Dictionary<string, string> { { "recurrenceType", "HOURLY" }, { "recurringHoursInterval", "2" } }, helpers.getSchedulerDataProperties("{\"recurrenceType\":\"HOURLY\",\"recurringHoursInterval\":\"2\"}"));
             Assert.Equal("Agent not found", helpers.parseAndReturnResultErrorMessage("<SysError Message=\"Agent not found\" />"));
+        }
+
+        [Fact]
+        public void TypedPropertyGetterGivesTheDefaultForANullValue()
+        {
+            Assert.Null(ReflectionUtilities.GetProperty<string>(new Contact(), "Name"));
         }
     }
 }

@@ -9,8 +9,9 @@ using Xunit;
 
 namespace SOLMEZA.WebLib.Tests.Interop
 {
+    /// <summary>Objects filled from query rows, admins looked up by name, and machine listings: pages, rows per machine, mixins, filter tables.</summary>
     [Collection("Interop VSA site")]
-    public class Fix004aTests : InteropTests
+    public class ListingAndMappingTests : InteropTests
     {
         /// <summary>A row of the admins, mapped by the column names onto a field and properties.</summary>
         public class AdminRow
@@ -34,7 +35,7 @@ namespace SOLMEZA.WebLib.Tests.Interop
             }
         }
 
-        public Fix004aTests(InteropSite site) : base(site) { }
+        public ListingAndMappingTests(InteropSite site) : base(site) { }
 
         private static string Machines(string list)
         {
