@@ -24,7 +24,7 @@ public static class Program
         {
             Engine.Init(file);
             string root = FindRoot();
-            foreach (string schema in new[] { "008_Source/Schema/solmeza.sql", "stubs/SqlServer/vsa.sql", "stubs/Hermes/hermes.sql", "008_Source/Schema/solmeza-data.sql" })
+            foreach (string schema in new[] { "src/SOLMEZA.WebLib/Schema/solmeza.sql", "stubs/SqlServer/vsa.sql", "stubs/Hermes/hermes.sql", "src/SOLMEZA.WebLib/Schema/solmeza-data.sql" })
             {
                 string path = root == null ? null : Path.Combine(root, schema);
                 if (path != null && File.Exists(path)) Engine.LoadSchema(path);

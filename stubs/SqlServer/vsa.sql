@@ -1,6 +1,6 @@
 -- Stands in for the VSA host's own part of its SQL Server database (ksubscribers): only the tables, columns, view,
 -- functions and procedure that the Online Backup code reads or writes, in plain form. Loaded by the SQL Server
--- stand-in after the module's schema (008_Source/Schema/solmeza.sql). Agent GUIDs are the VSA's numeric(26,0).
+-- stand-in after the module's schema (src/SOLMEZA.WebLib/Schema/solmeza.sql). Agent GUIDs are the VSA's numeric(26,0).
 
 -- ---- administrators and sign-in ----
 CREATE TABLE administrators (

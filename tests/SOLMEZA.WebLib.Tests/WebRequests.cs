@@ -33,7 +33,7 @@ namespace SOLMEZA.WebLib.Tests
         public static void CopyTimeFmt(string repoRoot, string root)
         {
             Directory.CreateDirectory(Path.Combine(root, "inc"));
-            File.Copy(Path.Combine(repoRoot, "008_Source", "Site", "inc", "timeFmt.txt"), Path.Combine(root, "inc", "timeFmt.txt"), true);
+            File.Copy(Path.Combine(repoRoot, "src", "SOLMEZA.WebLib", "Site", "inc", "timeFmt.txt"), Path.Combine(root, "inc", "timeFmt.txt"), true);
         }
 
         /// <summary>The rows of admins mary (10, master) and sam (11, standard) signed in with sessions 20000001 (role 100) and
@@ -112,7 +112,7 @@ namespace SOLMEZA.WebLib.Tests
         /// <summary>The handler the site's web.config registers at url (/SOLMEZA/ASPx/folder/Name.ashx).</summary>
         public static IHttpHandler Handler(string repoRoot, string url)
         {
-            XDocument webConfig = s_webConfig = s_webConfig ?? XDocument.Load(Path.Combine(repoRoot, "008_Source", "Site", "web.config"));
+            XDocument webConfig = s_webConfig = s_webConfig ?? XDocument.Load(Path.Combine(repoRoot, "src", "SOLMEZA.WebLib", "Site", "web.config"));
             string folder = url.Substring(1, url.LastIndexOf('/') - 1), file = url.Substring(url.LastIndexOf('/') + 1);
             string type = webConfig.Descendants("location").Single(l => (string)l.Attribute("path") == folder)
                 .Descendants("add").Single(a => (string)a.Attribute("path") == file).Attribute("type").Value;
