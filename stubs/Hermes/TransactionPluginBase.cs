@@ -1,5 +1,5 @@
 // Stands in for the Hermes transaction host's plugin base classes: the transaction (hermes.MTTransaction.Request.Data),
-// Process() and AddSystemError that endpoint tasks (013) use. Tasks are created by the runner by reflection.
+// Process() and AddSystemError that the endpoint tasks (src/OnlineBackupPlugin) use. Tasks are created by the runner by reflection.
 using System.Collections.Generic;
 using System.Diagnostics;
 

@@ -1,5 +1,5 @@
 // Stand-in for the VSA reporting framework's data side (Pridavex.AppFoundation.Common and the DateTime
-// extension in Pridavex): the dialog's data record and its fields. Written from 003's calls only.
+// extension in Pridavex): the dialog's data record and its fields. Written from the calls of AddEditWebDialogs only.
 namespace Pridavex
 {
     using System;

@@ -1,5 +1,5 @@
 // Stand-in for the VSA interaction model (Pridavex.Model.Interaction): response and request codes, the
-// handler attribute and the report's meta objects. Written from 003's calls only.
+// handler attribute and the report's meta objects. Written from the calls of AddEditWebDialogs only.
 namespace Pridavex.Model.Interaction
 {
     using System;

@@ -1,5 +1,5 @@
 // Stand-in for the VSA reporting framework's view side (Pridavex.AppFoundation.Presentation): the dialog's
-// controls. Written from 003's calls only.
+// controls. Written from the calls of AddEditWebDialogs only.
 namespace Pridavex.AppFoundation.Presentation
 {
     using Pridavex.AppFoundation.Common;

@@ -1,5 +1,5 @@
 // Stand-in for the VSA reporting framework (Pridavex.Reporting.Common[.StandardReports]): the add/edit
-// dialog base class the engine drives, and the time-range helper. Written from 003's calls only.
+// dialog base class the engine drives, and the time-range helper. Written from the calls of AddEditWebDialogs only.
 namespace Pridavex.Reporting.Common
 {
     using System.Linq;

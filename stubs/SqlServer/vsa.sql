@@ -444,7 +444,7 @@ BEGIN
 END
 GO
 
--- 004 (step 2)
+-- ---- agent log, recorded events ----
 CREATE TABLE agentLog (                         -- the agent log (Pridavex.SB.VSAInterop.Log.AgentLog)
     agentGuid numeric(26,0) NULL,
     eventTime datetime NULL,

@@ -1,4 +1,4 @@
-// Stands in for ChartDirector's TextBox, LegendBox and DrawArea (netchartdir.dll), returned to 004's PieChart wrapper:
+// Stands in for ChartDirector's TextBox, LegendBox and DrawArea (netchartdir.dll), returned to the PieChart wrapper (Pridavex.SB.VSAInterop.ChartDirector):
 // their calls are accepted and left out (the legend has no image map).
 namespace ChartDirector
 {
