@@ -2,7 +2,7 @@ using System.Threading;
 using Tests.Shared;
 using Xunit;
 
-// J2: solmezaInstallQueue rows → billing server install/uninstall → solmezaAgentSettings state; the licence server refuses
+// The install queue: solmezaInstallQueue rows → billing server install/uninstall → solmezaAgentSettings state; the licence server refuses
 [Collection("plugins")]
 public class InstallQueueTests
 {

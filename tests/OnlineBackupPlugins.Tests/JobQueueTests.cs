@@ -6,7 +6,7 @@ using System.Xml.Linq;
 using Tests.Shared;
 using Xunit;
 
-// J3: solmezaJobQueue rows → skip rules, billing session key, agent procedure; history rows and alerts; the licence server refuses
+// The job queue: solmezaJobQueue rows → skip rules, billing session key, agent procedure; history rows and alerts; the licence server refuses
 [Collection("plugins")]
 public class JobQueueTests
 {

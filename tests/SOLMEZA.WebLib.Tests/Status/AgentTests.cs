@@ -4,14 +4,14 @@ using System.Linq;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
-namespace SOLMEZA.WebLib.Tests.Web11
+namespace SOLMEZA.WebLib.Tests.Status
 {
     /// <summary>One agent's backup status, logs, INI files and rollup service.</summary>
-    [Collection("Web11 site")]
-    public class AgentTests : ResetTests<Web11Site>
+    [Collection("Status site")]
+    public class AgentTests : ResetTests<StatusSite>
     {
         private const string Scripts = "SELECT CONVERT(varchar(26), agentGuid), scriptId, actionAdmin FROM scriptAssignment ORDER BY id";
-        public AgentTests(Web11Site site) : base(site) { }
+        public AgentTests(StatusSite site) : base(site) { }
 
         [Theory]
         [InlineData("AjaxHandlers/Logs/GetBackupLogsData.ashx", "")]
@@ -25,8 +25,8 @@ namespace SOLMEZA.WebLib.Tests.Web11
         public void AgentHandlersRefuseAnAgentOutsideTheCallersScope(string handler, string query)
         {
             // (under Mono a handler's catch block may still add its own failure after the refusal)
-            Assert.StartsWith(Web11Site.NoAgentRights, m_site.Call("/SOLMEZA/ASPx/" + handler, Web11Site.Sam, "agentGuid=222" + query));
-            Assert.StartsWith(Web11Site.NoAgentRights, m_site.Call("/SOLMEZA/ASPx/" + handler, null, "agentGuid=111" + query));
+            Assert.StartsWith(StatusSite.NoAgentRights, m_site.Call("/SOLMEZA/ASPx/" + handler, StatusSite.Sam, "agentGuid=222" + query));
+            Assert.StartsWith(StatusSite.NoAgentRights, m_site.Call("/SOLMEZA/ASPx/" + handler, null, "agentGuid=111" + query));
             Assert.Empty(m_site.Rows(Scripts));
             Assert.Empty(m_site.Rows("SELECT * FROM configLog"));
         }
@@ -34,7 +34,7 @@ namespace SOLMEZA.WebLib.Tests.Web11
         [Fact]
         public void AgentStatusShowsTheRunningBackupAndTheJobCounts()
         {
-            JObject status = JObject.Parse(m_site.Call("/SOLMEZA/ASPx/BackupStatus/AgentBackupUserPortalStatus.ashx", Web11Site.Mary, "agentGuid=222"));
+            JObject status = JObject.Parse(m_site.Call("/SOLMEZA/ASPx/BackupStatus/AgentBackupUserPortalStatus.ashx", StatusSite.Mary, "agentGuid=222"));
 
             Assert.Equal("True|True|Backup|40|3000000000|7500000000|2|1|0", string.Join("|",
                 new[] { "success", "inProcess", "jobType", "percentComplete", "currentDataTransferredBytes", "totalDataBytes", "skipped", "completed", "completedWithExceptions" }.Select(k => (string)status[k])));
@@ -43,7 +43,7 @@ namespace SOLMEZA.WebLib.Tests.Web11
         [Fact]
         public void AgentStatusOfAnIdleAgentShowsItsNextScheduledBackup()
         {
-            JObject status = JObject.Parse(m_site.Call("/SOLMEZA/ASPx/BackupStatus/AgentBackupUserPortalStatus.ashx", Web11Site.Mary, "agentGuid=111"));
+            JObject status = JObject.Parse(m_site.Call("/SOLMEZA/ASPx/BackupStatus/AgentBackupUserPortalStatus.ashx", StatusSite.Mary, "agentGuid=111"));
 
             Assert.Equal("True|False|Recurring Online Backup|1|1|1", string.Join("|",
                 new[] { "success", "inProcess", "jobType", "skipped", "completed", "completedWithExceptions" }.Select(k => (string)status[k])));
@@ -53,15 +53,15 @@ namespace SOLMEZA.WebLib.Tests.Web11
         [Fact]
         public void AgentStatusNeedsTheStatusFunctionAndTheAgentInScope()
         {
-            Assert.Equal(Web11Site.NoRights, m_site.Call("/SOLMEZA/ASPx/BackupStatus/AgentBackupUserPortalStatus.ashx", Web11Site.Sam, "agentGuid=111"));
+            Assert.Equal(StatusSite.NoRights, m_site.Call("/SOLMEZA/ASPx/BackupStatus/AgentBackupUserPortalStatus.ashx", StatusSite.Sam, "agentGuid=111"));
             m_site.Db.Execute("DELETE FROM funcAccess WHERE id = 3400101");
-            Assert.Equal(Web11Site.NoAgentRights, m_site.Call("/SOLMEZA/ASPx/BackupStatus/AgentBackupUserPortalStatus.ashx", Web11Site.Sam, "agentGuid=222"));
+            Assert.Equal(StatusSite.NoAgentRights, m_site.Call("/SOLMEZA/ASPx/BackupStatus/AgentBackupUserPortalStatus.ashx", StatusSite.Sam, "agentGuid=222"));
         }
 
         [Fact]
         public void BackupLogsListTheAgentsJobsWithTheirErrorsAndLogTheViewing()
         {
-            JObject logs = JObject.Parse(m_site.Call("/SOLMEZA/ASPx/AjaxHandlers/Logs/GetBackupLogsData.ashx", Web11Site.Mary, "agentGuid=222"));
+            JObject logs = JObject.Parse(m_site.Call("/SOLMEZA/ASPx/AjaxHandlers/Logs/GetBackupLogsData.ashx", StatusSite.Mary, "agentGuid=222"));
 
             Assert.True((bool)logs["success"]);
             Assert.Equal(new[] { "Failed|4|AgentWentOffline", "Failed|5|", "Success|6|" },
@@ -72,38 +72,38 @@ namespace SOLMEZA.WebLib.Tests.Web11
         [Fact]
         public void ExceptionLogIsAskedOfTheAgentThenReadOnceAndDeletedWhenTheKServerHasIt()
         {
-            JObject asked = JObject.Parse(m_site.Call("/SOLMEZA/ASPx/AjaxHandlers/GetAgentExceptionLog.ashx", Web11Site.Mary, "agentGuid=111&taskId=7"));
+            JObject asked = JObject.Parse(m_site.Call("/SOLMEZA/ASPx/AjaxHandlers/GetAgentExceptionLog.ashx", StatusSite.Mary, "agentGuid=111&taskId=7"));
             string path = Path.Combine(m_site.UserProfiles, "111", "Audit", "SOLMEZA", "solmeza_exception_7.log");
             Assert.Equal("True|True|" + path, string.Join("|", asked["success"], asked["agentOnline"], asked["eventualLogPath"]));
             Assert.Equal(new[] { "111|1166|mary" }, m_site.Rows(Scripts));
             Assert.Equal(new[] { "taskId|7" }, m_site.Rows("SELECT varName, varValue FROM scriptPromptVars"));
             string query = "agentGuid=111&scriptId=1166&logFilePath=" + Uri.EscapeDataString(path);
-            Assert.Equal("{\"ready\":false}", m_site.Call("/SOLMEZA/ASPx/AjaxHandlers/GetExceptionLogFileContents.ashx", Web11Site.Mary, query));
+            Assert.Equal("{\"ready\":false}", m_site.Call("/SOLMEZA/ASPx/AjaxHandlers/GetExceptionLogFileContents.ashx", StatusSite.Mary, query));
 
             // the agent has run the procedure: the KServer put its upload in the agent's profile
             m_site.Db.Execute("DELETE FROM scriptAssignment");
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllText(path, "<ExceptionLog><Exception><File>C:\\locked.pst</File><Message>In use</Message></Exception></ExceptionLog>");
             Assert.Equal("{\"ready\":true,\"success\":true,\"logContents\":{\"ExceptionLog\":{\"Exception\":{\"File\":\"C:\\\\locked.pst\",\"Message\":\"In use\"}}}}",
-                m_site.Call("/SOLMEZA/ASPx/AjaxHandlers/GetExceptionLogFileContents.ashx", Web11Site.Mary, query));
+                m_site.Call("/SOLMEZA/ASPx/AjaxHandlers/GetExceptionLogFileContents.ashx", StatusSite.Mary, query));
             Assert.False(File.Exists(path));
         }
 
         [Fact]
         public void SuccessLogIsAskedOfTheAgentThenReadAPageAtATime()
         {
-            JObject asked = JObject.Parse(m_site.Call("/SOLMEZA/ASPx/AjaxHandlers/GetAgentSuccessLog.ashx", Web11Site.Sam, "agentGuid=111&taskId=8"));
+            JObject asked = JObject.Parse(m_site.Call("/SOLMEZA/ASPx/AjaxHandlers/GetAgentSuccessLog.ashx", StatusSite.Sam, "agentGuid=111&taskId=8"));
             string path = Path.Combine(m_site.UserProfiles, "111", "Audit", "SOLMEZA", "solmeza_success_8.log");
             Assert.Equal("True|True|" + path, string.Join("|", asked["success"], asked["agentOnline"], asked["eventualLogPath"]));
             Assert.Equal(new[] { "111|1173|sam" }, m_site.Rows(Scripts));
             string id = m_site.Rows("SELECT id FROM scriptAssignment")[0];
             string query = "agentGuid=111&start=1&limit=1&scriptAssignmentId=" + id + "&logFilePath=" + Uri.EscapeDataString(path);
-            Assert.Equal("{\"ready\":false}", m_site.Call("/SOLMEZA/ASPx/AjaxHandlers/GetSuccessLogFileContents.ashx", Web11Site.Sam, query));
+            Assert.Equal("{\"ready\":false}", m_site.Call("/SOLMEZA/ASPx/AjaxHandlers/GetSuccessLogFileContents.ashx", StatusSite.Sam, query));
 
             m_site.Db.Execute("DELETE FROM scriptAssignment");
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllText(path, "{\"TaskId\":8,\"Events\":[{\"File\":\"a\"},{\"File\":\"b\"},{\"File\":\"c\"}]}");
-            JObject log = JObject.Parse(m_site.Call("/SOLMEZA/ASPx/AjaxHandlers/GetSuccessLogFileContents.ashx", Web11Site.Sam, query));
+            JObject log = JObject.Parse(m_site.Call("/SOLMEZA/ASPx/AjaxHandlers/GetSuccessLogFileContents.ashx", StatusSite.Sam, query));
             Assert.Equal("True|True|3|b", string.Join("|", log["ready"], log["success"], log["recordCount"], string.Join(",", log["log"]["Events"].Select(e => (string)e["File"]))));
             Assert.True(File.Exists(path));
         }
@@ -116,7 +116,7 @@ namespace SOLMEZA.WebLib.Tests.Web11
             string outside = Path.Combine(m_site.Root, "notes.log");
             File.WriteAllText(outside, contents);
 
-            JObject answer = JObject.Parse(m_site.Call("/SOLMEZA/ASPx/AjaxHandlers/" + handler, Web11Site.Mary, "agentGuid=111&scriptId=1166&logFilePath=" + Uri.EscapeDataString(outside)));
+            JObject answer = JObject.Parse(m_site.Call("/SOLMEZA/ASPx/AjaxHandlers/" + handler, StatusSite.Mary, "agentGuid=111&scriptId=1166&logFilePath=" + Uri.EscapeDataString(outside)));
             Assert.Equal("True|False|Exception log does not exist.", string.Join("|", answer["ready"], answer["success"], answer["errorMsg"]));
             Assert.True(File.Exists(outside));
         }
@@ -126,7 +126,7 @@ namespace SOLMEZA.WebLib.Tests.Web11
         [InlineData("GetAgentSuccessLog.ashx")]
         public void LogOfAnOfflineAgentIsNotAskedFor(string handler)
         {
-            JObject answer = JObject.Parse(m_site.Call("/SOLMEZA/ASPx/AjaxHandlers/" + handler, Web11Site.Mary, "agentGuid=222&taskId=7"));
+            JObject answer = JObject.Parse(m_site.Call("/SOLMEZA/ASPx/AjaxHandlers/" + handler, StatusSite.Mary, "agentGuid=222&taskId=7"));
 
             Assert.Equal("False|False", string.Join("|", answer["success"], answer["agentOnline"]));
             Assert.Empty(m_site.Rows(Scripts));
@@ -135,7 +135,7 @@ namespace SOLMEZA.WebLib.Tests.Web11
         [Fact]
         public void AgentLogsAreAskedOfTheAgent()
         {
-            JObject asked = JObject.Parse(m_site.Call("/SOLMEZA/ASPx/AjaxHandlers/GetAgentLogs.ashx", Web11Site.Mary, "agentGuid=222"));
+            JObject asked = JObject.Parse(m_site.Call("/SOLMEZA/ASPx/AjaxHandlers/GetAgentLogs.ashx", StatusSite.Mary, "agentGuid=222"));
 
             Assert.Equal("True|" + Path.Combine(m_site.UserProfiles, "222", "Audit", "SOLMEZA", "SOLMEZAAgentLogs.zip"), string.Join("|", asked["success"], asked["eventualLogPath"]));
             Assert.Equal(new[] { "222|1154|*System*" }, m_site.Rows(Scripts));
@@ -147,7 +147,7 @@ namespace SOLMEZA.WebLib.Tests.Web11
         [InlineData("&pushFiles=false", "1169")]
         public void IniFilesArePushedUnlessDeleteIsAsked(string query, string script)
         {
-            Assert.Equal("{\"success\":true}", m_site.Call("/SOLMEZA/ASPx/AjaxHandlers/PushIniFiles.ashx", Web11Site.Sam, "agentGuid=333" + query));
+            Assert.Equal("{\"success\":true}", m_site.Call("/SOLMEZA/ASPx/AjaxHandlers/PushIniFiles.ashx", StatusSite.Sam, "agentGuid=333" + query));
             Assert.Equal(new[] { "333|" + script + "|*System*" }, m_site.Rows(Scripts));
         }
 
@@ -157,7 +157,7 @@ namespace SOLMEZA.WebLib.Tests.Web11
         [InlineData("&action=Reinstall", "1172")]
         public void RollupServiceScriptFollowsTheAction(string query, string script)
         {
-            Assert.Equal("{\"success\":true}", m_site.Call("/SOLMEZA/ASPx/AjaxHandlers/Schedule/InstallRollup.ashx", Web11Site.Mary, "agentGuid=222" + query));
+            Assert.Equal("{\"success\":true}", m_site.Call("/SOLMEZA/ASPx/AjaxHandlers/Schedule/InstallRollup.ashx", StatusSite.Mary, "agentGuid=222" + query));
             Assert.Equal(new[] { "222|" + script + "|mary" }, m_site.Rows(Scripts));
         }
     }

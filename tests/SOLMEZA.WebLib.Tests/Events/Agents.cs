@@ -7,7 +7,7 @@ using Pridavex.Utility.ConnectionString;
 using SOLMEZA.WebLib.Tests.Scheduler;
 using Xunit;
 
-namespace SOLMEZA.WebLib.Tests.Web12
+namespace SOLMEZA.WebLib.Tests.Events
 {
     /// <summary>
     /// The SQL Server and Hermes stand-ins with the module's schema and data (its applicationEventHandlers rows), reset for
@@ -90,7 +90,7 @@ namespace SOLMEZA.WebLib.Tests.Web12
         }
     }
 
-    [CollectionDefinition("Web12 agent events")]
+    [CollectionDefinition("Agent events")]
     public class AgentEventsCollection : ICollectionFixture<AgentEvents>
     {
     }

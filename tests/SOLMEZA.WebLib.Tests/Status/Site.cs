@@ -8,7 +8,7 @@ using Pridavex.Utility.ConnectionString;
 using Tests.Shared;
 using Xunit;
 
-namespace SOLMEZA.WebLib.Tests.Web11
+namespace SOLMEZA.WebLib.Tests.Status
 {
     /// <summary>
     /// The SQL Server stand-in with a VSA of admins and agents with backup history (reset for each test), and the site's
@@ -19,7 +19,7 @@ namespace SOLMEZA.WebLib.Tests.Web11
     /// complete, complete with 2 exceptions, skipped; two recurring backups scheduled), 222 mac2.h (offline, Mac; failed twice
     /// in the last day, complete 3 days ago; a backup running, 3 GB sent), 333 srv3.g (never checked in, Linux; a backup queued).
     /// </summary>
-    public class Web11Site : IResetFixture, IDisposable
+    public class StatusSite : IResetFixture, IDisposable
     {
         public const string Mary = "20000001", Sam = "20000002";
         public const string NoRights = "{ \"success\": false, \"msg\": \"You do not have rights to this page\" }";
@@ -29,7 +29,7 @@ namespace SOLMEZA.WebLib.Tests.Web11
         public readonly string UserProfiles;
         public HttpResponse LastResponse;
 
-        public Web11Site()
+        public StatusSite()
         {
             WebRequests.UseTestFolderAsApp();
             UserProfiles = Path.Combine(Root, "UserProfiles");
@@ -138,8 +138,8 @@ namespace SOLMEZA.WebLib.Tests.Web11
         }
     }
 
-    [CollectionDefinition("Web11 site")]
-    public class Web11SiteCollection : ICollectionFixture<Web11Site>
+    [CollectionDefinition("Status site")]
+    public class StatusSiteCollection : ICollectionFixture<StatusSite>
     {
     }
 }

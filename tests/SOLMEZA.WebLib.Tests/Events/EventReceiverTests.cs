@@ -3,9 +3,9 @@ using System.Xml.Serialization;
 using Pridavex.SB.VSAInterop.EventReceiver;
 using Xunit;
 
-namespace SOLMEZA.WebLib.Tests.Web12
+namespace SOLMEZA.WebLib.Tests.Events
 {
-    [Collection("Web12 agent events")]
+    [Collection("Agent events")]
     public class EventReceiverTests : ResetTests<AgentEvents>
     {
         public EventReceiverTests(AgentEvents vsa) : base(vsa) { }

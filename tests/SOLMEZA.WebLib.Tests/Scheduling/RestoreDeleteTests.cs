@@ -3,19 +3,19 @@ using System.IO;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
-namespace SOLMEZA.WebLib.Tests.Web10
+namespace SOLMEZA.WebLib.Tests.Scheduling
 {
-    [Collection("Web10 site")]
-    public class RestoreDeleteTests : ResetTests<Web10Site>
+    [Collection("Scheduling site")]
+    public class RestoreDeleteTests : ResetTests<SchedulingSite>
     {
         private const string StartRestore = "/SOLMEZA/ASPx/Restore/StartRestore.ashx";
         private const string Files = "{\"includeRuleList\":[{\"type\":\"Folder\",\"argument\":\"C:\\\\Docs\"}],\"excludeRuleList\":[]}";
         private const string Events = "SELECT CONVERT(varchar(26), agentGuid), rowDesc, endpoint, data FROM Hermes.Event";
-        public RestoreDeleteTests(Web10Site site) : base(site) { }
+        public RestoreDeleteTests(SchedulingSite site) : base(site) { }
 
         private string Restore(string agentGuid, string guestAgentGuid, bool force)
         {
-            return m_site.Call(StartRestore, Web10Site.Mary, "", "agentGuid=" + agentGuid + "&guestAgentGuid=" + guestAgentGuid + "&forceRestore=" + force
+            return m_site.Call(StartRestore, SchedulingSite.Mary, "", "agentGuid=" + agentGuid + "&guestAgentGuid=" + guestAgentGuid + "&forceRestore=" + force
                 + "&restoreToPath=" + Uri.EscapeDataString(@"C:\Restored") + "&instance=3&date=1700000000&shouldOverwrite=true&fileSelection=" + Uri.EscapeDataString(Files));
         }
 
@@ -76,7 +76,7 @@ namespace SOLMEZA.WebLib.Tests.Web10
             m_site.Hermes.Db.Execute(@"INSERT INTO solmezaProgress (agentGuid, jobType, startType, startTime, currentDataTransferredBytes, numberOfFiles, numberOfFilesTransferred)
                 VALUES (111, 'Restore', 'Manual', GETUTCDATE(), 10, 1, 0)");
 
-            Assert.Equal("{\"success\":true}", m_site.Call("/SOLMEZA/ASPx/Delete/ScheduleDelete.ashx", Web10Site.Mary, "", "agentGuid=111&fileSelection=" + Uri.EscapeDataString(Files)));
+            Assert.Equal("{\"success\":true}", m_site.Call("/SOLMEZA/ASPx/Delete/ScheduleDelete.ashx", SchedulingSite.Mary, "", "agentGuid=111&fileSelection=" + Uri.EscapeDataString(Files)));
 
             Assert.Equal(new[] { "111", @"C:\Docs" }, new[] { (string)SavedSet("111", "DeleteSet", "delete.json")["agentGuid"], (string)SavedSet("111", "DeleteSet", "delete.json")["includeRuleList"][0]["argument"] });
             Assert.Equal(new[] { "Restore|Cancelled|The Restore operation was cancelled." },
@@ -93,7 +93,7 @@ namespace SOLMEZA.WebLib.Tests.Web10
             m_site.Hermes.Db.Execute(@"INSERT INTO solmezaHistory (agentGuid, jobType, status) VALUES (111, 'Backup', 'Success');
                 INSERT INTO solmezaHistory (agentGuid, jobType, status) VALUES (111, 'Backup', 'Failed')");
 
-            JArray machines = (JArray)JObject.Parse(m_site.Call("/SOLMEZA/ASPx/Restore/GetRestoreMachines.ashx", Web10Site.Mary))["machines"];
+            JArray machines = (JArray)JObject.Parse(m_site.Call("/SOLMEZA/ASPx/Restore/GetRestoreMachines.ashx", SchedulingSite.Mary))["machines"];
 
             Assert.Equal(new[] { "111|2|\\|Windows", "222|0|/|MacOSX", "333|0|/|Linux" }, Array.ConvertAll(machines.ToObject<JObject[]>(),
                 m => string.Join("|", (string)m["agentGuid"], (string)m["backupCount"], (string)m["pathSeparator"], (string)m["osVersion"])));

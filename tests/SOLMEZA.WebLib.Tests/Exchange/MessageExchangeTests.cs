@@ -10,7 +10,7 @@ using Tests.Shared;
 using Valtania.MessageExchange;
 using Xunit;
 
-namespace SOLMEZA.WebLib.Tests.Web13
+namespace SOLMEZA.WebLib.Tests.Exchange
 {
     /// <summary>The VSA database with a master admin (session 30000001) and a standard admin (30000002) signed in.</summary>
     public class ExchangeDatabase : SeededDatabase
@@ -73,12 +73,12 @@ namespace SOLMEZA.WebLib.Tests.Web13
         public NotANotifier() { Made++; }
     }
 
-    [CollectionDefinition("Web13 message exchange")]
+    [CollectionDefinition("Message exchange")]
     public class ExchangeCollection : ICollectionFixture<ExchangeDatabase>
     {
     }
 
-    [Collection("Web13 message exchange")]
+    [Collection("Message exchange")]
     public class MessageExchangeTests : RequestTests
     {
         const string Key = "00112233445566778899AABBCCDDEEFF00112233445566778899AABBCCDDEEFF";

@@ -7,7 +7,7 @@ using Pridavex.Utility.ConnectionString;
 using SOLMEZA.WebLib.Tests.Scheduler;
 using Xunit;
 
-namespace SOLMEZA.WebLib.Tests.Web10
+namespace SOLMEZA.WebLib.Tests.Scheduling
 {
     /// <summary>
     /// The SQL Server and Hermes stand-ins with a VSA of admins, agents and module settings (reset for each test), and the
@@ -17,13 +17,13 @@ namespace SOLMEZA.WebLib.Tests.Web10
     /// portal user of agent 111 (session 20000004, machine role 102). Agents of group g: 111, 222 (continuous backup on), 333 (no profile),
     /// 444 (installing), 555 (no module settings); all but 333 and 555 have profile P.
     /// </summary>
-    public class Web10Site : IResetFixture, IDisposable
+    public class SchedulingSite : IResetFixture, IDisposable
     {
         public const string Mary = "20000001", Sam = "20000002", PortalUser111 = "20000004";
         public readonly HermesStandIn Hermes = new HermesStandIn();
         public readonly string UserProfiles = Path.Combine(Path.GetTempPath(), "web10-" + Guid.NewGuid().ToString("N"));
 
-        public Web10Site()
+        public SchedulingSite()
         {
             WebRequests.UseTestFolderAsApp();
             // the VSA web root's files the handlers read
@@ -99,8 +99,8 @@ namespace SOLMEZA.WebLib.Tests.Web10
             () => Rows("SELECT CONVERT(varchar(26), agentGuid), action, startType, adminId, sessionId, scriptVariables FROM solmezaJobQueue ORDER BY agentGuid"));
     }
 
-    [CollectionDefinition("Web10 site")]
-    public class Web10SiteCollection : ICollectionFixture<Web10Site>
+    [CollectionDefinition("Scheduling site")]
+    public class SchedulingSiteCollection : ICollectionFixture<SchedulingSite>
     {
     }
 }

@@ -4,9 +4,9 @@ using System.Linq;
 using SOLMEZA.WebLib.EventHandlers;
 using Xunit;
 
-namespace SOLMEZA.WebLib.Tests.Web12
+namespace SOLMEZA.WebLib.Tests.Events
 {
-    [Collection("Web12 agent events")]
+    [Collection("Agent events")]
     public class BackupFinishedTests : ResetTests<AgentEvents>
     {
         private const string Job = "processInstance=6f9619ff-8b86-d011-b42d-00c04fc964ff";

@@ -1,17 +1,17 @@
 using Xunit;
 
-namespace SOLMEZA.WebLib.Tests.Web10
+namespace SOLMEZA.WebLib.Tests.Scheduling
 {
-    [Collection("Web10 site")]
-    public class BackupNowTests : ResetTests<Web10Site>
+    [Collection("Scheduling site")]
+    public class BackupNowTests : ResetTests<SchedulingSite>
     {
         private const string EventColumns = "SELECT CONVERT(varchar(26), agentGuid), rowDesc, endpoint, data, intervalSeconds FROM Hermes.Event ORDER BY agentGuid";
-        public BackupNowTests(Web10Site site) : base(site) { }
+        public BackupNowTests(SchedulingSite site) : base(site) { }
 
         [Fact]
         public void BackupNowRunsOnTheSelectedInstalledAgentsWithAProfileAndCountsTheOthers()
         {
-            string answer = m_site.Call("/SOLMEZA/ASPx/AjaxHandlers/Schedule/BackupNow.ashx", Web10Site.Mary, "selAllFlag=true&exceptList=444");
+            string answer = m_site.Call("/SOLMEZA/ASPx/AjaxHandlers/Schedule/BackupNow.ashx", SchedulingSite.Mary, "selAllFlag=true&exceptList=444");
 
             Assert.Contains("\"unassignedMachineCount\":2", answer);
             Assert.Contains("\"noBackupNowOnCDPMachineCount\":1", answer);
@@ -26,7 +26,7 @@ namespace SOLMEZA.WebLib.Tests.Web10
         [InlineData("222", "{ \"success\": false, \"msg\": \"You do not have rights to this agent\" }")]
         public void PortalBackupNowRunsOnlyOnThePortalUsersOwnAgent(string agentGuid, string expected)
         {
-            Assert.Equal(expected, m_site.Call("/SOLMEZA/ASPx/Schedule/BackupUserPortalNow.ashx", Web10Site.PortalUser111, "agentGuid=" + agentGuid));
+            Assert.Equal(expected, m_site.Call("/SOLMEZA/ASPx/Schedule/BackupUserPortalNow.ashx", SchedulingSite.PortalUser111, "agentGuid=" + agentGuid));
 
             bool scheduled = agentGuid == "111";
             Assert.Equal(scheduled ? new[] { "111|Manual Online Backup|OnlineBackupConduit.OnlineBackupPlugin.ManualOnlineBackupTask" } : new string[0],

@@ -6,9 +6,9 @@ using System.Xml.Linq;
 using SOLMEZA.WebLib.Alerts;
 using Xunit;
 
-namespace SOLMEZA.WebLib.Tests.Web12
+namespace SOLMEZA.WebLib.Tests.Events
 {
-    [Collection("Web12 agent events")]
+    [Collection("Agent events")]
     public class AlertTests : ResetTests<AgentEvents>, IDisposable
     {
         public AlertTests(AgentEvents vsa) : base(vsa)

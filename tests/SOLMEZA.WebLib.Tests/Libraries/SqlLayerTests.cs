@@ -6,7 +6,7 @@ using Tests.Shared;
 using Valtania.DB.SQL;
 using Xunit;
 
-namespace SOLMEZA.WebLib.Tests.Step1
+namespace SOLMEZA.WebLib.Tests.Libraries
 {
     public class SqlLayerTests : IClassFixture<SqlServerStandIn>
     {

@@ -13,7 +13,7 @@ using Pridavex.Utility.Session;
 using Tests.Shared;
 using Xunit;
 
-namespace SOLMEZA.WebLib.Tests.Step2
+namespace SOLMEZA.WebLib.Tests.Interop
 {
     /// <summary>The SQL Server stand-in with a few VSA admins, sessions and agents.</summary>
     public class VsaDatabase : SeededDatabase
@@ -37,12 +37,12 @@ namespace SOLMEZA.WebLib.Tests.Step2
         }
     }
 
-    [CollectionDefinition("Step2 VSA database")]
+    [CollectionDefinition("VSA database")]
     public class VsaDatabaseCollection : ICollectionFixture<VsaDatabase>
     {
     }
 
-    [Collection("Step2 VSA database")]
+    [Collection("VSA database")]
     public class VsaInteropTests : RequestTests
     {
         private readonly SqlServerStandIn m_db;

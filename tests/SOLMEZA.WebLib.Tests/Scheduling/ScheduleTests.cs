@@ -3,20 +3,20 @@ using Newtonsoft.Json.Linq;
 using SOLMEZA.WebLib.BackupStatus;
 using Xunit;
 
-namespace SOLMEZA.WebLib.Tests.Web10
+namespace SOLMEZA.WebLib.Tests.Scheduling
 {
-    [Collection("Web10 site")]
-    public class ScheduleTests : ResetTests<Web10Site>
+    [Collection("Scheduling site")]
+    public class ScheduleTests : ResetTests<SchedulingSite>
     {
         private const string Handlers = "/SOLMEZA/ASPx/AjaxHandlers/Schedule/";
         private const string Daily = "{\"recurrenceType\":\"DAILY\",\"recurringDaysInterval\":\"2\",\"startDate\":\"2030-01-02\",\"startTime\":\"10:30\"}";
         private const string Continuous = "{\"recurrenceType\":\"CONTINUOUS\",\"startDate\":\"2030-01-02\",\"startTime\":\"10:30\"}";
         private const string Events = "SELECT CONVERT(varchar(26), agentGuid), rowDesc, scriptId, endpoint, intervalSeconds FROM Hermes.Event ORDER BY agentGuid, rowDesc";
-        public ScheduleTests(Web10Site site) : base(site) { }
+        public ScheduleTests(SchedulingSite site) : base(site) { }
 
         private string Post(string handler, string scheduleData)
         {
-            return m_site.Call(Handlers + handler, Web10Site.Mary, "", "selAllFlag=true&exceptList=%2C" + (scheduleData == null ? "" : "&scheduleData=" + Uri.EscapeDataString(scheduleData)));
+            return m_site.Call(Handlers + handler, SchedulingSite.Mary, "", "selAllFlag=true&exceptList=%2C" + (scheduleData == null ? "" : "&scheduleData=" + Uri.EscapeDataString(scheduleData)));
         }
 
         [Fact]
@@ -43,7 +43,7 @@ namespace SOLMEZA.WebLib.Tests.Web10
             Assert.Equal(new[] { "111|Manual Online Backup||OnlineBackupConduit.OnlineBackupPlugin.ManualOnlineBackupTask|",
                 "111|Recurring Online Backup||OnlineBackupConduit.OnlineBackupPlugin.RecurringOnlineBackupTask|2592000",
                 "222|Recurring Online Backup||OnlineBackupConduit.OnlineBackupPlugin.RecurringOnlineBackupTask|2592000" }, m_site.Rows(Events));
-            JArray machines = (JArray)JObject.Parse(m_site.Call(Handlers + "GetSOLMEZASchedules.ashx", Web10Site.Mary))["machines"];
+            JArray machines = (JArray)JObject.Parse(m_site.Call(Handlers + "GetSOLMEZASchedules.ashx", SchedulingSite.Mary))["machines"];
             Assert.Equal("1 Month on day 15 of the month", (string)machines[1]["backupRecurrence"]);
         }
 
@@ -95,7 +95,7 @@ namespace SOLMEZA.WebLib.Tests.Web10
             Post("ChangeSchedule.ashx", Daily);
             m_site.Hermes.Db.Execute("UPDATE solmezaAgentSettings SET cdpEnabled = 1 WHERE agentGuid = 222");
 
-            JArray machines = (JArray)JObject.Parse(m_site.Call(Handlers + "GetSOLMEZASchedules.ashx", Web10Site.Mary))["machines"];
+            JArray machines = (JArray)JObject.Parse(m_site.Call(Handlers + "GetSOLMEZASchedules.ashx", SchedulingSite.Mary))["machines"];
 
             Assert.Equal(new[] { "111|2030-01-02 10:30|2 Days|P", "222|2030-01-02 10:30|Continuous|P", "333||Backup Not Scheduled|" },
                 Array.ConvertAll(machines.ToObject<JObject[]>(), m => string.Join("|", (string)m["agentGuid"],
@@ -109,7 +109,7 @@ namespace SOLMEZA.WebLib.Tests.Web10
             Post("ChangeSchedule.ashx", Daily);
             m_site.Hermes.Db.Execute("INSERT INTO Hermes.Event (agentGuid, rowDesc, endpoint, nextRunTime) VALUES (111, 'Manual Online Backup', 'OnlineBackupConduit.OnlineBackupPlugin.ManualOnlineBackupTask', '2029-06-01 08:00:00')");
 
-            JArray machines = (JArray)JObject.Parse(m_site.Call(Handlers + "GetSOLMEZASchedules.ashx", Web10Site.Mary))["machines"];
+            JArray machines = (JArray)JObject.Parse(m_site.Call(Handlers + "GetSOLMEZASchedules.ashx", SchedulingSite.Mary))["machines"];
             Assert.Equal(new DateTime(2029, 6, 1, 8, 0, 0), (DateTime)machines[0]["backupNextRunTime"]);
             Assert.Equal(new DateTime(2029, 6, 1, 8, 0, 0), AgentBackupStatus.GetStatus("111", 0)["nextBackupScheduled"]);
         }

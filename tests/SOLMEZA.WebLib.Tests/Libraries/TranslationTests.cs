@@ -10,7 +10,7 @@ using Valtania.Diagnostics;
 using Valtania.Net;
 using Xunit;
 
-namespace SOLMEZA.WebLib.Tests.Step1
+namespace SOLMEZA.WebLib.Tests.Libraries
 {
     // The admin signed in with session 4711 reads German (12); the site's default language is French (11).
     public class TranslationTests : RequestTests, IClassFixture<SqlServerStandIn>

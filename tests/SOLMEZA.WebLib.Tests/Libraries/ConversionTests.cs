@@ -3,7 +3,7 @@ using Valtania;
 using Valtania.Encode;
 using Xunit;
 
-namespace SOLMEZA.WebLib.Tests.Step1
+namespace SOLMEZA.WebLib.Tests.Libraries
 {
     public class ConversionTests
     {

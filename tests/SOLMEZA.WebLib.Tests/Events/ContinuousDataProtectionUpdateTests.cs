@@ -5,9 +5,9 @@ using Pridavex.SB.VSAInterop.EventReceiver;
 using SOLMEZA.WebLib.EventHandlers;
 using Xunit;
 
-namespace SOLMEZA.WebLib.Tests.Web12
+namespace SOLMEZA.WebLib.Tests.Events
 {
-    [Collection("Web12 agent events")]
+    [Collection("Agent events")]
     public class ContinuousDataProtectionUpdateTests : ResetTests<AgentEvents>, IDisposable
     {
         private readonly string m_service = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ManagedFiles", "VSAHiddenFiles", "SOLMEZA", "ContinuousDataProtectionService.dll");
