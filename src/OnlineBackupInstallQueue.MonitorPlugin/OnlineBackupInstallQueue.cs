@@ -51,7 +51,7 @@ namespace OnlineBackupInstallQueue.MonitorPlugin
 					FROM
 						solmezaInstallQueue";
 
-				List<KeyValuePair<string, string>> agentGuidsToRemoveFromQueue = new List<KeyValuePair<string, string>>();
+				List<KeyValuePair<string, string>> entriesToRemoveFromQueue = new List<KeyValuePair<string, string>>();
 
 				SQLClientExecute.ReaderOperation(query, (DataRow row) =>
 				{
@@ -89,13 +89,13 @@ namespace OnlineBackupInstallQueue.MonitorPlugin
 						}
 					}
 
-					agentGuidsToRemoveFromQueue.Add(new KeyValuePair<string, string>(agentGuid, action));
+					entriesToRemoveFromQueue.Add(new KeyValuePair<string, string>(agentGuid, action));
 				});  // SQLClientExecute.ReaderOperation(query, (DataRow row) => ...
 
-				if (agentGuidsToRemoveFromQueue.Count > 0)
+				if (entriesToRemoveFromQueue.Count > 0)
 				{
-					List<string> quotedAgentGuids = agentGuidsToRemoveFromQueue.ConvertAll(entry => "(agentGuid = '" + (entry.Key ?? string.Empty).Replace("'", "''") + "' AND action = '" + (entry.Value ?? string.Empty).Replace("'", "''") + "')");
-					SQLClientExecute.NonQueryOperation(string.Format("DELETE FROM solmezaInstallQueue WHERE {0}", string.Join(" OR ", quotedAgentGuids.ToArray())));
+					List<string> entryConditions = entriesToRemoveFromQueue.ConvertAll(entry => "(agentGuid = '" + (entry.Key ?? string.Empty).Replace("'", "''") + "' AND action = '" + (entry.Value ?? string.Empty).Replace("'", "''") + "')");
+					SQLClientExecute.NonQueryOperation(string.Format("DELETE FROM solmezaInstallQueue WHERE {0}", string.Join(" OR ", entryConditions.ToArray())));
 				}
 			}
 			catch (Exception error)
