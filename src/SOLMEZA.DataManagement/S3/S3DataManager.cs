@@ -216,9 +216,8 @@ namespace SOLMEZA.DataManagement.S3 {
             CreateAccessKeyRequest createAccessKeyRequest = new CreateAccessKeyRequest()
                 .WithUserName(user);
             CreateAccessKeyResponse createAccessKeyResult = AIM.CreateAccessKey(createAccessKeyRequest);
-            var dictVal = new KeyValuePair<string, string>(createAccessKeyResult.CreateAccessKeyResult.AccessKey.AccessKeyId,
-                                                           createAccessKeyResult.CreateAccessKeyResult.AccessKey.SecretAccessKey);
-            return dictVal;
+            return new KeyValuePair<string, string>(createAccessKeyResult.CreateAccessKeyResult.AccessKey.AccessKeyId,
+                                                    createAccessKeyResult.CreateAccessKeyResult.AccessKey.SecretAccessKey);
         }
 
         public void DeleteSOLMEZAUserAndPolicy(string user, string policyName, string accessKey) {
