@@ -256,10 +256,10 @@ namespace KInstallNet.IIS
         /// </summary>
         /// <param name="serverManager">The IIS Server Manager instance.</param>
         /// <param name="siteName">Name of the website</param>
-        /// <param name="physcialPath">The physical path to the virtual directory.</param>
+        /// <param name="physicalPath">The physical path to the virtual directory.</param>
         /// <param name="appName">The name of the virtual directory.</param>
         /// <param name="appPool">The name of the application pool</param>
-        private static void ConfigureApplicationVirtualDir(ServerManager serverManager, string siteName, string physcialPath, string appName, string appPool)
+        private static void ConfigureApplicationVirtualDir(ServerManager serverManager, string siteName, string physicalPath, string appName, string appPool)
         {
             Site site = serverManager.Sites[siteName];
             if (site == null)
@@ -268,7 +268,7 @@ namespace KInstallNet.IIS
             Application app = site.Applications[appName];
             if (app == null)
             {
-                site.Applications.Add(appName, physcialPath);
+                site.Applications.Add(appName, physicalPath);
                 app = site.Applications[appName];
             }
             app.ApplicationPoolName = appPool;
@@ -276,11 +276,11 @@ namespace KInstallNet.IIS
             VirtualDirectory vDir = app.VirtualDirectories["/"];
             if (vDir == null)
             {
-                app.VirtualDirectories.Add("/", physcialPath);
+                app.VirtualDirectories.Add("/", physicalPath);
             }
             else
             {
-                vDir.PhysicalPath = physcialPath;
+                vDir.PhysicalPath = physicalPath;
             }
 
             //Start the Website if it is stopped.
