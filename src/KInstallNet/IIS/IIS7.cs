@@ -81,7 +81,7 @@ namespace KInstallNet.IIS
                     errorPages.Add(new IISSettings.ErrorPage(500, 100, string.Empty, @"/Errors/logAspError.asp", "ExecuteURL"));
                     AddErrorElements(config, siteName, string.Empty, errorPages);
 
-                    string installMimeType = Path.Combine(pridavexHomeDir, @"install\IISinit.exe");
+                    string installScriptProcessor = Path.Combine(pridavexHomeDir, @"install\IISinit.exe");
                     //Add In Handler Mappings
                     List<IISSettings.HandlerMapping> htmlHandlers = new List<IISSettings.HandlerMapping>();
                     htmlHandlers.Add(new IISSettings.HandlerMapping(@"SSINC-htm", @"*.htm", @"*", @"ServerSideIncludeModule", "File", String.Empty, string.Empty, string.Empty, string.Empty, string.Empty));
@@ -90,10 +90,10 @@ namespace KInstallNet.IIS
                     htmlHandlers.Add(new IISSettings.HandlerMapping(@"SSINC-shtm", @"*.shtm", @"*", @"ServerSideIncludeModule", "File", String.Empty, string.Empty, string.Empty, string.Empty, string.Empty));
                     htmlHandlers.Add(new IISSettings.HandlerMapping(@"SSINC-shtml", @"*.shtml", @"*", @"ServerSideIncludeModule", "File", String.Empty, string.Empty, string.Empty, string.Empty, string.Empty));
                     htmlHandlers.Add(new IISSettings.HandlerMapping(@"KRails", @"*.rails", @"*", @"IsapiModule", "Unspecified", @"%windir%\Microsoft.NET\Framework\v2.0.50727\aspnet_isapi.dll", @"Script", string.Empty, string.Empty, string.Empty));
-                    htmlHandlers.Add(new IISSettings.HandlerMapping(@"IncludeFileHandler", @"*.inc", @"*", "CgiModule", "File", installMimeType, "Script", string.Empty, string.Empty, string.Empty));
-                    htmlHandlers.Add(new IISSettings.HandlerMapping(@"TxtFileHandler", @"*.txt", @"*", "CgiModule", "File", installMimeType, "Script", string.Empty, string.Empty, string.Empty));
-                    htmlHandlers.Add(new IISSettings.HandlerMapping(@"SqlFileHandler", @"*.sql", @"*", "CgiModule", "File", installMimeType, "Script", string.Empty, string.Empty, string.Empty));
-                    htmlHandlers.Add(new IISSettings.HandlerMapping(@"TblFileHandler", @"*.tbl", @"*", "CgiModule", "File", installMimeType, "Script", string.Empty, string.Empty, string.Empty));
+                    htmlHandlers.Add(new IISSettings.HandlerMapping(@"IncludeFileHandler", @"*.inc", @"*", "CgiModule", "File", installScriptProcessor, "Script", string.Empty, string.Empty, string.Empty));
+                    htmlHandlers.Add(new IISSettings.HandlerMapping(@"TxtFileHandler", @"*.txt", @"*", "CgiModule", "File", installScriptProcessor, "Script", string.Empty, string.Empty, string.Empty));
+                    htmlHandlers.Add(new IISSettings.HandlerMapping(@"SqlFileHandler", @"*.sql", @"*", "CgiModule", "File", installScriptProcessor, "Script", string.Empty, string.Empty, string.Empty));
+                    htmlHandlers.Add(new IISSettings.HandlerMapping(@"TblFileHandler", @"*.tbl", @"*", "CgiModule", "File", installScriptProcessor, "Script", string.Empty, string.Empty, string.Empty));
                     
                     AddHandlerMappingElements(config, siteName, string.Empty, htmlHandlers, @"Read, Write, Script");
                     
