@@ -580,9 +580,9 @@ namespace KInstallNet.IIS
         /// </summary>
         internal static void WriteLocationPaths(Microsoft.Web.Administration.Configuration config)
         {
-            string [] ops = config.GetLocationPaths();
+            string [] locationPaths = config.GetLocationPaths();
 
-            foreach (string path in ops)
+            foreach (string path in locationPaths)
             {
                 Logger.Instance.LogEvent(string.Format("LocationPath: {0}", path));
             }
