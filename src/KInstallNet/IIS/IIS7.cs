@@ -81,7 +81,7 @@ namespace KInstallNet.IIS
                     errorPages.Add(new IISSettings.ErrorPage(500, 100, string.Empty, @"/Errors/logAspError.asp", "ExecuteURL"));
                     AddErrorElements(config, siteName, string.Empty, errorPages);
 
-                    string installMimeType = Path.Combine(pridavexHomeDir, @"install\IISinit.exe");
+                    string installScriptProcessor = Path.Combine(pridavexHomeDir, @"install\IISinit.exe");
                     //Add In Handler Mappings
                     List<IISSettings.HandlerMapping> htmlHandlers = new List<IISSettings.HandlerMapping>();
                     htmlHandlers.Add(new IISSettings.HandlerMapping(@"SSINC-htm", @"*.htm", @"*", @"ServerSideIncludeModule", "File", String.Empty, string.Empty, string.Empty, string.Empty, string.Empty));
@@ -90,10 +90,10 @@ namespace KInstallNet.IIS
                     htmlHandlers.Add(new IISSettings.HandlerMapping(@"SSINC-shtm", @"*.shtm", @"*", @"ServerSideIncludeModule", "File", String.Empty, string.Empty, string.Empty, string.Empty, string.Empty));
                     htmlHandlers.Add(new IISSettings.HandlerMapping(@"SSINC-shtml", @"*.shtml", @"*", @"ServerSideIncludeModule", "File", String.Empty, string.Empty, string.Empty, string.Empty, string.Empty));
                     htmlHandlers.Add(new IISSettings.HandlerMapping(@"KRails", @"*.rails", @"*", @"IsapiModule", "Unspecified", @"%windir%\Microsoft.NET\Framework\v2.0.50727\aspnet_isapi.dll", @"Script", string.Empty, string.Empty, string.Empty));
-                    htmlHandlers.Add(new IISSettings.HandlerMapping(@"IncludeFileHandler", @"*.inc", @"*", "CgiModule", "File", installMimeType, "Script", string.Empty, string.Empty, string.Empty));
-                    htmlHandlers.Add(new IISSettings.HandlerMapping(@"TxtFileHandler", @"*.txt", @"*", "CgiModule", "File", installMimeType, "Script", string.Empty, string.Empty, string.Empty));
-                    htmlHandlers.Add(new IISSettings.HandlerMapping(@"SqlFileHandler", @"*.sql", @"*", "CgiModule", "File", installMimeType, "Script", string.Empty, string.Empty, string.Empty));
-                    htmlHandlers.Add(new IISSettings.HandlerMapping(@"TblFileHandler", @"*.tbl", @"*", "CgiModule", "File", installMimeType, "Script", string.Empty, string.Empty, string.Empty));
+                    htmlHandlers.Add(new IISSettings.HandlerMapping(@"IncludeFileHandler", @"*.inc", @"*", "CgiModule", "File", installScriptProcessor, "Script", string.Empty, string.Empty, string.Empty));
+                    htmlHandlers.Add(new IISSettings.HandlerMapping(@"TxtFileHandler", @"*.txt", @"*", "CgiModule", "File", installScriptProcessor, "Script", string.Empty, string.Empty, string.Empty));
+                    htmlHandlers.Add(new IISSettings.HandlerMapping(@"SqlFileHandler", @"*.sql", @"*", "CgiModule", "File", installScriptProcessor, "Script", string.Empty, string.Empty, string.Empty));
+                    htmlHandlers.Add(new IISSettings.HandlerMapping(@"TblFileHandler", @"*.tbl", @"*", "CgiModule", "File", installScriptProcessor, "Script", string.Empty, string.Empty, string.Empty));
                     
                     AddHandlerMappingElements(config, siteName, string.Empty, htmlHandlers, @"Read, Write, Script");
                     
@@ -256,10 +256,10 @@ namespace KInstallNet.IIS
         /// </summary>
         /// <param name="serverManager">The IIS Server Manager instance.</param>
         /// <param name="siteName">Name of the website</param>
-        /// <param name="physcialPath">The physical path to the virtual directory.</param>
+        /// <param name="physicalPath">The physical path to the virtual directory.</param>
         /// <param name="appName">The name of the virtual directory.</param>
         /// <param name="appPool">The name of the application pool</param>
-        private static void ConfigureApplicationVirtualDir(ServerManager serverManager, string siteName, string physcialPath, string appName, string appPool)
+        private static void ConfigureApplicationVirtualDir(ServerManager serverManager, string siteName, string physicalPath, string appName, string appPool)
         {
             Site site = serverManager.Sites[siteName];
             if (site == null)
@@ -268,7 +268,7 @@ namespace KInstallNet.IIS
             Application app = site.Applications[appName];
             if (app == null)
             {
-                site.Applications.Add(appName, physcialPath);
+                site.Applications.Add(appName, physicalPath);
                 app = site.Applications[appName];
             }
             app.ApplicationPoolName = appPool;
@@ -276,11 +276,11 @@ namespace KInstallNet.IIS
             VirtualDirectory vDir = app.VirtualDirectories["/"];
             if (vDir == null)
             {
-                app.VirtualDirectories.Add("/", physcialPath);
+                app.VirtualDirectories.Add("/", physicalPath);
             }
             else
             {
-                vDir.PhysicalPath = physcialPath;
+                vDir.PhysicalPath = physicalPath;
             }
 
             //Start the Website if it is stopped.
@@ -580,9 +580,9 @@ namespace KInstallNet.IIS
         /// </summary>
         internal static void WriteLocationPaths(Microsoft.Web.Administration.Configuration config)
         {
-            string [] ops = config.GetLocationPaths();
+            string [] locationPaths = config.GetLocationPaths();
 
-            foreach (string path in ops)
+            foreach (string path in locationPaths)
             {
                 Logger.Instance.LogEvent(string.Format("LocationPath: {0}", path));
             }
