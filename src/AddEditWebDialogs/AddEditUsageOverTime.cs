@@ -29,19 +29,19 @@ namespace Pridavex.Reporting.SOLMEZA
         {
             ViewIntegerField numDaysView = Controls.Find<ViewIntegerField>("NumberOfDays");
             ViewDateTimeField startDateView = Controls.Find<ViewDateTimeField>("StartDateTime");
-            int atRiskDays = 0;
+            int numDays = 0;
             
             if (!numDaysView.disabled)
             {
                 DataField num_days_field = RootDataRecord.GetDataField("NumberOfDays");
                 if (string.IsNullOrEmpty(num_days_field.FieldValue[0].value))
                 {
-                    DataField at_risk_field = RootDataRecord.Find<DataField>("NumberOfDays");
-                    at_risk_field.validationMessage = "Number of Days needs to be between 1 and 999";
+                    DataField days_field = RootDataRecord.Find<DataField>("NumberOfDays");
+                    days_field.validationMessage = "Number of Days needs to be between 1 and 999";
                     SetInteractionResponse(KS_RESPONSE_CODES.IndividualFieldError, true, true);
                     return false;
                 }
-                atRiskDays = RootDataRecord.GetIntField("NumberOfDays");
+                numDays = RootDataRecord.GetIntField("NumberOfDays");
             }
             else
             {
@@ -59,10 +59,10 @@ namespace Pridavex.Reporting.SOLMEZA
             if (!numDaysView.disabled)
             {
                 // Check the range of days
-                if (1 > atRiskDays || 999 < atRiskDays)
+                if (1 > numDays || 999 < numDays)
                 {
-                    DataField at_risk_field = RootDataRecord.Find<DataField>("NumberOfDays");
-                    at_risk_field.validationMessage = "Number of Days needs to be between 1 and 999";
+                    DataField days_field = RootDataRecord.Find<DataField>("NumberOfDays");
+                    days_field.validationMessage = "Number of Days needs to be between 1 and 999";
                     SetInteractionResponse(KS_RESPONSE_CODES.IndividualFieldError, true, true);
                     return false;                   
                 }

@@ -9,6 +9,7 @@ using SOLMEZA.WebLib;
 using BackupStatus = SOLMEZA.WebLib.BackupStatus;
 using SOLMEZA.WebLib.Alerts;
 using SOLMEZA.WebLib.Billing;
+using SOLMEZA.WebLib.Scripts;
 using Pridavex.Commons.Utility.ConnectionString;
 using Pridavex.SB.VSAInterop.Admin;
 using Pridavex.SB.VSAInterop.AgentProcedure;
@@ -243,7 +244,7 @@ namespace OnlineBackupJobQueue.MonitorPlugin
 							Value = id.ToString()
 						}
 					});
-                    IScheduledEvent sched = SchedulerFactory.Instance.CreateRunNowScript(1150);
+                    IScheduledEvent sched = SchedulerFactory.Instance.CreateRunNowScript((long)StaticScriptIds.SOLMEZABackup);
                     sched.AssignToAgent(agentGuid);
                     sched.Admin = admin;
                     sched.SessionId = sessionId;
@@ -331,7 +332,7 @@ namespace OnlineBackupJobQueue.MonitorPlugin
 							Value = id.ToString()
 						}
 					});
-                    IScheduledEvent sched = SchedulerFactory.Instance.CreateRunNowScript(1151);
+                    IScheduledEvent sched = SchedulerFactory.Instance.CreateRunNowScript((long)StaticScriptIds.SOLMEZARestore);
                     sched.AssignToAgent(agentGuid);
                     sched.Admin = admin;
                     sched.SessionId = sessionId;
@@ -372,7 +373,7 @@ namespace OnlineBackupJobQueue.MonitorPlugin
 							Value = id.ToString()
 						}
 					});
-                    IScheduledEvent sched = SchedulerFactory.Instance.CreateRunNowScript(1162);
+                    IScheduledEvent sched = SchedulerFactory.Instance.CreateRunNowScript((long)StaticScriptIds.SOLMEZADeleteFileBackup);
                     sched.AssignToAgent(agentGuid);
                     sched.Admin = admin;
                     sched.SessionId = sessionId;
