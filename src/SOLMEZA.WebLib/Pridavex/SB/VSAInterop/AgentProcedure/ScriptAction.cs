@@ -103,7 +103,7 @@ using Valtania.DB.SQL;
 
 		private bool _ContinueOnFailure;
 		private int _OSTypeNum;
-		private string _ScriptName;
+		private string _StepName;
 		private Script _Script;
 		private ScriptAction.ActionTypeEnum _ActionType;
 
@@ -174,10 +174,10 @@ using Valtania.DB.SQL;
 
 		public virtual string StepName {
 			get {
-				return _ScriptName;
+				return _StepName;
 			}
 			set {
-				_ScriptName = value;
+				_StepName = value;
 			}
 		}
 
