@@ -86,9 +86,9 @@ namespace Pridavex.SB.VSAInterop.AgentProcedure
 				new SqlParameter("executeScript", (int)ScriptAction.ActionTypeEnum.ExecuteScript)
 			});
 
-            DataTable tblScriptExcute = GenericClient.ExecuteDataTable(command);
+            DataTable tblScriptExecute = GenericClient.ExecuteDataTable(command);
 
-            foreach (DataRow row in tblScriptExcute.Rows)
+            foreach (DataRow row in tblScriptExecute.Rows)
             {
                 long childScriptId;
                 if (long.TryParse(Convert.ToString(row["childScriptId"]), out childScriptId) && !visited.Contains(childScriptId))
