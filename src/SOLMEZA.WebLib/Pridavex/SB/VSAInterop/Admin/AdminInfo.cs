@@ -285,7 +285,7 @@ using System.Data.SqlClient;
 		public static AdminInfo GetLoggedInAdminInfo() {
 			AdminInfo info = (AdminInfo)RequestStorage.GetItem(c_requestStorageKey);
 			if (info == null) {
-				info = GetLoggedInAdminInfo((long)VSASession.GetSessionId());
+				info = GetLoggedInAdminInfo(VSASession.GetSessionId());
 				RequestStorage.SetItem(c_requestStorageKey, info);
 			}
 			return info;

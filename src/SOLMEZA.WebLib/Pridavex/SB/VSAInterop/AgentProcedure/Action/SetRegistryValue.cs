@@ -22,7 +22,7 @@ namespace Pridavex.SB.VSAInterop.AgentProcedure.Action
         }
 
         public SetRegistryValue(String regKey, int value)
-            : this(regKey, value.ToString((IFormatProvider) CultureInfo.InvariantCulture), ValueTypeEnum.REG_DWORD) {
+            : this(regKey, value.ToString(CultureInfo.InvariantCulture), ValueTypeEnum.REG_DWORD) {
         }
 
         public SetRegistryValue(String regKey, String value)

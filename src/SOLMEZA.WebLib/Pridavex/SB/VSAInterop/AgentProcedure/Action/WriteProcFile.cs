@@ -18,7 +18,7 @@ namespace Pridavex.SB.VSAInterop.AgentProcedure.Action
         public WriteProcFile(string sourcePath, string targetPath, SaveFlagType saveFlag) {
             SourcePath = sourcePath;
             TargetPath = targetPath;
-            SaveFlag = ((int) saveFlag).ToString((IFormatProvider) CultureInfo.InvariantCulture);
+            SaveFlag = ((int) saveFlag).ToString(CultureInfo.InvariantCulture);
         }
 
         public override ActionTypeEnum ActionType
