@@ -38,7 +38,7 @@ namespace Pridavex.SB.VSAInterop.AgentProcedure
 		{
 			if (Pridavex.SB.VSAInterop.KServer.VSAVersion.GetVSAVersionAsInt() >= 6000000)
 			{
-				string sql2 = @"
+				string scheduleIdsSql = @"
 					SELECT
 						o.id
 					FROM	
@@ -46,8 +46,8 @@ namespace Pridavex.SB.VSAInterop.AgentProcedure
 					WHERE
 						o.scriptId = @scriptId";				
 
-				SQLParams p2 = new SQLParams { { "scriptId", scriptId } };
-				Pridavex.SB.VSAInterop.Scheduler.HermesScheduler.RemoveFromHermes(sql2, p2);
+				SQLParams scheduleIdsParams = new SQLParams { { "scriptId", scriptId } };
+				Pridavex.SB.VSAInterop.Scheduler.HermesScheduler.RemoveFromHermes(scheduleIdsSql, scheduleIdsParams);
 			}
 
 			String sql = @"DELETE FROM scriptIdTab WHERE scriptId = @scriptId;
