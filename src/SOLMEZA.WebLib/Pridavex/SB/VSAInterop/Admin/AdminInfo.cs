@@ -450,28 +450,28 @@ using System.Data.SqlClient;
 
 		public static int GetSessionId()
 		{
-			string s = null;
+			string sessionIdText = null;
 			//first try the request parameter apiLogonGuid, set by client applications from the restful call
 			if (HttpContextProvider.Context != null && HttpContextProvider.Context.Request != null) {
 				string sessionGuid = HttpContextProvider.Context.Request["apiLogonGuid"];
 				if (sessionGuid != null && sessionGuid.Length > 8) {
 					// if not empty, take the last 8 characters.
-					s = sessionGuid.Substring(sessionGuid.Length - 8);
+					sessionIdText = sessionGuid.Substring(sessionGuid.Length - 8);
 				}
 			}
 			//then the cookie
-			if (s == null) {
-				s = Browser.CookieManager.GetCookieValue("sessionId");
+			if (sessionIdText == null) {
+				sessionIdText = Browser.CookieManager.GetCookieValue("sessionId");
 			}
 			//then the request parameter
-			if (s == null && HttpContextProvider.Context != null && HttpContextProvider.Context.Request != null) {
-				s = HttpContextProvider.Context.Request["sessionId"];
+			if (sessionIdText == null && HttpContextProvider.Context != null && HttpContextProvider.Context.Request != null) {
+				sessionIdText = HttpContextProvider.Context.Request["sessionId"];
 			}
-			if (s == null) {
+			if (sessionIdText == null) {
 			return 0;
 			}
 			int value;
-			if (Int32.TryParse(s, out value)) {
+			if (Int32.TryParse(sessionIdText, out value)) {
 				return value;
 			}
 			// Avoid possible SQL injection
