@@ -27,10 +27,10 @@ namespace Pridavex.SB.VSAInterop.Contact
         /// <summary>
         /// Constructs a new LogonInfo info manager.
         /// </summary>
-        /// <param name="agengGuid"></param>
-        public LogonInfo(string agengGuid)
+        /// <param name="agentGuid"></param>
+        public LogonInfo(string agentGuid)
         {
-            m_agentGuid = agengGuid;
+            m_agentGuid = agentGuid;
             LookupLoginInfo();
         }
         #endregion
