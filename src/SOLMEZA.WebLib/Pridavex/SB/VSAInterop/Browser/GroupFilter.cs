@@ -18,8 +18,7 @@ namespace Pridavex.SB.VSAInterop.Browser
                     }
                 };
 
-            var retVal = System.Convert.ToString(Pridavex.SB.VSAInterop.DB.GenericClient.ExecuteScalar(cmd));
-            return retVal;
+            return System.Convert.ToString(Pridavex.SB.VSAInterop.DB.GenericClient.ExecuteScalar(cmd));
         }
 
         public static System.Collections.Specialized.StringCollection GetValidGroupIdFilterListForAdmin()
@@ -72,8 +71,7 @@ namespace Pridavex.SB.VSAInterop.Browser
             {
                 while (reader.Read())
                 {
-                    string temp = (string)reader[0];
-                    groupList.Add(temp);
+                    groupList.Add((string)reader[0]);
                 }
                 return;
             }
@@ -119,8 +117,7 @@ namespace Pridavex.SB.VSAInterop.Browser
                 {
                     while (reader.Read())
                     {
-                        string temp = (string)reader[0];
-                        groupList.Add(temp);
+                        groupList.Add((string)reader[0]);
                     }
                     return;
                 }
