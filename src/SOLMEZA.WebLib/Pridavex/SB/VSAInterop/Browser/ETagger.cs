@@ -161,9 +161,8 @@ namespace Pridavex.SB.VSAInterop.Browser
             foreach(var pathRelativeToExecutingScript in pathToDirs)
             {
                 string path = pathRelativeToExecutingScript;
-                List<DateProvider> list = providers.All;
 
-                DateTime fileGetModifiedDate()
+                DateTime GetDirectoryModifiedDate()
                 {
                     DateTime retVal = DateTime.MinValue;
                     string canonicalPath = CanonicalizePath(path);
@@ -185,7 +184,7 @@ namespace Pridavex.SB.VSAInterop.Browser
                     return retVal;
                 }
 
-                list.Add(new DateProvider(fileGetModifiedDate));
+                providers.All.Add(new DateProvider(GetDirectoryModifiedDate));
             }
 
             return new DateProvider(providers.GetDate);
