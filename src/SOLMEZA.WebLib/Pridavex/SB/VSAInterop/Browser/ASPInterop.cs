@@ -196,7 +196,7 @@ namespace Pridavex.SB.VSAInterop.Browser
                     client.Headers.Add("Content-Type", "application/x-www-form-urlencoded");
                     string parameters = "cookieSession=" + SessionId;
 
-                    return client.UploadData(requestURL.ToString(), "POST", Encoding.ASCII.GetBytes(parameters));
+                    return client.UploadData(requestURL, "POST", Encoding.ASCII.GetBytes(parameters));
                 }
             }
             catch (Exception e)
