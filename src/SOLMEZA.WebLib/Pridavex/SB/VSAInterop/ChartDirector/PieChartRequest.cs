@@ -113,15 +113,15 @@ namespace Pridavex.SB.VSAInterop.ChartDirector
 
 			string imagesFolder = context.Server.MapPath("/images/chartImages/");
 			// The chart image is generated into a subfolder named by the image prefix.
-			string cultureFolder = Path.Combine(imagesFolder, this.ImagePrefix);
-			if (!Directory.Exists(cultureFolder))
+			string imagePrefixFolder = Path.Combine(imagesFolder, this.ImagePrefix);
+			if (!Directory.Exists(imagePrefixFolder))
 			{
-				Directory.CreateDirectory(cultureFolder);
+				Directory.CreateDirectory(imagePrefixFolder);
 			}
 
 			// We will use a temporary file for the chart image.
-			string pieChartURI = this.ThisPie.makeTmpFile(cultureFolder);
-			context.Response.WriteFile(Path.Combine(cultureFolder,pieChartURI));
+			string pieChartFileName = this.ThisPie.makeTmpFile(imagePrefixFolder);
+			context.Response.WriteFile(Path.Combine(imagePrefixFolder,pieChartFileName));
 		}
 
 		public PieChart ThisPie
