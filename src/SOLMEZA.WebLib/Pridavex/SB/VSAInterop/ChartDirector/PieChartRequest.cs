@@ -56,10 +56,10 @@ namespace Pridavex.SB.VSAInterop.ChartDirector
 			{
 				imageMapExtraAttrFormat = "title='{label} ({value})'";
 
-				string oclickval = this.OnClick;
-				if (!String.IsNullOrEmpty(oclickval))
+				string onclickVal = this.OnClick;
+				if (!String.IsNullOrEmpty(onclickVal))
 				{
-					imageMapExtraAttrFormat += " onclick='" + oclickval + "(event, \"{label}\", {sector}, {value}, {percent})'";
+					imageMapExtraAttrFormat += " onclick='" + onclickVal + "(event, \"{label}\", {sector}, {value}, {percent})'";
 					imageMapExtraAttrFormat += " href='#'";
 				}
 
@@ -313,16 +313,16 @@ namespace Pridavex.SB.VSAInterop.ChartDirector
 				for (int i = 0; i < slices.Count; i++)
 				{
 					string depthStr = (theDepths.Length > i) ? theDepths[i] : null;
-					double depthInt = defaultdepth;
+					double sliceDepth = defaultdepth;
 
 					if (!String.IsNullOrEmpty(depthStr))
 					{
-						if (! Double.TryParse(depthStr, out depthInt))
+						if (! Double.TryParse(depthStr, out sliceDepth))
 						{
-							depthInt = defaultdepth;
+							sliceDepth = defaultdepth;
 						}
 					}
-					theDepthDoubles.Add(depthInt);
+					theDepthDoubles.Add(sliceDepth);
 				}
 				c.set3D2(theDepthDoubles.ToArray(), this.Angle);
 			}
