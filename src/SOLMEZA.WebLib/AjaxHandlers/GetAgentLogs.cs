@@ -7,6 +7,7 @@ using Pridavex.SB.VSAInterop.Agent;
 using Pridavex.SB.VSAInterop.LiveConnectAPI;
 using Pridavex.SB.VSAInterop.Scheduler;
 using Pridavex.SB.VSAInterop.Security;
+using SOLMEZA.WebLib.Scripts;
 
 namespace SOLMEZA.WebLib.AjaxHandlers
 {
@@ -22,7 +23,7 @@ namespace SOLMEZA.WebLib.AjaxHandlers
                 AgentGuidAccess.EndCurrentResponseIfUserCannotAccess(agentGuid, false);
 
                 // The log will be retrieved directly by the client.
-                ClassicScheduler.ScheduleScript(1154, agentGuid, DateTime.Now);
+                ClassicScheduler.ScheduleScript((long)StaticScriptIds.UploadSOLMEZAAgentLogs, agentGuid, DateTime.Now);
 
                 string userProfilePath = new AgentPath(agentGuid).UserProfileAuditPath;
 

@@ -9,6 +9,7 @@ using Pridavex.SB.VSAInterop.Scheduler;
 using Pridavex.SB.VSAInterop.LiveConnectAPI;
 using Pridavex.SB.VSAInterop.Admin;
 using Pridavex.SB.VSAInterop.Security;
+using SOLMEZA.WebLib.Scripts;
 
 namespace SOLMEZA.WebLib.AjaxHandlers
 {
@@ -29,7 +30,7 @@ namespace SOLMEZA.WebLib.AjaxHandlers
                 // and is used to make sure we select the proper file to retrieve.  The File system restore task does not include this, so it is emtpy.
                 uint taskId = Convert.ToUInt32(context.Request["taskId"]);
 
-                long scriptId = 1173;
+                long scriptId = (long)StaticScriptIds.UploadSOLMEZAAgentSuccessLog;
 
                 bool online = new AgentOnline(agentGuid).Connected;
                 response["agentOnline"] = online;

@@ -5,6 +5,7 @@ using System.Web;
 using Pridavex.SB.VSAInterop.Scheduler;
 using Pridavex.SB.VSAInterop.LiveConnectAPI;
 using Pridavex.SB.VSAInterop.Security;
+using SOLMEZA.WebLib.Scripts;
 
 namespace SOLMEZA.WebLib.AjaxHandlers
 {
@@ -24,11 +25,11 @@ namespace SOLMEZA.WebLib.AjaxHandlers
 
                 if (pushFiles)
                 {
-                    ClassicScheduler.ScheduleScript(1167, agentGuid, DateTime.Now);
+                    ClassicScheduler.ScheduleScript((long)StaticScriptIds.PushIniFiles, agentGuid, DateTime.Now);
                 }
                 else
                 {
-                    ClassicScheduler.ScheduleScript(1169, agentGuid, DateTime.Now);
+                    ClassicScheduler.ScheduleScript((long)StaticScriptIds.DeleteIniFiles, agentGuid, DateTime.Now);
                 }
                 response["success"] = true;
             }

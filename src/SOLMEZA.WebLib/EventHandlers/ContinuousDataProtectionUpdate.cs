@@ -8,6 +8,7 @@ using Pridavex.SB.VSAInterop.EventReceiver;
 using Pridavex.SB.VSAInterop.Scheduler;
 using static Pridavex.SB.VSAInterop.AgentProcedure.ScriptPrompt;
 using SOLMEZA.WebLib.Billing;
+using SOLMEZA.WebLib.Scripts;
 
 namespace SOLMEZA.WebLib.EventHandlers
 {
@@ -52,7 +53,7 @@ namespace SOLMEZA.WebLib.EventHandlers
                 else
                 {
                     IScheduledEvent cdpDisableScript =
-                        SchedulerFactory.Instance.CreateRunNowScript(1159L);
+                        SchedulerFactory.Instance.CreateRunNowScript((long)StaticScriptIds.SOLMEZAUninstallCDP);
                     cdpDisableScript.AssignToAgent(receivedEvent.AgentGuid);
                     cdpDisableScript.IsRunBySystem = true;
                     cdpDisableScript.SaveSchedule();
@@ -81,7 +82,7 @@ namespace SOLMEZA.WebLib.EventHandlers
                 if (fileInfo.FileVersion != agentSideCDPVersion)
                 {
                     IScheduledEvent onTheFlyHotfixScript = 
-                        SchedulerFactory.Instance.CreateRunNowScript(1161L);
+                        SchedulerFactory.Instance.CreateRunNowScript((long)StaticScriptIds.SOLMEZAHotfixCDP);
                     onTheFlyHotfixScript.AssignToAgent(agentGuid);
                     onTheFlyHotfixScript.IsRunBySystem = true;
                     onTheFlyHotfixScript.SaveSchedule();
@@ -109,7 +110,7 @@ namespace SOLMEZA.WebLib.EventHandlers
                 new Variable { Name = "processInstance", Value = processInstance.ToString() }
             });
 
-            IScheduledEvent fireBackup = SchedulerFactory.Instance.CreateRunNowScript(1160L);
+            IScheduledEvent fireBackup = SchedulerFactory.Instance.CreateRunNowScript((long)StaticScriptIds.KOBCDPBackup);
             fireBackup.AssignToAgent(agentGuid);
             fireBackup.IsRunBySystem = true;
             fireBackup.Variables = variablesAdded;

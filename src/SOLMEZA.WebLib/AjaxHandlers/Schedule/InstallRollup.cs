@@ -3,6 +3,7 @@ using System.Collections;
 using Pridavex.SB.VSAInterop.Agent;
 using Pridavex.SB.VSAInterop.Scheduler;
 using Pridavex.SB.VSAInterop.Security;
+using SOLMEZA.WebLib.Scripts;
 using Newtonsoft.Json;
 using System.Web;
 
@@ -31,15 +32,15 @@ namespace SOLMEZA.WebLib.AjaxHandlers.Schedule
 
                 if (context.Request["action"] == "Uninstall")
                 {
-                    scriptId = 1171;
+                    scriptId = (long)StaticScriptIds.UninstallRollupService;
                 }
                 else if (context.Request["action"] == "Reinstall")
                 {
-                    scriptId = 1172;
+                    scriptId = (long)StaticScriptIds.HotfixRollupService;
                 }
                 else
                 {
-                    scriptId = 1170;
+                    scriptId = (long)StaticScriptIds.InstallRollupService;
                 }
 
                 IScheduledEvent scheduledEvent = SchedulerFactory.Instance.CreateRunNowScript(scriptId);

@@ -5,6 +5,7 @@ using System.Collections.Specialized;
 using static Pridavex.SB.VSAInterop.AgentProcedure.ScriptPrompt;
 using Valtania.MessageExchange;
 using SOLMEZA.WebLib.Billing;
+using SOLMEZA.WebLib.Scripts;
 using Pridavex.SB.VSAInterop.MachineList;
 
 namespace SOLMEZA.Notifiers
@@ -49,7 +50,7 @@ namespace SOLMEZA.Notifiers
 	/// </summary>
 	public class SolmezaFileSelectionAMXSessionNotifier : DllRunningAgentNotifier
 	{
-		public override long ScriptId { get { return 1152; } }
+		public override long ScriptId { get { return (long)StaticScriptIds.StartFileSelectionAMXSession; } }
 		override public string HandlersVDir
 		{
 			get { return @"/SOLMEZA/ASPx"; }
@@ -58,12 +59,12 @@ namespace SOLMEZA.Notifiers
 
 	public class SolmezaFileSelectionWithGuestAMXSessionNotifier : SolmezaGuestAwareNotifier
 	{
-		public override long ScriptId { get { return 1153; } }
+		public override long ScriptId { get { return (long)StaticScriptIds.StartFileSelectionWithGuestAMXSession; } }
 	}
 
 	public class SolmezaGuestDatabaseRestoreAMXSessionNotifier : SolmezaGuestAwareNotifier
 	{
-		public override long ScriptId { get { return 1157; } }
+		public override long ScriptId { get { return (long)StaticScriptIds.StartGuestDatabaseRestoreAMXSession; } }
 
 		public override List<Variable> InjectScriptVariables( NameValueCollection queryStringCollection )
 		{
