@@ -126,9 +126,9 @@ namespace SOLMEZA.WebLib
 					WHERE
 						agentGuid = @agentGuid";
 
-				var q2 = new SQLParams();
-				q2.Add( "agentGuid", agentGuid );
-				SQLClientExecute.NonQueryOperation( query, q2 );
+				var deleteParams = new SQLParams();
+				deleteParams.Add( "agentGuid", agentGuid );
+				SQLClientExecute.NonQueryOperation( query, deleteParams );
 
 				return;
 			}

@@ -23,32 +23,32 @@ namespace SOLMEZA.WebLib.Alerts
 
 	public class BackupCompletedAlert : SolmezaAlert
 	{
-		public BackupCompletedAlert(string agentAlert, Int32 solmezaHistoryId)
-			: base(1101, agentAlert, "solmezaHistoryId", solmezaHistoryId)
+		public BackupCompletedAlert(string agentGuid, Int32 solmezaHistoryId)
+			: base(1101, agentGuid, "solmezaHistoryId", solmezaHistoryId)
 		{
 		}
 	}
 
 	public class BackupCompletedWithExceptionsAlert : SolmezaAlert
 	{
-		public BackupCompletedWithExceptionsAlert(string agentAlert, Int32 solmezaHistoryId, string errors) 
-			: base(1102, agentAlert, "solmezaHistoryId", solmezaHistoryId, "errors", errors)
+		public BackupCompletedWithExceptionsAlert(string agentGuid, Int32 solmezaHistoryId, string errors) 
+			: base(1102, agentGuid, "solmezaHistoryId", solmezaHistoryId, "errors", errors)
 		{
 		}
 	}
 
 	public class BackupSkippedAlert : SolmezaAlert
 	{
-		public BackupSkippedAlert(string agentAlert, Int32 solmezaHistoryId, string errors) 
-			: base(1103, agentAlert, "solmezaHistoryId", solmezaHistoryId, "errors", errors)
+		public BackupSkippedAlert(string agentGuid, Int32 solmezaHistoryId, string errors) 
+			: base(1103, agentGuid, "solmezaHistoryId", solmezaHistoryId, "errors", errors)
 		{
 		}
 	}
 
 	public class BackupStorageQuotaAlert : SolmezaAlert
 	{
-		public BackupStorageQuotaAlert(string agentAlert, int percentFull, int quotaInGB)
-			: base(1120, agentAlert, "percentFull", percentFull, "quotaInGB", quotaInGB)
+		public BackupStorageQuotaAlert(string agentGuid, int percentFull, int quotaInGB)
+			: base(1120, agentGuid, "percentFull", percentFull, "quotaInGB", quotaInGB)
 		{
 		}
 	}

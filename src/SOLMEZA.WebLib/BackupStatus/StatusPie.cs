@@ -208,10 +208,10 @@ namespace SOLMEZA.WebLib.BackupStatus
 											AND vs.nextRunTime IS NOT NULL)
 						";
 
-				int numJobsScheduled = SQLClientExecute.ScalarOperation<int>(SQL);
+				int numUnscheduledAgents = SQLClientExecute.ScalarOperation<int>(SQL);
 				m_dataLabels.Add(m_unscheduledLabel);
 				m_dataColors.Add(PridavexColors.K_BLUE);
-				m_dataCounts.Add(Convert.ToString(numJobsScheduled));
+				m_dataCounts.Add(Convert.ToString(numUnscheduledAgents));
 			}
 
 			catch (SQLClientExecuteException e)

@@ -29,9 +29,9 @@ namespace SOLMEZA.WebLib.Restore
 			string             osType  = Convert.ToString( data["osType"] );
 			string             osInfo  = Convert.ToString( data["osInfo"] );
 
-			AgentOsInfo        osInfo2 = AgentOsInfo.BuildFromInfoAndType( osInfo, osType );
-			data["pathSeparator"]      = osInfo2.GetAgentPathSeparator();
-			data["osVersion"]          = osInfo2.OperatingSystemType.ToString();
+			AgentOsInfo        agentOsInfo = AgentOsInfo.BuildFromInfoAndType( osInfo, osType );
+			data["pathSeparator"]      = agentOsInfo.GetAgentPathSeparator();
+			data["osVersion"]          = agentOsInfo.OperatingSystemType.ToString();
 
 			return true;
 		}

@@ -15,9 +15,9 @@ namespace SOLMEZA.WebLib.Schedule
 	{
 		private Guid m_profileGuid;
 
-		public AssignProfileOperator(bool shouldSelectAll, string exceptionList, Guid planGuid) : base(shouldSelectAll, exceptionList)
+		public AssignProfileOperator(bool shouldSelectAll, string exceptionList, Guid profileGuid) : base(shouldSelectAll, exceptionList)
 		{
-			m_profileGuid                        = planGuid;
+			m_profileGuid                        = profileGuid;
 			AdditionalWhereClauseOnSelect        = @"
 				{0}agentGuid IN (SELECT agentGuid FROM solmezaAgentSettings WHERE installState = 'Installed')
 				";

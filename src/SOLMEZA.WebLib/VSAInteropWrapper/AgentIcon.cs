@@ -6,6 +6,6 @@ namespace SOLMEZA.WebLib.VSAInteropWrapper
 {
     public interface IAgentIcon
     {
-        string BuildIcon(string agenyGuid);
+        string BuildIcon(string agentGuid);
     }
 }
