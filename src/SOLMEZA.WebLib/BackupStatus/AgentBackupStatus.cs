@@ -49,7 +49,7 @@ namespace SOLMEZA.WebLib.BackupStatus
                     DataRow row = inProgress.Rows[0];
 
                     response["success"] = true;
-                    response["agentGuid"] = agentGuid.To<string>();
+                    response["agentGuid"] = agentGuid;
                     response["inProcess"] = true;
                     response["nextBackupScheduled"] = row["startTime"].To<DateTime>();
                     response["profileGuid"] = row["profileGuid"];
