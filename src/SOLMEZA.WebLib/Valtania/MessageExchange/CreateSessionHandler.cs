@@ -77,7 +77,7 @@ namespace Valtania.MessageExchange
 					SessionId = session.Id.ToString("D"),
 					OrganizerId = session.Organizer.Id.ToString("D"),
 					PeerId = session.Peer.Id.ToString("D"),
-					AgentNotifierToker = session.AgentNotifierToken
+					AgentNotifierToken = session.AgentNotifierToken
 				};
 
 			context.Response.ContentType = "application/json";

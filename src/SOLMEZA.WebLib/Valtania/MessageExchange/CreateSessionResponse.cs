@@ -18,6 +18,6 @@ namespace Valtania.MessageExchange
         public string PeerId { get; set; }
 
         [JsonProperty(PropertyName = "agent_notifier_token")]
-        public object AgentNotifierToker { get; set; }
+        public object AgentNotifierToken { get; set; }
     }
 }
