@@ -29,7 +29,7 @@ namespace Pridavex.Utility.Globalization.Repository
 
             if ( langPac.LangId == 666 ) 
             {
-                langPac.Str = artificalLanguageString(baseStr);
+                langPac.Str = artificialLanguageString(baseStr);
                 return langPac;
             }
             return readLangPacTable( langPac, null );
@@ -43,7 +43,7 @@ namespace Pridavex.Utility.Globalization.Repository
 
             if ( langPac.LangId == 666 ) 
             {
-                langPac.Str = artificalLanguageString(baseStr);
+                langPac.Str = artificialLanguageString(baseStr);
                 return langPac;
             }
 
@@ -60,7 +60,7 @@ namespace Pridavex.Utility.Globalization.Repository
 
         #region private methods
 
-        private static string artificalLanguageString(string translateString)
+        private static string artificialLanguageString(string translateString)
         {
             return al.Translate(translateString);
         }
