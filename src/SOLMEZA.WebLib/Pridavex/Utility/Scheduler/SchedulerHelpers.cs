@@ -367,9 +367,9 @@ namespace Pridavex.Utility.Scheduler
         public string parseAndReturnResultErrorMessage(string errorResults)
         {
             int start = errorResults.IndexOf("<SysError Message=") + 19;
-            int length = errorResults.IndexOf("\"", start);
+            int end = errorResults.IndexOf("\"", start);
 
-            return errorResults.Substring(start, length - start);
+            return errorResults.Substring(start, end - start);
         }
 
         /// <summary>
