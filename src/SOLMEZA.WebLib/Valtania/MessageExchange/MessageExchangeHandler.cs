@@ -80,7 +80,7 @@ namespace Valtania.MessageExchange
 					return result;
 				}
 			);
-			((List<JsonErrorReport.ForException>)ErrorReporters).Add(
+			ErrorReporters.Add(
 				delegate(System.Exception e)
 				{
 					return new JsonErrorReport() {
