@@ -1,4 +1,4 @@
-// VSA interop example: makes the 004 / 005 calls that no handler of the module makes, against the stand-ins, and
+// VSA interop example: makes the VSA interop calls that no handler of the module makes, against the stand-ins, and
 // prints what each computed from its input (the VSA rows it puts in place first).
 // Usage: mono VsaInterop.Example.exe "<SQL Server connection string>" [<port of the VSA web site's classic-ASP stand-in>]
 using System;
@@ -87,7 +87,7 @@ namespace VsaInterop.Example
 
         static void AgentProcedures()
         {
-            Console.WriteLine("== J22 agent procedures");
+            Console.WriteLine("== agent procedures");
             var then = new ScriptAction[] {
                 new DefineAgentInstallDirectoryPath("installDir"), new DefineAgentName("machine"), new DefineAgentTempDirectoryPath("temp"),
                 new DefineConstant("logPath", @"c:\logs"), new DefineRegistryValue("proxy", @"HKLM\Software\Pridavex\Proxy"),
@@ -148,7 +148,7 @@ namespace VsaInterop.Example
 
         static void LiveConnect()
         {
-            Console.WriteLine("== J23 Live Connect");
+            Console.WriteLine("== Live Connect");
             Console.WriteLine("plugins loaded: " + string.Join(", ", LiveConnectApplication.Plugins.PluginsCollection.Select(p => p.Key)) + "; services: " + string.Join(", ", LiveConnectApplication.Services));
             foreach (var request in new[] { new { Session = Mary, Agent = "111", Browser = MacChrome }, new { Session = Sam, Agent = "111", Browser = MacChrome },
                 new { Session = Mary, Agent = "222", Browser = "Mozilla/5.0 (X11; Linux x86_64) Firefox/115.0" }, new { Session = Sam, Agent = "222", Browser = MacChrome },
@@ -165,7 +165,7 @@ namespace VsaInterop.Example
 
         static void LogsAndRecords()
         {
-            Console.WriteLine("== J24 logs and records");
+            Console.WriteLine("== logs and records");
             new Visit("SOLMEZA/profile.aspx", "", Sam).Run(() =>
             {
                 AdminLog.AddEntry("renamed profile Daily");
@@ -222,7 +222,7 @@ namespace VsaInterop.Example
 
         static void Rights()
         {
-            Console.WriteLine("== J25 rights");
+            Console.WriteLine("== rights");
             Execute(@"CREATE TABLE reportDefinition (ID int, name nvarchar(100), ShareAll bit, ReadWrite int);
                 CREATE TABLE reportShareSecurity (ID int, AdminID int, ObjectType int, partitionid numeric(26,0));
                 CREATE TABLE reportShareSecurityTemp (ID int, AdminID int, ObjectType int, ShareAll bit, ReadWrite int, TempRowIsShareValues bit);
@@ -260,7 +260,7 @@ namespace VsaInterop.Example
 
         static void AgentFacts()
         {
-            Console.WriteLine("== J26 agent facts");
+            Console.WriteLine("== agent facts");
             new Visit("SOLMEZA/agent.aspx", "", Mary).Run(() =>
             {
                 foreach (string agent in new[] { "111", "222", "999" })
@@ -308,7 +308,7 @@ namespace VsaInterop.Example
 
         static void MachineLists()
         {
-            Console.WriteLine("== J27 machine lists");
+            Console.WriteLine("== machine lists");
             new Visit("SOLMEZA/machines.ashx", "", Mary).Run(() =>
             {
                 Console.WriteLine("list: " + Compact(new MachinesWithOs(false).GetMachineListJson()));
@@ -336,7 +336,7 @@ namespace VsaInterop.Example
 
         static void WebPlumbing()
         {
-            Console.WriteLine("== J28 web plumbing and page bases");
+            Console.WriteLine("== web plumbing and page bases");
             new Visit("SOLMEZA/x.ashx", "", Sam).Run(() =>
                 Console.WriteLine("cookie sessionId = {0}, cookie lang = {1}, context url = {2}", CookieManager.GetCookieValue("sessionId"), CookieManager.GetCookieValue("lang", "EN"), HttpContextProvider.Context.Request.Url));
             Console.WriteLine("no request: cookie sessionId = {0}, context = {1}", CookieManager.GetCookieValue("sessionId", "none"), HttpContextProvider.Context == null ? "none" : "?");
@@ -379,7 +379,7 @@ namespace VsaInterop.Example
 
         static void Utilities()
         {
-            Console.WriteLine("== 005 utilities");
+            Console.WriteLine("== utilities");
             var scheduler = new SchedulerHelpers();
             string daily = "{\"recurrenceType\":\"DAILY\",\"recurringDaysInterval\":\"1\",\"startDate\":\"2030-01-01\",\"startTime\":\"02:30:00\"}";
             Console.WriteLine("schedule data fields: " + string.Join(", ", scheduler.getSchedulerDataProperties(daily).Select(p => p.Key + "=" + p.Value)));
