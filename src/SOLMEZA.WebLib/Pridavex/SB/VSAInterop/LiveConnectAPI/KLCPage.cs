@@ -301,7 +301,7 @@ namespace Pridavex.SB.VSAInterop.LiveConnectAPI
 			{
 				if( m_sessionKey == null )
 				{
-					m_sessionKey = (string)Request.QueryString[ "key" ];
+					m_sessionKey = Request.QueryString[ "key" ];
 					if( m_sessionKey == null )
 					{
 						m_sessionKey = BuildSessionKey();
@@ -568,12 +568,10 @@ namespace Pridavex.SB.VSAInterop.LiveConnectAPI
 		{
 			string portRange = string.Format( "{0}-{1}", PortNumber, PortNumber + DllHostPortRange  );// e.g. 5721-5731
 
-			int agentPort = 0;
-
 			var startKLCScript = new StartKLCScript()
 			{
 				AgentGuid = AgentGuid,
-				AgentPort = agentPort,
+				AgentPort = 0,
 				IPAddress = IPAddress,
 				AgentOperatingSystem = OsInfo.OperatingSystemType,
 				UseRelay = UseRelay,
