@@ -558,7 +558,7 @@ namespace Pridavex.SB.VSAInterop.LiveConnectAPI
 			//Log cleanup is only scheduled for non-Mac agents
 			if( !IsMacOSXAgent )
 			{
-				ScheduleCleanupUpKLCLogsViaDynamicScript();
+				ScheduleCleanupKLCLogsViaDynamicScript();
 			}
 		}
 		
@@ -588,7 +588,7 @@ namespace Pridavex.SB.VSAInterop.LiveConnectAPI
 		/// <summary>
 		/// Schedules a script on the agent, one hour from now, that cleans up the KLC log files
 		/// </summary>
-		private void ScheduleCleanupUpKLCLogsViaDynamicScript()
+		private void ScheduleCleanupKLCLogsViaDynamicScript()
 		{
 			var cleanKLCScript = new CleanKLCLogsScript( AgentGuid );
 			cleanKLCScript.ScheduleOn( AgentGuid, DateTime.Now.AddHours(1) );
