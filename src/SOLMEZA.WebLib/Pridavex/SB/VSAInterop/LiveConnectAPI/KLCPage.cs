@@ -68,7 +68,7 @@ namespace Pridavex.SB.VSAInterop.LiveConnectAPI
 			{
 				if( m_relayIpAddress == null )
 				{
-					if( AgentGuid == "123456789" )
+					if( AgentGuid == KServerGuid.Value )
 					{
 						KServer.KServerIPAddress ka = new KServer.KServerIPAddress();
 						m_relayIpAddress = ka.IPAddress;
@@ -118,7 +118,7 @@ namespace Pridavex.SB.VSAInterop.LiveConnectAPI
 				{
 					StringBuilder ipAddresses = new StringBuilder();
 
-					if( AgentGuid == "123456789" )
+					if( AgentGuid == KServerGuid.Value )
 					{
 						ipAddresses.Append( "localhost:" + AgentPort + "," + KServerIPAddress + ":" + AgentPort );
 					}
@@ -275,7 +275,7 @@ namespace Pridavex.SB.VSAInterop.LiveConnectAPI
 		{
 			get
 			{
-				if( ( AgentGuid == "123456789" ) || 
+				if( ( AgentGuid == KServerGuid.Value ) || 
 					( ( AgentVersion >= LowestSupportedAgentVersion ) && 
 					RemoteControlAllowed && !AgentSuspended && 
 					SupportedAgentOS && AgentOnline ) )

@@ -345,7 +345,7 @@ namespace Pridavex.SB.VSAInterop.Scheduler
 		/// <param name="execScriptTime">When the script will be run</param>
 		public static void ScheduleScriptOnKServer(long scriptId, DateTime execScriptTime)
 		{
-			ScheduleScript(scriptId, "123456789", execScriptTime);
+			ScheduleScript(scriptId, KServerGuid.Value, execScriptTime);
 		}
 
 		/// <summary>
@@ -359,7 +359,7 @@ namespace Pridavex.SB.VSAInterop.Scheduler
 		public static void ScheduleScriptOnKServer(long scriptId, DateTime execScriptTime,
 			int? runCount, int? logLevel, TimeSpan? execPeriod)
 		{
-			ScheduleScript(scriptId, "123456789", execScriptTime, runCount, logLevel, execPeriod);
+			ScheduleScript(scriptId, KServerGuid.Value, execScriptTime, runCount, logLevel, execPeriod);
 		}
 
 		/// <summary>
@@ -370,7 +370,7 @@ namespace Pridavex.SB.VSAInterop.Scheduler
 		/// <returns></returns>
 		public static int RescheduleScriptOnKServer(long scriptId, DateTime newTime)
 		{
-			return RescheduleScript(scriptId, "123456789", newTime);
+			return RescheduleScript(scriptId, KServerGuid.Value, newTime);
 		}
 	}
 }
