@@ -169,7 +169,7 @@ namespace Pridavex.SB.VSAInterop.MachineList
 
 				this.AddMachines(pagerOpts, rootJSON);
 
-				return ((JToken)rootJSON).ToString();
+				return rootJSON.ToString();
 			}
 			finally
 			{
@@ -242,7 +242,7 @@ namespace Pridavex.SB.VSAInterop.MachineList
 				metaJSON["activeViewId"] = pagerOpts.ActiveViewId;
 				rootJSON["meta"] = metaJSON;
 
-				return ((JToken)rootJSON).ToString();
+				return rootJSON.ToString();
 			}
 			finally
 			{

@@ -96,7 +96,7 @@ namespace Pridavex.SB.VSAInterop.Scheduler
 
 		public static long ScheduleScript(long scriptId, string agentGuid, DateTime execScriptTime, int? runCount, int? logLevel, TimeSpan? execPeriod, string actionAdmin, int? scriptPriority)
 		{
-			return ScheduleScript(scriptId, agentGuid, execScriptTime, runCount, logLevel, execPeriod, actionAdmin, scriptPriority, (ScriptPrompt)null);
+			return ScheduleScript(scriptId, agentGuid, execScriptTime, runCount, logLevel, execPeriod, actionAdmin, scriptPriority, null);
 		}
 
 		/// <summary>
