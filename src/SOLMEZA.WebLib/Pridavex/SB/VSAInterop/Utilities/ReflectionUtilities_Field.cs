@@ -106,8 +106,7 @@ namespace Pridavex.SB.VSAInterop.Utilities
 					FieldInfo field = fieldObj as FieldInfo;
 					Object lhsFieldValue = GetField(lhs, field.Name);
 					Object rhsFieldValue = GetField(rhs, field.Name);
-					bool nameEqual = comparer(lhsFieldValue, rhsFieldValue);
-					return nameEqual;
+					return comparer(lhsFieldValue, rhsFieldValue);
 				}
 			);
 		}

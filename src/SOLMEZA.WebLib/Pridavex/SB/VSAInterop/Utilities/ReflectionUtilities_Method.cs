@@ -27,8 +27,7 @@ namespace Pridavex.SB.VSAInterop.Utilities
 			{
 				throw new MissingMethodException(GetType(o).FullName, methodName);
 			}
-			Object result = methodInfo.Invoke(o, args);
-			return result;
+			return methodInfo.Invoke(o, args);
 		}
 
 		public static Object CallMethod(Object o, string methodName, params Object[] args)

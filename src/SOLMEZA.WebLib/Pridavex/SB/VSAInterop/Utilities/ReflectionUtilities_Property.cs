@@ -69,8 +69,7 @@ namespace Pridavex.SB.VSAInterop.Utilities
 			PropertyInfo property = FindProperty(GetType(o), propertyName, flags);
 			AssertPropertyExists(property, GetType(o), propertyName, flags);
 
-			Object value = property.GetValue(o, indices);
-			return value;
+			return property.GetValue(o, indices);
 		}
 
 		public static Object GetProperty(Object o, string propertyName, params Object[] indices)
