@@ -96,11 +96,11 @@ namespace Pridavex.SB.VSAInterop.Utilities
 
 		public static bool AreFieldsEqual(Object lhs, Object rhs, ListUtilities.Comparer comparer)
 		{
-			IEnumerable<FieldInfo> lhsProperties = FindFields(lhs);
-			IEnumerable<FieldInfo> rhsProperties = FindFields(rhs);
+			IEnumerable<FieldInfo> lhsFields = FindFields(lhs);
+			IEnumerable<FieldInfo> rhsFields = FindFields(rhs);
 			return ListUtilities.AreContentsEqual(
-				lhsProperties,
-				rhsProperties,
+				lhsFields,
+				rhsFields,
 				delegate(Object fieldObj, Object sameField)
 				{
 					FieldInfo field = fieldObj as FieldInfo;

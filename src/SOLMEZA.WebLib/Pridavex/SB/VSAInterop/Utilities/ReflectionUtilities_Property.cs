@@ -79,19 +79,19 @@ namespace Pridavex.SB.VSAInterop.Utilities
 
 		public static T GetProperty<T>(Object o, string propertyName, BindingFlags flags, params Object[] indices)
 		{
-			Object property = GetProperty(o, propertyName, flags, indices);
-			if (property == null)
+			Object value = GetProperty(o, propertyName, flags, indices);
+			if (value == null)
 			{
 				return default(T);
 			}
-			Type type = property.GetType();
+			Type type = value.GetType();
 
 			bool typeMatches = typeof(T).IsAssignableFrom(type);
 			if (!typeMatches)
 			{
 				return default(T);
 			}
-			return (T)property;
+			return (T)value;
 		}
 
 		public static T GetProperty<T>(Object o, string propertyName, params Object[] indices)

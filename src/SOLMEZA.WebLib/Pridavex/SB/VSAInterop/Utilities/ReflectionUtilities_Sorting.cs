@@ -17,8 +17,8 @@ namespace Pridavex.SB.VSAInterop.Utilities
 
 			var c = new Comparer(CultureInfo.CurrentCulture);
 
-			var properties = FindProperty(typeof(T), key, BindingFlags.IgnoreCase | BindingFlags.Instance | BindingFlags.Public);
-			if (properties == null)
+			var property = FindProperty(typeof(T), key, BindingFlags.IgnoreCase | BindingFlags.Instance | BindingFlags.Public);
+			if (property == null)
 			{
 				return;
 			}
@@ -27,8 +27,8 @@ namespace Pridavex.SB.VSAInterop.Utilities
 			items.Sort(
 				delegate(T l, T r)
 				{
-				    object lValue = properties.GetValue(l, index);
-					object rValue = properties.GetValue(r, index);
+				    object lValue = property.GetValue(l, index);
+					object rValue = property.GetValue(r, index);
                     if (!(lValue is IComparable) && !(rValue is IComparable))
                     {
                         lValue = lValue != null ? lValue.ToString() : null;
