@@ -40,7 +40,7 @@ namespace Pridavex.SB.VSAInterop.MachineList
         }
         public static void DropTable(string tableName)
         {
-            string iadsql = string.Format(@"	IF EXISTS (	SELECT 'X'
+            string sql = string.Format(@"	IF EXISTS (	SELECT 'X'
 															FROM tempdb.dbo.sysobjects
 															WHERE
 																id = object_id('{0}'))
@@ -48,7 +48,7 @@ namespace Pridavex.SB.VSAInterop.MachineList
 															DROP TABLE {0}
 														END", tableName);
 
-            SQLClientExecute.NonQueryOperation(iadsql);
+            SQLClientExecute.NonQueryOperation(sql);
         }
 
         static readonly Regex s_guidList = new Regex(@"^[0-9\s,]*$"); // empty is supported
