@@ -544,14 +544,14 @@ namespace Pridavex.SB.VSAInterop.MachineList
 					Valtania.Diagnostics.Contract
 						.Assert(String.IsNullOrEmpty(limitRowsPerAgentWhereClause), "Two SqlFragments specified a limit of rows per agent");
 					limitRowsPerAgentWhereClause = String.Format(" rn <= {0} ", frag.LimitRowsPerAgent.Value);
-					string orderBy2 = "";
+					string partitionOrderBy = "";
 					if (!String.IsNullOrEmpty(frag.LimitRowsPerAgentPartitionOrder))
 					{
 						Valtania.Diagnostics.Contract
 							.Assert(frag.LimitRowsPerAgentPartitionOrder.ToUpperInvariant().IndexOf("ORDER BY") == -1, "Partition Order By should not include the ORDER BY phrase");
-						orderBy2 = String.Format(" ORDER BY {0} ", frag.LimitRowsPerAgentPartitionOrder);
+						partitionOrderBy = String.Format(" ORDER BY {0} ", frag.LimitRowsPerAgentPartitionOrder);
 					}
-					limitRowsPerAgentPartitionOrder = String.Format(" ROW_NUMBER() OVER (PARTITION BY {1}.agentguid {0}) AS rn, ", orderBy2, frag.BaseTableAlias);
+					limitRowsPerAgentPartitionOrder = String.Format(" ROW_NUMBER() OVER (PARTITION BY {1}.agentguid {0}) AS rn, ", partitionOrderBy, frag.BaseTableAlias);
 				}
 
 			}
