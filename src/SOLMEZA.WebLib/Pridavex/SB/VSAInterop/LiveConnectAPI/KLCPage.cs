@@ -68,7 +68,7 @@ namespace Pridavex.SB.VSAInterop.LiveConnectAPI
 			{
 				if( m_relayIpAddress == null )
 				{
-					if( AgentGuid == "123456789" )
+					if( AgentGuid == KServerGuid.Value )
 					{
 						KServer.KServerIPAddress ka = new KServer.KServerIPAddress();
 						m_relayIpAddress = ka.IPAddress;
@@ -118,7 +118,7 @@ namespace Pridavex.SB.VSAInterop.LiveConnectAPI
 				{
 					StringBuilder ipAddresses = new StringBuilder();
 
-					if( AgentGuid == "123456789" )
+					if( AgentGuid == KServerGuid.Value )
 					{
 						ipAddresses.Append( "localhost:" + AgentPort + "," + KServerIPAddress + ":" + AgentPort );
 					}
@@ -275,7 +275,7 @@ namespace Pridavex.SB.VSAInterop.LiveConnectAPI
 		{
 			get
 			{
-				if( ( AgentGuid == "123456789" ) || 
+				if( ( AgentGuid == KServerGuid.Value ) || 
 					( ( AgentVersion >= LowestSupportedAgentVersion ) && 
 					RemoteControlAllowed && !AgentSuspended && 
 					SupportedAgentOS && AgentOnline ) )
@@ -301,7 +301,7 @@ namespace Pridavex.SB.VSAInterop.LiveConnectAPI
 			{
 				if( m_sessionKey == null )
 				{
-					m_sessionKey = (string)Request.QueryString[ "key" ];
+					m_sessionKey = Request.QueryString[ "key" ];
 					if( m_sessionKey == null )
 					{
 						m_sessionKey = BuildSessionKey();
@@ -558,7 +558,7 @@ namespace Pridavex.SB.VSAInterop.LiveConnectAPI
 			//Log cleanup is only scheduled for non-Mac agents
 			if( !IsMacOSXAgent )
 			{
-				ScheduleCleanupUpKLCLogsViaDynamicScript();
+				ScheduleCleanupKLCLogsViaDynamicScript();
 			}
 		}
 		
@@ -568,12 +568,10 @@ namespace Pridavex.SB.VSAInterop.LiveConnectAPI
 		{
 			string portRange = string.Format( "{0}-{1}", PortNumber, PortNumber + DllHostPortRange  );// e.g. 5721-5731
 
-			int agentPort = 0;
-
 			var startKLCScript = new StartKLCScript()
 			{
 				AgentGuid = AgentGuid,
-				AgentPort = agentPort,
+				AgentPort = 0,
 				IPAddress = IPAddress,
 				AgentOperatingSystem = OsInfo.OperatingSystemType,
 				UseRelay = UseRelay,
@@ -590,7 +588,7 @@ namespace Pridavex.SB.VSAInterop.LiveConnectAPI
 		/// <summary>
 		/// Schedules a script on the agent, one hour from now, that cleans up the KLC log files
 		/// </summary>
-		private void ScheduleCleanupUpKLCLogsViaDynamicScript()
+		private void ScheduleCleanupKLCLogsViaDynamicScript()
 		{
 			var cleanKLCScript = new CleanKLCLogsScript( AgentGuid );
 			cleanKLCScript.ScheduleOn( AgentGuid, DateTime.Now.AddHours(1) );
