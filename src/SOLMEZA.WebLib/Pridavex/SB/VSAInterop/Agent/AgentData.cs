@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using Valtania.Diagnostics;
 using Valtania.DB.SQL;
+using Pridavex.SB.VSAInterop.KServer;
 
 namespace Pridavex.SB.VSAInterop.Agent
 {
@@ -15,7 +16,7 @@ namespace Pridavex.SB.VSAInterop.Agent
         public bool RemoteControlEnabled
         {
             get { 
-                if (m_agentGuid == "123456789")
+                if (m_agentGuid == KServerGuid.Value)
                 {
                     return true;
                 }

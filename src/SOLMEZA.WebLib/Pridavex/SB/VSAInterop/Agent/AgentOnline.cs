@@ -2,6 +2,7 @@ using System;
 
 using Valtania.Diagnostics;
 using Valtania.DB.SQL;
+using Pridavex.SB.VSAInterop.KServer;
 
 namespace Pridavex.SB.VSAInterop.Agent
 {
@@ -58,7 +59,7 @@ namespace Pridavex.SB.VSAInterop.Agent
 		void LoadAgentState()
 		{
 			// for test purposes
-			if (m_agentGuid == "123456789")
+			if (m_agentGuid == KServerGuid.Value)
 			{
 				m_usageStatus = AgentUsageStatus.Online;
 			}

@@ -3,6 +3,7 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Text.RegularExpressions;
 using Pridavex.SB.VSAInterop.DB;
+using Pridavex.SB.VSAInterop.KServer;
 
 namespace Pridavex.SB.VSAInterop.Agent
 {
@@ -110,7 +111,7 @@ namespace Pridavex.SB.VSAInterop.Agent
             if (m_osInfo == null || m_osType == null || m_loginName == null)
             {
                 string sqlQuery;
-                if (agentGuid == "123456789")
+                if (agentGuid == KServerGuid.Value)
                 {
                     // special 'nomachine' agent logic
                     sqlQuery = @"
