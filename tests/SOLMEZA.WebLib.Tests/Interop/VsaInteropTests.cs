@@ -213,9 +213,9 @@ namespace SOLMEZA.WebLib.Tests.Interop
         [Fact]
         public void ConfigLogEntriesGoToEachAgentOfTheFilteredTable()
         {
-            m_db.Execute("CREATE TABLE machineOperator_step2 (agentGuid numeric(26,0)); INSERT INTO machineOperator_step2 VALUES (111); INSERT INTO machineOperator_step2 VALUES (222)");
+            m_db.Execute("CREATE TABLE machineOperator_configLog (agentGuid numeric(26,0)); INSERT INTO machineOperator_configLog VALUES (111); INSERT INTO machineOperator_configLog VALUES (222)");
 
-            ConfigLog.AddEntriesFromFilteredTable("profile assigned", DateTime.Now, "tempdb.dbo.machineOperator_step2");
+            ConfigLog.AddEntriesFromFilteredTable("profile assigned", DateTime.Now, "tempdb.dbo.machineOperator_configLog");
             ConfigLog.AddEntry("111", new string('x', 1200));
 
             Assert.Equal(2, m_db.Scalar("SELECT COUNT(*) FROM configLog WHERE description = 'profile assigned'"));
